@@ -2,19 +2,12 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using LegendaryLoot.Combat;
 using LegendaryLoot.Core;
 using LegendaryLoot.Data;
-using LegendaryLoot.Drops;
-using LegendaryLoot.Extensions;
 using LegendaryLoot.Loot;
 using LegendaryLoot.Visuals;
-using LegendaryLoot.Weapons;
-using LegendaryLoot.UI;
 using ServerSync;
 using UnityEngine;
-using LegendaryLoot.Level;
-using LegendaryLoot.Fishing;
 using LegendaryLoot.Vendors;
 
 namespace LegendaryLoot;
@@ -176,10 +169,10 @@ public class Plugin : BaseUnityPlugin
     private void Update() => DataStore.ProcessPending();
 
     /// <summary>
-    /// UnpatchSelf removes only the patches made under this mod's Harmony id. The null-conditional
+    /// UnpatchAll with this mod's id removes only the patches made under it. The null-conditional
     /// covers an Awake that failed before creating it.
     /// </summary>
-    private void OnDestroy() => _harmony?.UnpatchSelf();
+    private void OnDestroy() => _harmony?.UnpatchAll(ModGuid);
 
     /// <summary>
     /// Plain local binding: no sync suffix in the description and no AddConfigEntry call.

@@ -289,7 +289,7 @@ public static class Weathering
     // procedural art: tooltip_frame.png (9-slice, edges get `border`), tooltip_background.png,
     // tooltip_texture.png.
 
-    internal static Sprite LoadOverride(string file, int border)
+    internal static Sprite LoadOverride(string file, int border = 0)
     {
         // Without a directory, the candidates below become paths relative to the working
         // directory.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using LegendaryLoot.Data;
-using LegendaryLoot.Drops;
 using LegendaryLoot.Enemies;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
-using LegendaryLoot.Combat;
 using LegendaryLoot.Effects;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using LegendaryLoot.Effects;
-using LegendaryLoot.Gear;
 using UnityEngine;
 
 namespace LegendaryLoot.Powers

@@ -95,7 +95,7 @@ namespace LegendaryLoot.Vendors
             Grow(panel, extra);
             // Every ancestor that centres its own width around this panel has
             // to grow by the same amount, or the list sits to one side of it.
-            for (var t = store.m_listRoot; t != null && t != panel; t = t.parent)
+            for (Transform t = store.m_listRoot; t != null && t != panel; t = t.parent)
             {
                 var rt = t as RectTransform;
                 // Stretched ancestors already follow their parent's width, so only fixed-width

@@ -1,0 +1,673 @@
+// Plain stand-in for the game's networking (ZNet, ZDOs, network views, routed RPCs, packages),
+// written from this project's calls. The world is single player: the local game is the server,
+// every object is owned by the local session and every RPC is delivered to the local handlers.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+
+    /// <summary>Seconds of game time when a session starts: the first morning of day 1 with 1200 s days.</summary>
+    public const double StartTime = 1560.0;
+
+    public bool m_isServer = true;
+    public string m_worldName = "World";
+    /// <summary>Game time is Time.time plus this offset; Awake starts it at StartTime, SetNetTime moves it.</summary>
+    public double m_netTimeOffset;
+    public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+
+    public void Awake()
+    {
+        instance = this;
+        m_netTimeOffset = StartTime - Time.time;
+        new ZDOMan();
+        new ZRoutedRpc(m_isServer);
+        if (WorldGenerator.instance == null) WorldGenerator.Initialize(m_worldName.GetStableHashCode());
+    }
+
+    public void OnDestroy()
+    {
+        if (instance != this) return;
+        instance = null;
+        ZDOMan.instance = null;
+        ZRoutedRpc.instance = null;
+    }
+
+    public static long GetUID() => ZDOMan.GetSessionID();
+    public bool IsServer() => m_isServer;
+    public bool IsDedicated() => false;
+
+    public double GetTimeSeconds() => Time.time + m_netTimeOffset;
+    public DateTime GetTime() => new DateTime((long)(GetTimeSeconds() * TimeSpan.TicksPerSecond));
+    /// <summary>Sets the game time to the given seconds (it then runs on with Time.time).</summary>
+    public void SetNetTime(double time) => m_netTimeOffset = time - Time.time;
+
+    public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
+    public List<ZNetPeer> GetConnectedPeers() => m_peers.FindAll(p => p.IsReady());
+}
+
+public class ZNetPeer
+{
+    public long m_uid;
+    public string m_playerName = "";
+    public ZDOID m_characterID = ZDOID.None;
+    public Vector3 m_refPos;
+    public bool m_connected = true;
+
+    public bool IsReady() => m_connected;
+}
+
+public struct ZDOID : IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = new ZDOID(0L, 0U);
+
+    public long UserID { get; }
+    public uint ID { get; }
+
+    public ZDOID(long userID, uint id)
+    {
+        UserID = userID;
+        ID = id;
+    }
+
+    public bool IsNone() => UserID == 0L && ID == 0U;
+    public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
+    public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
+    public override int GetHashCode() => UserID.GetHashCode() * 397 ^ ID.GetHashCode();
+    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
+    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
+    public override string ToString() => UserID + ":" + ID;
+}
+
+public static class ZDOExtraData
+{
+    public enum ConnectionType : byte { None = 0, Portal = 1, SyncTransform = 2, Spawned = 3 }
+}
+
+/// <summary>A link from one ZDO to another, e.g. a creature spawner to the creature it spawned.</summary>
+public class ZDOConnection
+{
+    public ZDOExtraData.ConnectionType m_type;
+    public ZDOID m_target = ZDOID.None;
+
+    public ZDOConnection(ZDOExtraData.ConnectionType type, ZDOID target)
+    {
+        m_type = type;
+        m_target = target;
+    }
+}
+
+/// <summary>Hashes of the ZDO keys the game itself uses.</summary>
+public static class ZDOVars
+{
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_tamedName = "TamedName".GetStableHashCode();
+    public static readonly int s_follow = "follow".GetStableHashCode();
+    public static readonly int s_aliveTime = "alive_time".GetStableHashCode();
+    public static readonly int s_level = "level".GetStableHashCode();
+}
+
+/// <summary>The networked state of one object: a key-value store per value type, keyed by the
+/// stable hash of the key's name.</summary>
+public class ZDO
+{
+    public enum ObjectType : sbyte { Default, Prioritized, Solid, Terrain }
+
+    public ZDOID m_uid;
+    public bool Persistent;
+    public bool Distant;
+    public ObjectType Type;
+
+    bool m_valid = true;
+    long m_owner;
+    int m_prefab;
+    Vector3 m_position;
+    Quaternion m_rotation = Quaternion.identity;
+    ZDOConnection m_connection;
+
+    readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
+    readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
+    readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
+    readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
+    readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
+    readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
+    readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
+    readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
+
+    public ZDO(ZDOID id, Vector3 position)
+    {
+        m_uid = id;
+        m_position = position;
+    }
+
+    public bool IsValid() => m_valid;
+    internal void Invalidate() => m_valid = false;
+
+    public long GetOwner() => m_owner;
+    public bool HasOwner() => m_owner != 0L;
+    public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
+    public void SetOwner(long uid) => m_owner = uid;
+
+    public int GetPrefab() => m_prefab;
+    public void SetPrefab(int prefab) => m_prefab = prefab;
+    public Vector3 GetPosition() => m_position;
+    public void SetPosition(Vector3 pos) => m_position = pos;
+    public Quaternion GetRotation() => m_rotation;
+    public void SetRotation(Quaternion rot) => m_rotation = rot;
+    public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
+
+    public ZDOConnection GetConnection() => m_connection;
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) =>
+        m_connection != null && m_connection.m_type == type ? m_connection.m_target : ZDOID.None;
+    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) =>
+        m_connection = type == ZDOExtraData.ConnectionType.None || target.IsNone() ? null : new ZDOConnection(type, target);
+
+    // ---- setters ----
+    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, float value) => m_floats[hash] = value;
+    public void Set(string name, int value, bool okForNotOwner = false) => Set(name.GetStableHashCode(), value, okForNotOwner);
+    public void Set(int hash, int value, bool okForNotOwner = false) => m_ints[hash] = value;
+    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
+    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, long value) => m_longs[hash] = value;
+    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, string value) => m_strings[hash] = value ?? "";
+    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
+    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, Quaternion value) => m_quats[hash] = value;
+    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, byte[] value) => m_byteArrays[hash] = value;
+    public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, ZDOID value) => m_zdoids[hash] = value;
+
+    // ---- getters ----
+    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
+    public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out var v) ? v : defaultValue;
+    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
+    public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out var v) ? v : defaultValue;
+    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
+    public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out var v) ? v != 0 : defaultValue;
+    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
+    public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out var v) ? v : defaultValue;
+    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
+    public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out var v) ? v : defaultValue;
+    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
+    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out var v) ? v : defaultValue;
+    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
+    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out var v) ? v : defaultValue;
+    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out var v) ? v : defaultValue;
+    public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
+    public ZDOID GetZDOID(int hash) => m_zdoids.TryGetValue(hash, out var v) ? v : ZDOID.None;
+
+    public override string ToString() => "ZDO " + m_uid;
+}
+
+public class ZDOMan
+{
+    public static ZDOMan instance;
+    static readonly long s_sessionID = NewSessionID();
+
+    public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    uint m_nextUid = 1;
+
+    public ZDOMan() => instance = this;
+
+    static long NewSessionID()
+    {
+        long id = 0;
+        while (id == 0) id = new System.Random().NextInt64(1L, long.MaxValue);
+        return id;
+    }
+
+    public static long GetSessionID() => s_sessionID;
+
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    {
+        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++), position);
+        zdo.SetPrefab(prefabHash);
+        zdo.SetOwner(s_sessionID);
+        m_objectsByID[zdo.m_uid] = zdo;
+        return zdo;
+    }
+
+    public ZDO GetZDO(ZDOID id) => !id.IsNone() && m_objectsByID.TryGetValue(id, out var zdo) ? zdo : null;
+
+    public void DestroyZDO(ZDO zdo)
+    {
+        if (zdo == null) return;
+        m_objectsByID.Remove(zdo.m_uid);
+        zdo.Invalidate();
+    }
+
+    /// <summary>Single player: there is no one to send to.</summary>
+    public void ForceSendZDO(ZDOID id) { }
+
+    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
+}
+
+/// <summary>One registered RPC handler: its argument types and a typed call.</summary>
+internal sealed class RpcMethod
+{
+    readonly Type[] m_types;
+    readonly Action<long, object[]> m_call;
+
+    RpcMethod(Type[] types, Action<long, object[]> call)
+    {
+        m_types = types;
+        m_call = call;
+    }
+
+    public static RpcMethod Of(Action<long> f) => new RpcMethod(Type.EmptyTypes, (s, a) => f(s));
+    public static RpcMethod Of<T>(Action<long, T> f) => new RpcMethod(new[] { typeof(T) }, (s, a) => f(s, (T)a[0]));
+    public static RpcMethod Of<T, U>(Action<long, T, U> f) => new RpcMethod(new[] { typeof(T), typeof(U) }, (s, a) => f(s, (T)a[0], (U)a[1]));
+    public static RpcMethod Of<T, U, V>(Action<long, T, U, V> f) =>
+        new RpcMethod(new[] { typeof(T), typeof(U), typeof(V) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
+    public static RpcMethod Of<T, U, V, B>(Action<long, T, U, V, B> f) =>
+        new RpcMethod(new[] { typeof(T), typeof(U), typeof(V), typeof(B) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2], (B)a[3]));
+    public static RpcMethod Of<T, U, V, B, K>(Action<long, T, U, V, B, K> f) =>
+        new RpcMethod(new[] { typeof(T), typeof(U), typeof(V), typeof(B), typeof(K) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2], (B)a[3], (K)a[4]));
+
+    /// <summary>Calls the handler as if the arguments had crossed the network: a package arrives as a
+    /// fresh reader at its start, arrays as copies; an argument of another type than the handler
+    /// takes is an error, as it would garble the real stream.</summary>
+    public void Invoke(string name, long sender, object[] args)
+    {
+        args ??= Array.Empty<object>();
+        if (args.Length != m_types.Length)
+            throw new ArgumentException($"RPC {name}: {args.Length} arguments sent, the handler takes {m_types.Length}");
+        var delivered = new object[args.Length];
+        for (int i = 0; i < args.Length; i++)
+        {
+            object a = args[i];
+            if (a is ZPackage pkg) a = new ZPackage(pkg.GetArray());
+            else if (a is byte[] bytes) a = bytes.Clone();
+            else if (a is List<string> list) a = new List<string>(list);
+            if (a == null ? m_types[i].IsValueType : !m_types[i].IsInstanceOfType(a))
+                throw new ArgumentException($"RPC {name}: argument {i} is {(a == null ? "null" : a.GetType().Name)}, the handler takes {m_types[i].Name}");
+            delivered[i] = a;
+        }
+        m_call(sender, delivered);
+    }
+}
+
+public class ZRoutedRpc
+{
+    public const long Everybody = 0L;
+    public static ZRoutedRpc instance;
+
+    public long m_id;
+    public bool m_server;
+    readonly Dictionary<int, RpcMethod> m_functions = new Dictionary<int, RpcMethod>();
+    readonly Dictionary<int, string> m_names = new Dictionary<int, string>();
+
+    public ZRoutedRpc(bool server)
+    {
+        instance = this;
+        m_server = server;
+        m_id = ZDOMan.GetSessionID();
+    }
+
+    public long GetServerPeerID() => m_id;
+    public void SetUID(long uid) => m_id = uid;
+
+    void Add(string name, RpcMethod m)
+    {
+        int hash = name.GetStableHashCode();
+        m_functions[hash] = m;
+        m_names[hash] = name;
+    }
+
+    public void Register(string name, Action<long> f) => Add(name, RpcMethod.Of(f));
+    public void Register<T>(string name, Action<long, T> f) => Add(name, RpcMethod.Of(f));
+    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, RpcMethod.Of(f));
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, RpcMethod.Of(f));
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, RpcMethod.Of(f));
+    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, RpcMethod.Of(f));
+    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
+    public bool IsRegistered(string name) => m_functions.ContainsKey(name.GetStableHashCode());
+
+    public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
+        InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
+
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
+        InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
+
+    /// <summary>Delivered at once when the target is everybody or this peer; other peers don't exist.
+    /// A target ZDO routes to the handlers of that object's ZNetView.</summary>
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
+    {
+        if (targetPeerID != Everybody && targetPeerID != m_id) return;
+        if (!targetZDO.IsNone())
+        {
+            GameObject go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(targetZDO) : null;
+            ZNetView nview = go != null ? go.GetComponent<ZNetView>() : null;
+            if (nview != null) nview.HandleRPC(m_id, methodName, parameters);
+            return;
+        }
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var method))
+            method.Invoke(methodName, m_id, parameters);
+    }
+}
+
+public class ZNetView : MonoBehaviour
+{
+    public const long Everybody = 0L;
+    /// <summary>While set, a waking ZNetView makes no ZDO (prefab copies that must not register).</summary>
+    public static bool m_forceDisableInit;
+
+    public bool m_persistent;
+    public bool m_distant;
+    public ZDO.ObjectType m_type;
+    public bool m_syncInitialScale;
+
+    public ZDO m_zdo;
+    bool m_initDone;
+    readonly Dictionary<int, RpcMethod> m_functions = new Dictionary<int, RpcMethod>();
+
+    public void Awake() => Init();
+
+    /// <summary>Makes the ZDO once: on Awake, or earlier when a component woken first asks for it.</summary>
+    void Init()
+    {
+        if (m_initDone) return;
+        m_initDone = true;
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
+        m_zdo.Persistent = m_persistent;
+        m_zdo.Distant = m_distant;
+        m_zdo.Type = m_type;
+        m_zdo.SetRotation(transform.rotation);
+        if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
+    }
+
+    public void OnDestroy()
+    {
+        // The object is gone; its ZDO stays unless ZNetScene.Destroy removed it.
+        if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.RemoveInstance(m_zdo, this);
+    }
+
+    public ZDO GetZDO()
+    {
+        if (!m_initDone && gameObject != null && gameObject.activeInHierarchy) Init();
+        return m_zdo;
+    }
+
+    public bool IsValid() => GetZDO() != null && m_zdo.IsValid();
+    public bool IsOwner() => IsValid() && m_zdo.IsOwner();
+    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
+    public void ClaimOwnership()
+    {
+        if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
+    }
+    public void ResetZDO() => m_zdo = null;
+    public void SetPersistent(bool persistent)
+    {
+        m_persistent = persistent;
+        if (m_zdo != null) m_zdo.Persistent = persistent;
+    }
+
+    public string GetPrefabName() => Utils.GetPrefabName(gameObject);
+
+    /// <summary>Destroys the object and its ZDO.</summary>
+    public void Destroy()
+    {
+        if (ZNetScene.instance != null) { ZNetScene.instance.Destroy(gameObject); return; }
+        if (m_zdo != null && ZDOMan.instance != null) ZDOMan.instance.DestroyZDO(m_zdo);
+        m_zdo = null;
+        UnityEngine.Object.Destroy(gameObject);
+    }
+
+    void Add(string name, RpcMethod m) => m_functions[name.GetStableHashCode()] = m;
+    public void Register(string name, Action<long> f) => Add(name, RpcMethod.Of(f));
+    public void Register<T>(string name, Action<long, T> f) => Add(name, RpcMethod.Of(f));
+    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, RpcMethod.Of(f));
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, RpcMethod.Of(f));
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, RpcMethod.Of(f));
+    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, RpcMethod.Of(f));
+    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
+
+    /// <summary>Sent to the object's owner, which is this session.</summary>
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        if (!IsValid()) { Debug.LogWarning("ZNetView: RPC " + method + " on an invalid view " + name); return; }
+        InvokeRPC(m_zdo.GetOwner(), method, parameters);
+    }
+
+    public void InvokeRPC(long targetID, string method, params object[] parameters)
+    {
+        if (!IsValid()) { Debug.LogWarning("ZNetView: RPC " + method + " on an invalid view " + name); return; }
+        if (targetID != Everybody && targetID != ZDOMan.GetSessionID()) return;
+        HandleRPC(ZDOMan.GetSessionID(), method, parameters);
+    }
+
+    public void HandleRPC(long sender, string method, object[] parameters)
+    {
+        if (m_functions.TryGetValue(method.GetStableHashCode(), out var m)) m.Invoke(method, sender, parameters);
+    }
+}
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        instance = this;
+        IndexPrefabs();
+    }
+
+    public void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    /// <summary>Adds to the name index the prefabs listed since the last look.</summary>
+    void IndexPrefabs()
+    {
+        foreach (var list in new[] { m_prefabs, m_nonNetViewPrefabs })
+            foreach (GameObject prefab in list)
+                if (prefab != null) m_namedPrefabs.TryAdd(prefab.name.GetStableHashCode(), prefab);
+    }
+
+    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+
+    public GameObject GetPrefab(int hash)
+    {
+        if (m_namedPrefabs.TryGetValue(hash, out var prefab) && prefab != null) return prefab;
+        IndexPrefabs();
+        return m_namedPrefabs.TryGetValue(hash, out prefab) && prefab != null ? prefab : null;
+    }
+
+    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
+
+    internal void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
+
+    internal void RemoveInstance(ZDO zdo, ZNetView nview)
+    {
+        if (m_instances.TryGetValue(zdo, out var cur) && (cur == nview || cur == null)) m_instances.Remove(zdo);
+    }
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
+        return zdo != null ? FindInstance(zdo) : null;
+    }
+
+    public GameObject FindInstance(ZDO zdo) =>
+        zdo != null && m_instances.TryGetValue(zdo, out var nview) && nview != null ? nview.gameObject : null;
+
+    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
+
+    /// <summary>Destroys the object (at the end of the frame) and, when this session owns it, its ZDO.</summary>
+    public void Destroy(GameObject go)
+    {
+        if (go == null) return;
+        ZNetView nview = go.GetComponent<ZNetView>();
+        ZDO zdo = nview != null ? nview.m_zdo : null;
+        if (zdo != null)
+        {
+            nview.ResetZDO();
+            m_instances.Remove(zdo);
+            if (zdo.IsOwner() && ZDOMan.instance != null) ZDOMan.instance.DestroyZDO(zdo);
+        }
+        UnityEngine.Object.Destroy(go);
+    }
+
+    public bool IsAreaReady(Vector3 point) => true;
+    public bool InActiveArea(Vector2i zone, Vector3 refPoint) => true;
+
+    /// <summary>The owner keeps each loaded object's ZDO at its place, as the game's transform sync does.</summary>
+    public void LateUpdate()
+    {
+        foreach (var kv in m_instances)
+        {
+            if (kv.Value == null || !kv.Key.IsOwner()) continue;
+            kv.Key.SetPosition(kv.Value.transform.position);
+            kv.Key.SetRotation(kv.Value.transform.rotation);
+        }
+    }
+}
+
+/// <summary>A binary writer and reader over one buffer.</summary>
+public class ZPackage
+{
+    readonly MemoryStream m_stream = new MemoryStream();
+    readonly BinaryWriter m_writer;
+    readonly BinaryReader m_reader;
+
+    public ZPackage()
+    {
+        m_writer = new BinaryWriter(m_stream);
+        m_reader = new BinaryReader(m_stream);
+    }
+
+    public ZPackage(string base64) : this()
+    {
+        if (!string.IsNullOrEmpty(base64)) Load(Convert.FromBase64String(base64));
+    }
+
+    public ZPackage(byte[] data) : this() => Load(data);
+
+    public ZPackage(byte[] data, int dataSize) : this()
+    {
+        m_stream.Write(data, 0, dataSize);
+        m_stream.Position = 0;
+    }
+
+    public void Load(byte[] data)
+    {
+        Clear();
+        if (data != null) m_stream.Write(data, 0, data.Length);
+        m_stream.Position = 0;
+    }
+
+    public void Clear()
+    {
+        m_writer.Flush();
+        m_stream.SetLength(0);
+        m_stream.Position = 0;
+    }
+
+    public void Write(ZPackage pkg) => Write(pkg.GetArray());
+    public void Write(byte[] array)
+    {
+        m_writer.Write(array.Length);
+        m_writer.Write(array);
+    }
+    public void Write(byte data) => m_writer.Write(data);
+    public void Write(sbyte data) => m_writer.Write(data);
+    public void Write(char data) => m_writer.Write(data);
+    public void Write(bool data) => m_writer.Write(data);
+    public void Write(int data) => m_writer.Write(data);
+    public void Write(uint data) => m_writer.Write(data);
+    public void Write(short data) => m_writer.Write(data);
+    public void Write(ushort data) => m_writer.Write(data);
+    public void Write(long data) => m_writer.Write(data);
+    public void Write(ulong data) => m_writer.Write(data);
+    public void Write(float data) => m_writer.Write(data);
+    public void Write(double data) => m_writer.Write(data);
+    public void Write(string data) => m_writer.Write(data ?? "");
+    public void Write(ZDOID id)
+    {
+        m_writer.Write(id.UserID);
+        m_writer.Write(id.ID);
+    }
+    public void Write(Vector3 v3)
+    {
+        m_writer.Write(v3.x);
+        m_writer.Write(v3.y);
+        m_writer.Write(v3.z);
+    }
+    public void Write(Vector2i v2)
+    {
+        m_writer.Write(v2.x);
+        m_writer.Write(v2.y);
+    }
+    public void Write(Quaternion q)
+    {
+        m_writer.Write(q.x);
+        m_writer.Write(q.y);
+        m_writer.Write(q.z);
+        m_writer.Write(q.w);
+    }
+    public void Write(List<string> list)
+    {
+        m_writer.Write(list.Count);
+        foreach (string s in list) Write(s);
+    }
+
+    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
+    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
+    public byte ReadByte() => m_reader.ReadByte();
+    public sbyte ReadSByte() => m_reader.ReadSByte();
+    public char ReadChar() => m_reader.ReadChar();
+    public bool ReadBool() => m_reader.ReadBoolean();
+    public int ReadInt() => m_reader.ReadInt32();
+    public uint ReadUInt() => m_reader.ReadUInt32();
+    public short ReadShort() => m_reader.ReadInt16();
+    public ushort ReadUShort() => m_reader.ReadUInt16();
+    public long ReadLong() => m_reader.ReadInt64();
+    public ulong ReadULong() => m_reader.ReadUInt64();
+    public float ReadSingle() => m_reader.ReadSingle();
+    public double ReadDouble() => m_reader.ReadDouble();
+    public string ReadString() => m_reader.ReadString();
+    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
+    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+    public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
+    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+    public List<string> ReadStringList()
+    {
+        int n = m_reader.ReadInt32();
+        var list = new List<string>(n);
+        for (int i = 0; i < n; i++) list.Add(ReadString());
+        return list;
+    }
+
+    public byte[] GetArray()
+    {
+        m_writer.Flush();
+        return m_stream.ToArray();
+    }
+
+    public string GetBase64() => Convert.ToBase64String(GetArray());
+    public void SetPos(int pos) => m_stream.Position = pos;
+    public int GetPos() => (int)m_stream.Position;
+    public int Size()
+    {
+        m_writer.Flush();
+        return (int)m_stream.Length;
+    }
+}

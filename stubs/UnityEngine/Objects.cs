@@ -1,0 +1,969 @@
+// Plain stand-in for UnityEngine's object model (Object, GameObject, Component, Behaviour,
+// MonoBehaviour, Transform, Time, coroutines), written from this project's calls. It keeps Unity's
+// lifecycle for real: Awake/OnEnable on AddComponent or activation, Start before the first Update,
+// Update, LateUpdate and coroutines per frame, Destroy at the end of the frame. Frames run only when
+// the host or a test calls Engine.Frame, which is this stand-in's own entry point.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+
+    public class Object
+    {
+        static int s_nextId;
+        internal static readonly HashSet<Object> s_assets = new();
+        internal bool m_destroyed;
+        int m_id = ++s_nextId;
+        string m_name = "";
+        public HideFlags hideFlags;
+
+        /// <summary>Unity's types live in module assemblies (UnityEngine.CoreModule,
+        /// UnityEngine.ImageConversionModule, Unity.TextMeshPro, ...); here they are all in this one,
+        /// so assembly-qualified lookups by those names resolve to it.</summary>
+        static Object()
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+            {
+                var n = new AssemblyName(e.Name).Name;
+                return n == "UnityEngine" || n.StartsWith("UnityEngine.") || n == "Unity.TextMeshPro" ? typeof(Object).Assembly : null;
+            };
+        }
+
+        public Object()
+        {
+            if (this is not GameObject && this is not Component) s_assets.Add(this);
+        }
+
+        public virtual string name { get => m_name; set => m_name = value ?? ""; }
+        public int GetInstanceID() => m_id;
+
+        public static bool operator ==(Object a, Object b)
+        {
+            bool an = a is null || a.m_destroyed, bn = b is null || b.m_destroyed;
+            if (an || bn) return an && bn;
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => o != null;
+        public override bool Equals(object o) => o is Object x ? this == x : o == null && m_destroyed;
+        public override int GetHashCode() => m_id;
+        public override string ToString() => $"{name} ({GetType().Name})";
+
+        public static void Destroy(Object obj) => Destroy(obj, 0f);
+        public static void Destroy(Object obj, float t)
+        {
+            if (obj is null || obj.m_destroyed) return;
+            Engine.QueueDestroy(obj, t);
+        }
+        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
+        public static void DontDestroyOnLoad(Object target) { }
+
+        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Clone(original, parent, worldPositionStays, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, true, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, true, position, rotation);
+        public static Object Instantiate(Object original) => Engine.Clone(original, null, false, null, null);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Engine.Clone(original, null, true, position, rotation);
+
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
+        {
+            var list = new List<T>();
+            foreach (var go in Engine.GameObjects)
+            {
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (go is T g) list.Add(g);
+                foreach (var c in go.m_components) if (c is T t) list.Add(t);
+            }
+            if (includeInactive || typeof(T).IsSubclassOf(typeof(Component)) == false)
+                foreach (var a in s_assets) if (a is T t && !a.m_destroyed) list.Add(t);
+            return list.ToArray();
+        }
+
+        /// <summary>Copies this object for Instantiate. Assets copy their fields.</summary>
+        internal virtual Object CloneAsset()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy.m_id = ++s_nextId;
+            copy.m_name = m_name + "(Clone)";
+            s_assets.Add(copy);
+            return copy;
+        }
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type t) => (ScriptableObject)Activator.CreateInstance(t);
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> m_components = new();
+        bool m_activeSelf = true;
+        internal bool m_building;
+        public int layer;
+        public string tag = "Untagged";
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            var tt = components.FirstOrDefault(t => typeof(Transform).IsAssignableFrom(t)) ?? typeof(Transform);
+            transform = (Transform)Activator.CreateInstance(tt);
+            transform.m_gameObject = this;
+            m_components.Add(transform);
+            Engine.Register(this);
+            foreach (var t in components)
+                if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
+        }
+
+        /// <summary>For the cloner: a GameObject with a Transform of the given type and no callbacks yet.</summary>
+        internal GameObject(string name, Type transformType, bool building)
+        {
+            this.name = name;
+            m_building = building;
+            transform = (Transform)Activator.CreateInstance(transformType);
+            transform.m_gameObject = this;
+            m_components.Add(transform);
+            Engine.Register(this);
+        }
+
+        public Transform transform { get; private set; }
+        public GameObject gameObject => this;
+        public bool activeSelf => m_activeSelf;
+        public bool activeInHierarchy
+        {
+            get
+            {
+                if (m_destroyed || !m_activeSelf || m_building) return false;
+                var p = transform.parent;
+                return p is null || p.gameObject.activeInHierarchy;
+            }
+        }
+        public bool CompareTag(string t) => tag == t;
+
+        public void SetActive(bool value)
+        {
+            if (m_destroyed || m_activeSelf == value) return;
+            bool was = activeInHierarchy;
+            m_activeSelf = value;
+            bool now = activeInHierarchy;
+            if (!was && now) Engine.Activate(this);
+            else if (was && !now) Engine.Deactivate(this);
+        }
+        internal void SetActiveSilently(bool value) => m_activeSelf = value;
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type type)
+        {
+            if (m_destroyed) return null;
+            if (typeof(Transform).IsAssignableFrom(type)) return ReplaceTransform(type);
+            var c = (Component)Activator.CreateInstance(type);
+            c.m_gameObject = this;
+            m_components.Add(c);
+            foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var rt in new[] { rc.m_Type0, rc.m_Type1 })
+                    if (rt != null && GetComponent(rt) == null) AddComponent(rt);
+            if (activeInHierarchy) Engine.Wake(c);
+            return c;
+        }
+
+        /// <summary>As in Unity, adding a RectTransform (directly or through RequireComponent) replaces the Transform.</summary>
+        Transform ReplaceTransform(Type type)
+        {
+            var old = transform;
+            if (type.IsInstanceOfType(old)) return old;
+            var t = (Transform)Activator.CreateInstance(type);
+            t.m_gameObject = this;
+            t.localPosition = old.localPosition; t.localRotation = old.localRotation; t.localScale = old.localScale;
+            t.m_parent = old.m_parent;
+            if (old.m_parent is not null) old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = t;
+            t.m_children.AddRange(old.m_children);
+            foreach (var ch in old.m_children) ch.m_parent = t;
+            old.m_children.Clear();
+            m_components[m_components.IndexOf(old)] = t;
+            old.m_destroyed = true;
+            transform = t;
+            return t;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public Component GetComponent(Type type)
+        {
+            foreach (var c in m_components) if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
+        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
+        public Component[] GetComponents(Type type) => m_components.Where(c => !c.m_destroyed && type.IsInstanceOfType(c)).ToArray();
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public Component GetComponentInChildren(Type t) => GetComponentsInChildren<Component>(false).FirstOrDefault(t.IsInstanceOfType);
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            Collect(this, includeInactive, list);
+            return list.ToArray();
+        }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
+        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
+        static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
+        {
+            if (!includeInactive && !go.activeInHierarchy) return;
+            foreach (var c in go.m_components) if (!c.m_destroyed && c is T t) list.Add(t);
+            foreach (var ch in go.transform.m_children.ToArray()) Collect(ch.gameObject, includeInactive, list);
+        }
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (var t = transform; t is not null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy || t == transform)
+                {
+                    var c = t.gameObject.GetComponent<T>();
+                    if (c != null) return c;
+                }
+            return default;
+        }
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            for (var t = transform; t is not null; t = t.parent) list.AddRange(t.gameObject.GetComponents<T>());
+            return list.ToArray();
+        }
+
+        public static GameObject Find(string name)
+        {
+            foreach (var go in Engine.GameObjects)
+                if (go.activeInHierarchy && go.name == name) return go;
+            return null;
+        }
+
+        public void SendMessage(string method, object value = null) => Engine.SendToObject(this, method, value);
+        public void SendMessage(string method, object value, SendMessageOptions options) => Engine.SendToObject(this, method, value);
+
+        internal override Object CloneAsset() => throw new InvalidOperationException();
+    }
+
+    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+
+    public class Component : Object
+    {
+        internal GameObject m_gameObject;
+        internal bool m_awoken;
+        public GameObject gameObject => m_gameObject;
+        public Transform transform => m_gameObject?.transform;
+        public override string name { get => m_gameObject?.name ?? ""; set { if (m_gameObject is not null) m_gameObject.name = value; } }
+        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
+        public bool CompareTag(string t) => m_gameObject.tag == t;
+
+        public T GetComponent<T>() => m_gameObject.GetComponent<T>();
+        public Component GetComponent(Type t) => m_gameObject.GetComponent(t);
+        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
+        public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
+        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
+        public void SendMessage(string method, object value = null) => m_gameObject.SendMessage(method, value);
+
+        internal override Object CloneAsset() => throw new InvalidOperationException();
+    }
+
+    public class Behaviour : Component
+    {
+        bool m_enabled = true;
+        internal bool m_enabledCalled;
+        public bool enabled
+        {
+            get => m_enabled;
+            set
+            {
+                if (m_enabled == value) return;
+                m_enabled = value;
+                if (m_destroyed || m_gameObject is null || !m_awoken || !m_gameObject.activeInHierarchy) return;
+                if (value) Engine.Enable(this); else Engine.Disable(this);
+            }
+        }
+        internal void SetEnabledSilently(bool v) => m_enabled = v;
+        public bool isActiveAndEnabled => m_enabled && m_gameObject != null && m_gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool m_started;
+        internal readonly List<Coroutine> m_coroutines = new();
+        internal readonly List<Engine.Invocation> m_invokes = new();
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine");
+            var co = new Coroutine(this, routine);
+            m_coroutines.Add(co);
+            Engine.Step(co);
+            return co;
+        }
+        public Coroutine StartCoroutine(string methodName)
+        {
+            var m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            return StartCoroutine((IEnumerator)m.Invoke(this, null));
+        }
+        public void StopCoroutine(Coroutine co) { if (co != null) { co.m_done = true; m_coroutines.Remove(co); } }
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (var co in m_coroutines.Where(c => c.m_stack.Contains(routine)).ToList()) StopCoroutine(co);
+        }
+        public void StopAllCoroutines() { foreach (var co in m_coroutines.ToList()) StopCoroutine(co); }
+
+        public void Invoke(string methodName, float time) => m_invokes.Add(new Engine.Invocation(methodName, Time.time + time, -1));
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes.Add(new Engine.Invocation(methodName, Time.time + time, repeatRate));
+        public void CancelInvoke() => m_invokes.Clear();
+        public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.Method == methodName);
+        public bool IsInvoking(string methodName) => m_invokes.Any(i => i.Method == methodName);
+        public bool IsInvoking() => m_invokes.Count > 0;
+
+        public static void print(object message) => Debug.Log(message);
+    }
+
+    public class Transform : Component, IEnumerable
+    {
+        [NonSerialized] internal Transform m_parent;
+        [NonSerialized] internal readonly List<Transform> m_children = new();
+        public Vector3 localPosition = Vector3.zero;
+        public Quaternion localRotation = Quaternion.identity;
+        public Vector3 localScale = Vector3.one;
+
+        public Transform parent { get => m_parent is null || m_parent.m_destroyed ? null : m_parent; set => SetParent(value, true); }
+        public Transform root { get { var t = this; while (t.parent is not null) t = t.parent; return t; } }
+        public int childCount => m_children.Count;
+        public Transform GetChild(int index) => m_children[index];
+        public int GetSiblingIndex() => m_parent is null ? 0 : m_parent.m_children.IndexOf(this);
+        public void SetSiblingIndex(int index)
+        {
+            if (m_parent is null) return;
+            m_parent.m_children.Remove(this);
+            m_parent.m_children.Insert(Math.Clamp(index, 0, m_parent.m_children.Count), this);
+        }
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
+        public bool IsChildOf(Transform p) { for (var t = this; t is not null; t = t.parent) if (t == p) return true; return false; }
+
+        public void SetParent(Transform p) => SetParent(p, true);
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (ReferenceEquals(p, m_parent)) return;
+            var layout = BeforeParentChange();
+            Vector3 pos = position; Quaternion rot = rotation; Vector3 scale = lossyScale;
+            bool wasActive = gameObject.activeInHierarchy;
+            m_parent?.m_children.Remove(this);
+            m_parent = p;
+            p?.m_children.Add(this);
+            Engine.SetRoot(gameObject, p is null);
+            if (worldPositionStays)
+            {
+                position = pos; rotation = rot;
+                var ps = p is null ? Vector3.one : p.lossyScale;
+                localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            }
+            AfterParentChange(layout, worldPositionStays);
+            bool nowActive = gameObject.activeInHierarchy;
+            if (!wasActive && nowActive) Engine.Activate(gameObject);
+            else if (wasActive && !nowActive) Engine.Deactivate(gameObject);
+        }
+        /// <summary>Hooks for RectTransform: it keeps its anchoredPosition when reparented without worldPositionStays.</summary>
+        internal virtual object BeforeParentChange() => null;
+        internal virtual void AfterParentChange(object state, bool worldPositionStays) { }
+        static float Div(float a, float b) => Math.Abs(b) < 1e-8f ? a : a / b;
+        public void DetachChildren() { foreach (var c in m_children.ToList()) c.SetParent(null, true); }
+
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                Transform hit = null;
+                foreach (var c in t.m_children) if (c.name == part) { hit = c; break; }
+                if (hit is null) return null;
+                t = hit;
+            }
+            return t;
+        }
+
+        public Vector3 position
+        {
+            get => parent is null ? localPosition : parent.TransformPoint(localPosition);
+            set => localPosition = parent is null ? value : parent.InverseTransformPoint(value);
+        }
+        public Quaternion rotation
+        {
+            get => parent is null ? localRotation : parent.rotation * localRotation;
+            set => localRotation = parent is null ? value : Quaternion.Inverse(parent.rotation) * value;
+        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => parent is null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+
+        public Vector3 TransformPoint(Vector3 p) => rotation * Vector3.Scale(lossyScale, p) + position;
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            var s = lossyScale;
+            var v = Quaternion.Inverse(rotation) * (p - position);
+            return new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
+        }
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
+        public Vector3 InverseTransformVector(Vector3 v) { var s = lossyScale; var x = Quaternion.Inverse(rotation) * v; return new Vector3(Div(x.x, s.x), Div(x.y, s.y), Div(x.z, s.z)); }
+
+        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
+        public void LookAt(Vector3 target, Vector3 worldUp) { var d = target - position; if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d, worldUp); }
+        public void LookAt(Transform target) => LookAt(target.position);
+        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
+        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
+        public void Rotate(Vector3 euler, Space space) { if (space == Space.World) rotation = Quaternion.Euler(euler) * rotation; else Rotate(euler); }
+        public void Rotate(Vector3 axis, float angle, Space space) { if (space == Space.World) rotation = Quaternion.AngleAxis(angle, axis) * rotation; else Rotate(axis, angle); }
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+        public void Translate(Vector3 t) => position += rotation * t;
+        public void Translate(Vector3 t, Space space) => position += space == Space.World ? t : rotation * t;
+    }
+
+    public enum Space { World, Self }
+
+    public static class Time
+    {
+        public static float time;
+        public static double timeAsDouble => time;
+        public static float deltaTime = 0.02f;
+        public static float unscaledTime;
+        public static float unscaledDeltaTime = 0.02f;
+        public static float fixedDeltaTime = 0.02f;
+        public static float fixedTime;
+        public static float fixedUnscaledTime;
+        public static float timeScale = 1f;
+        public static int frameCount;
+        public static float realtimeSinceStartup => unscaledTime;
+        public static float timeSinceLevelLoad => time;
+        public static float smoothDeltaTime => deltaTime;
+    }
+
+    public class YieldInstruction { }
+
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal readonly MonoBehaviour m_owner;
+        internal readonly List<IEnumerator> m_stack = new();
+        internal object m_wait;
+        internal bool m_done;
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_stack.Add(routine); }
+    }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float m_Seconds;
+        internal float m_until = float.NaN;
+        public WaitForSeconds(float seconds) => m_Seconds = seconds;
+    }
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public sealed class WaitForFixedUpdate : YieldInstruction { }
+
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current => null;
+        public bool MoveNext() => keepWaiting;
+        public virtual void Reset() { }
+    }
+    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        readonly float m_until;
+        public WaitForSecondsRealtime(float time) => m_until = Time.unscaledTime + time;
+        public override bool keepWaiting => Time.unscaledTime < m_until;
+    }
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> m_p;
+        public WaitUntil(Func<bool> predicate) => m_p = predicate;
+        public override bool keepWaiting => !m_p();
+    }
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        readonly Func<bool> m_p;
+        public WaitWhile(Func<bool> predicate) => m_p = predicate;
+        public override bool keepWaiting => m_p();
+    }
+
+    public class AsyncOperation : YieldInstruction
+    {
+        public bool isDone { get; internal set; } = true;
+        public float progress => isDone ? 1 : 0;
+        public event Action<AsyncOperation> completed;
+        internal void Complete() { isDone = true; completed?.Invoke(this); }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string t) { } }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float a, float b) { } }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0, m_Type1;
+        public RequireComponent(Type t) => m_Type0 = t;
+        public RequireComponent(Type t, Type t2) { m_Type0 = t; m_Type1 = t2; }
+    }
+
+    /// <summary>
+    /// This stand-in's engine loop (not a Unity API): the host and the tests run frames with
+    /// <see cref="Frame"/>. It owns the scene's objects, wakes components, runs Start, Update,
+    /// coroutines and LateUpdate, and destroys objects at the end of the frame.
+    /// </summary>
+    public static class Engine
+    {
+        static readonly List<GameObject> s_objects = new();
+        static readonly List<Behaviour> s_enabled = new();
+        static readonly List<(Object obj, float at)> s_destroyQueue = new();
+        static readonly Dictionary<(Type, string), MethodInfo> s_methods = new();
+        public static bool InFrame { get; private set; }
+
+        public static IReadOnlyList<GameObject> GameObjects => s_objects.ToList();
+
+        internal sealed class Invocation
+        {
+            public readonly string Method; public float At; public readonly float Repeat;
+            public Invocation(string m, float at, float repeat) { Method = m; At = at; Repeat = repeat; }
+        }
+
+        internal static void Register(GameObject go) => s_objects.Add(go);
+        internal static void SetRoot(GameObject go, bool root) { }
+
+        /// <summary>Runs one frame of deltaTime seconds.</summary>
+        public static void Frame(float deltaTime = 0.02f)
+        {
+            InFrame = true;
+            try
+            {
+                Time.frameCount++;
+                Time.deltaTime = deltaTime * Time.timeScale;
+                Time.unscaledDeltaTime = deltaTime;
+                Time.fixedDeltaTime = Time.deltaTime;
+                Time.time += Time.deltaTime;
+                Time.unscaledTime += deltaTime;
+                Time.fixedTime = Time.time;
+                Time.fixedUnscaledTime = Time.unscaledTime;
+
+                foreach (var b in Live())
+                    if (b is MonoBehaviour mb && !mb.m_started)
+                    {
+                        mb.m_started = true;
+                        var r = Call(mb, "Start");
+                        if (r is IEnumerator e && !mb.m_destroyed) mb.StartCoroutine(e);
+                    }
+                foreach (var b in Live()) if (b is MonoBehaviour { m_started: true } mb) Call(mb, "FixedUpdate");
+                foreach (var b in Live()) if (b is MonoBehaviour { m_started: true } mb) Call(mb, "Update");
+                foreach (var b in Live()) if (b is MonoBehaviour mb) RunInvokes(mb);
+                ResumeCoroutines(endOfFrame: false);
+                foreach (var b in Live()) if (b is MonoBehaviour { m_started: true } mb) Call(mb, "LateUpdate");
+                Canvas.SendWillRenderCanvases();
+                ResumeCoroutines(endOfFrame: true);
+                ProcessDestroys();
+            }
+            finally { InFrame = false; }
+        }
+
+        /// <summary>Runs frames until the given number of seconds has passed.</summary>
+        public static void Seconds(float seconds, float deltaTime = 0.1f)
+        {
+            for (float t = 0; t < seconds - 1e-4f; t += deltaTime) Frame(deltaTime);
+        }
+
+        public static void Frames(int count, float deltaTime = 0.02f)
+        {
+            for (int i = 0; i < count; i++) Frame(deltaTime);
+        }
+
+        static List<Behaviour> Live() => s_enabled.Where(b => !b.m_destroyed && b.m_enabledCalled).ToList();
+
+        static void RunInvokes(MonoBehaviour mb)
+        {
+            foreach (var inv in mb.m_invokes.ToList())
+            {
+                if (Time.time < inv.At) continue;
+                if (inv.Repeat >= 0) inv.At += Math.Max(inv.Repeat, 1e-4f); else mb.m_invokes.Remove(inv);
+                Call(mb, inv.Method);
+                if (mb.m_destroyed || !mb.m_enabledCalled) return;
+            }
+        }
+
+        static void ResumeCoroutines(bool endOfFrame)
+        {
+            var all = new List<Coroutine>();
+            foreach (var go in s_objects.ToList())
+                foreach (var c in go.m_components)
+                    if (c is MonoBehaviour mb) all.AddRange(mb.m_coroutines);
+            foreach (var co in all)
+            {
+                if (co.m_done || co.m_owner.m_destroyed || !co.m_owner.gameObject.activeInHierarchy) continue;
+                bool ready = co.m_wait switch
+                {
+                    null => !endOfFrame,
+                    WaitForEndOfFrame => endOfFrame,
+                    WaitForFixedUpdate => !endOfFrame,
+                    WaitForSeconds w => !endOfFrame && Time.time >= w.m_until - 1e-5f,
+                    Coroutine c => c.m_done,
+                    AsyncOperation a => a.isDone,
+                    CustomYieldInstruction c => !c.keepWaiting,
+                    _ => !endOfFrame,
+                };
+                if (ready) Step(co);
+            }
+        }
+
+        internal static void Step(Coroutine co)
+        {
+            while (!co.m_done)
+            {
+                var top = co.m_stack[co.m_stack.Count - 1];
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception e) { Debug.LogException(e); more = false; co.m_stack.Clear(); }
+                if (!more)
+                {
+                    if (co.m_stack.Count > 0) co.m_stack.RemoveAt(co.m_stack.Count - 1);
+                    if (co.m_stack.Count == 0) { co.m_done = true; co.m_owner.m_coroutines.Remove(co); return; }
+                    continue;
+                }
+                var cur = top.Current;
+                if (cur is IEnumerator nested && cur is not CustomYieldInstruction) { co.m_stack.Add(nested); continue; }
+                if (cur is WaitForSeconds w) w.m_until = Time.time + w.m_Seconds;
+                co.m_wait = cur;
+                return;
+            }
+        }
+
+        static MethodInfo Find(Type t, string name)
+        {
+            if (s_methods.TryGetValue((t, name), out var m)) return m;
+            for (var x = t; x != null && x != typeof(MonoBehaviour); x = x.BaseType)
+            {
+                m = x.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (m != null) break;
+            }
+            return s_methods[(t, name)] = m;
+        }
+
+        internal static object Call(Component c, string method)
+        {
+            var m = Find(c.GetType(), method);
+            if (m == null) return null;
+            try { return m.Invoke(c, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
+        }
+
+        internal static void SendToObject(GameObject go, string method, object value)
+        {
+            foreach (var c in go.m_components.ToList())
+            {
+                var m = c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (m == null) continue;
+                var ps = m.GetParameters();
+                try { m.Invoke(c, ps.Length == 0 ? null : new[] { value }); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            }
+        }
+
+        /// <summary>Awake, then OnEnable when enabled; on an active object.</summary>
+        internal static void Wake(Component c)
+        {
+            if (c.m_destroyed || c.m_awoken) return;
+            c.m_awoken = true;
+            if (c is MonoBehaviour) Call(c, "Awake");
+            if (c is Behaviour b && b.enabled && !c.m_destroyed && c.gameObject.activeInHierarchy) Enable(b);
+        }
+
+        internal static void Enable(Behaviour b)
+        {
+            if (b.m_enabledCalled || b.m_destroyed) return;
+            b.m_enabledCalled = true;
+            s_enabled.Add(b);
+            if (b is MonoBehaviour) Call(b, "OnEnable");
+        }
+
+        internal static void Disable(Behaviour b)
+        {
+            if (!b.m_enabledCalled) return;
+            b.m_enabledCalled = false;
+            s_enabled.Remove(b);
+            if (b is MonoBehaviour) Call(b, "OnDisable");
+        }
+
+        internal static void Activate(GameObject go)
+        {
+            if (!go.activeInHierarchy) return;
+            foreach (var c in go.m_components.ToList())
+            {
+                if (!c.m_awoken) Wake(c);
+                else if (c is Behaviour b && b.enabled) Enable(b);
+                if (!go.activeInHierarchy) return;
+            }
+            foreach (var ch in go.transform.m_children.ToList())
+                if (ch.gameObject.activeSelf) Activate(ch.gameObject);
+        }
+
+        internal static void Deactivate(GameObject go)
+        {
+            foreach (var c in go.m_components.ToList())
+                if (c is Behaviour b) Disable(b);
+            foreach (var ch in go.transform.m_children.ToList()) Deactivate(ch.gameObject);
+            foreach (var c in go.m_components)
+                if (c is MonoBehaviour mb)
+                    foreach (var co in mb.m_coroutines.ToList()) mb.StopCoroutine(co);
+        }
+
+        internal static void QueueDestroy(Object obj, float t) => s_destroyQueue.Add((obj, Time.time + t));
+
+        static void ProcessDestroys()
+        {
+            var due = s_destroyQueue.Where(d => d.at <= Time.time + 1e-5f).ToList();
+            foreach (var d in due) s_destroyQueue.Remove(d);
+            foreach (var d in due) DestroyNow(d.obj);
+        }
+
+        internal static void DestroyNow(Object obj)
+        {
+            if (obj is null || obj.m_destroyed) return;
+            switch (obj)
+            {
+                case GameObject go:
+                    if (go.activeInHierarchy) Deactivate(go);
+                    DestroyTree(go);
+                    go.transform.m_parent?.m_children.Remove(go.transform);
+                    go.transform.m_parent = null;
+                    break;
+                case Transform:
+                    DestroyNow(((Component)obj).gameObject);
+                    break;
+                case Component c:
+                    if (c is Behaviour b) Disable(b);
+                    if (c.m_awoken && c is MonoBehaviour) Call(c, "OnDestroy");
+                    if (c is MonoBehaviour mb) mb.m_coroutines.Clear();
+                    c.m_destroyed = true;
+                    c.gameObject?.m_components.Remove(c);
+                    break;
+                default:
+                    obj.m_destroyed = true;
+                    Object.s_assets.Remove(obj);
+                    break;
+            }
+        }
+
+        static void DestroyTree(GameObject go)
+        {
+            foreach (var c in go.m_components.ToList())
+            {
+                if (c.m_awoken && c is MonoBehaviour) Call(c, "OnDestroy");
+                if (c is MonoBehaviour mb) mb.m_coroutines.Clear();
+            }
+            foreach (var ch in go.transform.m_children.ToList()) DestroyTree(ch.gameObject);
+            foreach (var c in go.m_components) c.m_destroyed = true;
+            go.m_destroyed = true;
+            s_objects.Remove(go);
+        }
+
+        // ---------- Instantiate ----------
+
+        internal static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
+        {
+            if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (original is GameObject go) return CloneGameObject(go, parent, worldStays, pos, rot);
+            if (original is Component c)
+            {
+                var copy = CloneGameObject(c.gameObject, parent, worldStays, pos, rot, out var map);
+                return map[c];
+            }
+            return original.CloneAsset();
+        }
+
+        static GameObject CloneGameObject(GameObject src, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
+            => CloneGameObject(src, parent, worldStays, pos, rot, out _);
+
+        static GameObject CloneGameObject(GameObject src, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot, out Dictionary<Object, Object> map)
+        {
+            map = new Dictionary<Object, Object>();
+            var root = CopyTree(src, map);
+            root.name = src.name + "(Clone)";
+            foreach (var pair in map)
+                if (pair.Key is Component from && pair.Value is Component to && from is not Transform)
+                    CopyFields(from, to, map);
+            var t = root.transform;
+            if (parent is not null)
+            {
+                t.m_parent = parent; parent.m_children.Add(t);
+                if (pos.HasValue) { t.position = pos.Value; t.rotation = rot.Value; }
+                else if (worldStays) { t.position = src.transform.position; t.rotation = src.transform.rotation; }
+                else RectTransform.CopyLayout(src.transform, t);
+            }
+            else if (pos.HasValue) { t.localPosition = pos.Value; t.localRotation = rot.Value; }
+            else { t.localPosition = src.transform.position; t.localRotation = src.transform.rotation; }
+            foreach (var o in map.Values) if (o is GameObject g) g.m_building = false;
+            if (root.activeInHierarchy) Activate(root);
+            return root;
+        }
+
+        static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)
+        {
+            var dst = new GameObject(src.name, src.transform.GetType(), building: true) { layer = src.layer, tag = src.tag };
+            dst.SetActiveSilently(src.activeSelf);
+            map[src] = dst;
+            map[src.transform] = dst.transform;
+            var st = src.transform; var dt = dst.transform;
+            CopyFields(st, dt, map);
+            dt.localPosition = st.localPosition; dt.localRotation = st.localRotation; dt.localScale = st.localScale;
+            foreach (var c in src.m_components)
+            {
+                if (c is Transform || c.m_destroyed) continue;
+                var n = (Component)Activator.CreateInstance(c.GetType());
+                n.m_gameObject = dst;
+                if (c is Behaviour b) ((Behaviour)n).SetEnabledSilently(b.enabled);
+                dst.m_components.Add(n);
+                map[c] = n;
+            }
+            foreach (var ch in st.m_children)
+            {
+                var cc = CopyTree(ch.gameObject, map);
+                cc.transform.m_parent = dt;
+                dt.m_children.Add(cc.transform);
+            }
+            return dst;
+        }
+
+        static readonly Dictionary<Type, FieldInfo[]> s_fields = new();
+
+        static FieldInfo[] Fields(Type t)
+        {
+            if (s_fields.TryGetValue(t, out var f)) return f;
+            var list = new List<FieldInfo>();
+            bool builtIn = t.Namespace != null && (t.Namespace.StartsWith("UnityEngine") || t.Namespace.StartsWith("TMPro"));
+            for (var x = t; x != null && x != typeof(MonoBehaviour) && x != typeof(Behaviour) && x != typeof(Component) && x != typeof(Object) && x != typeof(object); x = x.BaseType)
+                foreach (var fi in x.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (fi.IsNotSerialized || (fi.IsInitOnly && !builtIn)) continue;
+                    if (builtIn || fi.IsPublic || fi.IsDefined(typeof(SerializeField), false)) list.Add(fi);
+                }
+            return s_fields[t] = list.ToArray();
+        }
+
+        static void CopyFields(object from, object to, Dictionary<Object, Object> map, int depth = 0)
+        {
+            bool builtIn = from.GetType().Namespace?.StartsWith("UnityEngine") == true || from.GetType().Namespace?.StartsWith("TMPro") == true;
+            foreach (var f in Fields(from.GetType()))
+            {
+                var v = f.GetValue(from);
+                if (TryCopy(v, f.FieldType, map, depth, builtIn, out var copy)) f.SetValue(to, copy);
+            }
+        }
+
+        static bool TryCopy(object v, Type type, Dictionary<Object, Object> map, int depth, bool builtIn, out object copy)
+        {
+            copy = v;
+            if (v == null) return true;
+            if (v is Object o) { copy = map.TryGetValue(o, out var m) ? m : o; return true; }
+            var t = v.GetType();
+            if (t.IsPrimitive || t.IsEnum || v is string || t.IsValueType) return true;
+            if (depth > 10) return false;
+            if (v is Array arr)
+            {
+                var et = t.GetElementType();
+                var na = Array.CreateInstance(et, arr.Length);
+                for (int i = 0; i < arr.Length; i++)
+                    if (TryCopy(arr.GetValue(i), et, map, depth + 1, builtIn, out var e)) na.SetValue(e, i);
+                copy = na; return true;
+            }
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var et = t.GetGenericArguments()[0];
+                var nl = (IList)Activator.CreateInstance(t);
+                foreach (var item in (IList)v)
+                    nl.Add(TryCopy(item, et, map, depth + 1, builtIn, out var e) ? e : null);
+                copy = nl; return true;
+            }
+            if (t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && !(t.IsGenericType && t.Namespace == "System.Collections.Generic"))
+            {
+                var n = t.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(t) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
+                CopyFields(v, n, map, depth + 1);
+                copy = n; return true;
+            }
+            return builtIn; // built-in components keep their other references; scripts get their initializers
+        }
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Application.Emit(message?.ToString(), "", LogType.Log);
+        public static void Log(object message, Object context) => Log(message);
+        public static void LogWarning(object message) => Application.Emit(message?.ToString(), "", LogType.Warning);
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+        public static void LogError(object message) => Application.Emit(message?.ToString(), "", LogType.Error);
+        public static void LogError(object message, Object context) => LogError(message);
+        public static void LogException(Exception e) => Application.Emit(e.GetType().Name + ": " + e.Message, e.StackTrace, LogType.Exception);
+        public static void LogException(Exception e, Object context) => LogException(e);
+        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0) { }
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum RuntimePlatform { WindowsPlayer, OSXPlayer, LinuxPlayer, WindowsEditor }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        public static bool isPlaying = true;
+        public static bool isBatchMode = true;
+        public static bool isFocused = true;
+        public static RuntimePlatform platform = RuntimePlatform.LinuxPlayer;
+        public static string dataPath = AppContext.BaseDirectory;
+        public static string persistentDataPath = System.IO.Path.GetTempPath();
+        public static string version = "1.0";
+        public static int targetFrameRate = 60;
+
+        internal static void Emit(string message, string stack, LogType type)
+        {
+            Console.WriteLine(type == LogType.Log ? message : $"[{type}] {message}" + (type == LogType.Exception ? "\n" + stack : ""));
+            logMessageReceived?.Invoke(message, stack ?? "", type);
+        }
+        public static void Quit() { }
+        public static void OpenURL(string url) { }
+    }
+}

@@ -1,0 +1,123 @@
+// Plain stand-in for UnityEngine's physics, written from this project's calls. The world's only
+// solid is a flat ground plane at y = 0 on the "terrain" layer: casts hit it from above when they
+// cross it within range. OverlapSphere finds live colliders by their object's position. Bodies
+// keep their velocity; nothing is simulated.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+
+    public class Collider : Component
+    {
+        public bool enabled = true;
+        public bool isTrigger;
+    }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 velocity;
+        public float mass = 1f;
+        public bool isKinematic;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+
+        /// <summary>Changes the velocity at once as one physics step of the force would.</summary>
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            if (isKinematic) return;
+            float m = Math.Max(mass, 1e-7f);
+            velocity += mode switch
+            {
+                ForceMode.Force => force / m * Time.fixedDeltaTime,
+                ForceMode.Acceleration => force * Time.fixedDeltaTime,
+                ForceMode.Impulse => force / m,
+                _ => force,
+            };
+        }
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point;
+        public Vector3 normal;
+        public float distance;
+        public Collider collider;
+        public Transform transform => collider != null ? collider.transform : null;
+    }
+
+    /// <summary>Layer names from a fixed table: Unity's built-in layers and the ones this project names.</summary>
+    public struct LayerMask
+    {
+        static readonly string[] s_names = new string[32];
+        static LayerMask()
+        {
+            s_names[0] = "Default"; s_names[1] = "TransparentFX"; s_names[2] = "Ignore Raycast"; s_names[4] = "Water"; s_names[5] = "UI";
+            s_names[8] = "terrain"; s_names[9] = "static_solid"; s_names[10] = "Default_small"; s_names[11] = "piece"; s_names[12] = "vehicle";
+            s_names[13] = "character"; s_names[14] = "item";
+        }
+
+        public int value;
+        public static implicit operator int(LayerMask mask) => mask.value;
+        public static implicit operator LayerMask(int intVal) => new() { value = intVal };
+
+        public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
+        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (var n in layerNames ?? Array.Empty<string>())
+            {
+                int l = NameToLayer(n);
+                if (l >= 0) mask |= 1 << l;
+            }
+            return mask;
+        }
+    }
+
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = -5;
+        public const int AllLayers = -1;
+        static int GroundLayer => LayerMask.NameToLayer("terrain");
+        static bool SeesGround(int layerMask) => (layerMask & (1 << GroundLayer)) != 0;
+
+        /// <summary>Distance along a (normalised) direction until a point lifted by `lift` meets y = 0, from above.</summary>
+        static bool GroundHit(Vector3 origin, Vector3 direction, float lift, float maxDistance, int layerMask, out RaycastHit hit)
+        {
+            hit = default;
+            var dir = direction.normalized;
+            if (!SeesGround(layerMask) || dir.y >= 0 || origin.y < lift) return false;
+            float t = (origin.y - lift) / -dir.y;
+            if (t > maxDistance) return false;
+            var at = origin + dir * t;
+            hit = new RaycastHit { point = new Vector3(at.x, 0f, at.z), normal = Vector3.up, distance = t };
+            return true;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
+            => Raycast(origin, direction, out _, maxDistance, layerMask);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
+            => GroundHit(origin, direction, 0f, maxDistance, layerMask, out hitInfo);
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Linecast(start, end, out _, layerMask);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask)
+            => GroundHit(start, end - start, 0f, (end - start).magnitude, layerMask, out hitInfo);
+
+        /// <summary>The sphere hits the ground when its centre comes down to y = radius.</summary>
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
+            => GroundHit(origin, direction, radius, maxDistance, layerMask, out hitInfo);
+
+        /// <summary>Enabled colliders on active objects whose position is within the radius.</summary>
+        public static Collider[] OverlapSphere(Vector3 position, float radius) => OverlapSphere(position, radius, AllLayers);
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask)
+            => Object.FindObjectsOfType<Collider>()
+                .Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && Vector3.Distance(c.transform.position, position) <= radius)
+                .ToArray();
+
+        /// <summary>Nothing stands on the plain ground, so a capsule is never blocked.</summary>
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
+    }
+}

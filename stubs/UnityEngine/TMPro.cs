@@ -1,0 +1,453 @@
+// Plain stand-in for TextMesh Pro, written from this project's calls. A text keeps its settings
+// and builds a simple real textInfo: rich-text tags stripped, one character info per character,
+// four vertices per visible character (half the font size wide, one font size per line) coloured
+// from the text colour or a surrounding <color> tag, one mesh per font (<font> tags resolve through
+// MaterialReferenceManager). Dirty texts rebuild in Canvas.willRenderCanvases, which Engine.Frame
+// raises after LateUpdate, and then raise OnPreRenderText. Font assets are not rasterised.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.TextCore.LowLevel;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, TopFlush = 272, TopGeoAligned = 288,
+        Left = 513, Center = 514, Right = 516, Justified = 520, Flush = 528, CenterGeoAligned = 544,
+        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BottomJustified = 1032, BottomFlush = 1040, BottomGeoAligned = 1056,
+        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052, BaselineJustified = 2056, BaselineFlush = 2064, BaselineGeoAligned = 2080,
+        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, MidlineJustified = 4104, MidlineFlush = 4112, MidlineGeoAligned = 4128,
+        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, CaplineFlush = 8208, CaplineGeoAligned = 8224,
+        Converted = 65535,
+    }
+
+    [Flags]
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
+
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+
+    public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
+
+    public abstract class TMP_Asset : ScriptableObject
+    {
+        public int hashCode;
+        public Material material;
+        public int materialHashCode;
+    }
+
+    public class TMP_SpriteAsset : TMP_Asset { }
+
+    /// <summary>Created from a Font or a font file; keeps its name, render settings, material and fallback list.</summary>
+    public class TMP_FontAsset : TMP_Asset
+    {
+        public List<TMP_FontAsset> fallbackFontAssetTable = new();
+        public bool getFontFeatures = true;
+        public GlyphRenderMode atlasRenderMode;
+        public int atlasPadding, atlasWidth, atlasHeight, samplingPointSize;
+
+        public static TMP_FontAsset CreateFontAsset(Font font)
+            => CreateFontAsset(font, 90, 9, GlyphRenderMode.SDFAA, 1024, 1024);
+        public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode, int atlasWidth, int atlasHeight,
+            AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
+        {
+            if (font == null) { Debug.LogWarning("Unable to load font face: no font given."); return null; }
+            return Make(font.name, samplingPointSize, atlasPadding, renderMode, atlasWidth, atlasHeight);
+        }
+        /// <summary>From a font file on disk; null (with a warning) when the file is missing.</summary>
+        public static TMP_FontAsset CreateFontAsset(string fontFilePath, int faceIndex, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode, int atlasWidth, int atlasHeight,
+            AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
+        {
+            if (string.IsNullOrEmpty(fontFilePath) || !File.Exists(fontFilePath))
+            {
+                Debug.LogWarning("Unable to load font face at path " + fontFilePath + ".");
+                return null;
+            }
+            return Make(Path.GetFileNameWithoutExtension(fontFilePath), samplingPointSize, atlasPadding, renderMode, atlasWidth, atlasHeight);
+        }
+
+        static TMP_FontAsset Make(string name, int pointSize, int padding, GlyphRenderMode mode, int w, int h)
+        {
+            var asset = CreateInstance<TMP_FontAsset>();
+            asset.name = name;
+            asset.hashCode = TMP_TextUtilities.GetHashCode(name);
+            asset.samplingPointSize = pointSize;
+            asset.atlasPadding = padding;
+            asset.atlasRenderMode = mode;
+            asset.atlasWidth = w;
+            asset.atlasHeight = h;
+            bool sdf = mode is GlyphRenderMode.SDF or GlyphRenderMode.SDF8 or GlyphRenderMode.SDF16 or GlyphRenderMode.SDF32 or GlyphRenderMode.SDFAA or GlyphRenderMode.SDFAA_HINTED;
+            var shader = Shader.Find(sdf ? "TextMeshPro/Distance Field" : "TextMeshPro/Bitmap");
+            asset.material = new Material(shader) { name = name + " Atlas Material" };
+            asset.material.SetTexture("_MainTex", new Texture2D(w, h, TextureFormat.Alpha8, false) { name = name + " Atlas" });
+            asset.materialHashCode = TMP_TextUtilities.GetSimpleHashCode(asset.material.name);
+            return asset;
+        }
+    }
+
+    public static class TMP_TextUtilities
+    {
+        /// <summary>Case-insensitive (ASCII upper-cased) djb2-xor hash.</summary>
+        public static int GetHashCode(string s)
+        {
+            int h = 0;
+            foreach (var c in s ?? "") h = ((h << 5) + h) ^ (c >= 'a' && c <= 'z' ? c - 32 : c);
+            return h;
+        }
+        public static int GetSimpleHashCode(string s)
+        {
+            int h = 0;
+            foreach (var c in s ?? "") h = ((h << 5) + h) ^ c;
+            return h;
+        }
+    }
+
+    /// <summary>The font assets and materials that font tags can name, by hash code.</summary>
+    public class MaterialReferenceManager
+    {
+        static readonly Dictionary<int, TMP_FontAsset> s_fontAssets = new();
+        static readonly Dictionary<int, Material> s_materials = new();
+
+        public static void AddFontAsset(TMP_FontAsset fontAsset)
+        {
+            if (fontAsset == null) return;
+            s_fontAssets[fontAsset.hashCode] = fontAsset;
+            if (fontAsset.material != null) s_materials[fontAsset.materialHashCode] = fontAsset.material;
+        }
+        public static bool TryGetFontAsset(int hashCode, out TMP_FontAsset fontAsset)
+            => s_fontAssets.TryGetValue(hashCode, out fontAsset) && fontAsset != null;
+    }
+
+    public struct TMP_CharacterInfo
+    {
+        public char character;
+        public bool isVisible;
+        public int materialReferenceIndex;
+        public int vertexIndex;
+        public Vector3 bottomLeft, topLeft, topRight, bottomRight;
+        public float ascender, descender;
+    }
+
+    public struct TMP_MeshInfo
+    {
+        public Vector3[] vertices;
+        public Color32[] colors32;
+        public int vertexCount;
+    }
+
+    public class TMP_TextInfo
+    {
+        public int characterCount;
+        public int lineCount;
+        public TMP_CharacterInfo[] characterInfo = Array.Empty<TMP_CharacterInfo>();
+        public TMP_MeshInfo[] meshInfo = Array.Empty<TMP_MeshInfo>();
+    }
+
+    public abstract class TMP_Text : MaskableGraphic
+    {
+        static readonly HashSet<TMP_Text> s_dirty = new();
+        static TMP_Text() => Canvas.willRenderCanvases += RebuildDirty;
+
+        const float WidthPerSize = 0.5f, Ascent = 0.8f, Descent = 0.2f;
+
+        string m_text = "";
+        TMP_FontAsset m_fontAsset;
+        Material m_sharedMaterial;
+        float m_fontSize = 36f;
+        FontStyles m_fontStyle = FontStyles.Normal;
+        TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
+        bool m_enableWordWrapping = true, m_enableAutoSizing, m_isRichText = true;
+        TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
+        Vector4 m_margin;
+        TMP_SpriteAsset m_spriteAsset;
+        float m_outlineWidth;
+        Color32 m_outlineColor = new(0, 0, 0, 255);
+        bool m_havePropertiesChanged;
+        [NonSerialized] TMP_TextInfo m_textInfo;
+        [NonSerialized] bool m_infoStale = true;
+
+        /// <summary>Raised with the fresh textInfo each time the mesh is rebuilt, before it is drawn.</summary>
+        [field: NonSerialized] public event Action<TMP_TextInfo> OnPreRenderText;
+
+        void Set<T>(ref T field, T value) { field = value; m_havePropertiesChanged = true; SetVerticesDirty(); }
+
+        public virtual string text
+        {
+            get => m_text;
+            set { if (m_text == value) return; Set(ref m_text, value); }
+        }
+        public TMP_FontAsset font
+        {
+            get => m_fontAsset;
+            set { if (m_fontAsset == value) return; Set(ref m_fontAsset, value); m_sharedMaterial = value != null ? value.material : null; }
+        }
+        public Material fontSharedMaterial
+        {
+            get => m_sharedMaterial != null ? m_sharedMaterial : m_fontAsset != null ? m_fontAsset.material : null;
+            set => Set(ref m_sharedMaterial, value);
+        }
+        public float fontSize { get => m_fontSize; set => Set(ref m_fontSize, value); }
+        public FontStyles fontStyle { get => m_fontStyle; set => Set(ref m_fontStyle, value); }
+        public TextAlignmentOptions alignment { get => m_textAlignment; set => Set(ref m_textAlignment, value); }
+        public bool enableWordWrapping { get => m_enableWordWrapping; set => Set(ref m_enableWordWrapping, value); }
+        public bool enableAutoSizing { get => m_enableAutoSizing; set => Set(ref m_enableAutoSizing, value); }
+        public TextOverflowModes overflowMode { get => m_overflowMode; set => Set(ref m_overflowMode, value); }
+        public bool richText { get => m_isRichText; set => Set(ref m_isRichText, value); }
+        /// <summary>Left, top, right, bottom.</summary>
+        public Vector4 margin { get => m_margin; set => Set(ref m_margin, value); }
+        public TMP_SpriteAsset spriteAsset { get => m_spriteAsset; set => Set(ref m_spriteAsset, value); }
+        public float outlineWidth { get => m_outlineWidth; set => Set(ref m_outlineWidth, value); }
+        public Color32 outlineColor { get => m_outlineColor; set => Set(ref m_outlineColor, value); }
+        public bool havePropertiesChanged
+        {
+            get => m_havePropertiesChanged;
+            set { m_havePropertiesChanged = value; if (value) SetVerticesDirty(); }
+        }
+
+        /// <summary>Marks the text for rebuilding at the next canvas update.</summary>
+        public override void SetVerticesDirty()
+        {
+            m_infoStale = true;
+            s_dirty.Add(this);
+        }
+        protected virtual void OnEnable() => SetAllDirty();
+
+        /// <summary>The last built text info; rebuilt (without the event) when the text changed since.</summary>
+        public TMP_TextInfo textInfo
+        {
+            get
+            {
+                if (m_textInfo == null || m_infoStale) { m_textInfo = Parse(m_text); m_infoStale = false; }
+                return m_textInfo;
+            }
+        }
+
+        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
+        {
+            if (!ignoreActiveState && !isActiveAndEnabled) return;
+            m_textInfo = Parse(m_text);
+            m_infoStale = false;
+            m_havePropertiesChanged = false;
+            s_dirty.Remove(this);
+            OnPreRenderText?.Invoke(m_textInfo);
+        }
+
+        static void RebuildDirty()
+        {
+            foreach (var t in s_dirty.ToList())
+            {
+                if (t == null) { s_dirty.Remove(t); continue; }
+                if (!t.isActiveAndEnabled) continue;
+                try { t.ForceMeshUpdate(); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+
+        public float preferredWidth => Measure(textInfo).x;
+        public float preferredHeight => Measure(textInfo).y;
+        public Vector2 GetPreferredValues() => Measure(textInfo);
+        public Vector2 GetPreferredValues(string text) => Measure(Parse(text));
+
+        /// <summary>Widest line × half the font size, line count × font size, plus the margins.</summary>
+        Vector2 Measure(TMP_TextInfo info)
+        {
+            int widest = 0, run = 0;
+            for (int i = 0; i < info.characterCount; i++)
+            {
+                if (info.characterInfo[i].character == '\n') { run = 0; continue; }
+                widest = Math.Max(widest, ++run);
+            }
+            return new Vector2(widest * m_fontSize * WidthPerSize + m_margin.x + m_margin.z,
+                               info.lineCount * m_fontSize + m_margin.y + m_margin.w);
+        }
+
+        static readonly HashSet<string> s_tags = new()
+        {
+            "color", "#", "font", "size", "b", "i", "u", "s", "link", "smallcaps", "lowercase", "uppercase", "allcaps", "alpha", "align",
+            "br", "sup", "sub", "mark", "sprite", "style", "noparse", "nobr", "indent", "line-height", "line-indent", "cspace", "mspace",
+            "voffset", "width", "margin", "pos", "space", "rotate", "material", "gradient", "page", "font-weight", "strikethrough", "underline",
+        };
+
+        static string TagName(string tag)
+        {
+            var t = tag.StartsWith("/") ? tag.Substring(1) : tag;
+            if (t.StartsWith("#")) return "#";
+            int end = t.IndexOfAny(new[] { '=', ' ' });
+            return (end < 0 ? t : t.Substring(0, end)).ToLowerInvariant();
+        }
+        static string TagValue(string tag)
+        {
+            if (tag.StartsWith("#")) return tag;
+            int eq = tag.IndexOf('=');
+            return eq < 0 ? "" : tag.Substring(eq + 1).Trim().Trim('"', '\'');
+        }
+
+        TMP_TextInfo Parse(string source)
+        {
+            var info = new TMP_TextInfo();
+            var chars = new List<TMP_CharacterInfo>();
+            var fonts = new List<TMP_FontAsset> { m_fontAsset };
+            var verts = new List<List<Vector3>> { new() };
+            var cols = new List<List<Color32>> { new() };
+            var colorStack = new Stack<Color32>();
+            var fontStack = new Stack<int>();
+            Color32 baseColor = color;
+            int fontIndex = 0, line = 0;
+
+            var r = rectTransform != null ? rectTransform.rect : default;
+            float size = m_fontSize, left = r.xMin + m_margin.x, top = r.yMax - m_margin.y, x = left;
+            var s = source ?? "";
+
+            void Add(char ch)
+            {
+                float baseline = top - line * size - Ascent * size;
+                var ci = new TMP_CharacterInfo
+                {
+                    character = ch, materialReferenceIndex = fontIndex, vertexIndex = verts[fontIndex].Count,
+                    ascender = baseline + Ascent * size, descender = baseline - Descent * size,
+                };
+                if (ch == '\n')
+                {
+                    ci.bottomLeft = ci.bottomRight = new Vector3(x, ci.descender);
+                    ci.topLeft = ci.topRight = new Vector3(x, ci.ascender);
+                    chars.Add(ci);
+                    line++;
+                    x = left;
+                    return;
+                }
+                float w = size * WidthPerSize;
+                ci.bottomLeft = new Vector3(x, ci.descender);
+                ci.topLeft = new Vector3(x, ci.ascender);
+                ci.topRight = new Vector3(x + w, ci.ascender);
+                ci.bottomRight = new Vector3(x + w, ci.descender);
+                var c = colorStack.Count > 0 ? colorStack.Peek() : baseColor;
+                if (baseColor.a < c.a) c.a = baseColor.a;
+                ci.isVisible = !char.IsWhiteSpace(ch) && !char.IsControl(ch);
+                if (ci.isVisible)
+                {
+                    verts[fontIndex].AddRange(new[] { ci.bottomLeft, ci.topLeft, ci.topRight, ci.bottomRight });
+                    cols[fontIndex].AddRange(new[] { c, c, c, c });
+                }
+                chars.Add(ci);
+                x += w;
+            }
+
+            for (int i = 0; i < s.Length; i++)
+            {
+                char ch = s[i];
+                if (ch == '<' && m_isRichText)
+                {
+                    int close = s.IndexOf('>', i + 1);
+                    int reopen = s.IndexOf('<', i + 1);
+                    if (close > i + 1 && (reopen < 0 || reopen > close))
+                    {
+                        var tag = s.Substring(i + 1, close - i - 1);
+                        var name = TagName(tag);
+                        if (s_tags.Contains(name))
+                        {
+                            bool closing = tag.StartsWith("/");
+                            if (name == "color" || name == "#")
+                            {
+                                if (closing) { if (colorStack.Count > 0) colorStack.Pop(); }
+                                else if (ColorUtility.TryParseHtmlString(TagValue(tag), out var tc)) colorStack.Push(tc);
+                            }
+                            else if (name == "font")
+                            {
+                                if (closing) fontIndex = fontStack.Count > 0 ? fontStack.Pop() : 0;
+                                else if (MaterialReferenceManager.TryGetFontAsset(TMP_TextUtilities.GetHashCode(TagValue(tag)), out var fa))
+                                {
+                                    fontStack.Push(fontIndex);
+                                    fontIndex = fonts.IndexOf(fa);
+                                    if (fontIndex < 0) { fonts.Add(fa); verts.Add(new()); cols.Add(new()); fontIndex = fonts.Count - 1; }
+                                }
+                            }
+                            else if (name == "br" && !closing) Add('\n');
+                            i = close;
+                            continue;
+                        }
+                    }
+                }
+                if (ch == '\r') continue;
+                Add(ch);
+            }
+
+            info.characterCount = chars.Count;
+            info.characterInfo = chars.ToArray();
+            info.lineCount = chars.Count == 0 ? 0 : line + 1;
+            info.meshInfo = new TMP_MeshInfo[fonts.Count];
+            for (int k = 0; k < fonts.Count; k++)
+                info.meshInfo[k] = new TMP_MeshInfo { vertices = verts[k].ToArray(), colors32 = cols[k].ToArray(), vertexCount = verts[k].Count };
+            return info;
+        }
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+
+    /// <summary>Keeps its text (clipped to characterLimit) and focus; editing, submitting and ending
+    /// an edit raise the events as TMP does.</summary>
+    public class TMP_InputField : Selectable
+    {
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+
+        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
+        [Serializable] public class SubmitEvent : UnityEvent<string> { }
+
+        string m_Text = "";
+        OnChangeEvent m_OnValueChanged = new();
+        SubmitEvent m_OnEndEdit = new(), m_OnSubmit = new();
+        [NonSerialized] bool m_isFocused;
+        public TMP_Text textComponent;
+        public Graphic placeholder;
+        public int characterLimit;
+        public LineType lineType = LineType.SingleLine;
+
+        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
+        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
+        public bool isFocused => m_isFocused;
+
+        public string text
+        {
+            get => m_Text;
+            set
+            {
+                value ??= "";
+                if (lineType == LineType.SingleLine) value = value.Replace("\r", "").Replace("\n", "");
+                if (characterLimit > 0 && value.Length > characterLimit) value = value.Substring(0, characterLimit);
+                if (m_Text == value) return;
+                m_Text = value;
+                if (textComponent != null) textComponent.text = value;
+                if (placeholder != null) placeholder.enabled = value.Length == 0;
+                m_OnValueChanged.Invoke(value);
+            }
+        }
+
+        public void ActivateInputField()
+        {
+            if (textComponent == null || !isActiveAndEnabled) return;
+            m_isFocused = true;
+        }
+        public void DeactivateInputField(bool clearSelection = false)
+        {
+            if (!m_isFocused) return;
+            m_isFocused = false;
+            m_OnEndEdit.Invoke(m_Text);
+        }
+        public override void Select()
+        {
+            base.Select();
+            ActivateInputField();
+        }
+        /// <summary>What pressing Enter sends.</summary>
+        public void SendOnSubmit() => m_OnSubmit.Invoke(m_Text);
+    }
+}
+
+namespace UnityEngine.TextCore.LowLevel
+{
+    public enum GlyphRenderMode { SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4122, RASTER = 4118, SDF = 4134, SDF8 = 8230, SDF16 = 16422, SDF32 = 32806, SDFAA_HINTED = 4169, SDFAA = 4165 }
+}

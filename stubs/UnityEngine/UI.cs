@@ -1,0 +1,393 @@
+// Plain stand-in for Unity's UI: RectTransform, Canvas, UnityEngine.Events, UnityEngine.EventSystems
+// and UnityEngine.UI, written from this project's calls. RectTransform computes its rect, offsets
+// and corners for real from anchors, pivot and sizeDelta; there is no layout pass (LayoutRebuilder
+// does nothing) and nothing is drawn. Graphics keep their colour, sprite and settings; buttons and
+// events invoke their listeners.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    /// <summary>
+    /// localPosition stays the truth (the Transform's field); anchoredPosition is read from it
+    /// against the parent's rect. Changing anchors, pivot or size keeps the anchoredPosition of
+    /// this rect and of the rects below it, as Unity does.
+    /// </summary>
+    public sealed class RectTransform : Transform
+    {
+        public enum Axis { Horizontal, Vertical }
+
+        Vector2 m_anchorMin = new(0.5f, 0.5f), m_anchorMax = new(0.5f, 0.5f), m_sizeDelta = new(100f, 100f), m_pivot = new(0.5f, 0.5f);
+
+        Rect ParentRect() => parent is RectTransform p ? p.rect : default;
+        Vector2 AnchorReference()
+        {
+            var pr = ParentRect();
+            return new Vector2(pr.x + pr.width * Mathf.LerpUnclamped(m_anchorMin.x, m_anchorMax.x, m_pivot.x),
+                               pr.y + pr.height * Mathf.LerpUnclamped(m_anchorMin.y, m_anchorMax.y, m_pivot.y));
+        }
+
+        public Vector2 anchoredPosition
+        {
+            get { var r = AnchorReference(); return new Vector2(localPosition.x - r.x, localPosition.y - r.y); }
+            set { var r = AnchorReference(); localPosition = new Vector3(r.x + value.x, r.y + value.y, localPosition.z); }
+        }
+        public Vector2 anchorMin { get => m_anchorMin; set => Change(() => m_anchorMin = value); }
+        public Vector2 anchorMax { get => m_anchorMax; set => Change(() => m_anchorMax = value); }
+        public Vector2 pivot { get => m_pivot; set => Change(() => m_pivot = value); }
+        public Vector2 sizeDelta { get => m_sizeDelta; set => Change(() => m_sizeDelta = value); }
+
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Vector2.Scale(m_sizeDelta, m_pivot);
+            set
+            {
+                var offset = value - offsetMin;
+                var ap = anchoredPosition;
+                Change(() => m_sizeDelta -= offset);
+                anchoredPosition = ap + Vector2.Scale(offset, Vector2.one - m_pivot);
+            }
+        }
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Vector2.Scale(m_sizeDelta, Vector2.one - m_pivot);
+            set
+            {
+                var offset = value - offsetMax;
+                var ap = anchoredPosition;
+                Change(() => m_sizeDelta += offset);
+                anchoredPosition = ap + Vector2.Scale(offset, m_pivot);
+            }
+        }
+
+        /// <summary>In local space around the pivot. A root screen-space canvas covers the screen.</summary>
+        public Rect rect
+        {
+            get
+            {
+                Vector2 size;
+                if (parent is RectTransform p)
+                {
+                    var ps = p.rect.size;
+                    size = new Vector2(ps.x * (m_anchorMax.x - m_anchorMin.x) + m_sizeDelta.x, ps.y * (m_anchorMax.y - m_anchorMin.y) + m_sizeDelta.y);
+                }
+                else
+                {
+                    var canvas = GetComponent<Canvas>();
+                    size = canvas != null && canvas.renderMode != RenderMode.WorldSpace
+                        ? new Vector2(Screen.width, Screen.height) / Math.Max(canvas.scaleFactor, 1e-4f)
+                        : m_sizeDelta;
+                }
+                return new Rect(-m_pivot.x * size.x, -m_pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            int i = (int)axis;
+            var sd = m_sizeDelta;
+            sd[i] = size - ParentRect().size[i] * (m_anchorMax[i] - m_anchorMin[i]);
+            sizeDelta = sd;
+        }
+
+        /// <summary>Clockwise from bottom-left, in world space.</summary>
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            if (fourCornersArray == null || fourCornersArray.Length < 4) { Debug.LogError("Calling GetWorldCorners with an array that is null or has less than 4 elements."); return; }
+            var r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0));
+        }
+
+        void Change(Action apply)
+        {
+            var keep = Keep(includeSelf: true);
+            apply();
+            Restore(keep);
+        }
+        List<(RectTransform rt, Vector2 pos)> Keep(bool includeSelf)
+        {
+            var keep = new List<(RectTransform, Vector2)>();
+            if (includeSelf) keep.Add((this, anchoredPosition));
+            Collect(this, keep);
+            return keep;
+        }
+        static void Collect(Transform t, List<(RectTransform, Vector2)> keep)
+        {
+            foreach (var c in t.m_children)
+            {
+                if (c is RectTransform r) keep.Add((r, r.anchoredPosition));
+                Collect(c, keep);
+            }
+        }
+        static void Restore(List<(RectTransform rt, Vector2 pos)> keep)
+        {
+            foreach (var (rt, pos) in keep) rt.anchoredPosition = pos;
+        }
+
+        internal override object BeforeParentChange() => Keep(includeSelf: true);
+        internal override void AfterParentChange(object state, bool worldPositionStays)
+        {
+            var keep = (List<(RectTransform rt, Vector2 pos)>)state;
+            Restore(worldPositionStays ? keep.Skip(1).ToList() : keep);
+        }
+
+        /// <summary>For Instantiate under a parent: the copy keeps the original's anchored positions.</summary>
+        internal static void CopyLayout(Transform from, Transform to)
+        {
+            if (from is RectTransform f && to is RectTransform t) t.anchoredPosition = f.anchoredPosition;
+            for (int i = 0; i < Math.Min(from.m_children.Count, to.m_children.Count); i++) CopyLayout(from.m_children[i], to.m_children[i]);
+        }
+    }
+
+    [RequireComponent(typeof(RectTransform))]
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
+        public float scaleFactor = 1f;
+
+        /// <summary>The top-most canvas above (or at) this one.</summary>
+        public Canvas rootCanvas
+        {
+            get
+            {
+                var root = this;
+                for (var t = transform.parent; t != null; t = t.parent)
+                {
+                    var c = t.GetComponent<Canvas>();
+                    if (c != null) root = c;
+                }
+                return root;
+            }
+        }
+
+        public delegate void WillRenderCanvases();
+        /// <summary>Raised each frame after LateUpdate (Engine.Frame) and by ForceUpdateCanvases; TMP texts rebuild here.</summary>
+        public static event WillRenderCanvases willRenderCanvases;
+        public static void ForceUpdateCanvases() => SendWillRenderCanvases();
+        internal static void SendWillRenderCanvases() => willRenderCanvases?.Invoke();
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha = 1f;
+        public bool interactable = true;
+        public bool blocksRaycasts = true;
+        public bool ignoreParentGroups;
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    /// <summary>Listeners added at run time; they are not copied by Instantiate, as in Unity.</summary>
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        [NonSerialized] internal List<Delegate> m_calls = new();
+        public void RemoveAllListeners() => m_calls.Clear();
+        internal Delegate[] Calls() => m_calls.ToArray();
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) => m_calls.Add(call);
+        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
+        public void Invoke() { foreach (UnityAction c in Calls()) c(); }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
+        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> c in Calls()) c(arg0); }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    /// <summary>Keeps its colour and settings; the dirty calls only mark it for the next canvas update.</summary>
+    [RequireComponent(typeof(RectTransform))]
+    public abstract class Graphic : UIBehaviour
+    {
+        Color m_Color = Color.white;
+        bool m_RaycastTarget = true;
+
+        public virtual Color color { get => m_Color; set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); } }
+        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+        public RectTransform rectTransform => transform as RectTransform;
+
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetMaterialDirty() { }
+        public virtual void SetLayoutDirty() { }
+        public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
+    }
+
+    public abstract class MaskableGraphic : Graphic
+    {
+        public bool maskable = true;
+    }
+
+    public class Image : MaskableGraphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+
+        Sprite m_Sprite;
+        Type m_Type = Type.Simple;
+
+        public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
+        public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
+        public bool preserveAspect;
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture;
+    }
+
+    public class Text : MaskableGraphic
+    {
+        public string text = "";
+        public Font font;
+        public int fontSize = 14;
+    }
+
+    public struct ColorBlock
+    {
+        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public float colorMultiplier, fadeDuration;
+        public static ColorBlock defaultColorBlock => new()
+        {
+            normalColor = new Color32(255, 255, 255, 255), highlightedColor = new Color32(245, 245, 245, 255),
+            pressedColor = new Color32(200, 200, 200, 255), selectedColor = new Color32(245, 245, 245, 255),
+            disabledColor = new Color32(200, 200, 200, 128), colorMultiplier = 1f, fadeDuration = 0.1f,
+        };
+    }
+
+    public struct SpriteState
+    {
+        public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
+    }
+
+    public class Selectable : UIBehaviour
+    {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+
+        public bool interactable = true;
+        public Transition transition = Transition.ColorTint;
+        public ColorBlock colors = ColorBlock.defaultColorBlock;
+        public SpriteState spriteState;
+        public Graphic targetGraphic;
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+
+        /// <summary>What the editor's Reset does for a prefab: the graphic on the same object is the target.</summary>
+        protected virtual void Awake()
+        {
+            if (targetGraphic == null) targetGraphic = GetComponent<Graphic>();
+        }
+
+        /// <summary>Interactable, and no CanvasGroup above it blocks interaction.</summary>
+        public virtual bool IsInteractable()
+        {
+            if (!interactable) return false;
+            for (var t = transform; t != null; t = t.parent)
+            {
+                var g = t.GetComponent<CanvasGroup>();
+                if (g != null && g.enabled)
+                {
+                    if (!g.interactable) return false;
+                    if (g.ignoreParentGroups) break;
+                }
+            }
+            return true;
+        }
+        public virtual void Select() { }
+    }
+
+    public class Button : Selectable
+    {
+        [Serializable] public class ButtonClickedEvent : UnityEvent { }
+
+        ButtonClickedEvent m_OnClick = new();
+        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
+
+        /// <summary>A click (Unity's pointer click and submit call this): invokes onClick when active and interactable.</summary>
+        public void Press()
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            m_OnClick.Invoke();
+        }
+    }
+
+    public class Toggle : Selectable
+    {
+        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
+
+        bool m_IsOn;
+        public Graphic graphic;
+        public ToggleEvent onValueChanged = new();
+        public bool isOn
+        {
+            get => m_IsOn;
+            set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); }
+        }
+        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
+    }
+
+    /// <summary>Holds its content and scroll position; nothing moves.</summary>
+    public class ScrollRect : UIBehaviour
+    {
+        public RectTransform content;
+        public RectTransform viewport;
+        public bool horizontal = true;
+        public bool vertical = true;
+        public float verticalNormalizedPosition = 1f;
+    }
+
+    [RequireComponent(typeof(RectTransform))]
+    public class LayoutElement : UIBehaviour
+    {
+        public bool ignoreLayout;
+        public float minWidth = -1f, minHeight = -1f;
+        public float preferredWidth = -1f, preferredHeight = -1f;
+    }
+
+    [RequireComponent(typeof(RectTransform))]
+    public class RectMask2D : UIBehaviour
+    {
+        public Vector4 padding;
+        public Vector2Int softness;
+    }
+
+    [RequireComponent(typeof(RectTransform))]
+    public class Mask : UIBehaviour
+    {
+        public bool showMaskGraphic = true;
+    }
+
+    /// <summary>No layout pass in this stand-in: rebuild requests are accepted and do nothing.</summary>
+    public class LayoutRebuilder
+    {
+        public static void MarkLayoutForRebuild(RectTransform rect) { }
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+}
