@@ -15,7 +15,8 @@ namespace ServerSync
         public string MinimumRequiredVersion;
         public bool ModRequired;
         public static readonly List<ConfigSync> All = new();
-        internal readonly List<OwnConfigEntryBase> Entries = new();
+        /// <summary>The entries registered for syncing, in order.</summary>
+        public readonly List<OwnConfigEntryBase> Entries = new();
         internal readonly List<CustomSyncedValueBase> Values = new();
         public ConfigEntryBase LockingConfigEntry { get; private set; }
 

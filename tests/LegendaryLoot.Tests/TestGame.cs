@@ -69,5 +69,18 @@ public static class TestGame
         return output;
     }
 
+    /// <summary>Runs frames until the log has the text after the mark; false after the timeout.</summary>
+    public static bool WaitForLog(int mark, string text, float seconds = 10f)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < until)
+        {
+            Engine.Frame();
+            if (LogSince(mark).Contains(text)) return true;
+            System.Threading.Thread.Sleep(20);
+        }
+        return false;
+    }
+
     public static string TempFolder() => Path.Combine(Path.GetTempPath(), "lla-tests-" + Guid.NewGuid().ToString("N"));
 }
