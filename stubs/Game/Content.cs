@@ -7,7 +7,7 @@ using UnityEngine;
 using ItemType = ItemDrop.ItemData.ItemType;
 using SkillType = Skills.SkillType;
 
-public static class Content
+public static partial class Content
 {
     public static GameObject Root;
     public static readonly List<GameObject> Prefabs = new();
@@ -39,9 +39,26 @@ public static class Content
             Weapon("AxeFlint", ItemType.OneHandedWeapon, SkillType.Axes, "slash 15 chop 20", "piece_workbench", "Wood", 4, "Flint", 6);
             Weapon("Club", ItemType.OneHandedWeapon, SkillType.Clubs, "blunt 12", "piece_workbench", "Wood", 6);
             Armor("ArmorLeatherChest", ItemType.Chest, 6, "piece_workbench", "LeatherScraps", 6);
+
+            // Each area's content, in Content.<Area>.cs.
+            AddLoot();
+            AddPowers();
+            AddEnemies();
+            AddEvents();
+            AddVendors();
+            AddQuests();
+            AddInterface();
         }
         finally { ZNetView.m_forceDisableInit = false; }
     }
+
+    static partial void AddLoot();
+    static partial void AddPowers();
+    static partial void AddEnemies();
+    static partial void AddEvents();
+    static partial void AddVendors();
+    static partial void AddQuests();
+    static partial void AddInterface();
 
     public static GameObject Prefab(string name, params System.Type[] components)
     {

@@ -3,7 +3,7 @@
 // the game's own Game.Start spawns the local player at the origin on the first frame.
 using UnityEngine;
 
-public static class World
+public static partial class World
 {
     public static GameObject Main;
     /// <summary>The game's console; lines typed by the host or a test run through it.</summary>
@@ -35,6 +35,14 @@ public static class World
         hud.AddComponent<InventoryGui>();
         hud.AddComponent<StoreGui>();
         hud.AddComponent<Chat>();
+        // Each area's part of the scene, in WorldLoad.<Area>.cs.
+        LoadLoot(hud);
+        LoadPowers(hud);
+        LoadEnemies(hud);
+        LoadEvents(hud);
+        LoadVendors(hud);
+        LoadQuests(hud);
+        LoadInterface(hud);
 
         var game = Dormant<Game>("_Game");
         game.m_playerPrefab = Content.PlayerPrefab;
@@ -42,6 +50,14 @@ public static class World
         Console = new GameObject("_Console").AddComponent<Terminal>();
         Engine.Frame();
     }
+
+    static partial void LoadLoot(GameObject hud);
+    static partial void LoadPowers(GameObject hud);
+    static partial void LoadEnemies(GameObject hud);
+    static partial void LoadEvents(GameObject hud);
+    static partial void LoadVendors(GameObject hud);
+    static partial void LoadQuests(GameObject hud);
+    static partial void LoadInterface(GameObject hud);
 
     /// <summary>A component on an inactive object, to be filled before it wakes.</summary>
     static T Dormant<T>(string name) where T : Component
