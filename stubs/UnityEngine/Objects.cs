@@ -879,7 +879,7 @@ namespace UnityEngine
             for (var x = t; x != null && x != typeof(MonoBehaviour) && x != typeof(Behaviour) && x != typeof(Component) && x != typeof(Object) && x != typeof(object); x = x.BaseType)
                 foreach (var fi in x.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (fi.IsNotSerialized || (fi.IsInitOnly && !builtIn)) continue;
+                    if ((fi.Attributes & FieldAttributes.NotSerialized) != 0 || (fi.IsInitOnly && !builtIn)) continue;
                     if (builtIn || fi.IsPublic || fi.IsDefined(typeof(SerializeField), false)) list.Add(fi);
                 }
             return s_fields[t] = list.ToArray();
