@@ -226,4 +226,425 @@ public class LootTests
         }
         finally { W.Remove(spawned); }
     }
+
+    [Theory]
+    [InlineData(0, 0, false, 1f, 0.10f)]
+    [InlineData(2, 2, false, 1f, 0.22f)]
+    [InlineData(2, 2, true, 1f, 0.11f)]
+    [InlineData(0, 0, false, 3f, 0.30f)]
+    [InlineData(7, 5, false, 3f, 1f)]
+    public void DropChanceAddsBiomeAndStarsThenScalesBySettingAndSwarm(int step, int stars, bool swarm, float multiplier, float expected)
+    {
+        W.Start(4);
+        using var m = W.Setting(Plugin.DropMultiplier, multiplier);
+        var ctx = new LootRoller.Context { BiomeStep = step, Stars = stars, Swarm = swarm };
+        Assert.Equal(expected, LootRoller.DropChance(in ctx), 4);
+    }
+
+    // Mistlands: 3% base. The preset scales it, the cap (15) holds except for a boss (x3), then
+    // uniqueChanceScale (0.5) and the Unique drop rate apply.
+    [Theory]
+    [InlineData(UniqueChancePreset.Off, 5f, false, 0f)]
+    [InlineData(UniqueChancePreset.Half, 1f, false, 0.75f)]
+    [InlineData(UniqueChancePreset.Normal, 1f, false, 1.5f)]
+    [InlineData(UniqueChancePreset.Triple, 2f, false, 9f)]
+    [InlineData(UniqueChancePreset.Ten, 2f, false, 15f)]
+    [InlineData(UniqueChancePreset.Ten, 2f, true, 90f)]
+    [InlineData(UniqueChancePreset.Always, 1f, false, 100f)]
+    public void UniqueChanceFollowsThePresetTheDropRateAndTheBossRule(UniqueChancePreset preset, float rate, bool boss, float expected)
+    {
+        W.Start(5);
+        using var p = W.Setting(Plugin.UniqueChance, preset);
+        using var r = W.Setting(Plugin.UniqueDropRate, rate);
+        var ctx = new LootRoller.Context { BiomeStep = 5, Boss = boss };
+        Assert.Equal(expected, LootRoller.UniqueChancePercent(in ctx), 3);
+    }
+
+    [Fact]
+    public void RolledTiersFollowTheOddsAndBumpsAndAffixesFitTheirTierRanges()
+    {
+        W.Start(6);
+        using var noUniques = W.Setting(Plugin.UniqueChance, UniqueChancePreset.Off);
+        // Meadows odds stop at Rare; stars or a boss bump one tier at most.
+        foreach (var (stars, boss, top) in new[] { (0, false, Tier.Rare), (5, false, Tier.Epic), (0, true, Tier.Epic) })
+        {
+            var tiers = new HashSet<Tier>();
+            for (int i = 0; i < 200; i++)
+            {
+                var r = W.Roll(0, stars, boss);
+                var magic = r.Magic;
+                tiers.Add(magic.Tier);
+                var item = new ItemDrop.ItemData { m_shared = r.Prefab.GetComponent<ItemDrop>().m_itemData.m_shared };
+                var eligible = AffixRoller.GetEligibleAffixes(item, magic.Tier).Select(a => a.Id).ToList();
+                Assert.Equal(Math.Min(Tiers.AffixCount(magic.Tier), eligible.Count), magic.Affixes.Count);
+                Assert.Equal(magic.Affixes.Count, magic.Affixes.Select(a => a.Id).Distinct().Count());
+                foreach (var a in magic.Affixes)
+                {
+                    Assert.Contains(a.Id, eligible);
+                    var range = DataStore.AffixById[a.Id].RangeFor(magic.Tier);
+                    Assert.InRange(a.Value, range[0], range[range.Count - 1]);
+                }
+            }
+            Assert.Equal(top, tiers.Max());
+            Assert.Contains(Tier.Uncommon, tiers);
+        }
+    }
+
+    [Fact]
+    public void WeaponShareAndNextBiomeDropsChooseThePool()
+    {
+        W.Start(7);
+        bool IsWeapon(LootRoller.Result r) => ItemClassifier.IsWeaponCategory(ItemClassifier.Classify(r.Prefab.GetComponent<ItemDrop>().m_itemData.m_shared));
+        int Step(LootRoller.Result r) => ItemPool.GetItemBiomeStep(r.Prefab);
+        using (W.Setting(Plugin.WeaponShare, 1f))
+            Assert.All(Enumerable.Range(0, 30).Select(_ => W.Roll(1)), r => Assert.True(IsWeapon(r)));
+        using (W.Setting(Plugin.WeaponShare, 0f))
+            Assert.All(Enumerable.Range(0, 30).Select(_ => W.Roll(1)), r => Assert.False(IsWeapon(r)));
+
+        using var chance = W.Loot(nameof(LootTables.NextBiomeChance), 1f);
+        Assert.All(Enumerable.Range(0, 30).Select(_ => W.Roll(0)), r => Assert.Equal(0, Step(r)));
+        using var next = W.Setting(Plugin.NextBiomeDrops, true);
+        Assert.All(Enumerable.Range(0, 30).Select(_ => W.Roll(0)), r => Assert.Equal(1, Step(r)));
+    }
+
+    [Fact]
+    public void AUniqueDropsOnlyWhereItsBiomeSlotAndItemFitAndItsPowerIsCodedOrUnfinishedAreOn()
+    {
+        W.Start(8);
+        using var always = W.Setting(Plugin.UniqueChance, UniqueChancePreset.Always);
+        using var weapons = W.Setting(Plugin.WeaponShare, 1f);
+        using var file = W.Edit("uniques.yml", text => text + @"
+- id: TestBlade
+  name: Test Blade
+  minBiome: BlackForest
+  allowedOn: [OneHanded]
+  items: [SwordBronze]
+- id: TestOff
+  name: Test Off
+  enabled: false
+");
+        // Meadows: too early for the blade; no staff for the King. A won gate gives a Legendary.
+        var meadows = W.Roll(0);
+        Assert.Equal(Tier.Legendary, meadows.Magic.Tier);
+        Assert.Null(meadows.Magic.UniqueId);
+        // The blade has no power yet: it drops only with Unfinished Uniques on, and only on its sword.
+        Assert.Null(W.Roll(1).Magic.UniqueId);
+        using (W.Setting(Plugin.UnfinishedUniques, true))
+            for (int i = 0; i < 20; i++)
+            {
+                var r = W.Roll(1);
+                Assert.Equal(Tier.Unique, r.Magic.Tier);
+                Assert.Equal("TestBlade", r.Magic.UniqueId);
+                Assert.Equal("SwordBronze", r.Prefab.name);
+                Assert.Equal(Tiers.AffixCount(Tier.Unique), r.Magic.Affixes.Count);
+            }
+        // The One-Eyed King is coded (registered at Game.Start) and fits a Mistlands staff.
+        var king = W.Roll(5);
+        Assert.Equal("OneEyedKing", king.Magic.UniqueId);
+        Assert.StartsWith("Staff", king.Prefab.name);
+    }
+
+    [Fact]
+    public void ACraftedItemRollsWhenTheSettingIsOnAndAnUpgradeKeepsItsMagic()
+    {
+        W.Start(9);
+        var gui = InventoryGui.instance;
+        var inv = W.Me.GetInventory();
+        gui.m_selectedRecipe = ObjectDB.instance.m_recipes.Single(r => r.m_item.name == "SwordBronze");
+        void Craft(ItemDrop.ItemData upgrade)
+        {
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), 8);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 2);
+            gui.m_craftUpgradeItem = upgrade;
+            gui.DoCrafting(W.Me);
+        }
+        try
+        {
+            Craft(null);
+            var made = Assert.Single(W.Inventory("SwordBronze"));
+            var magic = made.GetMagic();
+            Assert.True(magic.Crafted);
+            Assert.InRange(magic.Tier, Tier.Uncommon, Tier.Unique);
+            Assert.NotEmpty(magic.Affixes);
+
+            string before = made.m_customData[MagicItemExtensions.Key];
+            Craft(made);
+            var upgraded = Assert.Single(W.Inventory("SwordBronze"));
+            Assert.Equal(2, upgraded.m_quality);
+            Assert.Equal(before, upgraded.m_customData[MagicItemExtensions.Key]);
+
+            using var off = W.Setting(Plugin.CraftedItemsRoll, false);
+            Craft(null);
+            Assert.Single(W.Inventory("SwordBronze"), i => !i.IsMagic());
+        }
+        finally
+        {
+            foreach (var name in new[] { "SwordBronze", "Bronze", "Wood" })
+                foreach (var i in W.Inventory(name)) inv.RemoveItem(i);
+            gui.m_selectedRecipe = null;
+        }
+    }
+
+    [Fact]
+    public void AnotherPlayersDropIsReservedUntilItExpiresAndPickingUpClearsTheReservation()
+    {
+        W.Start(10);
+        using var chance = W.Loot(nameof(LootTables.DropChanceBase), 1f);
+        var astrid = W.OtherPlayer(4242, "Astrid", new Vector3(2, 0, 0));
+        var spawned = new List<Component> { astrid };
+        var messages = new List<string>();
+        Application.LogCallback listen = (text, _, _) => messages.Add(text);
+        Application.logMessageReceived += listen;
+        double now = ZNet.instance.GetTimeSeconds();
+        try
+        {
+            var hers = Assert.Single(W.Drops(() => W.Kill(W.Creature("Greyling", new Vector3(2, 0, 2)), astrid)));
+            spawned.Add(hers);
+            Assert.False(hers.CanPickup());
+            Assert.False(hers.Interact(W.Me, false, false));
+            Assert.Contains("This loot belongs to Astrid", messages);
+            Assert.Contains("Reserved for Astrid", hers.GetHoverText());
+
+            ZNet.instance.SetNetTime(now + Plugin.PersonalLootMinutes.Value * 60 + 1);
+            Assert.True(hers.Interact(W.Me, false, false));
+            var taken = W.Me.GetInventory().GetAllItems().Single(i => i.m_customData == hers.m_itemData.m_customData);
+            Assert.False(taken.m_customData.ContainsKey(PersonalLoot.OwnerKey));
+            Assert.False(taken.m_customData.ContainsKey(DropSound.DropTimeKey));
+            W.Me.GetInventory().RemoveItem(taken);
+
+            var mine = Assert.Single(W.Drops(() => W.Kill(W.Creature("Greyling", new Vector3(2, 0, 2)), W.Me)));
+            spawned.Add(mine);
+            Assert.DoesNotContain("Reserved", mine.GetHoverText());
+            Assert.True(mine.Interact(W.Me, false, false));
+            taken = W.Me.GetInventory().GetAllItems().Single(i => i.m_customData == mine.m_itemData.m_customData);
+            Assert.False(taken.m_customData.ContainsKey(PersonalLoot.OwnerKey));
+            W.Me.GetInventory().RemoveItem(taken);
+        }
+        finally
+        {
+            Application.logMessageReceived -= listen;
+            ZNet.instance.SetNetTime(now);
+            W.Remove(spawned);
+        }
+    }
+
+    [Fact]
+    public void UniqueFindIsPublishedOnThePlayersZdoAndRaisesTheKillersUniqueChance()
+    {
+        W.Start(11);
+        var trinket = ObjectDB.instance.GetItemPrefab("TrinketBronzeHealth").GetComponent<ItemDrop>().m_itemData.Clone();
+        trinket.SetMagic(new MagicItem { Tier = Tier.Rare, Affixes = { new RolledAffix("Luck", 2f) } });
+        W.Me.GetInventory().AddItem(trinket);
+        W.Me.EquipItem(trinket);
+        var lucky = W.OtherPlayer(4242, "Astrid", new Vector3(2, 0, 0));
+        var plain = W.OtherPlayer(4343, "Bjorn", new Vector3(-2, 0, 0));
+        var spawned = new List<Component> { lucky, plain };
+        try
+        {
+            Engine.Frame();
+            Assert.Equal(2f, W.Me.m_nview.GetZDO().GetFloat(DropPatches.UniqueFindZdoKey));
+
+            // Mistlands kills with no Unique chance of their own: only the killer's Unique Find counts.
+            lucky.m_nview.GetZDO().Set(DropPatches.UniqueFindZdoKey, 200f);
+            using var chance = W.Loot(nameof(LootTables.DropChanceBase), 1f);
+            using var cap = W.Loot(nameof(LootTables.UniqueChanceCap), 100f);
+            using var rate = W.Setting(Plugin.UniqueDropRate, 2f);
+            using var none = W.Loot(nameof(LootTables.UniqueBaseChance), new Dictionary<string, float> { ["Mistlands"] = 0f });
+            var drop = Assert.Single(W.Drops(() => W.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), lucky)));
+            spawned.Add(drop);
+            Assert.Equal(Tier.Unique, drop.m_itemData.GetMagic().Tier);
+            drop = Assert.Single(W.Drops(() => W.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), plain)));
+            spawned.Add(drop);
+            Assert.NotEqual(Tier.Unique, drop.m_itemData.GetMagic().Tier);
+        }
+        finally
+        {
+            W.Me.UnequipItem(trinket);
+            W.Me.GetInventory().RemoveItem(trinket);
+            W.Remove(spawned);
+        }
+    }
+
+    [Fact]
+    public void TheItemPoolIsBuiltFromObjectDbAndRebuiltWithFeastEitrAfterAReload()
+    {
+        W.Start(12);
+        var feast = ObjectDB.instance.GetItemPrefab("FeastMistlands").GetComponent<ItemDrop>().m_itemData.m_shared;
+        var pool = W.Pool();
+        // Steps from materials and stations; BeltStrength has no recipe but an itemBiomes entry.
+        Assert.Equal(0, pool["AxeFlint"]);
+        Assert.Equal(1, pool["SwordBronze"]);
+        Assert.Equal(1, pool["BeltStrength"]);
+        Assert.Equal(4, pool["ArmorPaddedCuirass"]);
+        Assert.Equal(5, pool["StaffFireball"]);
+        // Built-in exclusions, wooden weapons, crowns and items with no way to get them stay out.
+        foreach (var name in new[] { "Tankard", "Club", "HelmetCrownGold", "SwordCheat", "Wood", "FeastMistlands" })
+            Assert.DoesNotContain(name, pool.Keys);
+        Assert.Equal(30f, feast.m_foodEitr);
+
+        using (W.Edit("loot.yml", text => text
+                   .Replace("excludedItems: []", "excludedItems: [SwordBronze]")
+                   .Replace("  FeastMistlands: 30", "  {}").Replace("feastEitr:\n", "feastEitr:")
+                   .Replace("  BeltStrength: BlackForest", "  BeltStrength: BlackForest\n  SwordCheat: Plains")))
+        {
+            pool = W.Pool();
+            Assert.DoesNotContain("SwordBronze", pool.Keys);
+            Assert.Equal(4, pool["SwordCheat"]);
+            Assert.Equal(15f, feast.m_foodEitr);
+        }
+        pool = W.Pool();
+        Assert.Equal(1, pool["SwordBronze"]);
+        Assert.DoesNotContain("SwordCheat", pool.Keys);
+        Assert.Equal(30f, feast.m_foodEitr);
+    }
+
+    [Fact]
+    public void AFreshMagicDropPlaysTheDropSoundAndAUniqueItsOwn()
+    {
+        W.Start(13);
+        List<string> Played(string line)
+        {
+            var before = new HashSet<AudioSource>(Object.FindObjectsOfType<AudioSource>());
+            TestGame.Run(line);
+            return Object.FindObjectsOfType<AudioSource>().Where(a => !before.Contains(a) && a.name.StartsWith("LLA_Audio_"))
+                .Select(a => a.lastPlayed.name).ToList();
+        }
+        var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
+        try
+        {
+            Assert.Equal(new[] { "magicdrop" }, Played("lla-tier rare"));
+            Assert.Equal(new[] { "uniqueitemsound" }, Played("lla-unique OneEyedKing"));
+            // An item loaded from the world long after its drop stays quiet.
+            var old = ItemDrop.s_instances.Last(d => !before.Contains(d));
+            var copy = Object.Instantiate(old.gameObject).GetComponent<ItemDrop>();
+            copy.m_itemData = old.m_itemData.Clone();
+            copy.m_itemData.m_customData[DropSound.DropTimeKey] = "10.0";
+            var loaded = new HashSet<AudioSource>(Object.FindObjectsOfType<AudioSource>());
+            Engine.Frame();
+            Assert.DoesNotContain(Object.FindObjectsOfType<AudioSource>(), a => !loaded.Contains(a) && a.name.StartsWith("LLA_Audio_"));
+        }
+        finally { W.Remove(ItemDrop.s_instances.Where(d => !before.Contains(d)).ToList()); }
+    }
+
+    [Fact]
+    public void ConsoleLootCommandsRepeatWithABatchSummaryAndAnswerTheirUsage()
+    {
+        W.Start(14);
+        var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
+        try
+        {
+            Assert.Matches(@"^Dropped \w+ \w+ \(Swamp, 2 stars\)\.$", TestGame.Run("lla-drop Swamp 2"));
+            Assert.Matches(@"^Spawned 3 of 3: .+\.$", TestGame.Run("lla-drop 3 boss Plains 1"));
+            Assert.Equal("Spawned 2 of 2: 2 Rare.", TestGame.Run("lla-tier 2 rare"));
+            Assert.Equal("Spawned 2 of 2: 2 Unique.", TestGame.Run("lla-unique 2 OneEyedKing staff"));
+            Assert.Equal("Spawned 2 of 2: 2 Epic.", TestGame.Run("lla-affix 2 Luck epic"));
+            var made = ItemDrop.s_instances.Where(d => !before.Contains(d) && d.m_itemData.IsMagic()).ToList();
+            Assert.Equal(10, made.Count);
+            Assert.Equal(2, made.Count(d => d.m_itemData.GetAffix("Luck") > 0f && d.m_itemData.GetMagic().Tier == Tier.Epic));
+            Assert.Matches(@"^Mistlands, 2 stars: \d+ drops from 100 kills\. Green \d+, Blue \d+, Yellow \d+, Purple \d+, Orange \d+, Unique \d+$",
+                TestGame.Run("lla-kill100 Mistlands 2"));
+            using (W.Setting(Plugin.DropMultiplier, 3f))
+                Assert.StartsWith("DeepNorth, 5 stars: 100 drops from 100 kills.", TestGame.Run("lla-kill100 DeepNorth 5"));
+
+            Assert.StartsWith("Usage: lla-tier", TestGame.Run("lla-tier bogus"));
+            Assert.StartsWith("Usage: lla-tier", TestGame.Run("lla-tier 3 bogus"));
+            Assert.StartsWith("Usage: lla-unique", TestGame.Run("lla-unique nobody"));
+            Assert.StartsWith("Usage: lla-affix", TestGame.Run("lla-affix"));
+            Assert.Equal("Tier must be Uncommon, Magic, Rare, Epic or Legendary.", TestGame.Run("lla-affix Luck Unique"));
+        }
+        finally { W.Remove(ItemDrop.s_instances.Where(d => !before.Contains(d)).ToList()); }
+    }
+
+    [Fact]
+    public void EquippedAffixesChangeDamageArmourStatsSkillsMovementAndIncomingHits()
+    {
+        W.Start(15);
+        var me = W.Me;
+        ItemDrop.ItemData Gear(string prefab, params (string id, float value)[] affixes)
+        {
+            var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            var magic = new MagicItem { Tier = Tier.Legendary };
+            foreach (var (id, value) in affixes) magic.Affixes.Add(new RolledAffix(id, value));
+            item.SetMagic(magic);
+            return item;
+        }
+        float Skill(Skills.SkillType skill) => me.GetSkills().GetSkillLevel(skill);
+        float Modifier(string field) => me.m_equipmentModifierValues[Array.FindIndex(Player.s_equipmentModifierSourceFields, f => f.Name == field)];
+        float Regen(bool health)
+        {
+            float m = 1f;
+            if (health) me.GetSEMan().ModifyHealthRegen(ref m);
+            else me.GetSEMan().ModifyStaminaRegen(ref m);
+            return m;
+        }
+        float hp = me.GetMaxHealth(), stamina = me.GetMaxStamina(), eitr = me.GetMaxEitr(), carry = me.GetMaxCarryWeight();
+        float swords = Skill(Skills.SkillType.Swords), run = Skill(Skills.SkillType.Run);
+        var gear = new[]
+        {
+            Gear("SwordBronze", ("ModifyDamage", 20f), ("AddFireDamage", 10f), ("AddSwordsSkill", 5f), ("ModifyAttackStaminaUse", 10f)),
+            Gear("ShieldBronzeBuckler", ("ModifyBlockPower", 20f), ("AddSpiritResistancePercentage", 100f)),
+            Gear("ArmorIronChest", ("ModifyArmor", 5f), ("IncreaseHealth", 10f), ("IncreaseStamina", 20f), ("RemoveSpeedPenalty", 1f),
+                ("AddFireResistancePercentage", 30f), ("AddElementalResistancePercentage", 10f), ("ModifyHealthRegen", 25f)),
+            Gear("ArmorLeatherLegs", ("ModifyMovementSpeed", 5f), ("ModifyJumpStaminaUse", 20f), ("AddAllSkills", 2f), ("IncreaseEitr", 15f)),
+            Gear("BeltStrength", ("hercules", 10f), ("AddCarryWeight", 50f), ("ModifyStaminaRegen", 50f)),
+        };
+        try
+        {
+            foreach (var item in gear) Assert.True(me.EquipItem(item));
+            Engine.Frame();
+            var damage = gear[0].GetDamage();
+            Assert.Equal(42f, damage.m_slash, 3);
+            Assert.Equal(4.2f, damage.m_fire, 3);
+            Assert.Equal(33.6f, gear[1].GetBaseBlockPower(), 3);
+            Assert.Equal(25f, gear[2].GetArmor(), 3);
+            Assert.Equal(hp + 10f, me.GetMaxHealth(), 3);
+            Assert.Equal(stamina + 20f, me.GetMaxStamina(), 3);
+            Assert.Equal(eitr + 15f, me.GetMaxEitr(), 3);
+            Assert.Equal(carry * 1.1f + 50f, me.GetMaxCarryWeight(), 3);
+            Assert.Equal(1.25f, Regen(true), 3);
+            Assert.Equal(1.5f, Regen(false), 3);
+            Assert.Equal(swords + 7f, Skill(Skills.SkillType.Swords), 3);
+            Assert.Equal(run + 2f, Skill(Skills.SkillType.Run), 3);
+            // The chest's -5% speed is refunded, +5% is added; stamina use goes down.
+            Assert.Equal(0.05f, Modifier("m_movementModifier"), 3);
+            Assert.Equal(-0.2f, Modifier("m_jumpStaminaModifier"), 3);
+            Assert.Equal(-0.1f, Modifier("m_attackStaminaModifier"), 3);
+
+            // Incoming hits: fire -40%, spirit capped at -75%, then the body armour.
+            foreach (var (fire, spirit, left) in new[] { (10f, 0f, 6f), (0f, 10f, 2.5f) })
+            {
+                float health = me.GetHealth(), armor = me.GetBodyArmor();
+                var hit = new HitData { m_point = me.transform.position };
+                hit.m_damage.m_fire = fire;
+                hit.m_damage.m_spirit = spirit;
+                me.Damage(hit);
+                Assert.Equal(left * left / (left + armor), health - me.GetHealth(), 3);
+            }
+        }
+        finally
+        {
+            foreach (var item in gear) me.UnequipItem(item);
+            Engine.Frame();
+            me.SetHealth(me.GetMaxHealth());
+        }
+    }
+
+    [Fact]
+    public void AnAffixWithNoCodedEffectNeverRolls()
+    {
+        W.Start(16);
+        using var file = W.Edit("affixes.yml", text => text + @"
+- id: TestUncoded
+  name: ""+X Test""
+  weight: 1000
+  values: { Legendary: [1, 2] }
+");
+        var sword = ObjectDB.instance.GetItemPrefab("SwordBronze").GetComponent<ItemDrop>().m_itemData;
+        Assert.NotNull(DataStore.AffixById["TestUncoded"]);
+        for (int i = 0; i < 30; i++)
+            Assert.DoesNotContain(AffixRoller.Roll(sword, Tier.Legendary).Affixes, a => a.Id == "TestUncoded");
+        var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
+        Assert.EndsWith("That affix isn't coded yet, so it does nothing.", TestGame.Run("lla-affix TestUncoded"));
+        W.Remove(ItemDrop.s_instances.Where(d => !before.Contains(d)).ToList());
+    }
 }
