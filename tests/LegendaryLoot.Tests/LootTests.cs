@@ -27,12 +27,13 @@ public class LootTests
             public void Dispose() => _undo();
         }
 
-        /// <summary>Starts the world at midday, so no night bonus joins the rolls.</summary>
-        public static void Start(int seed)
+        /// <summary>Starts the world at midday, so no night bonus joins the rolls; returns the drops there are.</summary>
+        public static HashSet<ItemDrop> Start(int seed)
         {
             TestGame.Start();
             EnvMan.instance.SetDayFraction(0.5f);
             Random.InitState(seed);
+            return new HashSet<ItemDrop>(ItemDrop.s_instances);
         }
 
         public static IDisposable Setting<T>(ConfigEntry<T> entry, T value)
@@ -111,9 +112,11 @@ public class LootTests
 
         public static int Step(ItemDrop d) => ItemPool.GetItemBiomeStep(d.m_itemData.m_dropPrefab);
 
-        public static void Remove(IEnumerable<Component> things)
+        /// <summary>Removes the drops that came since the start and the other things spawned.</summary>
+        public static void Tidy(HashSet<ItemDrop> before, params Component[] spawned)
         {
-            foreach (var c in things.Where(c => c != null)) ZNetScene.instance.Destroy(c.gameObject);
+            foreach (var c in ItemDrop.s_instances.Where(d => !before.Contains(d)).Concat(spawned).Where(c => c != null).ToList())
+                ZNetScene.instance.Destroy(c.gameObject);
             Engine.Frame();
         }
 
@@ -138,12 +141,12 @@ public class LootTests
     [Fact]
     public void AKillDropsGearByChanceBiomeAndStarsReservedToTheKillerOnceWithOrWithoutRagdoll()
     {
-        W.Start(1);
+        var world = W.Start(1);
         using var debug = W.Setting(Plugin.DebugLogging, true);
         using var b = W.Loot(nameof(LootTables.DropChanceBase), 0f);
         using var s = W.Loot(nameof(LootTables.DropChancePerBiomeStep), 0f);
         using var p = W.Loot(nameof(LootTables.DropChancePerStar), 0.5f);
-        var spawned = new List<Component>();
+        Ragdoll ragdoll = null;
         try
         {
             int mark = TestGame.LogMark();
@@ -153,41 +156,38 @@ public class LootTests
 
             var starred = W.Creature("Greyling", new Vector3(3, 0, 3), stars: 2);
             var drop = Assert.Single(W.Drops(() => W.Kill(starred, W.Me)));
-            spawned.Add(drop);
             Assert.Equal(0, W.Step(drop));
             Assert.Equal(W.Me.GetPlayerID().ToString(), W.Owner(drop));
             Assert.Contains("[Loot] Greyling (2 stars): ", TestGame.LogSince(mark));
+            using (W.Loot(nameof(LootTables.SwarmDropMultiplier), 0f))
+                Assert.Empty(W.Drops(() => W.Kill(W.Creature("Tick", new Vector3(3, 0, 3), stars: 2), W.Me)));
 
             // A ragdoll holds the roll until it spills its loot, once. Skeletons are BlackForest's.
             var skeleton = W.Creature("Skeleton", new Vector3(2000, 0, 0), stars: 2);
             Assert.Empty(W.Drops(() => W.Kill(skeleton, W.Me)));
-            var ragdoll = Object.FindObjectsOfType<Ragdoll>().Single(r => r.name.StartsWith("Skeleton_ragdoll"));
-            spawned.Add(ragdoll);
+            ragdoll = Object.FindObjectsOfType<Ragdoll>().Single(r => r.name.StartsWith("Skeleton_ragdoll"));
             var held = W.Drops(() =>
             {
                 ragdoll.SpawnLoot(ragdoll.transform.position);
                 ragdoll.SpawnLoot(ragdoll.transform.position);
             });
-            spawned.AddRange(held);
             drop = Assert.Single(held);
             Assert.Equal(1, W.Step(drop));
             Assert.Equal(W.Me.GetPlayerID().ToString(), W.Owner(drop));
         }
-        finally { W.Remove(spawned); }
+        finally { W.Tidy(world, ragdoll); }
     }
 
     [Fact]
     public void ABossDropsForEachPlayerInRangeAndNothingWhileItsTwinLives()
     {
-        W.Start(2);
+        var world = W.Start(2);
         var near = W.OtherPlayer(4242, "Astrid", new Vector3(10, 0, 0));
         var far = W.OtherPlayer(4343, "Bjorn", new Vector3(300, 0, 0));
-        var spawned = new List<Component> { near, far };
         try
         {
             var boss = W.Creature("Eikthyr", new Vector3(0, 0, 5));
             var drops = W.Drops(() => W.Kill(boss, W.Me));
-            spawned.AddRange(drops);
             Assert.Equal(2, drops.Count(d => W.Owner(d) == W.Me.GetPlayerID().ToString()));
             Assert.Equal(2, drops.Count(d => W.Owner(d) == "4242"));
             Assert.Equal(4, drops.Count);
@@ -199,18 +199,16 @@ public class LootTests
             Engine.Frame();
             using var range = W.Setting(Plugin.BossLootRange, 10f);
             drops = W.Drops(() => W.Kill(second, W.Me));
-            spawned.AddRange(drops);
             Assert.Equal(2, drops.Count);
             Assert.All(drops, d => Assert.Equal(W.Me.GetPlayerID().ToString(), W.Owner(d)));
         }
-        finally { W.Remove(spawned); }
+        finally { W.Tidy(world, near, far); }
     }
 
     [Fact]
     public void AUniqueEnemyDropsSeveralGuaranteedDropsAndTheLastTwinPays()
     {
-        W.Start(3);
-        var spawned = new List<Component>();
+        var world = W.Start(3);
         try
         {
             var first = W.Creature("Greyling", new Vector3(4, 0, 4), stars: 2, unique: true);
@@ -219,12 +217,11 @@ public class LootTests
             Assert.Empty(W.Drops(() => W.Kill(first, W.Me)));
             Engine.Frame();
             var drops = W.Drops(() => W.Kill(second, W.Me));
-            spawned.AddRange(drops);
             Assert.Equal(Mathf.Max(1, DataStore.Enemies.Uniques.Drops), drops.Count);
             Assert.True(drops.Count > 1);
             Assert.All(drops, d => Assert.Equal(W.Me.GetPlayerID().ToString(), W.Owner(d)));
         }
-        finally { W.Remove(spawned); }
+        finally { W.Tidy(world); }
     }
 
     [Theory]
@@ -388,10 +385,9 @@ public class LootTests
     [Fact]
     public void AnotherPlayersDropIsReservedUntilItExpiresAndPickingUpClearsTheReservation()
     {
-        W.Start(10);
+        var world = W.Start(10);
         using var chance = W.Loot(nameof(LootTables.DropChanceBase), 1f);
         var astrid = W.OtherPlayer(4242, "Astrid", new Vector3(2, 0, 0));
-        var spawned = new List<Component> { astrid };
         var messages = new List<string>();
         Application.LogCallback listen = (text, _, _) => messages.Add(text);
         Application.logMessageReceived += listen;
@@ -399,7 +395,6 @@ public class LootTests
         try
         {
             var hers = Assert.Single(W.Drops(() => W.Kill(W.Creature("Greyling", new Vector3(2, 0, 2)), astrid)));
-            spawned.Add(hers);
             Assert.False(hers.CanPickup());
             Assert.False(hers.Interact(W.Me, false, false));
             Assert.Contains("This loot belongs to Astrid", messages);
@@ -413,7 +408,6 @@ public class LootTests
             W.Me.GetInventory().RemoveItem(taken);
 
             var mine = Assert.Single(W.Drops(() => W.Kill(W.Creature("Greyling", new Vector3(2, 0, 2)), W.Me)));
-            spawned.Add(mine);
             Assert.DoesNotContain("Reserved", mine.GetHoverText());
             Assert.True(mine.Interact(W.Me, false, false));
             taken = W.Me.GetInventory().GetAllItems().Single(i => i.m_customData == mine.m_itemData.m_customData);
@@ -424,21 +418,20 @@ public class LootTests
         {
             Application.logMessageReceived -= listen;
             ZNet.instance.SetNetTime(now);
-            W.Remove(spawned);
+            W.Tidy(world, astrid);
         }
     }
 
     [Fact]
     public void UniqueFindIsPublishedOnThePlayersZdoAndRaisesTheKillersUniqueChance()
     {
-        W.Start(11);
+        var world = W.Start(11);
         var trinket = ObjectDB.instance.GetItemPrefab("TrinketBronzeHealth").GetComponent<ItemDrop>().m_itemData.Clone();
         trinket.SetMagic(new MagicItem { Tier = Tier.Rare, Affixes = { new RolledAffix("Luck", 2f) } });
         W.Me.GetInventory().AddItem(trinket);
         W.Me.EquipItem(trinket);
         var lucky = W.OtherPlayer(4242, "Astrid", new Vector3(2, 0, 0));
         var plain = W.OtherPlayer(4343, "Bjorn", new Vector3(-2, 0, 0));
-        var spawned = new List<Component> { lucky, plain };
         try
         {
             Engine.Frame();
@@ -451,17 +444,15 @@ public class LootTests
             using var rate = W.Setting(Plugin.UniqueDropRate, 2f);
             using var none = W.Loot(nameof(LootTables.UniqueBaseChance), new Dictionary<string, float> { ["Mistlands"] = 0f });
             var drop = Assert.Single(W.Drops(() => W.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), lucky)));
-            spawned.Add(drop);
             Assert.Equal(Tier.Unique, drop.m_itemData.GetMagic().Tier);
             drop = Assert.Single(W.Drops(() => W.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), plain)));
-            spawned.Add(drop);
             Assert.NotEqual(Tier.Unique, drop.m_itemData.GetMagic().Tier);
         }
         finally
         {
             W.Me.UnequipItem(trinket);
             W.Me.GetInventory().RemoveItem(trinket);
-            W.Remove(spawned);
+            W.Tidy(world, lucky, plain);
         }
     }
 
@@ -501,7 +492,7 @@ public class LootTests
     [Fact]
     public void AFreshMagicDropPlaysTheDropSoundAndAUniqueItsOwn()
     {
-        W.Start(13);
+        var world = W.Start(13);
         List<string> Played(string line)
         {
             var before = new HashSet<AudioSource>(Object.FindObjectsOfType<AudioSource>());
@@ -509,13 +500,12 @@ public class LootTests
             return Object.FindObjectsOfType<AudioSource>().Where(a => !before.Contains(a) && a.name.StartsWith("LLA_Audio_"))
                 .Select(a => a.lastPlayed.name).ToList();
         }
-        var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
         try
         {
             Assert.Equal(new[] { "magicdrop" }, Played("lla-tier rare"));
             Assert.Equal(new[] { "uniqueitemsound" }, Played("lla-unique OneEyedKing"));
             // An item loaded from the world long after its drop stays quiet.
-            var old = ItemDrop.s_instances.Last(d => !before.Contains(d));
+            var old = ItemDrop.s_instances.Last(d => !world.Contains(d));
             var copy = Object.Instantiate(old.gameObject).GetComponent<ItemDrop>();
             copy.m_itemData = old.m_itemData.Clone();
             copy.m_itemData.m_customData[DropSound.DropTimeKey] = "10.0";
@@ -523,14 +513,13 @@ public class LootTests
             Engine.Frame();
             Assert.DoesNotContain(Object.FindObjectsOfType<AudioSource>(), a => !loaded.Contains(a) && a.name.StartsWith("LLA_Audio_"));
         }
-        finally { W.Remove(ItemDrop.s_instances.Where(d => !before.Contains(d)).ToList()); }
+        finally { W.Tidy(world); }
     }
 
     [Fact]
     public void ConsoleLootCommandsRepeatWithABatchSummaryAndAnswerTheirUsage()
     {
-        W.Start(14);
-        var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
+        var world = W.Start(14);
         try
         {
             Assert.Matches(@"^Dropped \w+ \w+ \(Swamp, 2 stars\)\.$", TestGame.Run("lla-drop Swamp 2"));
@@ -538,7 +527,7 @@ public class LootTests
             Assert.Equal("Spawned 2 of 2: 2 Rare.", TestGame.Run("lla-tier 2 rare"));
             Assert.Equal("Spawned 2 of 2: 2 Unique.", TestGame.Run("lla-unique 2 OneEyedKing staff"));
             Assert.Equal("Spawned 2 of 2: 2 Epic.", TestGame.Run("lla-affix 2 Luck epic"));
-            var made = ItemDrop.s_instances.Where(d => !before.Contains(d) && d.m_itemData.IsMagic()).ToList();
+            var made = ItemDrop.s_instances.Where(d => !world.Contains(d) && d.m_itemData.IsMagic()).ToList();
             Assert.Equal(10, made.Count);
             Assert.Equal(2, made.Count(d => d.m_itemData.GetAffix("Luck") > 0f && d.m_itemData.GetMagic().Tier == Tier.Epic));
             Assert.Matches(@"^Mistlands, 2 stars: \d+ drops from 100 kills\. Green \d+, Blue \d+, Yellow \d+, Purple \d+, Orange \d+, Unique \d+$",
@@ -552,7 +541,7 @@ public class LootTests
             Assert.StartsWith("Usage: lla-affix", TestGame.Run("lla-affix"));
             Assert.Equal("Tier must be Uncommon, Magic, Rare, Epic or Legendary.", TestGame.Run("lla-affix Luck Unique"));
         }
-        finally { W.Remove(ItemDrop.s_instances.Where(d => !before.Contains(d)).ToList()); }
+        finally { W.Tidy(world); }
     }
 
     [Fact]
@@ -632,7 +621,7 @@ public class LootTests
     [Fact]
     public void AnAffixWithNoCodedEffectNeverRolls()
     {
-        W.Start(16);
+        var world = W.Start(16);
         using var file = W.Edit("affixes.yml", text => text + @"
 - id: TestUncoded
   name: ""+X Test""
@@ -643,8 +632,7 @@ public class LootTests
         Assert.NotNull(DataStore.AffixById["TestUncoded"]);
         for (int i = 0; i < 30; i++)
             Assert.DoesNotContain(AffixRoller.Roll(sword, Tier.Legendary).Affixes, a => a.Id == "TestUncoded");
-        var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
         Assert.EndsWith("That affix isn't coded yet, so it does nothing.", TestGame.Run("lla-affix TestUncoded"));
-        W.Remove(ItemDrop.s_instances.Where(d => !before.Contains(d)).ToList());
+        W.Tidy(world);
     }
 }
