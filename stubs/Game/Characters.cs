@@ -217,6 +217,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         float armor = GetBodyArmor();
         if (armor > 0f) hit.ApplyArmor(armor);
         hit.ApplyResistance(GetDamageModifiers(), out HitData.DamageModifier mod);
+        // Frost damage chills: the frost status effect starts, or starts over.
+        if (hit.m_damage.m_frost > 0f) m_seman.AddStatusEffect(SEMan.s_statusEffectFrost, true);
         m_lastHit = hit;
         ApplyDamage(hit, true, true, mod);
         if (IsDead()) return;
@@ -268,6 +270,12 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
             if (ragdoll != null) ragdoll.Setup(GetVelocity(), 0f, 0f, 0f, drop);
         }
         if (drop != null) drop.OnDeath();
+        // The body goes on the next update: the hit that killed it still finds it whole.
+        Invoke(nameof(Remove), 0f);
+    }
+
+    public void Remove()
+    {
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }
@@ -645,7 +653,9 @@ public class Player : Humanoid, Interactable
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool queue = true)
     {
-        if (this == m_localPlayer) Debug.Log(Localization.instance.Localize(msg));
+        if (this != m_localPlayer) return;
+        Debug.Log(Localization.instance.Localize(msg));
+        MessageHud.instance?.ShowMessage(type, msg, amount, icon);
     }
 
     // Nothing to do on another player.

@@ -62,8 +62,12 @@ public static partial class Content
 
     public static GameObject Prefab(string name, params System.Type[] components)
     {
-        var go = new GameObject(name, components);
+        // Made inactive and put under the root before it wakes: a prefab never wakes.
+        var go = new GameObject(name);
+        go.SetActive(false);
+        foreach (var type in components) go.AddComponent(type);
         go.transform.SetParent(Root.transform, false);
+        go.SetActive(true);
         return go;
     }
 

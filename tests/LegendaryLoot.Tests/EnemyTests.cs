@@ -1,0 +1,352 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LegendaryLoot.Data;
+using LegendaryLoot.Enemies;
+using UnityEngine;
+using Xunit;
+using YamlDotNet.Serialization;
+using YamlDotNet.Serialization.NamingConventions;
+
+namespace LegendaryLoot.Tests;
+
+public class EnemyTests
+{
+    /// <summary>A fresh copy of enemies.yml to edit, the creatures and drops made meanwhile
+    /// removed, and the settings and the time of day put back afterwards.</summary>
+    private sealed class World : IDisposable
+    {
+        readonly EnemyFile _saved = DataStore.Enemies;
+        readonly HashSet<GameObject> _before;
+        readonly double _netTime;
+        public readonly EnemyFile Data;
+        public static Player Me => Player.m_localPlayer;
+
+        public World()
+        {
+            TestGame.Start();
+            _before = new HashSet<GameObject>(Engine.GameObjects);
+            _netTime = ZNet.instance.GetTimeSeconds();
+            Data = new DeserializerBuilder().WithNamingConvention(CamelCaseNamingConvention.Instance).IgnoreUnmatchedProperties().Build()
+                .Deserialize<EnemyFile>(File.ReadAllText(Path.Combine(DataStore.Folder, "enemies.yml")));
+            Data.Prepare();
+            DataStore.Enemies = Data;
+            EnvMan.instance.SetDayFraction(0.5f);
+            Me.m_foods.Add(Food);
+            Engine.Frame();
+            Me.SetHealth(Me.GetMaxHealth());
+            Me.AddStamina(999f);
+            Me.AddEitr(999f);
+            UnityEngine.Random.InitState(1);
+        }
+
+        /// <summary>100 health, 125 stamina and 60 eitr while it lasts.</summary>
+        static readonly Player.Food Food = new() { m_name = "test", m_health = 75f, m_stamina = 50f, m_eitr = 60f };
+
+        public void Dispose()
+        {
+            DataStore.Enemies = _saved;
+            Plugin.EnemyCount.Value = 1f;
+            ZNet.instance.SetNetTime(_netTime);
+            Me.transform.position = Vector3.zero;
+            Me.m_inBed = false;
+            Me.m_foods.Remove(Food);
+            Me.SetupMaxHealth();
+            Me.SetHealth(Me.GetMaxHealth());
+            Me.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectFrost);
+            Me.AddStamina(999f);
+            Me.AddEitr(999f);
+            foreach (GameObject go in Engine.GameObjects)
+                if (go != null && !_before.Contains(go) && go.transform.parent == null && go != Me.gameObject)
+                {
+                    if (go.GetComponent<ZNetView>() != null) ZNetScene.instance.Destroy(go);
+                    else if (go.name.Contains("fx_") || go.GetComponent<SpawnSystem>() != null) UnityEngine.Object.Destroy(go);
+                }
+            Engine.Frame();
+        }
+
+        /// <summary>The creature as a spawn makes it: awake now, started on the next frame. The
+        /// ZDO can be filled in between, as a peer would receive it.</summary>
+        public Character Spawn(string prefab, Vector3 at, Action<ZDO> zdo = null)
+        {
+            var c = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
+            zdo?.Invoke(c.m_nview.GetZDO());
+            Engine.Frame();
+            return c;
+        }
+
+        public Character Spawn(string prefab, int stars, string affixes, Vector3 at = default) =>
+            Spawn(prefab, at == default ? new Vector3(3, 0, 0) : at, z => { z.Set("level", stars + 1); z.Set("LLA_Stars", stars + 1); z.Set("LLA_Aff", affixes); });
+
+        /// <summary>A melee hit from the attacker, sent to the target's owner as the game does.</summary>
+        public static void Hit(Character attacker, Character target, float slash)
+        {
+            var hit = new HitData { m_point = target.GetCenterPoint() };
+            hit.m_damage.m_slash = slash;
+            hit.SetAttacker(attacker);
+            target.Damage(hit);
+        }
+    }
+
+    static List<Character> Creatures(string prefab) =>
+        Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == prefab).ToList();
+
+    static string Messages(int from) => string.Join("\n", MessageHud.instance.m_messages.Skip(from).Select(m => m.Value));
+
+    [Fact]
+    public void StarsAndAffixesAreRolledOnceWhenACreatureStartsAndAppliedFromItsZdoOnEveryPeer()
+    {
+        using var w = new World();
+        w.Data.StarChance = 100;
+        w.Data.InfusionChance = 100;
+        w.Data.Effects = new() { ["Quick"] = new() };
+        w.Data.Infusions = new() { ["Fire-infused"] = new() };
+        var prefab = ZNetScene.instance.GetPrefab("Greydwarf");
+
+        // In the Black Forest (1000-2000 m out) the cap is 3 stars; from 3 stars on it grows.
+        var c = w.Spawn("Greydwarf", new Vector3(1500, 0, 0));
+        ZDO zdo = c.m_nview.GetZDO();
+        Assert.Equal(4, zdo.GetInt("LLA_Stars"));
+        Assert.Equal(4, c.GetLevel());
+        Assert.Equal("Quick,Fire-infused", zdo.GetString("LLA_Aff"));
+        Assert.Equal(Vector3.one * 1.3f, c.transform.localScale);
+        Assert.Equal(prefab.GetComponent<Character>().m_runSpeed * 1.4f, c.m_runSpeed, 3);
+        Assert.Equal(HitData.DamageModifier.Resistant, c.m_damageModifiers.m_fire);
+        Assert.Equal(HitData.DamageModifier.Weak, c.m_damageModifiers.m_frost);
+        Assert.Equal(new Color(1f, 0.35f, 0.10f), c.transform.Find("LLA_InfusionGlow").GetComponent<Light>().color);
+
+        // Another peer owns this one and has rolled it: it is applied as stored, never rerolled.
+        var d = w.Spawn("Greydwarf", new Vector3(3, 0, 0), z =>
+        {
+            z.SetOwner(12345L);
+            z.Set("LLA_Stars", 2);
+            z.Set("LLA_Aff", "Curious,Aggressive,Frost-infused");
+        });
+        var ai = d.GetComponent<MonsterAI>();
+        var pai = prefab.GetComponent<MonsterAI>();
+        Assert.Equal(2, d.m_nview.GetZDO().GetInt("LLA_Stars"));
+        Assert.Equal(pai.m_viewRange * 2f, ai.m_viewRange, 3);
+        Assert.Equal(pai.m_hearRange * 2f, ai.m_hearRange, 1);
+        Assert.Equal(pai.m_minAttackInterval * 0.5f, ai.m_minAttackInterval, 3);
+        Assert.Equal(1.25f, EnemyScaling.Of(d).AttackSpeed);
+        Assert.Equal(HitData.DamageModifier.Resistant, d.m_damageModifiers.m_frost);
+        Assert.Equal(HitData.DamageModifier.Weak, d.m_damageModifiers.m_fire);
+        // The frost aura plays around it near the player, and follows it.
+        Engine.Frame();
+        Assert.NotNull(d.transform.Find("fx_Potion_frostresist(Clone)"));
+        Assert.Equal(Vector3.one, Creatures("Greydwarf").Single(x => x == d).transform.localScale);
+    }
+
+    [Theory]
+    [InlineData("Tamed")]
+    [InlineData("Excluded")]
+    [InlineData("Summon")]
+    [InlineData("Quest")]
+    [InlineData("Hunt")]
+    [InlineData("Apex")]
+    public void WhoRollsStarsAndHowMany(string kind)
+    {
+        using var w = new World();
+        w.Data.StarChance = 100;
+        w.Data.Effects.Clear();
+        w.Data.Infusions.Clear();
+        if (kind == "Excluded") { w.Data.Excluded = new() { "greyling" }; w.Data.Prepare(); }
+        var c = w.Spawn("Greyling", new Vector3(3, 0, 0), z =>
+        {
+            if (kind == "Tamed") z.Set(ZDOVars.s_tamed, true);
+            if (kind == "Summon") z.Set("LLA_Summon", true);
+            if (kind == "Quest") { z.Set("LLA_Quest", "hunt"); z.Set("level", 4); }
+            if (kind == "Hunt") z.Set("LLA_HuntStars", 5);
+            if (kind == "Apex") z.Set("LLA_Apex", true);
+        });
+        int stored = c.m_nview.GetZDO().GetInt("LLA_Stars");
+        // Meadows caps natural stars at 2; a quest target keeps its own level, a contract its
+        // stars, and an apex gets the hunt's star bonus on top.
+        int expected = kind switch { "Quest" => 4, "Hunt" => 5, "Apex" => 3 + DataStore.Events.Hunted.StarBonus, _ => 0 };
+        Assert.Equal(expected, stored);
+        if (kind == "Apex") Assert.Equal(expected, c.GetLevel());
+    }
+
+    [Theory]
+    [InlineData("Deadly")]
+    [InlineData("Fire-infused")]
+    [InlineData("Frost-infused")]
+    [InlineData("Poison-infused")]
+    [InlineData("Leeching")]
+    [InlineData("Exhausting")]
+    [InlineData("Sapping")]
+    [InlineData("Rending")]
+    [InlineData("Armored")]
+    [InlineData("Splitting")]
+    public void AffixedAttackersHurtThePlayerTheirWay(string affix)
+    {
+        using var w = new World();
+        var me = World.Me;
+        w.Data.Effects["Deadly"]["chance"] = 100;
+        w.Data.Effects["Rending"]["chance"] = 100;
+        var c = w.Spawn("Greydwarf", 3, affix, new Vector3(2, 0, 0));
+        if (affix == "Poison-infused")
+        {
+            // One cloud: the first roll wins, the cloud's own hit does not roll another.
+            int seed = Enumerable.Range(0, 1000).First(s => { UnityEngine.Random.InitState(s); return UnityEngine.Random.value < 0.1f && UnityEngine.Random.value >= 0.1f; });
+            UnityEngine.Random.InitState(seed);
+        }
+        if (affix == "Leeching") c.SetHealth(20f);
+        int messages = MessageHud.instance.m_messages.Count;
+        float before = me.GetHealth(), stamina = me.GetStamina(), eitr = me.GetEitr();
+
+        if (affix == "Armored" || affix == "Splitting")
+        {
+            if (affix == "Splitting") c.SetHealth(5f);
+            World.Hit(me, c, 10f);
+        }
+        else World.Hit(c, me, 10f);
+
+        float lost = before - me.GetHealth();
+        switch (affix)
+        {
+            case "Deadly": Assert.Equal(15f, lost, 3); break;
+            case "Fire-infused": Assert.Equal(12.5f, lost, 3); break;
+            case "Frost-infused":
+                Assert.Equal(12.5f, lost, 3);
+                Assert.Equal(3f, me.GetSEMan().GetStatusEffect(SEMan.s_statusEffectFrost).m_ttl);
+                break;
+            case "Poison-infused":
+                Assert.Equal(15f, lost, 3);
+                Assert.Contains(Engine.GameObjects, g => g != null && g.name == "vfx_blob_attack(Clone)");
+                break;
+            case "Leeching": Assert.Equal(22f, c.GetHealth(), 3); break;
+            case "Exhausting": Assert.Equal(125f * 0.15f, stamina - me.GetStamina(), 3); break;
+            case "Sapping": Assert.Equal(60f * 0.3f, eitr - me.GetEitr(), 3); break;
+            case "Rending":
+                Assert.Contains("You're bleeding!", Messages(messages));
+                float hurt = me.GetHealth();
+                Engine.Seconds(5.5f, 0.25f);
+                // 10% of max health over 5 s (a regeneration tick may land meanwhile).
+                Assert.InRange(hurt - me.GetHealth(), 7.4f, 10.01f);
+                break;
+            case "Armored": Assert.Equal(c.GetMaxHealth() - 7.5f, c.GetHealth(), 3); break;
+            case "Splitting":
+                Assert.True(c.IsDead());
+                Engine.Frame();
+                var copies = Creatures("Greydwarf");
+                Assert.Equal(2, copies.Count);
+                Assert.All(copies, x => Assert.Equal(2, x.GetLevel()));
+                Assert.All(copies, x => Assert.True(EnemyScaling.NoLoot(x)));
+                break;
+        }
+    }
+
+    [Fact]
+    public void RendingWaitsForItsCooldownPerAttacker()
+    {
+        using var w = new World();
+        w.Data.Effects["Rending"]["chance"] = 100;
+        var c = w.Spawn("Greydwarf", 1, "Rending");
+        int messages = MessageHud.instance.m_messages.Count;
+        World.Hit(c, World.Me, 1f);
+        World.Hit(c, World.Me, 1f);
+        Assert.Single(MessageHud.instance.m_messages.Skip(messages), m => m.Value == "You're bleeding!");
+        Engine.Seconds(30.5f, 0.5f);
+        World.Hit(c, World.Me, 1f);
+        Assert.Equal(2, MessageHud.instance.m_messages.Skip(messages).Count(m => m.Value == "You're bleeding!"));
+    }
+
+    [Theory]
+    [InlineData("plain", "Greydwarf")]
+    [InlineData("affix", "<color=#FFB347>Quick Curious</color> Greydwarf")]
+    [InlineData("apex", "<color=#FFB347>Quick</color> <color=#FF5A36>Apex</color> Greydwarf")]
+    [InlineData("unique", "<color=#D4AF37>Enraged Quick Greydwarf</color>")]
+    [InlineData("boss", "<color=#FFB347>Enraged</color> Eikthyr <color=#FFB347>(2 stars)</color>")]
+    public void HoverNamesCarryAffixStarApexAndUniqueTags(string kind, string name)
+    {
+        using var w = new World();
+        var c = w.Spawn(kind == "boss" ? "Eikthyr" : "Greydwarf", new Vector3(3, 0, 0), z =>
+        {
+            z.Set("LLA_Stars", 3);
+            z.Set("LLA_Aff", kind switch { "plain" => "", "affix" => "Quick,Curious", "apex" => "Quick", _ => "Enraged,Quick" });
+            if (kind == "boss") z.Set("LLA_Aff", "Enraged");
+            z.Set("LLA_Apex", kind == "apex");
+            z.Set("LLA_Unique", kind == "unique");
+        });
+        Assert.Equal(name, c.GetHoverName());
+    }
+
+    [Fact]
+    public void LevelVisualsPastThePrefabsSetupsReuseTheLastOne()
+    {
+        using var w = new World();
+        var c = w.Spawn("Greydwarf", 4, "");
+        var look = c.GetComponentInChildren<LevelEffects>();
+        Assert.Equal(5, c.GetLevel());
+        Assert.Equal(Vector3.one * 1.2f, look.transform.localScale);
+        Assert.True(look.m_levelSetups[1].m_enableObject.activeSelf);
+    }
+
+    [Fact]
+    public void BossVariantsRollStarsAndBossAffixesWithHealthAndDamagePerStar()
+    {
+        using var w = new World();
+        w.Data.Bosses.StarChance = 100;
+        w.Data.BossAffixes = new() { ["Enraged"] = new() { ["damage"] = 20 } };
+        w.Data.Effects = new() { ["Quick"] = new(), ["Curious"] = new() };
+        w.Data.Infusions.Clear();
+        var boss = w.Spawn("Eikthyr", new Vector3(3, 0, 0));
+        ZDO zdo = boss.m_nview.GetZDO();
+        Assert.Equal(3, zdo.GetInt("LLA_Stars"));
+        Assert.True(zdo.GetBool("LLA_Boss"));
+        var affixes = zdo.GetString("LLA_Aff").Split(',');
+        Assert.Equal("Enraged", affixes[0]);
+        Assert.Equal(new[] { "Curious", "Quick" }, affixes.Skip(1).OrderBy(a => a));
+        // +10% health and +5% damage per star.
+        Assert.Equal(500f * 1.2f, boss.GetMaxHealth(), 2);
+        Assert.Equal(boss.GetMaxHealth(), boss.GetHealth());
+        float before = World.Me.GetHealth();
+        World.Hit(boss, World.Me, 10f);
+        Assert.Equal(10f * 1.2f * 1.1f, before - World.Me.GetHealth(), 3);
+    }
+
+    [Theory]
+    [InlineData("twin", 0.75f)]
+    [InlineData("bossTwin", 0.5f)]
+    [InlineData("eventBoss", 0f)]
+    public void HealthMultipliersForTwinsAndEventBosses(string kind, float factor)
+    {
+        using var w = new World();
+        bool boss = kind != "twin";
+        var c = w.Spawn(boss ? "Eikthyr" : "Greyling", new Vector3(3, 0, 0), z =>
+        {
+            z.Set("LLA_Stars", 1);
+            z.Set("LLA_Aff", "");
+            z.Set("LLA_Boss", boss);
+            if (kind != "eventBoss") z.Set("LLA_Twin", new ZDOID(1L, 999999U));
+            else z.Set("LLA_EventBoss", true);
+        });
+        c.SetupMaxHealth();
+        if (kind == "eventBoss")
+        {
+            factor = DataStore.Events.Types.TryGetValue("Boss", out var type) && type != null ? Mathf.Max(1f, type.HealthPercent) / 100f : 0.5f;
+            Assert.Equal("", c.m_defeatSetGlobalKey);
+        }
+        Assert.Equal((boss ? 500f : 20f) * factor, c.GetMaxHealth(), 2);
+    }
+
+    [Fact]
+    public void HealthGrowsPerExtraPlayerInRangeAndKeepsTheShare()
+    {
+        using var w = new World();
+        var c = w.Spawn("Greyling", 0, "");
+        c.SetHealth(10f);
+        var friend = UnityEngine.Object.Instantiate(Content.PlayerPrefab, new Vector3(0, 0, 20), Quaternion.identity);
+        var far = UnityEngine.Object.Instantiate(Content.PlayerPrefab, new Vector3(0, 0, 200), Quaternion.identity);
+        Engine.Seconds(5.5f, 0.5f);
+        Assert.Equal(1, c.m_nview.GetZDO().GetInt("LLA_Players"));
+        Assert.Equal(20f * 1.3f, c.GetMaxHealth(), 2);
+        Assert.Equal(13f, c.GetHealth(), 2);
+        ZNetScene.instance.Destroy(friend);
+        Engine.Seconds(5.5f, 0.5f);
+        Assert.Equal(0, c.m_nview.GetZDO().GetInt("LLA_Players"));
+        Assert.Equal(20f, c.GetMaxHealth(), 2);
+    }
+}
