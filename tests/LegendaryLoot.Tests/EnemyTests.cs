@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using LegendaryLoot.Core;
 using LegendaryLoot.Data;
 using LegendaryLoot.Enemies;
 using UnityEngine;
@@ -68,16 +69,17 @@ public class EnemyTests
 
         /// <summary>The creature as a spawn makes it: awake now, started on the next frame. The
         /// ZDO can be filled in between, as a peer would receive it.</summary>
-        public Character Spawn(string prefab, Vector3 at, Action<ZDO> zdo = null)
+        public Character Spawn(string prefab, Vector3 at, Action<ZDO> zdo = null, int level = 0)
         {
             var c = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
             zdo?.Invoke(c.m_nview.GetZDO());
+            if (level > 0) c.SetLevel(level);
             Engine.Frame();
             return c;
         }
 
         public Character Spawn(string prefab, int stars, string affixes, Vector3 at = default) =>
-            Spawn(prefab, at == default ? new Vector3(3, 0, 0) : at, z => { z.Set("level", stars + 1); z.Set("LLA_Stars", stars + 1); z.Set("LLA_Aff", affixes); });
+            Spawn(prefab, at == default ? new Vector3(3, 0, 0) : at, z => { z.Set("LLA_Stars", stars + 1); z.Set("LLA_Aff", affixes); }, stars + 1);
 
         /// <summary>A melee hit from the attacker, sent to the target's owner as the game does.</summary>
         public static void Hit(Character attacker, Character target, float slash)
@@ -348,5 +350,244 @@ public class EnemyTests
         Engine.Seconds(5.5f, 0.5f);
         Assert.Equal(0, c.m_nview.GetZDO().GetInt("LLA_Players"));
         Assert.Equal(20f, c.GetMaxHealth(), 2);
+    }
+
+    [Fact]
+    public void TheUniqueTimerCountsDownPausesIsSavedAndTurnsTheNextNaturalSpawnUnique()
+    {
+        using var w = new World();
+        var me = World.Me;
+        Assert.Contains("Next unique enemy in 0.3 minutes outside bases and dungeons.", TestGame.Run("lla-uniqueenemy timer 15"));
+        Engine.Seconds(10.5f, 0.5f);
+        Assert.InRange(float.Parse(me.m_customData["LLA.uniqueTimer"], System.Globalization.CultureInfo.InvariantCulture), 4f, 5f);
+        me.m_inBed = true;
+        Engine.Seconds(10f, 0.5f);
+        Assert.False(UniqueEnemies.Ready);
+        Assert.Contains("(paused here)", TestGame.Run("lla-uniqueenemy timer"));
+        me.m_inBed = false;
+        Engine.Seconds(5f, 0.5f);
+        Assert.True(UniqueEnemies.Ready);
+        Assert.Contains("Unique enemy ready", TestGame.Run("lla-uniqueenemy timer"));
+
+        // The zone's spawn list makes the next natural spawn, 40-80 m away.
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("_ZoneCtrl"));
+        Engine.Frames(2);
+        var unique = Creatures("Greydwarf").Single(c => c.m_nview.GetZDO().GetBool("LLA_Unique"));
+        Assert.True(EnemyScaling.Of(unique).Unique);
+        Assert.True(unique.GetLevel() >= 3);
+        Assert.False(UniqueEnemies.Ready);
+        Assert.InRange(UniqueEnemies.MinutesLeft, 20f, 40f);
+    }
+
+    [Fact]
+    public void DungeonSpawnersPickTheirUniquesAndRememberTheKill()
+    {
+        using var w = new World();
+        w.Data.Uniques.DungeonMin = w.Data.Uniques.DungeonMax = 1;
+        var spawners = new[] { 0f, 5f, 10f }.Select(x => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Spawner_Skeleton"),
+            new Vector3(x, 5000f, 6f), Quaternion.identity).GetComponent<CreatureSpawner>()).ToList();
+        World.Me.transform.position = new Vector3(0, 5000f, 0);
+        Engine.Seconds(2.5f, 0.5f);
+        var skeletons = Creatures("Skeleton");
+        Assert.Equal(3, skeletons.Count);
+        var unique = skeletons.Single(c => c.m_nview.GetZDO().GetBool("LLA_Unique"));
+        Assert.True(EnemyScaling.Of(unique).Unique);
+        ZDO source = ZDOMan.instance.GetZDO(unique.m_nview.GetZDO().GetZDOID("LLA_USrc"));
+        Assert.Equal(1, source.GetInt("LLA_UPick"));
+        Assert.Equal(new[] { 1, 2, 2 }, spawners.Select(s => s.m_nview.GetZDO().GetInt("LLA_UPick")).OrderBy(n => n));
+        unique.SetHealth(1f);
+        World.Hit(World.Me, unique, 10f);
+        Assert.Equal(3, source.GetInt("LLA_UPick"));
+    }
+
+    [Fact]
+    public void UniqueEnemiesWearTheGoldLook()
+    {
+        using var w = new World();
+        Assert.Contains("Spawned a 2-star unique Greydwarf: Enraged Quick.", TestGame.Run("lla-uniqueenemy greydwarf 2 enraged quick"));
+        var c = Creatures("Greydwarf").Single();
+        Engine.Frame();
+        Material gold = c.GetComponentInChildren<SkinnedMeshRenderer>().sharedMaterials[0];
+        Assert.Equal("Greydwarf_mat (LLA gold)", gold.name);
+        Assert.Equal("Standard", gold.shader.name);
+        ColorUtility.TryParseHtmlString("#FFD15A", out Color want);
+        Assert.Equal(want, gold.GetColor("_Color"));
+        Assert.NotNull(c.transform.Find("LLA_UniqueGlow").GetComponent<Light>());
+        Assert.NotNull(c.transform.Find("fx_Potion_fireresist(Clone)"));
+        Assert.Equal("<color=#D4AF37>Enraged Quick Greydwarf</color>", c.GetHoverName());
+    }
+
+    [Theory]
+    [InlineData("Twin")]
+    [InlineData("Mending")]
+    [InlineData("Black Hole")]
+    [InlineData("Reflective")]
+    [InlineData("Summoner")]
+    [InlineData("BossSummoner")]
+    public void UniqueBehavioursRunOnTheOwner(string affix)
+    {
+        using var w = new World();
+        var me = World.Me;
+        w.Data.BossAffixes["Mending"] = new() { ["chance"] = 100, ["duration"] = 2, ["percent"] = 50 };
+        w.Data.BossAffixes["Black Hole"] = new() { ["interval"] = 1, ["range"] = 20 };
+        w.Data.BossAffixes["Reflective"] = new() { ["chance"] = 100, ["percent"] = 30 };
+        bool boss = affix == "BossSummoner";
+        var c = w.Spawn(boss ? "Eikthyr" : "Greydwarf", new Vector3(10, 0, 0), z =>
+        {
+            z.Set("LLA_Stars", 3);
+            z.Set("LLA_Aff", boss ? "Summoner" : affix);
+            z.Set(boss ? "LLA_Boss" : "LLA_Unique", true);
+        }, boss ? 1 : 3);
+        Engine.Frame();
+        int messages = MessageHud.instance.m_messages.Count;
+        float health = me.GetHealth();
+        switch (affix)
+        {
+            case "Twin":
+                Engine.Frame();
+                var pair = Creatures("Greydwarf");
+                Assert.Equal(2, pair.Count);
+                var twin = pair.Single(x => x != c);
+                Assert.Equal(twin.m_nview.GetZDO().m_uid, c.m_nview.GetZDO().GetZDOID("LLA_Twin"));
+                Assert.Equal(c.m_nview.GetZDO().m_uid, twin.m_nview.GetZDO().GetZDOID("LLA_Twin"));
+                Assert.True(twin.m_nview.GetZDO().GetBool("LLA_TwinCopy"));
+                Assert.Equal(120f * 0.75f, twin.GetMaxHealth(), 2);
+                Assert.Equal(120f * 0.75f, c.GetMaxHealth(), 2);
+                break;
+            case "Mending":
+                World.Hit(me, c, 50f);
+                Assert.Equal(70f, c.GetHealth(), 2);
+                Engine.Seconds(3f, 0.25f);
+                Assert.Equal(120f, c.GetHealth(), 2);
+                Assert.Contains(Engine.GameObjects, g => g != null && g.name == "vfx_Potion_health_medium(Clone)");
+                break;
+            case "Black Hole":
+                Engine.Seconds(2f, 0.25f);
+                Assert.Equal(Vector3.zero, me.transform.position);
+                c.GetComponent<BaseAI>().SetAlerted(true);
+                Engine.Seconds(2f, 0.05f);
+                Assert.Contains("You're pulled in!", Messages(messages));
+                Assert.Equal(new Vector3(7.5f, 0.1f, 0f), me.transform.position);
+                break;
+            case "Reflective":
+                World.Hit(me, c, 10f);
+                Assert.Equal(3f, health - me.GetHealth(), 3);
+                Assert.Contains("Damage reflected!", Messages(messages));
+                break;
+            default:
+                World.Hit(me, c, boss ? 200f : 50f);
+                Engine.Frame();
+                var adds = Creatures(boss ? "Greyling" : "Greydwarf").Where(x => x != c).ToList();
+                Assert.Equal(2, adds.Count);
+                Assert.All(adds, a => Assert.Equal(2, a.GetLevel()));
+                Assert.All(adds, a => Assert.True(EnemyScaling.NoLoot(a) && a.GetComponent<BaseAI>().IsAlerted()));
+                Assert.Equal(1, c.m_nview.GetZDO().GetInt("LLA_SumStage"));
+                break;
+        }
+    }
+
+    [Fact]
+    public void NightBringsItsMessagesAndStrongerCreatures()
+    {
+        using var w = new World();
+        int messages = MessageHud.instance.m_messages.Count;
+        Engine.Seconds(1.1f, 0.1f);
+        EnvMan.instance.SetDayFraction(0.8f);
+        Engine.Seconds(1.1f, 0.1f);
+        Assert.Contains("Night falls.", Messages(messages));
+        Assert.True(Night.Active);
+        var c = w.Spawn("Greyling", 0, "");
+        float health = World.Me.GetHealth();
+        World.Hit(c, World.Me, 10f);
+        Assert.Equal(13f, health - World.Me.GetHealth(), 3);
+        World.Hit(World.Me, c, 13f);
+        Assert.Equal(10f, c.GetMaxHealth() - c.GetHealth(), 3);
+        EnvMan.instance.SetDayFraction(0.3f);
+        Engine.Seconds(1.1f, 0.1f);
+        Assert.Contains("Dawn breaks.", Messages(messages));
+    }
+
+    [Fact]
+    public void NightDropsRollBetterTiers()
+    {
+        using var w = new World();
+        var unique = Plugin.UniqueChance.Value;
+        Plugin.UniqueChance.Value = UniqueChancePreset.Off;
+        w.Data.Night.Quality = 100000;
+        try
+        {
+            int Best(float dayFraction)
+            {
+                EnvMan.instance.SetDayFraction(dayFraction);
+                var before = new HashSet<GameObject>(Engine.GameObjects);
+                var c = w.Spawn("Greyling", new Vector3(3, 0, 40), z => { z.Set("LLA_Stars", 2); z.Set("LLA_Unique", true); }, 2);
+                UnityEngine.Random.InitState(7);
+                World.Hit(World.Me, c, 1000f);
+                Engine.Frame();
+                return Engine.GameObjects.Where(g => g != null && !before.Contains(g) && g.GetComponent<ItemDrop>() != null)
+                    .Max(g => (int)g.GetComponent<ItemDrop>().m_itemData.GetMagic().Tier);
+            }
+            Assert.True(Best(0.8f) > Best(0.3f));
+        }
+        finally { Plugin.UniqueChance.Value = unique; }
+    }
+
+    [Fact]
+    public void EnemyCountGivesSpawnListsSpawnAreasAndSpawnersMoreCreaturesAndRestoresThem()
+    {
+        using var w = new World();
+        Plugin.EnemyCount.Value = 2f;
+        Assert.Equal(6, EnemyCount.Multiply(3));
+
+        // A spawn list: the entry's 2 greydwarfs in groups of 2 become up to 4 in groups of 4.
+        var zone = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("_ZoneCtrl")).GetComponent<SpawnSystem>();
+        var data = zone.m_spawners[0];
+        data.m_groupSizeMin = 2;
+        Engine.Frame();
+        Assert.Equal(4, Creatures("Greydwarf").Count);
+        Assert.Equal((2, 2, 2), (data.m_maxSpawned, data.m_groupSizeMin, data.m_groupSizeMax));
+        UnityEngine.Object.Destroy(zone.gameObject);
+        foreach (var c in Creatures("Greydwarf")) ZNetScene.instance.Destroy(c.gameObject);
+
+        // A nest with its 2 near still spawns a third.
+        var nest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Spawner_GreydwarfNest"), new Vector3(0, 0, 20), Quaternion.identity).GetComponent<SpawnArea>();
+        w.Spawn("Greydwarf", 0, "", new Vector3(1, 0, 20));
+        w.Spawn("Greydwarf", 0, "", new Vector3(-1, 0, 20));
+        nest.m_spawnTimer = 100f;
+        Engine.Seconds(2f, 0.5f);
+        Assert.Equal(3, Creatures("Greydwarf").Count);
+        Assert.Equal((2, 6), (nest.m_maxNear, nest.m_maxTotal));
+
+        // A spawn point makes one more beside its own, at the same level.
+        var point = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Spawner_Skeleton"), new Vector3(0, 0, -20), Quaternion.identity).GetComponent<CreatureSpawner>();
+        point.m_minLevel = point.m_maxLevel = 2;
+        Engine.Seconds(2f, 0.5f);
+        var skeletons = Creatures("Skeleton");
+        Assert.Equal(2, skeletons.Count);
+        Assert.Single(skeletons, s => s.m_nview.GetZDO().GetZDOID("LLA_ExtraOf") == point.m_nview.GetZDO().m_uid);
+        Assert.All(skeletons, s => Assert.Equal(2, s.GetLevel()));
+    }
+
+    [Fact]
+    public void ConsoleSpawnsEnemiesUniquesAndBossesAndExplainsWrongArguments()
+    {
+        using var w = new World();
+        Assert.Equal("Spawned 3 4-star Greydwarf: Fire-infused; Fire-infused; Fire-infused.", TestGame.Run("lla-enemy 4 3 greydwarf fire-infused"));
+        var spawned = Creatures("Greydwarf");
+        Assert.Equal(3, spawned.Count);
+        Assert.All(spawned, c => Assert.Equal(new[] { "Fire-infused" }, EnemyScaling.Of(c).Affixes));
+        Assert.All(spawned, c => Assert.Equal(5, c.GetLevel()));
+        Assert.StartsWith("Usage: lla-enemy <stars>", TestGame.Run("lla-enemy greydwarf"));
+        Assert.Equal("'wolfy' isn't a creature or an enemy affix.", TestGame.Run("lla-enemy 2 wolfy"));
+
+        Assert.Equal("Spawned a 1-star unique Greyling: Black Hole Quick.", TestGame.Run("lla-uniqueenemy greyling 1 blackhole quick"));
+        Assert.StartsWith("Usage: lla-uniqueenemy <creature>", TestGame.Run("lla-uniqueenemy 3"));
+
+        Assert.Equal("Spawned a 2-star Eikthyr: Twin Quick.", TestGame.Run("lla-boss eikthyr 2 twin quick"));
+        var boss = Creatures("Eikthyr").First(b => b.m_nview.GetZDO().GetZDOID("LLA_Twin") != ZDOID.None);
+        Assert.Equal(500f * 1.2f * 0.5f, boss.GetMaxHealth(), 2);
+        Assert.Equal(2, Creatures("Eikthyr").Count);
+        Assert.StartsWith("Usage: lla-boss <boss>", TestGame.Run("lla-boss 2"));
+        Assert.StartsWith("'greydwarf' isn't a boss", TestGame.Run("lla-boss greydwarf"));
     }
 }
