@@ -16,7 +16,7 @@ public class EnemyTests
 {
     /// <summary>A fresh copy of enemies.yml to edit, the creatures and drops made meanwhile
     /// removed, and the settings and the time of day put back afterwards.</summary>
-    private sealed class World : IDisposable
+    private sealed class Arena : IDisposable
     {
         readonly EnemyFile _saved = DataStore.Enemies;
         readonly HashSet<GameObject> _before;
@@ -24,7 +24,7 @@ public class EnemyTests
         public readonly EnemyFile Data;
         public static Player Me => Player.m_localPlayer;
 
-        public World()
+        public Arena()
         {
             TestGame.Start();
             _before = new HashSet<GameObject>(Engine.GameObjects);
@@ -99,7 +99,7 @@ public class EnemyTests
     [Fact]
     public void StarsAndAffixesAreRolledOnceWhenACreatureStartsAndAppliedFromItsZdoOnEveryPeer()
     {
-        using var w = new World();
+        using var w = new Arena();
         w.Data.StarChance = 100;
         w.Data.InfusionChance = 100;
         w.Data.Effects = new() { ["Quick"] = new() };
@@ -149,7 +149,7 @@ public class EnemyTests
     [InlineData("Apex")]
     public void WhoRollsStarsAndHowMany(string kind)
     {
-        using var w = new World();
+        using var w = new Arena();
         w.Data.StarChance = 100;
         w.Data.Effects.Clear();
         w.Data.Infusions.Clear();
@@ -171,6 +171,26 @@ public class EnemyTests
     }
 
     [Theory]
+    [InlineData(0f, "")]
+    [InlineData(1500f, "Curious")]
+    public void AnEffectNeedsItsStarsItsBiomeAndAWeight(float x, string picked)
+    {
+        using var w = new Arena();
+        w.Data.StarChance = 100;
+        w.Data.MaxStars = 1;
+        w.Data.Infusions.Clear();
+        w.Data.Effects = new()
+        {
+            ["Quick"] = new() { ["minStars"] = 2 },
+            ["Armored"] = new() { ["weight"] = 0 },
+            ["Curious"] = new() { ["minBiome"] = 1 },
+        };
+        var c = w.Spawn("Greyling", new Vector3(x, 0, 0));
+        Assert.Equal(2, c.m_nview.GetZDO().GetInt("LLA_Stars"));
+        Assert.Equal(picked, c.m_nview.GetZDO().GetString("LLA_Aff"));
+    }
+
+    [Theory]
     [InlineData("Deadly")]
     [InlineData("Fire-infused")]
     [InlineData("Frost-infused")]
@@ -183,8 +203,8 @@ public class EnemyTests
     [InlineData("Splitting")]
     public void AffixedAttackersHurtThePlayerTheirWay(string affix)
     {
-        using var w = new World();
-        var me = World.Me;
+        using var w = new Arena();
+        var me = Arena.Me;
         w.Data.Effects["Deadly"]["chance"] = 100;
         w.Data.Effects["Rending"]["chance"] = 100;
         var c = w.Spawn("Greydwarf", 3, affix, new Vector3(2, 0, 0));
@@ -201,9 +221,9 @@ public class EnemyTests
         if (affix == "Armored" || affix == "Splitting")
         {
             if (affix == "Splitting") c.SetHealth(5f);
-            World.Hit(me, c, 10f);
+            Arena.Hit(me, c, 10f);
         }
-        else World.Hit(c, me, 10f);
+        else Arena.Hit(c, me, 10f);
 
         float lost = before - me.GetHealth();
         switch (affix)
@@ -243,15 +263,15 @@ public class EnemyTests
     [Fact]
     public void RendingWaitsForItsCooldownPerAttacker()
     {
-        using var w = new World();
+        using var w = new Arena();
         w.Data.Effects["Rending"]["chance"] = 100;
         var c = w.Spawn("Greydwarf", 1, "Rending");
         int messages = MessageHud.instance.m_messages.Count;
-        World.Hit(c, World.Me, 1f);
-        World.Hit(c, World.Me, 1f);
+        Arena.Hit(c, Arena.Me, 1f);
+        Arena.Hit(c, Arena.Me, 1f);
         Assert.Single(MessageHud.instance.m_messages.Skip(messages), m => m.Value == "You're bleeding!");
         Engine.Seconds(30.5f, 0.5f);
-        World.Hit(c, World.Me, 1f);
+        Arena.Hit(c, Arena.Me, 1f);
         Assert.Equal(2, MessageHud.instance.m_messages.Skip(messages).Count(m => m.Value == "You're bleeding!"));
     }
 
@@ -263,7 +283,7 @@ public class EnemyTests
     [InlineData("boss", "<color=#FFB347>Enraged</color> Eikthyr <color=#FFB347>(2 stars)</color>")]
     public void HoverNamesCarryAffixStarApexAndUniqueTags(string kind, string name)
     {
-        using var w = new World();
+        using var w = new Arena();
         var c = w.Spawn(kind == "boss" ? "Eikthyr" : "Greydwarf", new Vector3(3, 0, 0), z =>
         {
             z.Set("LLA_Stars", 3);
@@ -278,7 +298,7 @@ public class EnemyTests
     [Fact]
     public void LevelVisualsPastThePrefabsSetupsReuseTheLastOne()
     {
-        using var w = new World();
+        using var w = new Arena();
         var c = w.Spawn("Greydwarf", 4, "");
         var look = c.GetComponentInChildren<LevelEffects>();
         Assert.Equal(5, c.GetLevel());
@@ -289,7 +309,7 @@ public class EnemyTests
     [Fact]
     public void BossVariantsRollStarsAndBossAffixesWithHealthAndDamagePerStar()
     {
-        using var w = new World();
+        using var w = new Arena();
         w.Data.Bosses.StarChance = 100;
         w.Data.BossAffixes = new() { ["Enraged"] = new() { ["damage"] = 20 } };
         w.Data.Effects = new() { ["Quick"] = new(), ["Curious"] = new() };
@@ -304,9 +324,9 @@ public class EnemyTests
         // +10% health and +5% damage per star.
         Assert.Equal(500f * 1.2f, boss.GetMaxHealth(), 2);
         Assert.Equal(boss.GetMaxHealth(), boss.GetHealth());
-        float before = World.Me.GetHealth();
-        World.Hit(boss, World.Me, 10f);
-        Assert.Equal(10f * 1.2f * 1.1f, before - World.Me.GetHealth(), 3);
+        float before = Arena.Me.GetHealth();
+        Arena.Hit(boss, Arena.Me, 10f);
+        Assert.Equal(10f * 1.2f * 1.1f, before - Arena.Me.GetHealth(), 3);
     }
 
     [Theory]
@@ -315,7 +335,7 @@ public class EnemyTests
     [InlineData("eventBoss", 0f)]
     public void HealthMultipliersForTwinsAndEventBosses(string kind, float factor)
     {
-        using var w = new World();
+        using var w = new Arena();
         bool boss = kind != "twin";
         var c = w.Spawn(boss ? "Eikthyr" : "Greyling", new Vector3(3, 0, 0), z =>
         {
@@ -337,7 +357,7 @@ public class EnemyTests
     [Fact]
     public void HealthGrowsPerExtraPlayerInRangeAndKeepsTheShare()
     {
-        using var w = new World();
+        using var w = new Arena();
         var c = w.Spawn("Greyling", 0, "");
         c.SetHealth(10f);
         var friend = UnityEngine.Object.Instantiate(Content.PlayerPrefab, new Vector3(0, 0, 20), Quaternion.identity);
@@ -355,8 +375,8 @@ public class EnemyTests
     [Fact]
     public void TheUniqueTimerCountsDownPausesIsSavedAndTurnsTheNextNaturalSpawnUnique()
     {
-        using var w = new World();
-        var me = World.Me;
+        using var w = new Arena();
+        var me = Arena.Me;
         Assert.Contains("Next unique enemy in 0.3 minutes outside bases and dungeons.", TestGame.Run("lla-uniqueenemy timer 15"));
         Engine.Seconds(10.5f, 0.5f);
         Assert.InRange(float.Parse(me.m_customData["LLA.uniqueTimer"], System.Globalization.CultureInfo.InvariantCulture), 4f, 5f);
@@ -382,11 +402,11 @@ public class EnemyTests
     [Fact]
     public void DungeonSpawnersPickTheirUniquesAndRememberTheKill()
     {
-        using var w = new World();
+        using var w = new Arena();
         w.Data.Uniques.DungeonMin = w.Data.Uniques.DungeonMax = 1;
         var spawners = new[] { 0f, 5f, 10f }.Select(x => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Spawner_Skeleton"),
             new Vector3(x, 5000f, 6f), Quaternion.identity).GetComponent<CreatureSpawner>()).ToList();
-        World.Me.transform.position = new Vector3(0, 5000f, 0);
+        Arena.Me.transform.position = new Vector3(0, 5000f, 0);
         Engine.Seconds(2.5f, 0.5f);
         var skeletons = Creatures("Skeleton");
         Assert.Equal(3, skeletons.Count);
@@ -396,14 +416,14 @@ public class EnemyTests
         Assert.Equal(1, source.GetInt("LLA_UPick"));
         Assert.Equal(new[] { 1, 2, 2 }, spawners.Select(s => s.m_nview.GetZDO().GetInt("LLA_UPick")).OrderBy(n => n));
         unique.SetHealth(1f);
-        World.Hit(World.Me, unique, 10f);
+        Arena.Hit(Arena.Me, unique, 10f);
         Assert.Equal(3, source.GetInt("LLA_UPick"));
     }
 
     [Fact]
     public void UniqueEnemiesWearTheGoldLook()
     {
-        using var w = new World();
+        using var w = new Arena();
         Assert.Contains("Spawned a 2-star unique Greydwarf: Enraged Quick.", TestGame.Run("lla-uniqueenemy greydwarf 2 enraged quick"));
         var c = Creatures("Greydwarf").Single();
         Engine.Frame();
@@ -426,8 +446,8 @@ public class EnemyTests
     [InlineData("BossSummoner")]
     public void UniqueBehavioursRunOnTheOwner(string affix)
     {
-        using var w = new World();
-        var me = World.Me;
+        using var w = new Arena();
+        var me = Arena.Me;
         w.Data.BossAffixes["Mending"] = new() { ["chance"] = 100, ["duration"] = 2, ["percent"] = 50 };
         w.Data.BossAffixes["Black Hole"] = new() { ["interval"] = 1, ["range"] = 20 };
         w.Data.BossAffixes["Reflective"] = new() { ["chance"] = 100, ["percent"] = 30 };
@@ -455,7 +475,7 @@ public class EnemyTests
                 Assert.Equal(120f * 0.75f, c.GetMaxHealth(), 2);
                 break;
             case "Mending":
-                World.Hit(me, c, 50f);
+                Arena.Hit(me, c, 50f);
                 Assert.Equal(70f, c.GetHealth(), 2);
                 Engine.Seconds(3f, 0.25f);
                 Assert.Equal(120f, c.GetHealth(), 2);
@@ -470,12 +490,12 @@ public class EnemyTests
                 Assert.Equal(new Vector3(7.5f, 0.1f, 0f), me.transform.position);
                 break;
             case "Reflective":
-                World.Hit(me, c, 10f);
+                Arena.Hit(me, c, 10f);
                 Assert.Equal(3f, health - me.GetHealth(), 3);
                 Assert.Contains("Damage reflected!", Messages(messages));
                 break;
             default:
-                World.Hit(me, c, boss ? 200f : 50f);
+                Arena.Hit(me, c, boss ? 200f : 50f);
                 Engine.Frame();
                 var adds = Creatures(boss ? "Greyling" : "Greydwarf").Where(x => x != c).ToList();
                 Assert.Equal(2, adds.Count);
@@ -489,7 +509,7 @@ public class EnemyTests
     [Fact]
     public void NightBringsItsMessagesAndStrongerCreatures()
     {
-        using var w = new World();
+        using var w = new Arena();
         int messages = MessageHud.instance.m_messages.Count;
         Engine.Seconds(1.1f, 0.1f);
         EnvMan.instance.SetDayFraction(0.8f);
@@ -497,10 +517,10 @@ public class EnemyTests
         Assert.Contains("Night falls.", Messages(messages));
         Assert.True(Night.Active);
         var c = w.Spawn("Greyling", 0, "");
-        float health = World.Me.GetHealth();
-        World.Hit(c, World.Me, 10f);
-        Assert.Equal(13f, health - World.Me.GetHealth(), 3);
-        World.Hit(World.Me, c, 13f);
+        float health = Arena.Me.GetHealth();
+        Arena.Hit(c, Arena.Me, 10f);
+        Assert.Equal(13f, health - Arena.Me.GetHealth(), 3);
+        Arena.Hit(Arena.Me, c, 13f);
         Assert.Equal(10f, c.GetMaxHealth() - c.GetHealth(), 3);
         EnvMan.instance.SetDayFraction(0.3f);
         Engine.Seconds(1.1f, 0.1f);
@@ -510,7 +530,7 @@ public class EnemyTests
     [Fact]
     public void NightDropsRollBetterTiers()
     {
-        using var w = new World();
+        using var w = new Arena();
         var unique = Plugin.UniqueChance.Value;
         Plugin.UniqueChance.Value = UniqueChancePreset.Off;
         w.Data.Night.Quality = 100000;
@@ -522,7 +542,7 @@ public class EnemyTests
                 var before = new HashSet<GameObject>(Engine.GameObjects);
                 var c = w.Spawn("Greyling", new Vector3(3, 0, 40), z => { z.Set("LLA_Stars", 2); z.Set("LLA_Unique", true); }, 2);
                 UnityEngine.Random.InitState(7);
-                World.Hit(World.Me, c, 1000f);
+                Arena.Hit(Arena.Me, c, 1000f);
                 Engine.Frame();
                 return Engine.GameObjects.Where(g => g != null && !before.Contains(g) && g.GetComponent<ItemDrop>() != null)
                     .Max(g => (int)g.GetComponent<ItemDrop>().m_itemData.GetMagic().Tier);
@@ -535,7 +555,7 @@ public class EnemyTests
     [Fact]
     public void EnemyCountGivesSpawnListsSpawnAreasAndSpawnersMoreCreaturesAndRestoresThem()
     {
-        using var w = new World();
+        using var w = new Arena();
         Plugin.EnemyCount.Value = 2f;
         Assert.Equal(6, EnemyCount.Multiply(3));
 
@@ -571,7 +591,7 @@ public class EnemyTests
     [Fact]
     public void ConsoleSpawnsEnemiesUniquesAndBossesAndExplainsWrongArguments()
     {
-        using var w = new World();
+        using var w = new Arena();
         Assert.Equal("Spawned 3 4-star Greydwarf: Fire-infused; Fire-infused; Fire-infused.", TestGame.Run("lla-enemy 4 3 greydwarf fire-infused"));
         var spawned = Creatures("Greydwarf");
         Assert.Equal(3, spawned.Count);
