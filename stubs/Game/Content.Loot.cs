@@ -60,15 +60,12 @@ public static partial class Content
         }
     }
 
-    /// <summary>A creature with its own drop; with a ragdoll, the death effect spawns one that takes the drops.</summary>
+    /// <summary>A creature (Content.Creature) with its own drop; with a ragdoll, the death effect spawns one that takes the drops.</summary>
     public static Character LootCreature(string name, float health, bool boss, bool ragdoll)
     {
-        var go = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(Humanoid), typeof(MonsterAI), typeof(CharacterDrop));
-        var character = go.GetComponent<Humanoid>();
-        character.m_name = "$enemy_" + name.ToLowerInvariant();
-        character.m_health = health;
+        var go = Creature(name, name, !boss, health, boss ? Character.Faction.Boss : Character.Faction.ForestMonsters);
+        var character = go.GetComponent<Character>();
         character.m_boss = boss;
-        if (boss) character.m_faction = Character.Faction.Boss;
         go.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = Find("Resin") });
         if (ragdoll)
         {
@@ -76,7 +73,6 @@ public static partial class Content
             Prefabs.Add(body);
             character.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = body } };
         }
-        Prefabs.Add(go);
         return character;
     }
 }

@@ -544,7 +544,7 @@ public class EnemyTests
                 UnityEngine.Random.InitState(7);
                 Arena.Hit(Arena.Me, c, 1000f);
                 Engine.Frame();
-                return Engine.GameObjects.Where(g => g != null && !before.Contains(g) && g.GetComponent<ItemDrop>() != null)
+                return Engine.GameObjects.Where(g => g != null && !before.Contains(g) && g.GetComponent<ItemDrop>()?.m_itemData.GetMagic() != null)
                     .Max(g => (int)g.GetComponent<ItemDrop>().m_itemData.GetMagic().Tier);
             }
             Assert.True(Best(0.8f) > Best(0.3f));
