@@ -1,0 +1,222 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using LegendaryLoot.Core;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace LegendaryLoot.Tests;
+
+public class InterfaceTests
+{
+    /// <summary>Small helpers for these tests: creatures near the player, items in the player's
+    /// inventory, the plug-in's objects on the screen.</summary>
+    private static class Ui
+    {
+        public static Character Creature(string name, bool boss, int level)
+        {
+            var c = new GameObject(name).AddComponent<Character>();
+            c.m_name = name;
+            c.m_boss = boss;
+            c.transform.position = new Vector3(3f, 0f, 3f);
+            c.SetLevel(level);
+            return c;
+        }
+
+        public static ItemDrop.ItemData Item(string prefab, int x, int y, MagicItem magic)
+        {
+            var item = Player.m_localPlayer.GetInventory().AddItem(prefab, 1, 1, 0, 0L, "", new Vector2i(x, y), false, true, true);
+            Assert.Equal(new Vector2i(x, y), item.m_gridPos);
+            item.SetMagic(magic);
+            return item;
+        }
+
+        public static void Remove(params ItemDrop.ItemData[] items)
+        {
+            foreach (var item in items) Player.m_localPlayer.GetInventory().RemoveItem(item);
+        }
+
+        public static Image Plate(Transform slot)
+        {
+            var plate = slot.Find("LLA_TierBackground");
+            return plate != null ? plate.GetComponent<Image>() : null;
+        }
+
+        public static Transform GridSlot(int x, int y)
+        {
+            var grid = InventoryGui.instance.m_playerGrid;
+            return grid.GetElement(x, y, grid.m_width).transform;
+        }
+
+        public static void Destroy(Component c)
+        {
+            Object.Destroy(c.gameObject);
+            Engine.Frame();
+        }
+    }
+
+    [Fact]
+    public void BossBarShowsCurrentAndMaxHealthOnlyWithTheSettingOn()
+    {
+        TestGame.Start();
+        var culture = CultureInfo.CurrentCulture;
+        var boss = Ui.Creature("TestBoss", true, 1);
+        try
+        {
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            boss.SetMaxHealth(5000f);
+            boss.SetHealth(1234.3f);
+            Plugin.BossHealthNumbers.Value = false;
+            Engine.Frame();
+            var bar = EnemyHud.instance.m_huds[boss].m_healthSlow.transform.parent;
+            Assert.Null(bar.Find("LLA_BossHealth"));
+
+            Plugin.BossHealthNumbers.Value = true;
+            Engine.Frame();
+            var label = bar.Find("LLA_BossHealth").GetComponent<TextMeshProUGUI>();
+            Assert.Equal("1,235 / 5,000", label.text);
+            Assert.Equal(Color.white, label.color);
+            boss.SetHealth(0.3f);
+            Engine.Frame();
+            Assert.Equal("1 / 5,000", label.text);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            Plugin.BossHealthNumbers.Value = true;
+            Ui.Destroy(boss);
+        }
+    }
+
+    [Fact]
+    public void EnemiesAboveTwoStarsGetExtraStarsAtTheRowsSpacing()
+    {
+        TestGame.Start();
+        var enemy = Ui.Creature("TestGreydwarf", false, 5);
+        try
+        {
+            Engine.Frame();
+            var row = EnemyHud.instance.m_huds[enemy].m_level3;
+            Assert.True(row.gameObject.activeSelf);
+            var extra = row.Cast<Transform>().Where(t => t.name.StartsWith("LLA_Star")).Select(t => (RectTransform)t).ToList();
+            Assert.Equal(2, extra.Count);
+            Assert.All(extra, t => Assert.True(t.gameObject.activeSelf));
+            Assert.Equal(new[] { 32f, 48f }, extra.Select(t => t.anchoredPosition.x));
+
+            enemy.SetLevel(4);
+            Engine.Frame();
+            Assert.Equal(new[] { true, false }, extra.Select(t => t.gameObject.activeSelf));
+            enemy.SetLevel(3);
+            Engine.Frame();
+            Assert.True(row.gameObject.activeSelf);
+            Assert.All(extra, t => Assert.False(t.gameObject.activeSelf));
+        }
+        finally { Ui.Destroy(enemy); }
+    }
+
+    [Fact]
+    public void MagicItemsGetTierPlatesInTheGridAndHotbarAndUniquesTheirFoilSparklesAndGlint()
+    {
+        TestGame.Start();
+        var rare = Ui.Item("AxeFlint", 2, 0, new MagicItem { Tier = Tier.Rare, Affixes = { new RolledAffix("ModifyDamage", 10) } });
+        var unique = Ui.Item("Club", 3, 1, new MagicItem { Tier = Tier.Unique, UniqueId = "OneEyedKing" });
+        var plain = Ui.Item("Wood", 4, 1, null);
+        try
+        {
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+            var plate = Ui.Plate(Ui.GridSlot(2, 0));
+            Assert.True(plate.enabled);
+            Assert.Same(Weathering.SlotGradient(), plate.sprite);
+            Assert.Equal(Tiers.GetColor(Tier.Rare), plate.color);
+            Assert.Equal(0, plate.transform.GetSiblingIndex());
+            Assert.Null(Ui.Plate(Ui.GridSlot(4, 1)));
+
+            var foil = Ui.Plate(Ui.GridSlot(3, 1));
+            Assert.Same(UniqueStyle.SlotFoil(), foil.sprite);
+            Assert.Equal(Color.white, foil.color);
+            Assert.Equal(3, foil.transform.Find("LLA_Sparkles").childCount);
+            var glint = foil.transform.Find("LLA_Shine").GetComponent<Image>();
+            Assert.True(glint.gameObject.activeSelf);
+            // The glint sweeps for 0.45 s of every 20 s of unscaled time.
+            Engine.Seconds(20f - Time.unscaledTime % 20f + 0.2f);
+            Assert.True(glint.enabled);
+            Assert.True(glint.color.a > 0.5f);
+            Engine.Seconds(0.5f);
+            Assert.False(glint.enabled);
+
+            var hotbar = Object.FindObjectOfType<HotkeyBar>();
+            Assert.Equal(Tiers.GetColor(Tier.Rare), Ui.Plate(hotbar.m_elements[2].m_go.transform).color);
+            Assert.Null(Ui.Plate(hotbar.m_elements[3].m_go.transform));
+
+            // A slot whose item loses its magic, or turns from unique to a tier, drops the extras.
+            rare.SetMagic(null);
+            unique.SetMagic(new MagicItem { Tier = Tier.Epic });
+            Engine.Frame();
+            Assert.False(plate.enabled);
+            Assert.False(Ui.Plate(hotbar.m_elements[2].m_go.transform).enabled);
+            Assert.Same(Weathering.SlotGradient(), foil.sprite);
+            Assert.False(foil.transform.Find("LLA_Sparkles").gameObject.activeSelf);
+            Assert.False(glint.gameObject.activeSelf);
+        }
+        finally
+        {
+            InventoryGui.instance.Hide();
+            Ui.Remove(rare, unique, plain);
+            Engine.Frame();
+        }
+    }
+
+    [Fact]
+    public void MagicDropsStandInATierFlameWithTheSettingOnAndMarkedChestsAlways()
+    {
+        TestGame.Start();
+        var prefab = ObjectDB.instance.GetItemPrefab("AxeFlint");
+        var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        ItemDrop Drop(MagicItem magic, float x)
+        {
+            item.SetMagic(magic);
+            return ItemDrop.DropItem(item, 1, new Vector3(x, 0f, 30f), Quaternion.identity);
+        }
+        var rare = Drop(new MagicItem { Tier = Tier.Rare }, 0f);
+        var unique = Drop(new MagicItem { Tier = Tier.Unique, UniqueId = "OneEyedKing" }, 2f);
+        var plain = Drop(null, 4f);
+        var chest = new GameObject("TestChest").AddComponent<Container>();
+        ItemDrop off = null;
+        try
+        {
+            Engine.Frame();
+            Assert.Null(plain.GetComponent<LightShaft>());
+            Assert.NotNull(rare.GetComponent<LightShaft>());
+            var light = rare.transform.Find("LLA_Glow").GetComponent<Light>();
+            Assert.Equal(Tiers.GetColor(Tier.Rare), light.color);
+            Assert.Equal(2.9f, light.range, 3);
+            var flame = rare.transform.Find("LLA_FlameOuter");
+            Assert.NotNull(flame.GetComponent<MeshRenderer>());
+            Assert.InRange(flame.localScale.y, 4.9f, 5.1f);
+            Assert.NotNull(rare.transform.Find("LLA_FlameCore"));
+
+            Assert.Equal((Color)new Color32(0xD8, 0x86, 0x3A, 0xFF), unique.transform.Find("LLA_Glow").GetComponent<Light>().color);
+            Assert.InRange(unique.transform.Find("LLA_FlameOuter").localScale.y, 6.1f, 6.4f);
+            Assert.NotNull(unique.transform.Find("LLA_UniqueSparkles").GetComponent<ParticleSystem>());
+
+            // With the setting off no flame is added; a marked chest still gets one.
+            Plugin.ShowLightShafts.Value = false;
+            off = Drop(new MagicItem { Tier = Tier.Epic }, 6f);
+            Assert.Same(LightShaft.Mark(chest.gameObject, Tier.Legendary), chest.GetComponent<LightShaft>());
+            Engine.Frame();
+            Assert.Null(off.GetComponent<LightShaft>());
+            Assert.Equal(Tiers.GetColor(Tier.Legendary), chest.transform.Find("LLA_Glow").GetComponent<Light>().color);
+        }
+        finally
+        {
+            Plugin.ShowLightShafts.Value = true;
+            foreach (var drop in new[] { rare, unique, plain, off }) if (drop != null) ZNetScene.instance.Destroy(drop.gameObject);
+            Ui.Destroy(chest);
+        }
+    }
+}
