@@ -409,6 +409,9 @@ namespace TMPro
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
         public bool isFocused => m_isFocused;
+        /// <summary>Stand-in state: whether the platform offers its own on-screen keyboard.</summary>
+        public static bool s_virtualKeyboardAvailable;
+        public bool VirtualKeyboardAvailable() => s_virtualKeyboardAvailable;
 
         public string text
         {

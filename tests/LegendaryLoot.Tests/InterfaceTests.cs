@@ -51,6 +51,20 @@ public class InterfaceTests
             return grid.GetElement(x, y, grid.m_width).transform;
         }
 
+        public static TMP_InputField Search() => InventoryGui.instance.m_recipeListRoot.parent.parent.Find("LLA_RecipeSearch").GetComponent<TMP_InputField>();
+
+        public static string[] Listed() => InventoryGui.instance.m_availableRecipes.Select(r => r.m_item.m_itemData.m_shared.m_name).ToArray();
+
+        /// <summary>Holds a button for one frame.</summary>
+        public static void Press(string button)
+        {
+            ZInput.Press(button);
+            Engine.Frame();
+            ZInput.Release(button);
+        }
+
+        public static readonly string[] Recipes = { "$item_axeflint", "$item_club", "$item_armorleatherchest" };
+
         public static void Destroy(Component c)
         {
             Object.Destroy(c.gameObject);
@@ -217,6 +231,108 @@ public class InterfaceTests
             Plugin.ShowLightShafts.Value = true;
             foreach (var drop in new[] { rare, unique, plain, off }) if (drop != null) ZNetScene.instance.Destroy(drop.gameObject);
             Ui.Destroy(chest);
+        }
+    }
+
+    [Fact]
+    public void RecipeSearchFiltersTheListByTheTypedNameAndClearsWhenTheInventoryCloses()
+    {
+        TestGame.Start();
+        var gui = InventoryGui.instance;
+        var learned = Ui.Recipes.Where(Player.m_localPlayer.m_knownRecipes.Add).ToList();
+        try
+        {
+            gui.Show(null);
+            var field = Ui.Search();
+            Assert.Equal("Search recipes...", ((TMP_Text)field.placeholder).text);
+            Assert.Equal(-44f, ((RectTransform)gui.m_recipeListRoot.parent).offsetMax.y);
+            Assert.Subset(Ui.Listed().ToHashSet(), Ui.Recipes.ToHashSet());
+
+            field.text = " AXE ";
+            Assert.Contains("$item_axeflint", Ui.Listed());
+            Assert.All(Ui.Listed(), n => Assert.Contains("axe", n));
+            Assert.Equal(Ui.Listed().Length, gui.m_recipeList.Count);
+
+            // While the field has focus the game reads it as chat, so the keys don't move the player.
+            field.ActivateInputField();
+            Assert.True(Chat.instance.HasFocus());
+            gui.Hide();
+            Assert.False(Chat.instance.HasFocus());
+            Assert.Equal("", field.text);
+            gui.Show(null);
+            Assert.Subset(Ui.Listed().ToHashSet(), Ui.Recipes.ToHashSet());
+        }
+        finally
+        {
+            gui.Hide();
+            foreach (var r in learned) Player.m_localPlayer.m_knownRecipes.Remove(r);
+        }
+    }
+
+    [Fact]
+    public void RightStickOpensAKeyboardWhoseKeysTypeAndCloseWhileGameInputIsSwallowed()
+    {
+        TestGame.Start();
+        var gui = InventoryGui.instance;
+        var learned = Ui.Recipes.Where(Player.m_localPlayer.m_knownRecipes.Add).ToList();
+        var hint = new GameObject("TestHint").AddComponent<UIGamePad>();
+        hint.m_zinputKey = "JoyButtonA";
+        int clicks = 0;
+        hint.gameObject.AddComponent<Button>().onClick.AddListener(() => clicks++);
+        try
+        {
+            gui.Show(null);
+            var field = Ui.Search();
+            ZInput.s_gamepadActive = true;
+            Engine.Frame();
+            Assert.Equal("[JoyRStick]", field.transform.Find("LLA_SearchHint").GetComponent<TMP_Text>().text);
+
+            // The platform's keyboard opens on the focused field, unless the mod's is asked for.
+            TMP_InputField.s_virtualKeyboardAvailable = true;
+            Ui.Press("JoyRStick");
+            Assert.True(field.isFocused);
+            Assert.False(OnScreenKeyboard.IsOpen);
+            field.DeactivateInputField();
+            Plugin.AlwaysModKeyboard.Value = true;
+            Ui.Press("JoyRStick");
+            Assert.True(OnScreenKeyboard.IsOpen);
+            var keyboard = Object.FindObjectOfType<OnScreenKeyboard>();
+            Assert.Same(gui.transform, keyboard.transform.parent);
+
+            // The d-pad moves on the keyboard only (Q to A); A types the selected key, X deletes,
+            // Y adds one space.
+            var selected = gui.m_playerGrid.m_selected;
+            var recipe = gui.m_selectedRecipe;
+            Ui.Press("JoyDPadDown");
+            Assert.Equal(selected, gui.m_playerGrid.m_selected);
+            Assert.Same(recipe, gui.m_selectedRecipe);
+            Ui.Press("JoyButtonA");
+            Ui.Press("JoyDPadRight");
+            Ui.Press("JoyButtonA");
+            Assert.Equal("as", field.text);
+            Ui.Press("JoyButtonX");
+            Ui.Press("JoyButtonY");
+            Ui.Press("JoyButtonY");
+            Assert.Equal("a ", field.text);
+            Assert.Contains("Search: <color=#FFE9A0>a </color>", keyboard.transform.Find("Preview").GetComponent<TMP_Text>().text);
+            Assert.Equal(0, clicks);
+
+            Ui.Press("JoyButtonB");
+            Assert.False(OnScreenKeyboard.IsOpen);
+            Assert.True(OnScreenKeyboard.Blocking);
+            Engine.Frames(2);
+            Assert.False(OnScreenKeyboard.Blocking);
+            Ui.Press("JoyButtonA");
+            Assert.Equal(1, clicks);
+        }
+        finally
+        {
+            ZInput.Reset();
+            TMP_InputField.s_virtualKeyboardAvailable = false;
+            Plugin.AlwaysModKeyboard.Value = false;
+            gui.Hide();
+            foreach (var r in learned) Player.m_localPlayer.m_knownRecipes.Remove(r);
+            Ui.Destroy(hint);
         }
     }
 }
