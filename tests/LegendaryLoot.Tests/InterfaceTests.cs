@@ -335,4 +335,88 @@ public class InterfaceTests
             Ui.Destroy(hint);
         }
     }
+
+    [Fact]
+    public void CompendiumOpensOnTheCharacterSheetAndItRefreshesWhileOpen()
+    {
+        TestGame.Start();
+        var player = Player.m_localPlayer;
+        var axe = Ui.Item("AxeFlint", 5, 2, new MagicItem { Tier = Tier.Rare, Affixes = { new RolledAffix("ModifyDamage", 10), new RolledAffix("IncreaseHealth", 5) } });
+        var club = Ui.Item("Club", 6, 2, new MagicItem { Tier = Tier.Unique, UniqueId = "OneEyedKing", Affixes = { new RolledAffix("ModifyDamage", 15) } });
+        var dialog = Object.FindObjectsOfType<TextsDialog>(true).Single();
+        try
+        {
+            player.EquipItem(axe);
+            Powers.Buffs.Add("damage", 20f, 1f, 1);
+            dialog.Setup(player);
+            Assert.Equal(CharacterSheet.Title, dialog.m_texts[0].m_topic);
+            string text = dialog.m_textArea.text;
+            foreach (var section in new[] { "Active effects", "Offense", "Defense", "Resources", "Movement and stamina", "All bonuses from gear" })
+                Assert.Contains("<b>" + section + "</b>", text);
+            Assert.Contains("Damage: <color=orange>+20%", text);
+            Assert.Contains("Weapon: <color=orange>item_axeflint</color>", text);
+            Assert.Contains("+10% damage\n", text.Replace("\r", ""));
+            Assert.Contains("+5 health", text);
+            Assert.DoesNotContain("Unique powers", text);
+
+            // Half a second later, with the buff gone and the unique in hand, the sheet says so.
+            player.EquipItem(club);
+            Engine.Seconds(1.2f);
+            text = dialog.m_textArea.text;
+            Assert.DoesNotContain("Active effects", text);
+            Assert.Contains("<b>Unique powers</b>", text);
+            Assert.Contains(">One-Eyed King</color>: Its summon rises", text);
+            Assert.Contains("+15% damage", text);
+        }
+        finally
+        {
+            dialog.gameObject.SetActive(false);
+            player.UnequipItem(club);
+            player.UnequipItem(axe);
+            Ui.Remove(axe, club);
+        }
+    }
+
+    [Fact]
+    public void ItemTooltipsCarryTheAffixBlockAndMagicNamesAreStyledInTitlesAndHoverTexts()
+    {
+        TestGame.Start();
+        string rare = Tiers.GetHex(Tier.Rare);
+        var axe = Ui.Item("AxeFlint", 7, 2, new MagicItem { Tier = Tier.Rare, Crafted = true, Affixes = { new RolledAffix("ModifyDamage", 10), new RolledAffix("IncreaseHealth", 5.5f) } });
+        var club = Ui.Item("Club", 7, 3, new MagicItem { Tier = Tier.Unique, UniqueId = "OneEyedKing" });
+        ItemDrop drop = null;
+        try
+        {
+            string tip = axe.GetTooltip();
+            Assert.True(tip.IndexOf("Weight:") < tip.IndexOf("lla_affixes"));
+            Assert.Contains("\n\n<link=\"lla_affixes\"></link>\n<color=" + rare + "><font=\"LLA-Heading\">Rare</font></color> <color=#9a9a9a>(crafted)</color>\n", tip);
+            Assert.Contains("<color=" + rare + "><font=\"LLA-Affix\">+10% damage</font></color>\n", tip);
+            Assert.Contains("<font=\"LLA-Affix\">+5.5 health</font>", tip);
+            Assert.Single(tip.Split("lla_affixes").Skip(1));
+            string uniqueTip = club.GetTooltip();
+            Assert.Contains(GoldShine.Wrap("Unique") + "</font>", uniqueTip);
+            Assert.Contains("<font=\"LLA-Description\">Its summon rises", uniqueTip);
+
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+            Assert.Equal("<color=" + rare + ">item_axeflint</color>", Ui.GridSlot(7, 2).GetComponent<UITooltip>().m_topic);
+            string king = "<color=" + Tiers.GetHex(Tier.Unique) + ">" + GoldShine.Wrap("One-Eyed King") + "</color>";
+            Assert.Equal(king, Ui.GridSlot(7, 3).GetComponent<UITooltip>().m_topic);
+
+            // On the ground: the hover name and text, and whom someone else's loot is kept for.
+            drop = ItemDrop.DropItem(club, 1, new Vector3(0f, 0f, 30f), Quaternion.identity);
+            Assert.Equal(king, drop.GetHoverName());
+            Assert.StartsWith(king + "\n", drop.GetHoverText());
+            Assert.DoesNotContain("Reserved", drop.GetHoverText());
+            LegendaryLoot.Loot.PersonalLoot.Reserve(drop.m_itemData, 42L, "Astrid");
+            Assert.EndsWith("\n<color=#9a9a9a>Reserved for Astrid</color>", drop.GetHoverText());
+        }
+        finally
+        {
+            InventoryGui.instance.Hide();
+            Ui.Remove(axe, club);
+            if (drop != null) ZNetScene.instance.Destroy(drop.gameObject);
+            Engine.Frame();
+        }
+    }
 }
