@@ -65,6 +65,16 @@ public class InterfaceTests
 
         public static readonly string[] Recipes = { "$item_axeflint", "$item_club", "$item_armorleatherchest" };
 
+        /// <summary>Hovers the slot at (x, y) and returns the tooltip popup it shows.</summary>
+        public static GameObject Hover(int x, int y)
+        {
+            var slot = GridSlot(x, y);
+            slot.GetComponent<UITooltip>().OnHoverStart(slot.gameObject);
+            return UITooltip.m_tooltip;
+        }
+
+        public static T Part<T>(GameObject popup, string name) => Utils.FindChild(popup.transform, name).GetComponent<T>();
+
         public static void Destroy(Component c)
         {
             Object.Destroy(c.gameObject);
@@ -416,6 +426,102 @@ public class InterfaceTests
             InventoryGui.instance.Hide();
             Ui.Remove(axe, club);
             if (drop != null) ZNetScene.instance.Destroy(drop.gameObject);
+            Engine.Frame();
+        }
+    }
+
+    [Fact]
+    public void TooltipLookFollowsTheFontFrameTextureAndHeightSettings()
+    {
+        TestGame.Start();
+        var rare = Ui.Item("AxeFlint", 6, 3, new MagicItem { Tier = Tier.Rare });
+        var magic = new MagicItem { Tier = Tier.Unique, UniqueId = "OneEyedKing" };
+        for (int i = 0; i < 12; i++) magic.Affixes.Add(new RolledAffix("ModifyDamage", i + 1));
+        var unique = Ui.Item("Club", 7, 3, magic);
+        try
+        {
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+            var popup = Ui.Hover(6, 3);
+            var topic = Ui.Part<TMP_Text>(popup, "Topic");
+            var text = Ui.Part<TMP_Text>(popup, "Text");
+            Assert.Equal("LLA-Heading", topic.font.name);
+            Assert.StartsWith("<smallcaps>", topic.text);
+            Assert.Equal("Norsebold SDF", text.font.name);
+            Assert.StartsWith("<link=\"lla_styled\"></link><smallcaps>", text.text);
+            Assert.Equal(new Vector4(30f, 30f, 30f, 0f), topic.margin);
+            Assert.Equal(new Vector4(30f, 4f, 30f, 30f), text.margin);
+            var frame = Ui.Part<Image>(popup, "LLA_TooltipFrame");
+            Assert.True(frame.enabled);
+            Assert.Same(Weathering.Frame(), frame.sprite);
+            Assert.Equal(Image.Type.Sliced, frame.type);
+            Assert.Equal(popup.transform.childCount - 1, frame.transform.GetSiblingIndex());
+            var glow = Ui.Part<Image>(popup, "LLA_TooltipGlow");
+            Assert.Same(Weathering.InnerGlow(), glow.sprite);
+            Assert.Equal(Tiers.GetColor(Tier.Rare), glow.color);
+            var wash = Ui.Part<Image>(popup, "LLA_TooltipWash");
+            Assert.Equal(0, wash.transform.GetSiblingIndex());
+            var darker = Tiers.GetColor(Tier.Rare) * 0.5f;
+            darker.a = 1f;
+            Assert.Equal(darker, wash.color);
+
+            // The wash is rebuilt when the texture strength changes.
+            var oldWash = wash.sprite;
+            Plugin.TooltipTextureStrength.Value = 0.9f;
+            Ui.Hover(6, 3);
+            Assert.NotSame(oldWash, wash.sprite);
+            Assert.NotEqual(oldWash.texture.GetPixel(100, 100), wash.sprite.texture.GetPixel(100, 100));
+
+            Plugin.TooltipFontChoice.Value = TooltipFont.Norse;
+            Ui.Hover(6, 3);
+            Assert.Equal("Norse SDF", topic.font.name);
+            Assert.Equal("Norse SDF", text.font.name);
+            Plugin.TooltipFontChoice.Value = TooltipFont.Vanilla;
+            Plugin.TooltipFrame.Value = false;
+            Ui.Hover(6, 3);
+            Assert.Equal("Norsebold SDF", topic.font.name);
+            Assert.False(frame.enabled);
+            Assert.False(glow.enabled);
+            Assert.True(wash.enabled);
+            Assert.Equal(Vector4.zero, text.margin);
+            Plugin.TooltipFontChoice.Value = TooltipFont.Designed;
+            Plugin.TooltipFrame.Value = true;
+
+            // A unique's gold frame stands out by six units and carries its crests; its long text
+            // scrolls once it passes the max height, with a hint until the end.
+            popup = Ui.Hover(7, 3);
+            frame = Ui.Part<Image>(popup, "LLA_TooltipFrame");
+            Assert.Same(UniqueStyle.Frame(), frame.sprite);
+            Assert.Equal(new Vector2(-6f, -6f), frame.rectTransform.offsetMin);
+            Assert.True(frame.transform.Find("LLA_CrestTop").gameObject.activeSelf);
+            text = Ui.Part<TMP_Text>(popup, "Text");
+            Assert.Same(popup.transform, text.transform.parent);
+            Plugin.TooltipMaxHeight.Value = 0.3f;
+            Ui.Hover(7, 3);
+            Assert.Equal("LLA_Viewport", text.transform.parent.name);
+            var hint = Ui.Part<TMP_Text>(popup, "LLA_ScrollHint");
+            Assert.True(hint.gameObject.activeSelf);
+            Assert.Equal("<smallcaps>Scroll for more</smallcaps>", hint.text);
+            ZInput.s_mouseScrollWheel = -1f;
+            Engine.Frame();
+            Assert.True(((RectTransform)text.transform).anchoredPosition.y > 0f);
+            Engine.Frames(60);
+            Assert.False(hint.gameObject.activeSelf);
+            ZInput.s_mouseScrollWheel = 0f;
+            Plugin.TooltipMaxHeight.Value = 0.8f;
+            Ui.Hover(7, 3);
+            Assert.Same(popup.transform, text.transform.parent);
+        }
+        finally
+        {
+            ZInput.Reset();
+            Plugin.TooltipFontChoice.Value = TooltipFont.Designed;
+            Plugin.TooltipFrame.Value = true;
+            Plugin.TooltipTextureStrength.Value = 0.3f;
+            Plugin.TooltipMaxHeight.Value = 0.8f;
+            UITooltip.HideTooltip();
+            InventoryGui.instance.Hide();
+            Ui.Remove(rare, unique);
             Engine.Frame();
         }
     }
