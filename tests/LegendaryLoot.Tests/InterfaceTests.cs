@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using LegendaryLoot.Core;
 using TMPro;
@@ -165,12 +166,17 @@ public class InterfaceTests
             Assert.Equal(3, foil.transform.Find("LLA_Sparkles").childCount);
             var glint = foil.transform.Find("LLA_Shine").GetComponent<Image>();
             Assert.True(glint.gameObject.activeSelf);
-            // The glint sweeps for 0.45 s of every 20 s of unscaled time.
-            Engine.Seconds(20f - Time.unscaledTime % 20f + 0.2f);
-            Assert.True(glint.enabled);
-            Assert.True(glint.color.a > 0.5f);
-            Engine.Seconds(0.5f);
-            Assert.False(glint.enabled);
+            // The glint sweeps for 0.45 s of every 20 s of unscaled time, also while the game is paused.
+            Time.timeScale = 0f;
+            try
+            {
+                Engine.Seconds(20f - Time.unscaledTime % 20f + 0.2f);
+                Assert.True(glint.enabled);
+                Assert.True(glint.color.a > 0.5f);
+                Engine.Seconds(0.5f);
+                Assert.False(glint.enabled);
+            }
+            finally { Time.timeScale = 1f; }
 
             var hotbar = Object.FindObjectOfType<HotkeyBar>();
             Assert.Equal(Tiers.GetColor(Tier.Rare), Ui.Plate(hotbar.m_elements[2].m_go.transform).color);
@@ -271,9 +277,15 @@ public class InterfaceTests
             Assert.Equal("", field.text);
             gui.Show(null);
             Assert.Subset(Ui.Listed().ToHashSet(), Ui.Recipes.ToHashSet());
+
+            // With the setting off the list stays whole, whatever the field holds.
+            Plugin.RecipeSearchEnabled.Value = false;
+            field.text = "axe";
+            Assert.Subset(Ui.Listed().ToHashSet(), Ui.Recipes.ToHashSet());
         }
         finally
         {
+            Plugin.RecipeSearchEnabled.Value = true;
             gui.Hide();
             foreach (var r in learned) Player.m_localPlayer.m_knownRecipes.Remove(r);
         }
@@ -524,5 +536,41 @@ public class InterfaceTests
             Ui.Remove(rare, unique);
             Engine.Frame();
         }
+    }
+
+    [Fact]
+    public void NamedSoundsAreFoundInThePluginsFoldersAndPlayedAtAPointAndAMissingOneStaysSilent()
+    {
+        TestGame.Start();
+        var host = Object.FindObjectOfType<Plugin>();
+        string dll = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+        string dataAudio = Path.Combine(dll, "LegendaryLootARPG", "audio", "lla_test_chime.ogg");
+        Directory.CreateDirectory(Path.GetDirectoryName(dataAudio));
+        File.Copy(Path.Combine(dll, "audio", "magicdrop.ogg"), dataAudio, true);
+        try
+        {
+            int mark = TestGame.LogMark();
+            SoundLibrary.Load(host, "lla_test_chime.ogg", "nosuch.ogg");
+            Engine.Frame();
+            Assert.Contains("Sound loaded: lla_test_chime.ogg", TestGame.LogSince(mark));
+            Assert.Contains("Audio file not found: nosuch.ogg (put it in the mod's audio folder)", TestGame.LogSince(mark));
+
+            SoundLibrary.PlayAt("nosuch.ogg", Vector3.zero);
+            SoundLibrary.PlayAt("MagicDrop.ogg", new Vector3(5f, 0f, 5f), 0.7f);
+            SoundLibrary.PlayAt("lla_test_chime.ogg", Vector3.zero, 1f, 25f, true);
+            var sources = Object.FindObjectsOfType<AudioSource>().Where(a => a.gameObject.name.StartsWith("LLA_Audio_")).ToList();
+            Assert.Equal(new[] { "LLA_Audio_magicdrop", "LLA_Audio_lla_test_chime" }, sources.Select(a => a.gameObject.name));
+            var drop = sources[0];
+            Assert.Equal(new Vector3(5f, 0f, 5f), drop.transform.position);
+            Assert.Same(SoundLibrary.Get("magicdrop.ogg"), drop.played.Single().clip);
+            Assert.Equal(0.7f, drop.played.Single().volumeScale);
+            Assert.Equal((1f, 40f, AudioRolloffMode.Linear, "SFX"), (drop.spatialBlend, drop.maxDistance, drop.rolloffMode, drop.outputAudioMixerGroup.name));
+            Assert.Equal(("GUI", true), (sources[1].outputAudioMixerGroup.name, sources[1].bypassReverbZones));
+
+            // The temporary objects go once their clip has played.
+            Engine.Seconds(SoundLibrary.Get("magicdrop.ogg").length + 0.7f);
+            Assert.All(sources, a => Assert.True(a == null));
+        }
+        finally { File.Delete(dataAudio); }
     }
 }
