@@ -37,7 +37,6 @@ public static partial class World
         InterfaceText(slot, "amount", body, 14f);
         gui.m_playerGrid = InterfacePart("PlayerGrid", inventory.transform).AddComponent<InventoryGrid>();
         gui.m_playerGrid.m_elementPrefab = slot;
-        gui.m_playerGrid.m_onSelected = gui.OnSelectedItem;
         var crafting = InterfacePart("Crafting", inventory.transform);
         var list = InterfacePart("RecipeList", crafting.transform, typeof(ScrollRect));
         var listRect = (RectTransform)list.transform;
@@ -46,7 +45,6 @@ public static partial class World
         listRect.offsetMin = new Vector2(10f, 60f);
         listRect.offsetMax = new Vector2(-10f, -10f);
         gui.m_recipeListRoot = (RectTransform)InterfacePart("Recipes", list.transform).transform;
-        list.GetComponent<ScrollRect>().content = gui.m_recipeListRoot;
         gui.m_recipeElementPrefab = InterfacePart("RecipeElement", prefabs, typeof(Image));
         InterfaceText(gui.m_recipeElementPrefab, "name", body, 16f);
         gui.m_repairButton = InterfacePart("RepairButton", crafting.transform, typeof(Image), typeof(Button)).GetComponent<Button>();
@@ -59,21 +57,17 @@ public static partial class World
         hud.GetComponent<Minimap>().m_nameInput = input;
         nameInput.SetActive(false);
 
-        // Hotbar: eight slots with an icon and an amount.
-        var hotkeySlot = InterfacePart("HotkeyElement", prefabs, typeof(Image));
-        InterfacePart("icon", hotkeySlot.transform, typeof(Image));
-        InterfaceText(hotkeySlot, "amount", body, 14f);
-        InterfacePart("HotKeyBar", hud.transform).AddComponent<HotkeyBar>().m_elementPrefab = hotkeySlot;
+        // Hotbar: its eight slots (icon and amount) are made on the first update.
+        InterfacePart("HotKeyBar", hud.transform).AddComponent<HotkeyBar>();
 
         // Enemy HUD: health bars, the one- and two-star rows, the name; the boss one is wider.
         var enemyHud = hud.GetComponent<EnemyHud>();
         enemyHud.m_baseHud = InterfaceEnemyHud("EnemyHud", prefabs, body, 100f);
         enemyHud.m_baseHudBoss = InterfaceEnemyHud("EnemyHudBoss", prefabs, body, 600f);
 
-        // Compendium: the topic list and the text area, shown when opened.
+        // Compendium: the text area, shown when opened.
         var texts = InterfacePart("TextsDialog", hud.transform);
         var dialog = texts.AddComponent<TextsDialog>();
-        dialog.m_listRoot = (RectTransform)InterfacePart("List", texts.transform).transform;
         dialog.m_textArea = InterfaceText(texts, "TextArea", body, 16f);
         texts.SetActive(false);
 
