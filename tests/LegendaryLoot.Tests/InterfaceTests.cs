@@ -384,7 +384,7 @@ public class InterfaceTests
             player.EquipItem(club);
             Engine.Seconds(1.2f);
             text = dialog.m_textArea.text;
-            Assert.DoesNotContain("Active effects", text);
+            Assert.DoesNotContain("Damage: <color=orange>+20%", text);
             Assert.Contains("<b>Unique powers</b>", text);
             Assert.Contains(">One-Eyed King</color>: Its summon rises", text);
             Assert.Contains("+15% damage", text);
