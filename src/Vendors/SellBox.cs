@@ -164,7 +164,7 @@ public static class SellBox
             if (player != null && player.GetInventory().CanAddItem(item))
             {
                 player.GetInventory().MoveItemToThis(inv, item);
-                if (inv.ContainsItem(item)) continue;
+                if (!inv.ContainsItem(item)) continue;
             }
 
             if (player == null) continue;

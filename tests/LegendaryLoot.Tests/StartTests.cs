@@ -19,6 +19,7 @@ public class StartTests
         Assert.True(System.IO.File.Exists(System.IO.Path.Combine(DataStore.Folder, "loot.yml")));
         Assert.NotEmpty(DataStore.Loot.BiomeOrder);
         Assert.NotNull(SoundLibrary.Get("magicdrop.ogg"));
+        Assert.NotEmpty(SoundLibrary.FindPrefix(DataStore.Vendors.Stalls["Tavern"].Voice));
         Assert.True(Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.ModGuid)) > 100);
     }
 }
