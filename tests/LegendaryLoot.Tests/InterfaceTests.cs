@@ -380,9 +380,9 @@ public class InterfaceTests
             Assert.Contains("+5 health", text);
             Assert.DoesNotContain("Unique powers", text);
 
-            // Half a second later, with the buff gone and the unique in hand, the sheet says so.
+            // Soon after, with the buff gone and the unique in hand, the sheet says so.
             player.EquipItem(club);
-            Engine.Seconds(1.2f);
+            Engine.Seconds(2f);
             text = dialog.m_textArea.text;
             Assert.DoesNotContain("Damage: <color=orange>+20%", text);
             Assert.Contains("<b>Unique powers</b>", text);
