@@ -84,6 +84,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (effects != null && GetLevel() > 1) effects.SetupLevelVisualization(GetLevel());
     }
 
+    // A creature's frame runs its status effects; the player's own frame does this for it.
+    public void FixedUpdate()
+    {
+        if (this is Player || IsDead() || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())) return;
+        m_seman.Update(Time.fixedDeltaTime);
+    }
+
     public static List<Character> GetAllCharacters() => s_characters;
 
     // The game's dungeons and other interiors sit high above the world.
@@ -375,7 +382,7 @@ public class Humanoid : Character
     {
         if (InAttack() || IsDead()) return false;
         ItemDrop.ItemData weapon = GetCurrentWeapon();
-        Attack template = weapon?.m_shared.m_attack;
+        Attack template = secondaryAttack ? weapon?.m_shared.m_secondaryAttack : weapon?.m_shared.m_attack;
         if (template == null) return false;
         Attack attack = template.Clone();
         if (!attack.Start(this, weapon, m_currentAttack, 0f, GetAttackDrawPercentage())) return false;
@@ -1104,6 +1111,12 @@ public class Attack
             IProjectile projectile = go.GetComponent<IProjectile>();
             projectile?.Setup(m_character, dir * speed, m_attackHitNoise, hit, m_weapon, null);
         }
+        // A weapon its projectile carries (a thrown spear) leaves the hand and the inventory.
+        if (m_weapon != null && m_attackProjectile.GetComponent<Projectile>() is { m_respawnItemOnHit: true } && m_character.GetInventory().ContainsItem(m_weapon))
+        {
+            m_character.UnequipItem(m_weapon, false);
+            m_character.GetInventory().RemoveItem(m_weapon);
+        }
     }
 }
 
@@ -1132,6 +1145,8 @@ public class Projectile : MonoBehaviour, IProjectile
     [NonSerialized] public ItemDrop.ItemData m_spawnItem;
     [NonSerialized] public bool m_didHit, m_didBounce;
     [NonSerialized] public Skills.SkillType m_skill;
+    // The hit type it was set up with; without one its hits are its owner's.
+    [NonSerialized] public HitData.HitType? m_hitType;
     float m_hitNoise;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1146,6 +1161,7 @@ public class Projectile : MonoBehaviour, IProjectile
             m_skill = hitData.m_skill;
             m_backstabBonus = hitData.m_backstabBonus;
             m_attackForce = hitData.m_pushForce;
+            m_hitType = hitData.m_hitType;
         }
         if (item != null && m_respawnItemOnHit) m_spawnItem = item;
         if (velocity.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(velocity);
@@ -1227,7 +1243,7 @@ public class Projectile : MonoBehaviour, IProjectile
             m_backstabBonus = m_backstabBonus,
             m_skill = m_skill,
             m_ranged = true,
-            m_hitType = m_owner != null && m_owner.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit,
+            m_hitType = m_hitType ?? (m_owner != null && m_owner.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit),
         };
         hit.SetAttacker(m_owner);
         return hit;
@@ -1580,17 +1596,22 @@ public class SpawnAbility : MonoBehaviour, IProjectile
     {
         m_owner = owner;
         m_weapon = item;
-        if (m_spawnPrefab.Length == 0) return;
+    }
+
+    // The spawns come on the ability's first frame, after its setup; then it goes.
+    public void Start()
+    {
         int count = Random.Range(m_minToSpawn, m_maxToSpawn + 1);
-        int max = m_setMaxInstancesFromWeaponLevel && item != null ? item.m_quality : m_maxSpawned;
+        int max = m_setMaxInstancesFromWeaponLevel && m_weapon != null ? m_weapon.m_quality : m_maxSpawned;
         if (max > 0) count = Mathf.Min(count, max);
-        for (int i = 0; i < count; i++)
+        for (int i = 0; i < count && m_spawnPrefab.Length > 0; i++)
         {
             GameObject prefab = m_spawnPrefab[Random.Range(0, m_spawnPrefab.Length)];
             if (prefab == null) continue;
             Vector2 offset = Random.insideUnitCircle * m_spawnRadius;
             Instantiate(prefab, transform.position + new Vector3(offset.x, 0f, offset.y), Quaternion.identity);
         }
+        Destroy(gameObject);
     }
 }
 

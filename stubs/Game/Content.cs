@@ -62,8 +62,10 @@ public static partial class Content
 
     public static GameObject Prefab(string name, params System.Type[] components)
     {
-        var go = new GameObject(name, components);
+        // Parented first, so the prefab's components don't wake as if it were in the scene.
+        var go = new GameObject(name);
         go.transform.SetParent(Root.transform, false);
+        foreach (var component in components) go.AddComponent(component);
         return go;
     }
 
