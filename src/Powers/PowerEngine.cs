@@ -106,13 +106,15 @@ namespace LegendaryLoot.Powers
 
         static bool ConditionsMet(PowerDef p, PowerContext ctx, float x)
         {
-            // Values "true" and "false" become 1 and 0; anything else is evaluated as a number.
+            // Values "true" and "false" become 1 and 0; anything else but weaponDamage's damage type
+            // is evaluated as a number.
             // Keys with no case below pass unchecked.
             foreach (KeyValuePair<string, string> cond in p.Conditions)
             {
                 string raw = (cond.Value ?? "").Trim();
                 float t = raw.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1f
                     : raw.Equals("false", StringComparison.OrdinalIgnoreCase) ? 0f
+                    : cond.Key == "weaponDamage" ? 0f
                     : PowerMath.Eval(raw, x, 0f);
 
                 Character target = ctx.Target;

@@ -325,8 +325,10 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
             P.m_body.velocity = Vector3.zero;
             P.UseStamina(999f);
         }
+        int mark = TestGame.LogMark();
         H.Hit(target, 1f);
         if (met) H.Hit(target, 1f);
+        Assert.DoesNotContain("can't read", TestGame.LogSince(mark));
 
         string[] opposite = { "targetBoss", "targetFullHealth" };
         var expected = met ? PowersFixture.Conditions.Keys.Except(opposite).Where(c => c != "thrown") : opposite;
