@@ -119,7 +119,7 @@ public sealed class PowersFixture : IDisposable
 }
 
 /// <summary>The player's gear, the creatures and the blows of the power tests.</summary>
-static class H
+file static class H
 {
     public static Player P => Player.m_localPlayer;
     static readonly List<GameObject> Spawned = new();
