@@ -63,7 +63,7 @@ public static partial class Content
     /// <summary>A creature (Content.Creature) with its own drop; with a ragdoll, the death effect spawns one that takes the drops.</summary>
     public static Character LootCreature(string name, float health, bool boss, bool ragdoll)
     {
-        var go = Creature(name, name, !boss, health, boss ? Character.Faction.Boss : Character.Faction.ForestMonsters);
+        var go = Creature(name, name, true, health, boss ? Character.Faction.Boss : Character.Faction.ForestMonsters);
         var character = go.GetComponent<Character>();
         character.m_boss = boss;
         go.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = Find("Resin") });

@@ -310,7 +310,11 @@ public class LootTests
         W.Start(8);
         using var always = W.Setting(Plugin.UniqueChance, UniqueChancePreset.Always);
         using var weapons = W.Setting(Plugin.WeaponShare, 1f);
-        using var file = W.Edit("uniques.yml", text => text + @"
+        using var file = W.Edit("uniques.yml", text => @"
+- id: OneEyedKing
+  name: One-Eyed King
+  minBiome: Mistlands
+  allowedOn: [Magic]
 - id: TestBlade
   name: Test Blade
   minBiome: BlackForest
