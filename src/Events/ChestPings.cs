@@ -22,7 +22,7 @@ namespace LegendaryLoot.Events
 
         private static readonly List<Vector3> Pings = new List<Vector3>();
         private static readonly Dictionary<int, Minimap.PinData> Pins = new Dictionary<int, Minimap.PinData>();
-        private static readonly HashSet<Container> Live = new HashSet<Container>();
+        internal static readonly HashSet<Container> Live = new HashSet<Container>();
         private static Player _loadedFor;              // the pings list above is whoever's these are
         private const float PulseSeconds = 5f;         // a new pin blinks long enough to be spotted
         private static readonly Dictionary<int, float> Pulse = new Dictionary<int, float>();

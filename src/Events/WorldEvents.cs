@@ -315,7 +315,8 @@ namespace LegendaryLoot.Events
             if (p.IsDead()) return;
 
             long me = ZRoutedRpc.instance.m_id;
-            foreach (WorldEvent ev in Known.Values)
+            // A copy, since a host answering at once replaces Known while this loops.
+            foreach (WorldEvent ev in new List<WorldEvent>(Known.Values))
             {
                 // Shrines are handled on their own; nothing here to meet.
                 if (ev.Type == "Shrine") continue;
@@ -499,7 +500,9 @@ namespace LegendaryLoot.Events
 
             // A beam of light, so it can be seen from across the biome.
             LightShaft.Mark(go, Tier.Legendary);
-            // And one call out across the server, so it is not only seen.
+            // And one call out across the server, so it is not only seen. The chest woke before it
+            // was marked, so it is handed to the pings as live here.
+            ChestPings.Live.Add(chest);
             ChestPings.Announce(playerId, at);
         }
 

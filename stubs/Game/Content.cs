@@ -62,8 +62,10 @@ public static partial class Content
 
     public static GameObject Prefab(string name, params System.Type[] components)
     {
-        var go = new GameObject(name, components);
+        // Parented first, so the components stay asleep as a prefab's do.
+        var go = new GameObject(name);
         go.transform.SetParent(Root.transform, false);
+        foreach (var type in components) go.AddComponent(type);
         return go;
     }
 

@@ -999,9 +999,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (m_loading) return;
         Save();
-        if (m_autoDestroyEmpty && m_inventory.NrOfItems() == 0 && !m_inUse && m_nview != null && m_nview.IsValid() && m_nview.IsOwner()
-            && ZNetScene.instance != null)
-            ZNetScene.instance.Destroy(gameObject);
     }
 
     public void Save()
@@ -1046,6 +1043,10 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (m_open != null) m_open.SetActive(inUse);
         if (m_closed != null) m_closed.SetActive(!inUse);
         if (!inUse) OnContainerChanged();
+        // A container that goes when emptied is looked at when it is closed.
+        if (!inUse && m_autoDestroyEmpty && m_inventory.NrOfItems() == 0 && m_nview != null && m_nview.IsValid() && m_nview.IsOwner()
+            && ZNetScene.instance != null)
+            ZNetScene.instance.Destroy(gameObject);
     }
 
     /// <summary>Moves the local player's unequipped items that this container already holds into it.</summary>
