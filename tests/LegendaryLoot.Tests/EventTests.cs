@@ -361,11 +361,13 @@ public class EventTests
         Plugin.DebugLogging.Value = true;
         int mark = Ev.Mark();
         int log = TestGame.LogMark();
+        GameObject fire = null;
         try
         {
             foreach (var (set, why) in new (Action<bool>, string)[]
             {
                 (on => Ev.Me.m_inBed = on, "busy"),
+                (on => { if (on) (fire = new GameObject("fire")).AddComponent<EffectArea>().m_type = EffectArea.Type.Fire; else UnityEngine.Object.Destroy(fire); }, "at a base"),
                 (on => Ev.Me.m_swimming = on, "at sea"),
                 (on => Ev.Me.transform.position = new Vector3(0f, on ? 5000f : 0f, 0f), "indoors"),
             })
@@ -379,7 +381,17 @@ public class EventTests
             Assert.True(Ev.TickUntil(() => Ev.SaidSince(mark).Contains("You are being hunted!")));
             Assert.NotEmpty(Ev.Spawned("LLA_Hunt", -1));
         }
-        finally { Plugin.DebugLogging.Value = debug; Ev.Clean(); }
+        finally
+        {
+            // The next roll goes back a full default interval away, so no hunt starts in other tests.
+            Ev.Clean();
+            h.Minutes = 6f;
+            Ev.Me.m_inBed = true;
+            log = TestGame.LogMark();
+            Ev.TickUntil(() => TestGame.LogSince(log).Contains("[Hunted] Roll skipped"));
+            Ev.Me.m_inBed = false;
+            Plugin.DebugLogging.Value = debug;
+        }
     }
 
     [Fact]
@@ -505,7 +517,7 @@ public class EventTests
         public static WorldEvent Known(string type) => WorldEvents.All.LastOrDefault(e => e.Type == type);
 
         /// <summary>The world's events data read afresh from its file, with no new events placed and
-        /// no hunts rolled, and the host's list emptied; put back when disposed.</summary>
+        /// no hunts rolled; put back, with the host's list emptied, when disposed.</summary>
         public sealed class Data : IDisposable
         {
             readonly EventFile _saved = DataStore.Events;
@@ -518,7 +530,12 @@ public class EventTests
                 File.Hunted.Enabled = false;
                 DataStore.Events = File;
             }
-            public void Dispose() => DataStore.Events = _saved;
+            public void Dispose()
+            {
+                File.Enabled = false;
+                Tick(1.5f);
+                DataStore.Events = _saved;
+            }
         }
 
         public static Data Fresh()
