@@ -18,7 +18,6 @@ public class EventTests
     public void SchedulerPlacesEventsNearThePlayerWithinTheCapsThenTheyFadeCoolDownAndTheListIsSynced()
     {
         using var data = Ev.Fresh();
-        UnityEngine.Random.InitState(6);
         data.File.PerPlayer = 10;
         data.File.Spacing = 10f;
         data.File.CapPerPlayer = 3;
@@ -34,20 +33,21 @@ public class EventTests
             Assert.NotEqual("Hunted", e.Type);
         }
 
-        // An hour on they fade, and the next events keep clear of their spots.
-        data.File.CapPerPlayer = 1;
+        // An hour on they fade, and no new event comes near their spots until the cooldown is over.
+        data.File.CooldownRadius = 1000f;
         Ev.Hours(61.0 / 60);
+        Assert.Empty(WorldEvents.All);
+        Ev.Hours(46.0 / 60);
         var next = WorldEvents.All.ToList();
+        Assert.Equal(3, next.Count);
         Assert.DoesNotContain(next, e => placed.Any(p => p.Id == e.Id));
-        Assert.Single(next);
-        Assert.All(placed, p => Assert.True(Utils.DistanceXZ(p.Pos, next[0].Pos) >= 150f));
 
         // A client that asks (LLA_EvReq) gets the list (LLA_EvList) with the host's countdown.
         float before = WorldEvents.NextEventsIn;
         ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 120);
         ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "LLA_EvReq");
         Assert.InRange(WorldEvents.NextEventsIn, before - 121f, before - 119f);
-        Assert.Equal(next[0].Id, WorldEvents.All.Single().Id);
+        Assert.Equal(next.Select(e => e.Id), WorldEvents.All.Select(e => e.Id));
     }
 
     [Fact]
@@ -220,7 +220,7 @@ public class EventTests
             // The owner's map ping stays, saved with the player, until the chest is emptied.
             Ev.Tick(3f);
             var ping = Minimap.instance.m_pins.Single(p => p.m_type == Minimap.PinType.Ping);
-            Assert.Equal(Utils.DistanceXZ(ping.m_pos, mine.transform.position), 0f, 1);
+            Assert.Equal(0f, Utils.DistanceXZ(ping.m_pos, mine.transform.position), 1);
             Assert.True(Ev.Me.m_customData.ContainsKey("LLA.chestPings"));
             mine.GetInventory().RemoveAll();
             InventoryGui.instance.Hide();
@@ -277,7 +277,7 @@ public class EventTests
         Assert.Equal(300f, shrine.m_nview.GetZDO().GetFloat("LLA_WardMax"));
         Assert.Contains("Defend the Shrine of Protection!", Ev.SaidSince(mark));
 
-        var raiders = Ev.Spawned("LLA_Event", ev.Id).Cast<Character>().ToList();
+        var raiders = Ev.Spawned("LLA_Event", ev.Id);
         Assert.Equal(4, raiders.Count);
         Assert.All(raiders, r => Assert.InRange(Utils.DistanceXZ(r.transform.position, ev.Pos), 26f, 34f));
         var ai = raiders[0].GetComponent<MonsterAI>();
