@@ -27,6 +27,10 @@ public class EnemyTests
         public Arena()
         {
             TestGame.Start();
+            // Creatures left by other areas' tests (events, hunts) would count here.
+            foreach (var c in Character.GetAllCharacters().ToList())
+                if (c != Me) ZNetScene.instance.Destroy(c.gameObject);
+            Engine.Frame();
             _before = new HashSet<GameObject>(Engine.GameObjects);
             _netTime = ZNet.instance.GetTimeSeconds();
             Data = new DeserializerBuilder().WithNamingConvention(CamelCaseNamingConvention.Instance).IgnoreUnmatchedProperties().Build()
