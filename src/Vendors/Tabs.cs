@@ -301,6 +301,8 @@ namespace LegendaryLoot.Vendors
             Shop.Refresh();
             QuestBoard.Refresh();
             store.FillList();
+            // The note reads whether the board just built is empty.
+            StoreNote.SetFor(Current);
             // The first entry is selected only when the list has one.
             if (store.m_itemList.Count > 0) store.SelectItem(0, true);
         }

@@ -1,7 +1,7 @@
 // Plain stand-in for UnityEngine's physics, written from this project's calls. The world's only
-// solid is a flat ground plane at y = 0 on the "terrain" layer: casts hit it from above when they
-// cross it within range. OverlapSphere finds live colliders by their object's position. Bodies
-// keep their velocity; nothing is simulated.
+// solid is a flat ground plane at y = 0 on the "terrain" layer (inside the interiors, at y = 5000):
+// casts hit it from above when they cross it within range. OverlapSphere finds live colliders by
+// their object's position. Bodies keep their velocity; nothing is simulated.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -84,16 +84,18 @@ namespace UnityEngine
         static int GroundLayer => LayerMask.NameToLayer("terrain");
         static bool SeesGround(int layerMask) => (layerMask & (1 << GroundLayer)) != 0;
 
-        /// <summary>Distance along a (normalised) direction until a point lifted by `lift` meets y = 0, from above.</summary>
+        /// <summary>Distance along a (normalised) direction until a point lifted by `lift` meets the
+        /// floor from above: y = 0 outside, y = 5000 inside the interiors, which sit above 4000 m.</summary>
         static bool GroundHit(Vector3 origin, Vector3 direction, float lift, float maxDistance, int layerMask, out RaycastHit hit)
         {
             hit = default;
             var dir = direction.normalized;
-            if (!SeesGround(layerMask) || dir.y >= 0 || origin.y < lift) return false;
-            float t = (origin.y - lift) / -dir.y;
+            float floor = origin.y > 4000f ? 5000f : 0f;
+            if (!SeesGround(layerMask) || dir.y >= 0 || origin.y < floor + lift) return false;
+            float t = (origin.y - floor - lift) / -dir.y;
             if (t > maxDistance) return false;
             var at = origin + dir * t;
-            hit = new RaycastHit { point = new Vector3(at.x, 0f, at.z), normal = Vector3.up, distance = t };
+            hit = new RaycastHit { point = new Vector3(at.x, floor, at.z), normal = Vector3.up, distance = t };
             return true;
         }
 
