@@ -1056,6 +1056,7 @@ public class Attack
     public float m_attackHitNoise = 30f;
     public float m_attackDuration = 0.5f;
     public EffectList m_startEffect = new(), m_triggerEffect = new(), m_hitEffect = new();
+    public bool m_requiresReload; public float m_reloadTime = 1f;
 
     [NonSerialized] public Humanoid m_character;
     [NonSerialized] public ItemDrop.ItemData m_weapon;

@@ -172,12 +172,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public float GetWeaponLoadingTime()
         {
             var attack = m_shared.m_attack;
-            if (attack == null) return 1f;
-            var t = attack.GetType();
-            if (t.GetField("m_requiresReload")?.GetValue(attack) is bool needs && needs
-                && t.GetField("m_reloadTime")?.GetValue(attack) is float reload)
-                return reload;
-            return 1f;
+            return attack != null && attack.m_requiresReload ? attack.m_reloadTime : 1f;
         }
 
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, true);
