@@ -29,44 +29,26 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
-            public bool m_questItem;
-            public float m_equipDuration = 1f;
-            public int m_variants;
             public PieceTable m_buildPieces;
-            public bool m_centerCamera;
-            public string m_setName = "";
-            public int m_setSize;
-            public StatusEffect m_setStatusEffect;
-            public StatusEffect m_equipStatusEffect;
-            public StatusEffect m_consumeStatusEffect;
             // Player.UpdateModifiers sums these over the equipped items.
             public float m_movementModifier;
-            public float m_homeItemsStaminaModifier;
-            public float m_heatResistanceModifier;
             public float m_jumpStaminaModifier;
             public float m_attackStaminaModifier;
             public float m_blockStaminaModifier;
             public float m_dodgeStaminaModifier;
-            public float m_swimStaminaModifier;
-            public float m_sneakStaminaModifier;
             public float m_runStaminaModifier;
-            public float m_eitrRegenModifier;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime;
-            public float m_foodRegen;
             public float m_armor;
             public float m_armorPerLevel = 1f;
             public HitData.DamageModifiers m_damageModifiers;
             public bool m_useDurability;
-            public bool m_destroyBroken = true;
             public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_useDurabilityDrain = 1f;
             public Skills.SkillType m_skillType = Skills.SkillType.None;
-            public int m_toolTier;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public float m_attackForce = 30f;
@@ -76,9 +58,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_tamedOnly;
             public float m_blockPower = 10f;
             public float m_blockPowerPerLevel;
-            public float m_deflectionForce;
-            public float m_deflectionForcePerLevel;
-            public float m_timedBlockBonus = 1.5f;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack;
             public string m_ammoType = "";
@@ -97,8 +76,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         [NonSerialized] public Vector2i m_gridPos;
         [NonSerialized] public bool m_equipped;
         [NonSerialized] public GameObject m_dropPrefab;
-        [NonSerialized] public float m_lastAttackTime;
-        [NonSerialized] public GameObject m_lastProjectile;
 
         /// <summary>A copy that shares the shared data and owns its custom data.</summary>
         public ItemData Clone()
@@ -108,16 +85,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return copy;
         }
 
-        public bool IsEquipable() => m_shared.m_itemType is ItemType.Tool or ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft
-            or ItemType.Bow or ItemType.Shield or ItemType.Helmet or ItemType.Chest or ItemType.Legs or ItemType.Shoulder or ItemType.Ammo
-            or ItemType.Torch or ItemType.Utility or ItemType.Trinket;
-
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon
             or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
 
         public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null;
-
-        public float GetWeight() => m_shared.m_weight * m_stack;
 
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
@@ -164,8 +135,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             float b = GetBaseBlockPower(quality);
             return b + b * skillFactor * 0.5f;
         }
-
-        public float GetDeflectionForce() => m_shared.m_deflectionForce + Mathf.Max(0, m_quality - 1) * m_shared.m_deflectionForcePerLevel;
 
         /// <summary>Seconds to load a weapon that needs reloading (its attack's reload time), 1 otherwise.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -242,8 +211,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
     public ZNetView m_nview;
     public Rigidbody m_body;
@@ -356,8 +323,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemData item) => false;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverName() => Localization.instance.Localize(m_itemData.m_shared.m_name);
 
@@ -396,7 +361,6 @@ public class Inventory
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public int m_width = 4;
     public int m_height = 4;
-    public float m_totalWeight;
     public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)
@@ -413,7 +377,6 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public float GetTotalWeight() => m_totalWeight;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => GetEmptySlots() > 0;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
@@ -690,8 +653,8 @@ public class Inventory
         foreach (var item in fromInventory.GetAllItems().ToList()) MoveItemToThis(fromInventory, item);
     }
 
-    /// <summary>Recounts the weight and tells the listeners. clampStacks drops empty stacks and
-    /// caps overfull ones.</summary>
+    /// <summary>Tells the listeners. clampStacks drops empty stacks and caps overfull ones; no
+    /// weight is kept, so updateWeight changes nothing.</summary>
     public void Changed(bool updateWeight = true, bool clampStacks = true)
     {
         if (clampStacks)
@@ -699,7 +662,6 @@ public class Inventory
             m_inventory.RemoveAll(i => i == null || i.m_stack <= 0);
             foreach (var i in m_inventory) i.m_stack = Mathf.Min(i.m_stack, Mathf.Max(1, i.m_shared.m_maxStackSize));
         }
-        if (updateWeight) m_totalWeight = m_inventory.Sum(i => i.GetWeight());
         m_onChanged?.Invoke();
     }
 
@@ -819,13 +781,6 @@ public class ObjectDB : MonoBehaviour
         return m_itemByHash.TryGetValue(hash, out var go) && go != null ? go : null;
     }
 
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (var r in m_recipes)
-            if (r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
-        return null;
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (var se in m_StatusEffects)
@@ -839,27 +794,13 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
-    public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation != null ? m_craftingStation : m_repairStation;
-    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + Mathf.Max(0, quality - 1);
 }
 
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
-    public Sprite m_icon;
-    public float m_discoverRange = 4f;
-    public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof = true;
-    public bool m_craftRequireFire = true;
-    public int GetLevel() => 1;
 }
 
 public class Piece : MonoBehaviour
@@ -872,7 +813,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
@@ -891,8 +831,6 @@ public class Piece : MonoBehaviour
     public bool m_canBeRemoved = true;
     public bool m_primaryTarget;
     public bool m_randomTarget = true;
-    public bool m_targetNonPlayerBuilt = true;
-    public CraftingStation m_craftingStation;
     public EffectList m_placeEffect = new EffectList();
     public Requirement[] m_resources = new Requirement[0];
     [NonSerialized] public ZNetView m_nview;
@@ -928,11 +866,8 @@ public class Piece : MonoBehaviour
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
     [NonSerialized] public List<Piece> m_availablePieces = new List<Piece>();
     [NonSerialized] public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
-    [NonSerialized] public Piece.PieceCategory m_selectedCategory;
 
     /// <summary>Lists the pieces the player may build: known ones (by name), or all of them without
     /// placement cost; by category, an All piece in every category.</summary>
@@ -962,13 +897,11 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public Sprite m_bkg;
     public int m_width = 3;
     public int m_height = 2;
-    public bool m_checkGuardStone;
     public bool m_autoDestroyEmpty;
     public GameObject m_open;
     public GameObject m_closed;
     [NonSerialized] public Inventory m_inventory;
     [NonSerialized] public ZNetView m_nview;
-    [NonSerialized] public bool m_inUse;
     bool m_loading;
     bool m_loaded;
 
@@ -1013,8 +946,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         finally { m_loading = false; }
     }
 
-    public bool IsInUse() => m_inUse;
-
     /// <summary>Opens the container in the inventory screen.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -1025,8 +956,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsOwner() => m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
 
@@ -1034,7 +963,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public void SetInUse(bool inUse)
     {
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set("InUse", inUse ? 1 : 0);
-        m_inUse = inUse;
         if (m_open != null) m_open.SetActive(inUse);
         if (m_closed != null) m_closed.SetActive(!inUse);
         if (!inUse) OnContainerChanged();
@@ -1061,22 +989,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         }
         return moved;
     }
-
-    public string GetHoverName() => Localization.instance.Localize(m_name);
-
-    public string GetHoverText()
-    {
-        string state = m_inventory != null && m_inventory.NrOfItems() == 0 ? " ( $piece_container_empty )" : "";
-        return Localization.instance.Localize(m_name + state + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
-    }
 }
 
-public class ItemStand : MonoBehaviour, Hoverable, Interactable
+public class ItemStand : MonoBehaviour
 {
-    public string m_name = "";
     public Transform m_attach;
     public Transform m_attachOther;
-    public bool m_canBeRemoved = true;
     public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
 
     /// <summary>The attach point for the item: m_attach when the stand takes its type, else null.</summary>
@@ -1093,51 +1011,27 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
 
     /// <summary>The object a stand clones for an attach prefab.</summary>
     public static GameObject GetAttachGameObject(GameObject prefab) => prefab;
-
-    public bool Interact(Humanoid user, bool hold, bool alt) => false;
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public string GetHoverName() => Localization.instance.Localize(m_name);
-    public string GetHoverText() => Localization.instance.Localize(m_name);
 }
 
-public class Fireplace : MonoBehaviour, Hoverable, Interactable
+public class Fireplace : MonoBehaviour
 {
-    public string m_name = "Fire";
-    public float m_startFuel = 3f;
-    public float m_maxFuel = 10f;
-    public float m_secPerFuel = 3f;
-    public ItemDrop m_fuelItem;
     public GameObject m_enabledObject;
-    public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
     public GameObject m_fullObject;
     public GameObject m_halfObject;
     public GameObject m_emptyObject;
-
-    public bool Interact(Humanoid user, bool hold, bool alt) => false;
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public string GetHoverName() => Localization.instance.Localize(m_name);
-    public string GetHoverText() => Localization.instance.Localize(m_name);
 }
 
-public class Fermenter : MonoBehaviour, Hoverable, Interactable
+public class Fermenter : MonoBehaviour
 {
     [Serializable]
     public class ItemConversion
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public int m_producedItems = 4;
     }
 
-    public string m_name = "Fermentation barrel";
-    public float m_fermentationDuration = 2400f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
-
-    public bool Interact(Humanoid user, bool hold, bool alt) => false;
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public string GetHoverName() => Localization.instance.Localize(m_name);
-    public string GetHoverText() => Localization.instance.Localize(m_name);
 }
 
 public interface Interactable { }
