@@ -225,13 +225,12 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_body = GetComponent<Rigidbody>();
         // A world drop shares the shared data of its prefab and knows the prefab it drops as.
         var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
-        if (prefab != null && prefab != gameObject)
+        if (prefab != null)
         {
-            var source = prefab.GetComponent<ItemDrop>();
+            var source = prefab != gameObject ? prefab.GetComponent<ItemDrop>() : null;
             if (source != null) m_itemData.m_shared = source.m_itemData.m_shared;
             m_itemData.m_dropPrefab = prefab;
         }
-        else if (prefab != null) m_itemData.m_dropPrefab = prefab;
         SetupFromZdo();
     }
 
@@ -438,25 +437,32 @@ public class Inventory
     public bool AddItem(ItemDrop.ItemData item)
     {
         if (item == null || !CanAddItem(item)) return false;
-        if (item.m_shared.m_maxStackSize > 1)
-        {
-            foreach (var s in m_inventory)
-            {
-                if (item.m_stack <= 0) break;
-                if (s == item || s.m_shared.m_name != item.m_shared.m_name || s.m_quality != item.m_quality) continue;
-                int move = Mathf.Min(s.m_shared.m_maxStackSize - s.m_stack, item.m_stack);
-                if (move <= 0) continue;
-                s.m_stack += move;
-                item.m_stack -= move;
-            }
-            if (item.m_stack <= 0) { Changed(); return true; }
-        }
+        TopUpStacks(item);
+        if (item.m_stack <= 0) { Changed(); return true; }
         var slot = FindEmptySlot();
         if (slot.x < 0) return false;
         item.m_gridPos = slot;
         m_inventory.Add(item);
         Changed();
         return true;
+    }
+
+    /// <summary>Moves as much of the item as fits onto stacks of the same item; returns the last stack topped up.</summary>
+    ItemDrop.ItemData TopUpStacks(ItemDrop.ItemData item)
+    {
+        ItemDrop.ItemData last = null;
+        if (item.m_shared.m_maxStackSize <= 1) return null;
+        foreach (var s in m_inventory)
+        {
+            if (item.m_stack <= 0) break;
+            if (s == item || s.m_shared.m_name != item.m_shared.m_name || s.m_quality != item.m_quality) continue;
+            int move = Mathf.Min(s.m_shared.m_maxStackSize - s.m_stack, item.m_stack);
+            if (move <= 0) continue;
+            s.m_stack += move;
+            item.m_stack -= move;
+            last = s;
+        }
+        return last;
     }
 
     /// <summary>Puts amount of the item at (x, y): into an empty slot, or onto a stack of the same
@@ -535,17 +541,7 @@ public class Inventory
         else
         {
             if (!CanAddItem(item)) return null;
-            if (item.m_shared.m_maxStackSize > 1)
-                foreach (var s in m_inventory)
-                {
-                    if (item.m_stack <= 0) break;
-                    if (s.m_shared.m_name != item.m_shared.m_name || s.m_quality != item.m_quality) continue;
-                    int move = Mathf.Min(s.m_shared.m_maxStackSize - s.m_stack, item.m_stack);
-                    if (move <= 0) continue;
-                    s.m_stack += move;
-                    item.m_stack -= move;
-                    placed = s;
-                }
+            placed = TopUpStacks(item);
             if (item.m_stack > 0)
             {
                 var slot = FindEmptySlot();
