@@ -273,14 +273,11 @@ public class InventoryGrid : MonoBehaviour
     public enum Modifier { Select, Split, Move, Drop }
 
     public GameObject m_elementPrefab;
-    public RectTransform m_gridRoot;
-    public UITooltip m_tooltipTemplate;
     public int m_width = 4;
     public int m_height = 4;
     [NonSerialized] public Inventory m_inventory;
     [NonSerialized] public List<InventoryElement> m_elements = new List<InventoryElement>();
     [NonSerialized] public Vector2i m_selected;
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
 
     public Inventory GetInventory() => m_inventory;
 
@@ -314,16 +311,13 @@ public class InventoryGrid : MonoBehaviour
         }
         foreach (var e in m_elements)
         {
-            e.m_used = false;
             if (e.m_icon != null) e.m_icon.enabled = false;
             if (e.m_amount != null) e.m_amount.text = "";
-            if (e.m_equiped != null) e.m_equiped.enabled = false;
         }
         foreach (var item in m_inventory.GetAllItems())
         {
             var e = GetElement(item.m_gridPos.x, item.m_gridPos.y, m_width);
             if (e == null) continue;
-            e.m_used = true;
             if (e.m_icon != null)
             {
                 e.m_icon.enabled = true;
@@ -332,20 +326,18 @@ public class InventoryGrid : MonoBehaviour
             }
             if (e.m_amount != null)
                 e.m_amount.text = item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString(CultureInfo.InvariantCulture) : "";
-            if (e.m_equiped != null) e.m_equiped.enabled = item.m_equipped;
             if (e.m_tooltip != null) CreateItemTooltip(item, e.m_tooltip);
         }
     }
 
     InventoryElement CreateElement(int x, int y)
     {
-        Transform parent = m_gridRoot != null ? m_gridRoot : transform;
         GameObject go;
-        if (m_elementPrefab != null) go = Instantiate(m_elementPrefab, parent, false);
+        if (m_elementPrefab != null) go = Instantiate(m_elementPrefab, transform, false);
         else
         {
             go = new GameObject("Element", typeof(RectTransform));
-            go.transform.SetParent(parent, false);
+            go.transform.SetParent(transform, false);
             var icon = new GameObject("icon", typeof(RectTransform));
             icon.transform.SetParent(go.transform, false);
             icon.AddComponent<Image>();
@@ -354,8 +346,6 @@ public class InventoryGrid : MonoBehaviour
             amount.AddComponent<TextMeshProUGUI>();
         }
         var e = go.GetComponent<InventoryElement>() ?? go.AddComponent<InventoryElement>();
-        e.m_pos = new Vector2i { x = x, y = y };
-        e.m_go = go;
         var iconT = go.transform.Find("icon");
         if (e.m_icon == null && iconT != null) e.m_icon = iconT.GetComponent<Image>();
         var amountT = go.transform.Find("amount");
@@ -380,7 +370,7 @@ public class InventoryGrid : MonoBehaviour
         tooltip.Set(item.m_shared.m_name, item.GetTooltip(), tooltip.m_anchor, tooltip.m_fixedPosition);
     }
 
-    /// <summary>The d-pad walks the selected slot; A selects the item there.</summary>
+    /// <summary>The d-pad walks the selected slot.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateGamepad()
     {
@@ -391,8 +381,6 @@ public class InventoryGrid : MonoBehaviour
         if (ZInput.GetButtonDown("JoyDPadUp")) y--;
         if (ZInput.GetButtonDown("JoyDPadDown")) y++;
         m_selected = new Vector2i { x = Mathf.Clamp(x, 0, m_inventory.GetWidth() - 1), y = Mathf.Clamp(y, 0, m_inventory.GetHeight() - 1) };
-        if (ZInput.GetButtonDown("JoyButtonA"))
-            m_onSelected?.Invoke(this, m_inventory.GetItemAt(m_selected.x, m_selected.y), m_selected, Modifier.Select);
     }
 }
 
@@ -401,14 +389,7 @@ public class InventoryElement : MonoBehaviour
 {
     public Image m_icon;
     public TMP_Text m_amount;
-    public TMP_Text m_quality;
-    public GuiBar m_durability;
-    public Image m_equiped;
-    public Image m_queued;
     public UITooltip m_tooltip;
-    [NonSerialized] public GameObject m_go;
-    [NonSerialized] public Vector2i m_pos;
-    [NonSerialized] public bool m_used;
 }
 
 public class StoreGui : MonoBehaviour
@@ -620,21 +601,8 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
         public EffectList m_buyPlayerEffects = new EffectList();
     }
 
-    [Serializable]
-    public class TraderUseItem
-    {
-        public ItemDrop m_prefab;
-        public string m_globalKey = "";
-        public bool m_removesItem;
-        public string m_dialog = "";
-    }
-
-    [Serializable]
-    public class ConditionalDialog
-    {
-        public string m_requiredGlobalKey = "";
-        public List<string> m_textOptions = new List<string>();
-    }
+    [Serializable] public class TraderUseItem { }
+    [Serializable] public class ConditionalDialog { }
 
     public string m_name = "";
     public float m_standRange = 15f;
@@ -722,8 +690,6 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     /// <summary>The items whose required global key (if any) is set.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<TradeItem> GetAvailableItems()
@@ -746,9 +712,6 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
         Say(m_randomSell, "Sell");
         m_randomSellFX?.Create(transform.position, Quaternion.identity);
     }
-
-    public string GetHoverName() => Localization.instance.Localize(m_name);
-    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact");
 }
 
 public class UITooltip : MonoBehaviour
@@ -829,21 +792,14 @@ public class HotkeyBar : MonoBehaviour
 {
     public class ElementData
     {
-        public bool m_used;
         public GameObject m_go;
         public Image m_icon;
-        public GuiBar m_durability;
         public TMP_Text m_amount;
-        public GameObject m_equiped;
-        public GameObject m_queued;
-        public GameObject m_selection;
     }
 
-    public GameObject m_elementPrefab;
     public float m_elementSpace = 70f;
     [NonSerialized] public List<ElementData> m_elements = new List<ElementData>();
     [NonSerialized] public List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
-    [NonSerialized] public int m_selected;
 
     public void Update()
     {
@@ -864,40 +820,28 @@ public class HotkeyBar : MonoBehaviour
         player.GetInventory().GetBoundItems(m_items);
         while (m_elements.Count < 8)
         {
-            int i = m_elements.Count;
-            GameObject go = m_elementPrefab != null ? Instantiate(m_elementPrefab, transform, false) : new GameObject("Slot", typeof(RectTransform));
-            if (m_elementPrefab == null)
-            {
-                go.transform.SetParent(transform, false);
-                var icon = new GameObject("icon", typeof(RectTransform), typeof(Image));
-                icon.transform.SetParent(go.transform, false);
-                var amount = new GameObject("amount", typeof(RectTransform), typeof(TextMeshProUGUI));
-                amount.transform.SetParent(go.transform, false);
-            }
-            go.transform.localPosition = new Vector3(i * m_elementSpace, 0f, 0f);
-            var iconT = go.transform.Find("icon");
-            var amountT = go.transform.Find("amount");
-            m_elements.Add(new ElementData
-            {
-                m_go = go,
-                m_icon = iconT != null ? iconT.GetComponent<Image>() : null,
-                m_amount = amountT != null ? amountT.GetComponent<TMP_Text>() : null,
-            });
+            var go = new GameObject("Slot", typeof(RectTransform));
+            go.transform.SetParent(transform, false);
+            go.transform.localPosition = new Vector3(m_elements.Count * m_elementSpace, 0f, 0f);
+            var icon = new GameObject("icon", typeof(RectTransform), typeof(Image));
+            icon.transform.SetParent(go.transform, false);
+            var amount = new GameObject("amount", typeof(RectTransform), typeof(TextMeshProUGUI));
+            amount.transform.SetParent(go.transform, false);
+            m_elements.Add(new ElementData { m_go = go, m_icon = icon.GetComponent<Image>(), m_amount = amount.GetComponent<TMP_Text>() });
         }
         foreach (var e in m_elements)
         {
-            e.m_used = false;
-            if (e.m_icon != null) e.m_icon.enabled = false;
-            if (e.m_amount != null) e.m_amount.text = "";
+            e.m_icon.enabled = false;
+            e.m_amount.text = "";
         }
         foreach (var item in m_items)
         {
             int x = item.m_gridPos.x;
             if (x < 0 || x >= m_elements.Count) continue;
             var e = m_elements[x];
-            e.m_used = true;
-            if (e.m_icon != null) { e.m_icon.enabled = true; e.m_icon.sprite = item.GetIcon(); }
-            if (e.m_amount != null && item.m_shared.m_maxStackSize > 1) e.m_amount.text = item.m_stack.ToString(CultureInfo.InvariantCulture);
+            e.m_icon.enabled = true;
+            e.m_icon.sprite = item.GetIcon();
+            if (item.m_shared.m_maxStackSize > 1) e.m_amount.text = item.m_stack.ToString(CultureInfo.InvariantCulture);
         }
     }
 }
@@ -908,8 +852,6 @@ public class TextsDialog : MonoBehaviour
     {
         public string m_topic;
         public string m_text;
-        public GameObject m_listElement;
-        public GameObject m_selected;
 
         public TextInfo(string topic, string text)
         {
@@ -966,7 +908,6 @@ public class EnemyHud : MonoBehaviour
         public GuiBar m_healthFast;
         public GuiBar m_healthSlow;
         public TMP_Text m_name;
-        public float m_hoverTimer = 99999f;
     }
 
     public static EnemyHud instance;
@@ -1036,12 +977,9 @@ public class EnemyHud : MonoBehaviour
 
 public class GuiBar : MonoBehaviour
 {
-    public RectTransform m_bar;
     [NonSerialized] public float m_value = 1f;
-    [NonSerialized] public float m_maxValue = 1f;
 
-    public void SetValue(float value) => m_value = Mathf.Clamp(value, 0f, m_maxValue);
-    public void SetMaxValue(float max) => m_maxValue = Mathf.Max(0f, max);
+    public void SetValue(float value) => m_value = Mathf.Clamp01(value);
     public float GetValue() => m_value;
 }
 
@@ -1059,22 +997,12 @@ public class Minimap : MonoBehaviour
         public bool m_save;
         public long m_ownerID;
         public string m_author = "";
-        public bool m_shouldDelete;
         public bool m_checked;
         public bool m_doubleSize;
         public bool m_animate;
         public float m_worldSize;
         public RectTransform m_uiElement;
-        public GameObject m_checkedElement;
         public Image m_iconElement;
-        public PinNameData m_NamePinData;
-    }
-
-    public class PinNameData
-    {
-        public TMP_Text PinNameText;
-        public GameObject PinNameGameObject;
-        public RectTransform PinNameRectTransform;
     }
 
     [Serializable]
@@ -1085,11 +1013,7 @@ public class Minimap : MonoBehaviour
     }
 
     public static Minimap instance;
-    public GameObject m_smallRoot;
     public GameObject m_largeRoot;
-    public RectTransform m_pinRootSmall;
-    public RectTransform m_pinRootLarge;
-    public TMP_Text m_biomeNameSmall;
     public TMP_Text m_biomeNameLarge;
     public TMP_InputField m_nameInput;
     public List<SpriteData> m_icons = new List<SpriteData>();
@@ -1115,7 +1039,6 @@ public class Minimap : MonoBehaviour
     {
         m_mode = mode;
         if (m_largeRoot != null) m_largeRoot.SetActive(mode == MapMode.Large);
-        if (m_smallRoot != null) m_smallRoot.SetActive(mode == MapMode.Small);
     }
 
     public Sprite GetSprite(PinType type) => m_icons.FirstOrDefault(i => i.m_name == type)?.m_icon;
@@ -1155,17 +1078,16 @@ public class Minimap : MonoBehaviour
         return true;
     }
 
-    /// <summary>Gives every pin an icon element under the pin root and sets its sprite, colour and size.</summary>
+    /// <summary>Gives every pin an icon element under the map and sets its sprite, colour and size.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePins()
     {
-        RectTransform root = m_mode == MapMode.Large ? m_pinRootLarge : m_pinRootSmall;
         foreach (var pin in m_pins)
         {
             if (pin.m_uiElement == null)
             {
                 var go = new GameObject("pin", typeof(RectTransform), typeof(Image));
-                go.transform.SetParent(root != null ? root : transform, false);
+                go.transform.SetParent(transform, false);
                 pin.m_uiElement = (RectTransform)go.transform;
                 pin.m_iconElement = go.GetComponent<Image>();
             }
@@ -1184,7 +1106,6 @@ public class MessageHud : MonoBehaviour
     public static MessageHud instance;
     /// <summary>Every message shown, oldest first.</summary>
     [NonSerialized] public List<KeyValuePair<MessageType, string>> m_messages = new List<KeyValuePair<MessageType, string>>();
-    public TMP_Text m_messageCenterText;
 
     public void Awake() => instance = this;
 
@@ -1198,10 +1119,7 @@ public class MessageHud : MonoBehaviour
         string shown = Localization.instance.Localize(text);
         if (amount > 1) shown += " x" + amount.ToString(CultureInfo.InvariantCulture);
         m_messages.Add(new KeyValuePair<MessageType, string>(type, shown));
-        if (type == MessageType.Center && m_messageCenterText != null) m_messageCenterText.text = shown;
     }
-
-    public string GetLastMessage() => m_messages.Count > 0 ? m_messages[m_messages.Count - 1].Value : null;
 }
 
 public class Chat : Terminal
@@ -1327,8 +1245,6 @@ public class Localization
         { "raven_interact", "Talk" },
     };
 
-    public void AddWord(string key, string text) => m_translations[key.TrimStart('$')] = text;
-
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text)) return text ?? "";
@@ -1370,7 +1286,6 @@ public class ZInput
 
     public static bool GetButton(string name) => s_held.Contains(name);
     public static bool GetButtonDown(string name) => s_downFrame.TryGetValue(name, out int f) && f == Time.frameCount;
-    public static bool GetButtonUp(string name) => false;
     public static bool IsGamepadActive() => s_gamepadActive;
     public static float GetMouseScrollWheel() => s_mouseScrollWheel;
     public static float GetJoyRightStickX() => s_joyRightStickX;
