@@ -126,11 +126,7 @@ public class InventoryGui : MonoBehaviour
         foreach (var r in recipes)
         {
             m_availableRecipes.Add(r);
-            if (m_recipeListRoot == null) continue;
-            GameObject row = m_recipeElementPrefab != null
-                ? Instantiate(m_recipeElementPrefab, m_recipeListRoot, false)
-                : new GameObject("RecipeElement", typeof(RectTransform));
-            if (m_recipeElementPrefab == null) row.transform.SetParent(m_recipeListRoot, false);
+            GameObject row = Instantiate(m_recipeElementPrefab, m_recipeListRoot, false);
             var name = row.GetComponentInChildren<TMP_Text>(true);
             if (name != null && r.m_item != null) name.text = Localization.instance.Localize(r.m_item.m_itemData.m_shared.m_name);
             m_recipeList.Add(row);
@@ -475,7 +471,8 @@ public class StoreGui : MonoBehaviour
         for (int i = 0; i < items.Count; i++)
         {
             var ti = items[i];
-            GameObject row = CreateRow();
+            GameObject row = Instantiate(m_listElement, m_listRoot, false);
+            row.SetActive(true);
             row.transform.localPosition = new Vector3(0f, -i * m_itemSpacing, 0f);
             var icon = row.transform.Find("icon");
             var image = icon != null ? icon.GetComponent<Image>() : null;
@@ -501,27 +498,6 @@ public class StoreGui : MonoBehaviour
             m_itemList.Add(row);
         }
         SelectItem(Mathf.Max(selected, 0), false);
-    }
-
-    GameObject CreateRow()
-    {
-        Transform parent = m_listRoot != null ? m_listRoot : transform;
-        if (m_listElement != null)
-        {
-            var copy = Instantiate(m_listElement, parent, false);
-            copy.SetActive(true);
-            return copy;
-        }
-        var row = new GameObject("ItemElement", typeof(RectTransform), typeof(Image));
-        row.transform.SetParent(parent, false);
-        var icon = new GameObject("icon", typeof(RectTransform), typeof(Image));
-        icon.transform.SetParent(row.transform, false);
-        foreach (var n in new[] { "name", "price" })
-        {
-            var t = new GameObject(n, typeof(RectTransform), typeof(TextMeshProUGUI));
-            t.transform.SetParent(row.transform, false);
-        }
-        return row;
     }
 
     /// <summary>Selects the row at index (clamped), or nothing when the list is empty.</summary>
@@ -958,9 +934,7 @@ public class EnemyHud : MonoBehaviour
 
     HudData CreateHud(Character c)
     {
-        GameObject template = c.IsBoss() && m_baseHudBoss != null ? m_baseHudBoss : m_baseHud;
-        GameObject gui = template != null ? Instantiate(template, transform, false) : new GameObject("Hud", typeof(RectTransform));
-        if (template == null) gui.transform.SetParent(transform, false);
+        GameObject gui = Instantiate(c.IsBoss() ? m_baseHudBoss : m_baseHud, transform, false);
         gui.SetActive(true);
         var hud = new HudData { m_character = c, m_gui = gui };
         var fast = gui.transform.Find("Health/health_fast");
