@@ -24,7 +24,6 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_recipeListRoot;
     public GameObject m_recipeElementPrefab;
     [NonSerialized] public Container m_currentContainer;
-    [NonSerialized] public int m_activeGroup = 1;
     [NonSerialized] public ItemDrop.ItemData m_dragItem;
     [NonSerialized] public Inventory m_dragInventory;
     [NonSerialized] public int m_dragAmount = 1;
@@ -48,7 +47,6 @@ public class InventoryGui : MonoBehaviour
         var player = Player.m_localPlayer;
         if (player == null) return;
         m_visible = true;
-        m_activeGroup = activeGroup;
         m_currentContainer = container;
         if (container != null) container.SetInUse(true);
         UpdateInventory(player);
@@ -301,9 +299,7 @@ public class InventoryGrid : MonoBehaviour
             m_height = m_inventory.GetHeight();
             foreach (var e in m_elements) if (e != null) Destroy(e.gameObject);
             m_elements.Clear();
-            for (int y = 0; y < m_height; y++)
-                for (int x = 0; x < m_width; x++)
-                    m_elements.Add(CreateElement(x, y));
+            for (int i = 0; i < m_width * m_height; i++) m_elements.Add(CreateElement());
         }
         foreach (var e in m_elements)
         {
@@ -326,7 +322,7 @@ public class InventoryGrid : MonoBehaviour
         }
     }
 
-    InventoryElement CreateElement(int x, int y)
+    InventoryElement CreateElement()
     {
         GameObject go;
         if (m_elementPrefab != null) go = Instantiate(m_elementPrefab, transform, false);
