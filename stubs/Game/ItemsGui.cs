@@ -740,23 +740,12 @@ public class UITooltip : MonoBehaviour
     public void UpdateTextElements()
     {
         if (m_tooltip == null) return;
-        var topic = FindDeep(m_tooltip.transform, "Topic");
+        var topic = Utils.FindChild(m_tooltip.transform, "Topic", Utils.IterativeSearchType.DepthFirst);
         var topicText = topic != null ? topic.GetComponent<TMP_Text>() : null;
         if (topicText != null) topicText.text = Localization.instance.Localize(m_topic);
-        var text = FindDeep(m_tooltip.transform, "Text");
+        var text = Utils.FindChild(m_tooltip.transform, "Text", Utils.IterativeSearchType.DepthFirst);
         var textText = text != null ? text.GetComponent<TMP_Text>() : null;
         if (textText != null) textText.text = Localization.instance.Localize(m_text);
-    }
-
-    static Transform FindDeep(Transform t, string name)
-    {
-        foreach (Transform c in t)
-        {
-            if (c.name == name) return c;
-            var found = FindDeep(c, name);
-            if (found != null) return found;
-        }
-        return null;
     }
 }
 
