@@ -821,7 +821,6 @@ public class TextsDialog : MonoBehaviour
         }
     }
 
-    public RectTransform m_listRoot;
     public TMP_Text m_textArea;
     [NonSerialized] public List<TextInfo> m_texts = new List<TextInfo>();
     [NonSerialized] public int m_selectionIndex;
@@ -939,7 +938,6 @@ public class GuiBar : MonoBehaviour
     [NonSerialized] public float m_value = 1f;
 
     public void SetValue(float value) => m_value = Mathf.Clamp01(value);
-    public float GetValue() => m_value;
 }
 
 public class Minimap : MonoBehaviour
