@@ -1196,10 +1196,7 @@ public class Localization
         { "inventory_lightning", "Lightning" },
         { "inventory_poison", "Poison" },
         { "inventory_spirit", "Spirit" },
-        { "piece_container_open", "Open" },
-        { "piece_container_empty", "Empty" },
         { "piece_cauldron", "Cauldron" },
-        { "raven_interact", "Talk" },
     };
 
     public string Localize(string text)
