@@ -1,5 +1,5 @@
-// Plain stand-in for the game's items, inventories, crafting, trading and HUD, written from this
-// project's calls.
+// Plain stand-in for the game's items, inventories, recipes, pieces, containers and item stands,
+// written from this project's calls.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -43,7 +43,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodBurnTime;
             public float m_armor;
             public float m_armorPerLevel = 1f;
-            public HitData.DamageModifiers m_damageModifiers;
             public bool m_useDurability;
             public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
@@ -51,10 +50,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Skills.SkillType m_skillType = Skills.SkillType.None;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
-            public float m_attackForce = 30f;
             public float m_backstabBonus = 4f;
-            public bool m_dodgeable;
-            public bool m_blockable;
             public bool m_tamedOnly;
             public float m_blockPower = 10f;
             public float m_blockPowerPerLevel;
