@@ -890,8 +890,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public int m_width = 3;
     public int m_height = 2;
     public bool m_autoDestroyEmpty;
-    public GameObject m_open;
-    public GameObject m_closed;
     [NonSerialized] public Inventory m_inventory;
     [NonSerialized] public ZNetView m_nview;
     bool m_loading;
@@ -955,8 +953,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public void SetInUse(bool inUse)
     {
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set("InUse", inUse ? 1 : 0);
-        if (m_open != null) m_open.SetActive(inUse);
-        if (m_closed != null) m_closed.SetActive(!inUse);
         if (!inUse) OnContainerChanged();
         // A container that goes when emptied is looked at when it is closed.
         if (!inUse && m_autoDestroyEmpty && m_inventory.NrOfItems() == 0 && m_nview != null && m_nview.IsValid() && m_nview.IsOwner()
