@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using LegendaryLoot.Data;
 using LegendaryLoot.Events;
 using UnityEngine;
 using Xunit;
-using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
 
 namespace LegendaryLoot.Tests;
 
@@ -54,8 +51,7 @@ public class EventTests
     public void EventsShowAsBlueCirclesAndTheLargeMapCountsDownToTheNextEvents()
     {
         using var data = Ev.Fresh();
-        Ev.Place("Horde", 200f);
-        var ev = Ev.Known("Horde");
+        var ev = Ev.Place("Horde", 200f);
         var map = Minimap.instance;
         Engine.Frame();
         var pin = map.m_pins.Single(p => p.m_type == Minimap.PinType.EventArea && p.m_pos == ev.Circle);
@@ -84,9 +80,8 @@ public class EventTests
     public void WalkingIntoAHordeClaimsItAndItsWavesComeUntilTheLastFallsThenTheEventEnds()
     {
         using var data = Ev.Fresh();
-        int mark = Ev.Mark(), log = TestGame.LogMark();
-        Ev.Place("Horde", 200f);
-        var ev = Ev.Known("Horde");
+        int log = TestGame.LogMark();
+        var ev = Ev.Place("Horde", 200f);
         Ev.Tick(2f);
         Assert.Equal(0, Ev.Known("Horde").State);
 
@@ -94,7 +89,7 @@ public class EventTests
         Ev.Claim();
         Assert.Equal(1, Ev.Known("Horde").State);
         Assert.Equal(ZRoutedRpc.instance.m_id, Ev.Known("Horde").Owner);
-        Assert.Contains("A horde is coming!", Ev.SaidSince(mark));
+        Assert.Contains("A horde is coming!", data.Said);
         Assert.DoesNotContain("World events:", TestGame.LogSince(log));
         var counts = new List<int>();
         for (int wave = 0; wave < 3; wave++)
@@ -102,36 +97,33 @@ public class EventTests
             var raiders = Ev.Spawned("LLA_Event", ev.Id);
             counts.Add(raiders.Count);
             Assert.All(raiders, r => Assert.True(r.GetBaseAI().HuntPlayer()));
-            raiders.ForEach(Ev.Kill);
+            raiders.ForEach(c => TestGame.Kill(c));
             Ev.Tick(1.5f);
         }
         Assert.Equal(new[] { 4, 5, 6 }, counts);
-        string said = Ev.SaidSince(mark);
+        string said = data.Said;
         Assert.Contains("Wave 2 of 3!", said);
         Assert.Contains("Wave 3 of 3!", said);
         Assert.Contains("Event complete! Your reward chest awaits.", said);
         Assert.Null(Ev.Known("Horde"));
-        Ev.Clean();
     }
 
     [Fact]
     public void AnAmbushSpringsOnlyWhenAPlayerComesCloseAndFailsWhenEveryoneLeaves()
     {
         using var data = Ev.Fresh();
-        int mark = Ev.Mark();
-        Ev.Place("Ambush", 30f);
-        var ev = Ev.Known("Ambush");
+        var ev = Ev.Place("Ambush", 30f);
         Ev.Claim();
         Assert.Equal(1, Ev.Known("Ambush").State);
         Assert.Empty(Ev.Spawned("LLA_Event", ev.Id));
-        Assert.DoesNotContain("Ambush!", Ev.SaidSince(mark));
+        Assert.DoesNotContain("Ambush!", data.Said);
 
         Ev.Me.transform.position = new Vector3(0f, 0f, 20f);
         Ev.Tick(1.5f);
         var raiders = Ev.Spawned("LLA_Event", ev.Id);
         Assert.Equal(6, raiders.Count);
         Assert.All(raiders, r => Assert.InRange(Utils.DistanceXZ(r.transform.position, Ev.Me.transform.position), 7f, 11f));
-        Assert.Contains("Ambush!", Ev.SaidSince(mark));
+        Assert.Contains("Ambush!", data.Said);
 
         // Everyone walks off: after LeaveSeconds the event fails.
         Ev.Me.transform.position = new Vector3(0f, 0f, -140f);
@@ -139,15 +131,13 @@ public class EventTests
         Assert.NotNull(Ev.Known("Ambush"));
         Ev.Tick(15f, 5f);
         Assert.Null(Ev.Known("Ambush"));
-        Assert.DoesNotContain("The event has failed.", Ev.SaidSince(mark)); // said where nobody is
-        Ev.Clean();
+        Assert.DoesNotContain("The event has failed.", data.Said); // said where nobody is
     }
 
     [Fact]
     public void AnEventStillRunningAfterTwentyMinutesFails()
     {
         using var data = Ev.Fresh();
-        int mark = Ev.Mark();
         Ev.Place("Horde", 30f);
         Ev.Claim();
         Assert.Equal(1, Ev.Known("Horde").State);
@@ -155,96 +145,79 @@ public class EventTests
         Assert.NotNull(Ev.Known("Horde"));
         Ev.Tick(20f, 10f);
         Assert.Null(Ev.Known("Horde"));
-        Assert.Contains("The event has failed.", Ev.SaidSince(mark));
-        Ev.Clean();
+        Assert.Contains("The event has failed.", data.Said);
     }
 
     [Fact]
     public void AnEventNextToAPlayersBuildingIsCancelledInsteadOfStarting()
     {
         using var data = Ev.Fresh();
-        int mark = Ev.Mark();
-        Ev.Place("Horde", 30f);
-        var ev = Ev.Known("Horde");
-        var piece = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), ev.Pos + Vector3.right * 10f, Quaternion.identity);
-        piece.GetComponent<Piece>().SetCreator(Ev.Me.GetPlayerID());
-        try
-        {
-            Ev.Claim();
-            Assert.Null(Ev.Known("Horde"));
-            Assert.Empty(Ev.Spawned("LLA_Event", ev.Id));
-            Assert.DoesNotContain("A horde is coming!", Ev.SaidSince(mark));
-        }
-        finally { ZNetScene.instance.Destroy(piece); Engine.Frame(); }
+        var ev = Ev.Place("Horde", 30f);
+        TestGame.Spawn("piece_chest_wood", ev.Pos + Vector3.right * 10f, 0f, piece => piece.GetComponent<Piece>().SetCreator(Ev.Me.GetPlayerID()));
+        Ev.Claim();
+        Assert.Null(Ev.Known("Horde"));
+        Assert.Empty(Ev.Spawned("LLA_Event", ev.Id));
+        Assert.DoesNotContain("A horde is coming!", data.Said);
     }
 
     [Fact]
     public void AChampionEventIsWonWhenTheChampionFallsAndEachPlayerThereGetsALockedChestWithAPing()
     {
         using var data = Ev.Fresh();
-        int mark = Ev.Mark();
-        var other = UnityEngine.Object.Instantiate(Content.PlayerPrefab, new Vector3(5f, 0f, 25f), Quaternion.identity).GetComponent<Player>();
-        other.SetPlayerID(777L, "Astrid");
-        try
-        {
-            Ev.Place("Champion", 30f);
-            var ev = Ev.Known("Champion");
-            Ev.Claim();
-            var all = Ev.Spawned("LLA_Event", ev.Id);
-            var champion = all.Single(c => c.m_nview.GetZDO().GetBool("LLA_Unique"));
-            Assert.Equal("Greydwarf", Utils.GetPrefabName(champion.gameObject));
-            Assert.Equal(4, all.Count);
-            Ev.Kill(champion);
-            Ev.Tick(1.5f);
-            Assert.Null(Ev.Known("Champion"));
-            Assert.Contains("Event complete! Your reward chest awaits.", Ev.SaidSince(mark));
+        TestGame.OtherPlayer(777L, "Astrid", new Vector3(5f, 0f, 25f));
+        var ev = Ev.Place("Champion", 30f);
+        Ev.Claim();
+        var all = Ev.Spawned("LLA_Event", ev.Id);
+        var champion = all.Single(c => c.m_nview.GetZDO().GetBool("LLA_Unique"));
+        Assert.Equal("Greydwarf", Utils.GetPrefabName(champion.gameObject));
+        Assert.Equal(4, all.Count);
+        TestGame.Kill(champion);
+        Ev.Tick(1.5f);
+        Assert.Null(Ev.Known("Champion"));
+        Assert.Contains("Event complete! Your reward chest awaits.", data.Said);
 
-            var chests = Ev.Chests();
-            Assert.Equal(2, chests.Count);
-            var mine = chests.Single(c => c.m_nview.GetZDO().GetLong("LLA_ChestFor") == Ev.Me.GetPlayerID());
-            var theirs = chests.Single(c => c.m_nview.GetZDO().GetLong("LLA_ChestFor") == 777L);
-            Assert.Equal(2.5f, Utils.DistanceXZ(mine.transform.position, ev.Circle), 2);
-            Assert.Equal("TreasureChest_meadows", Utils.GetPrefabName(mine.gameObject));
-            Assert.Null(mine.GetComponent<RandomSpawn>());
-            Assert.NotNull(mine.GetComponent<LightShaft>());
-            // Three gear rolls and 10 x 1.5 coins at the first biome.
-            var items = mine.GetInventory().GetAllItems();
-            Assert.Equal(15, items.Single(i => i.m_shared.m_name == "$item_coins").m_stack);
-            Assert.Equal(3, items.Count(i => i.m_shared.m_name != "$item_coins"));
+        var chests = Ev.Chests();
+        Assert.Equal(2, chests.Count);
+        var mine = chests.Single(c => c.m_nview.GetZDO().GetLong("LLA_ChestFor") == Ev.Me.GetPlayerID());
+        var theirs = chests.Single(c => c.m_nview.GetZDO().GetLong("LLA_ChestFor") == 777L);
+        Assert.Equal(2.5f, Utils.DistanceXZ(mine.transform.position, ev.Circle), 2);
+        Assert.Equal("TreasureChest_meadows", Utils.GetPrefabName(mine.gameObject));
+        Assert.Null(mine.GetComponent<RandomSpawn>());
+        Assert.NotNull(mine.GetComponent<LightShaft>());
+        // Three gear rolls and 10 x 1.5 coins at the first biome.
+        var items = mine.GetInventory().GetAllItems();
+        Assert.Equal(15, items.Single(i => i.m_shared.m_name == "$item_coins").m_stack);
+        Assert.Equal(3, items.Count(i => i.m_shared.m_name != "$item_coins"));
 
-            // Only the owner opens a chest.
-            Assert.False(theirs.Interact(Ev.Me, false, false));
-            Assert.Contains("This reward is for Astrid.", Ev.SaidSince(mark));
-            Assert.True(mine.Interact(Ev.Me, false, false));
+        // Only the owner opens a chest.
+        Assert.False(theirs.Interact(Ev.Me, false, false));
+        Assert.Contains("This reward is for Astrid.", data.Said);
+        Assert.True(mine.Interact(Ev.Me, false, false));
 
-            // The owner's map ping stays, saved with the player, until the chest is emptied.
-            Ev.Tick(3f);
-            var ping = Minimap.instance.m_pins.Single(p => p.m_type == Minimap.PinType.Ping);
-            Assert.Equal(0f, Utils.DistanceXZ(ping.m_pos, mine.transform.position), 1);
-            Assert.True(Ev.Me.m_customData.ContainsKey("LLA.chestPings"));
-            mine.GetInventory().RemoveAll();
-            InventoryGui.instance.Hide();
-            Ev.Tick(2f);
-            Assert.True(mine == null);
-            Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_type == Minimap.PinType.Ping);
-            Assert.False(Ev.Me.m_customData.ContainsKey("LLA.chestPings"));
-        }
-        finally { UnityEngine.Object.Destroy(other.gameObject); Ev.Clean(); }
+        // The owner's map ping stays, saved with the player, until the chest is emptied.
+        Ev.Tick(3f);
+        var ping = Minimap.instance.m_pins.Single(p => p.m_type == Minimap.PinType.Ping);
+        Assert.Equal(0f, Utils.DistanceXZ(ping.m_pos, mine.transform.position), 1);
+        Assert.True(Ev.Me.m_customData.ContainsKey("LLA.chestPings"));
+        mine.GetInventory().RemoveAll();
+        InventoryGui.instance.Hide();
+        Ev.Tick(2f);
+        Assert.True(mine == null);
+        Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_type == Minimap.PinType.Ping);
+        Assert.False(Ev.Me.m_customData.ContainsKey("LLA.chestPings"));
     }
 
     [Fact]
     public void ABossEventBringsTheBiomesBossWithoutItsDefeatKeyAndIsWonOnlyWhenItsTwinFallsToo()
     {
         using var data = Ev.Fresh();
-        int mark = Ev.Mark();
-        Ev.Place("Boss", 30f);
-        var ev = Ev.Known("Boss");
+        var ev = Ev.Place("Boss", 30f);
         Ev.Claim();
         var boss = Ev.Spawned("LLA_Event", ev.Id).Single(c => !c.m_nview.GetZDO().GetBool("LLA_TwinCopy"));
         Assert.Equal("Eikthyr", Utils.GetPrefabName(boss.gameObject));
         Assert.True(boss.m_nview.GetZDO().GetBool("LLA_EventBoss"));
         Assert.Equal("", boss.m_defeatSetGlobalKey);
-        Assert.Contains("A boss has awoken!", Ev.SaidSince(mark));
+        Assert.Contains("A boss has awoken!", data.Said);
 
         // Its twin arrives, linked as the enemies code links it, unless it came already.
         var link = boss.m_nview.GetZDO().GetZDOID("LLA_Twin");
@@ -252,30 +225,27 @@ public class EventTests
             : UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), boss.transform.position + Vector3.right * 3f, Quaternion.identity).GetComponent<Character>();
         boss.m_nview.GetZDO().Set("LLA_Twin", twin.GetZDOID());
         Ev.Tick(1.5f);
-        Ev.Kill(boss);
+        TestGame.Kill(boss);
         Ev.Tick(1.5f);
         Assert.NotNull(Ev.Known("Boss"));
-        Ev.Kill(twin);
+        TestGame.Kill(twin);
         Ev.Tick(1.5f);
         Assert.Null(Ev.Known("Boss"));
-        Assert.Contains("Event complete! Your reward chest awaits.", Ev.SaidSince(mark));
-        Ev.Clean();
+        Assert.Contains("Event complete! Your reward chest awaits.", data.Said);
     }
 
     [Fact]
     public void DefendRaisesAShrineOfProtectionThatRaidersTargetAndPlayersCannotHurtAndItsFallFailsTheEvent()
     {
         using var data = Ev.Fresh();
-        int mark = Ev.Mark();
-        Ev.Place("Defend", 30f);
-        var ev = Ev.Known("Defend");
+        var ev = Ev.Place("Defend", 30f);
         Ev.Claim();
         var shrine = UnityEngine.Object.FindObjectsOfType<WearNTear>().Single(w => w.m_nview.GetZDO()?.GetInt("LLA_Event") == ev.Id);
         Assert.Equal("Shrine of Protection", shrine.GetComponent<Piece>().m_name);
         Assert.Null(shrine.GetComponent<PrivateArea>());
         Assert.Equal(300f, shrine.m_health);
         Assert.Equal(300f, shrine.m_nview.GetZDO().GetFloat("LLA_WardMax"));
-        Assert.Contains("Defend the Shrine of Protection!", Ev.SaidSince(mark));
+        Assert.Contains("Defend the Shrine of Protection!", data.Said);
 
         var raiders = Ev.Spawned("LLA_Event", ev.Id);
         Assert.Equal(4, raiders.Count);
@@ -293,24 +263,23 @@ public class EventTests
         Ev.Tick(1.5f);
         var fill = shrine.transform.Find("LLA_WardBar/Fill").GetComponent<UnityEngine.UI.Image>();
         Assert.Equal(140f / 300f, fill.rectTransform.anchorMax.x, 3);
-        Assert.Contains("The shrine is at half strength!", Ev.SaidSince(mark));
+        Assert.Contains("The shrine is at half strength!", data.Said);
         Ev.Hit(shrine, raiders[0], 200f);
         Ev.Tick(1.5f);
         Assert.Null(Ev.Known("Defend"));
-        string said = Ev.SaidSince(mark);
+        string said = data.Said;
         Assert.Contains("The Shrine of Protection has fallen!", said);
         Assert.Contains("The event has failed.", said);
-        Ev.Clean();
     }
 
     [Fact]
     public void EventAnnouncementsReachOnlyPlayersNearTheEvent()
     {
         TestGame.Start();
-        int mark = Ev.Mark();
+        int mark = TestGame.SaidMark();
         ZRoutedRpc.instance.InvokeRoutedRPC(0L, "LLA_EvMsg", new Vector3(0f, 0f, 140f), "Near the bridge!");
         ZRoutedRpc.instance.InvokeRoutedRPC(0L, "LLA_EvMsg", new Vector3(0f, 0f, 160f), "Far off!");
-        string said = Ev.SaidSince(mark);
+        string said = string.Join("\n", TestGame.SaidSince(mark));
         Assert.Contains("Near the bridge!", said);
         Assert.DoesNotContain("Far off!", said);
     }
@@ -319,33 +288,30 @@ public class EventTests
     public void AShrineStoneRisesGreetsAndTouchingItGrantsItsGiftEndsTheEventAndFades()
     {
         using var data = Ev.Fresh();
-        int mark = Ev.Mark();
-        Ev.Place("Shrine", 120f);
-        var ev = Ev.Known("Shrine");
+        var ev = Ev.Place("Shrine", 120f);
         Ev.Tick(1.5f);
         var stone = UnityEngine.Object.FindObjectsOfType<ShrineStone>().Single(s => s.name == "LLA_Shrine_" + ev.Id);
         Assert.Null(stone.GetComponent<ZNetView>());
         Assert.NotNull(stone.GetComponentInChildren<Light>());
-        Assert.DoesNotContain("A shrine hums with power.", Ev.SaidSince(mark));
+        Assert.DoesNotContain("A shrine hums with power.", data.Said);
         Assert.Equal(0, Ev.Known("Shrine").State);
 
         Ev.Me.transform.position = new Vector3(0f, 0f, 80f);
         Ev.Tick(1.5f);
-        Assert.Contains("A shrine hums with power.", Ev.SaidSince(mark));
+        Assert.Contains("A shrine hums with power.", data.Said);
         Assert.Equal(0, Ev.Known("Shrine").State);
 
         var buff = data.File.Types["Shrine"].Buffs[(int)((uint)(ev.Id * 2654435761L) % 4u)];
         Assert.Contains(buff.Name, stone.GetHoverText());
         Assert.True(stone.Interact(Ev.Me, false, false));
         Assert.False(stone.Interact(Ev.Me, false, false));
-        Assert.Contains(buff.Name + ": " + buff.Text + " for 5 minutes.", Ev.SaidSince(mark));
+        Assert.Contains(buff.Name + ": " + buff.Text + " for 5 minutes.", data.Said);
         Assert.Equal(buff.Value, LegendaryLoot.Powers.Buffs.Get(buff.Stat));
         Assert.True(Ev.Me.GetSEMan().HaveStatusEffect(("LLA_" + buff.Name.Replace(" ", "")).GetStableHashCode()));
         Assert.Null(Ev.Known("Shrine"));
         Ev.Tick(2f);
         Assert.True(stone == null);
         LegendaryLoot.Powers.Buffs.Clear();
-        Ev.Clean();
     }
 
     [Fact]
@@ -357,9 +323,7 @@ public class EventTests
         h.Minutes = 0.5f;
         h.Chance = 100f;
         h.ApexChance = 0f;
-        bool debug = Plugin.DebugLogging.Value;
-        Plugin.DebugLogging.Value = true;
-        int mark = Ev.Mark();
+        using var debug = TestGame.Setting(Plugin.DebugLogging, true);
         int log = TestGame.LogMark();
         GameObject fire = null;
         try
@@ -377,8 +341,8 @@ public class EventTests
                 set(false);
                 log = TestGame.LogMark();
             }
-            Assert.DoesNotContain("You are being hunted!", Ev.SaidSince(mark));
-            Assert.True(Ev.TickUntil(() => Ev.SaidSince(mark).Contains("You are being hunted!")));
+            Assert.DoesNotContain("You are being hunted!", data.Said);
+            Assert.True(Ev.TickUntil(() => data.Said.Contains("You are being hunted!")));
             Assert.NotEmpty(Ev.Spawned("LLA_Hunt", -1));
         }
         finally
@@ -390,7 +354,6 @@ public class EventTests
             log = TestGame.LogMark();
             Ev.TickUntil(() => TestGame.LogSince(log).Contains("[Hunted] Roll skipped"));
             Ev.Me.m_inBed = false;
-            Plugin.DebugLogging.Value = debug;
         }
     }
 
@@ -398,7 +361,6 @@ public class EventTests
     public void AnApexHuntSendsAStarredPredatorWithEscortsAndItsFallGivesAChest()
     {
         using var data = Ev.Fresh();
-        int mark = Ev.Mark();
         Assert.Equal("An Apex Predator is coming.", TestGame.Run("lla-hunted apex"));
         var hunters = Ev.Spawned("LLA_Hunt", -1);
         var apex = hunters.Single(c => c.m_nview.GetZDO().GetBool("LLA_Apex"));
@@ -410,48 +372,40 @@ public class EventTests
         var escorts = hunters.Where(c => c != apex).ToList();
         Assert.Equal(2, escorts.Count);
         Assert.All(escorts, e => Assert.InRange(Utils.DistanceXZ(e.transform.position, apex.transform.position), 3f, 6f));
-        string said = Ev.SaidSince(mark);
+        string said = data.Said;
         Assert.Contains("An Apex Predator hunts you!", said);
         Assert.Contains("A strong champion has come to test your skill.", said);
         Assert.Equal("A hunt is already on.", TestGame.Run("lla-hunted"));
 
-        hunters.ForEach(Ev.Kill);
+        hunters.ForEach(c => TestGame.Kill(c));
         Ev.Tick(1.5f);
-        Assert.Contains("The Apex Predator has fallen! A reward awaits.", Ev.SaidSince(mark));
+        Assert.Contains("The Apex Predator has fallen! A reward awaits.", data.Said);
         var chest = Ev.Chests().Single();
         Assert.Equal(Ev.Me.GetPlayerID(), chest.m_nview.GetZDO().GetLong("LLA_ChestFor"));
         Assert.Equal(3f, Utils.DistanceXZ(chest.transform.position, Ev.Me.transform.position), 1);
         Assert.Equal(15, chest.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == "$item_coins").m_stack);
-        Ev.Clean();
     }
 
-    [Fact]
-    public void APackHuntEndsWhenThePlayerEscapesOrTimeRunsOut()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void APackHuntEndsWhenThePlayerEscapesOrTimeRunsOut(bool escape)
     {
         using var data = Ev.Fresh();
-        int mark = Ev.Mark();
         UnityEngine.Random.InitState(3);
         Assert.Equal("You are being hunted.", TestGame.Run("lla-hunted normal"));
         var pack = Ev.Spawned("LLA_Hunt", -1);
         Assert.InRange(pack.Count, 2, 5);
         Assert.All(pack, c => Assert.Contains(Utils.GetPrefabName(c.gameObject), new[] { "Greyling", "Boar" }));
-        Assert.Contains("You are being hunted!", Ev.SaidSince(mark));
+        Assert.Contains("You are being hunted!", data.Said);
 
-        Ev.Me.transform.position = new Vector3(0f, 0f, -400f);
-        Ev.Tick(55f, 5f);
-        Assert.DoesNotContain("The hunt is over.", Ev.SaidSince(mark));
-        Ev.Tick(10f, 5f);
-        Assert.Contains("The hunt is over.", Ev.SaidSince(mark));
-        Ev.Clean();
-
-        // Staying near the pack, the hunt times out.
-        mark = Ev.Mark();
-        TestGame.Run("lla-hunted normal");
-        Ev.Tick(590f, 10f);
-        Assert.DoesNotContain("The hunt is over.", Ev.SaidSince(mark));
-        Ev.Tick(20f, 10f);
-        Assert.Contains("The hunt is over.", Ev.SaidSince(mark));
-        Ev.Clean();
+        // Away from the pack the hunt is over within a minute; staying near it, it times out.
+        if (escape) Ev.Me.transform.position = new Vector3(0f, 0f, -400f);
+        float dt = escape ? 5f : 10f;
+        Ev.Tick(escape ? 55f : 590f, dt);
+        Assert.DoesNotContain("The hunt is over.", data.Said);
+        Ev.Tick(2 * dt, dt);
+        Assert.Contains("The hunt is over.", data.Said);
     }
 
     [Fact]
@@ -478,7 +432,6 @@ public class EventTests
             Ev.Clean();
         }
         Assert.Equal("You are being hunted.", TestGame.Run("lla-hunted normal"));
-        Ev.Clean();
     }
 
     [Fact]
@@ -494,44 +447,44 @@ public class EventTests
         Assert.Equal("Use: lla-hunted [apex|normal]", TestGame.Run("lla-hunted sideways"));
         Assert.Contains(TestGame.Run("lla-event Hunted"), new[] { "You are being hunted.", "An Apex Predator is coming." });
 
-        Ev.Spawned("LLA_Event", ev.Id).ForEach(Ev.Kill);
+        Ev.Spawned("LLA_Event", ev.Id).ForEach(c => TestGame.Kill(c));
         Ev.Tick(1.5f);
         Assert.Equal("1 reward chest ping(s): 30 m away.", TestGame.Run("lla-chestpings"));
         Assert.Equal("Reward chest pings cleared.", TestGame.Run("lla-chestpings clear"));
         Assert.Equal("No reward chest pings.", TestGame.Run("lla-chestpings"));
-        Ev.Clean();
     }
 
-    /// <summary>Helpers: a private copy of the event data, time passing, what the player was told.</summary>
+    /// <summary>Helpers: a private copy of the event data, time passing, the event's creatures and chests.</summary>
     private static class Ev
     {
-        static readonly List<string> Told = new();
-        static readonly IDeserializer Yaml = new DeserializerBuilder()
-            .WithNamingConvention(CamelCaseNamingConvention.Instance).IgnoreUnmatchedProperties().Build();
-
-        static Ev() => Application.logMessageReceived += (text, stack, type) => { lock (Told) Told.Add(text); };
-
         public static Player Me => Player.m_localPlayer;
-        public static int Mark() { lock (Told) return Told.Count; }
-        public static string SaidSince(int mark) { lock (Told) return string.Join("\n", Told.Skip(mark)); }
         public static WorldEvent Known(string type) => WorldEvents.All.LastOrDefault(e => e.Type == type);
 
         /// <summary>The world's events data read afresh from its file, with no new events placed and
-        /// no hunts rolled; put back, with the host's list emptied, when disposed.</summary>
+        /// no hunts rolled; put back, with the events run out and the host's list emptied, when disposed.</summary>
         public sealed class Data : IDisposable
         {
             readonly EventFile _saved = DataStore.Events;
-            public readonly EventFile File;
+            readonly int _said;
+            public readonly EventFile File = TestGame.ReadData<EventFile>("events.yml");
             public Data()
             {
-                File = Yaml.Deserialize<EventFile>(System.IO.File.ReadAllText(Path.Combine(DataStore.Folder, "events.yml")));
                 File.Prepare();
                 File.PerPlayer = 0;
                 File.Hunted.Enabled = false;
                 DataStore.Events = File;
+                File.Enabled = false;
+                Tick(1.5f);
+                File.Enabled = true;
+                _said = TestGame.SaidMark();
             }
+
+            /// <summary>What the player was told since the data was swapped in.</summary>
+            public string Said => string.Join("\n", TestGame.SaidSince(_said));
+
             public void Dispose()
             {
+                Clean();
                 File.Enabled = false;
                 Tick(1.5f);
                 DataStore.Events = _saved;
@@ -542,11 +495,7 @@ public class EventTests
         {
             TestGame.Start();
             Clean();
-            var data = new Data();
-            data.File.Enabled = false;
-            Tick(1.5f);
-            data.File.Enabled = true;
-            return data;
+            return new Data();
         }
 
         /// <summary>Frames of dt seconds until the time has passed.</summary>
@@ -573,12 +522,13 @@ public class EventTests
         }
 
         /// <summary>Places an event of the type straight ahead of the player, the given distance away.</summary>
-        public static void Place(string type, float distance)
+        public static WorldEvent Place(string type, float distance)
         {
             Me.transform.position = new Vector3(0f, 0f, distance - 30f);
             TestGame.Run("lla-event " + type, 0);
             Me.transform.position = Vector3.zero;
             Engine.Frame();
+            return Known(type);
         }
 
         /// <summary>Living creatures whose ZDO carries the key with that value (-1: any value).</summary>
@@ -589,8 +539,6 @@ public class EventTests
         public static List<Container> Chests() => UnityEngine.Object.FindObjectsOfType<Container>()
             .Where(c => c.m_nview != null && c.m_nview.IsValid() && c.m_nview.GetZDO().GetLong("LLA_ChestFor") != 0L).ToList();
 
-        public static void Kill(Character c) => c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1e7f } });
-
         public static void Hit(WearNTear piece, Character attacker, float damage)
         {
             var hit = new HitData { m_damage = new HitData.DamageTypes { m_damage = damage } };
@@ -598,12 +546,12 @@ public class EventTests
             piece.Damage(hit);
         }
 
-        /// <summary>Ends the hunt and runs out the events, removes what they left, and brings the
-        /// player back to the origin.</summary>
+        /// <summary>Ends the hunt and runs out the events, removes what they and the test left, and
+        /// brings the player back to the origin.</summary>
         public static void Clean()
         {
-            if (Me != null) Me.transform.position = Vector3.zero;
-            foreach (var c in Spawned("LLA_Hunt", -1).Concat(Spawned("LLA_Event", -1))) Kill(c);
+            TestGame.CleanUp();
+            foreach (var c in Spawned("LLA_Hunt", -1).Concat(Spawned("LLA_Event", -1))) TestGame.Kill(c);
             Tick(1.5f);
             foreach (var runner in UnityEngine.Object.FindObjectsOfType<EventRunner>()) UnityEngine.Object.Destroy(runner.gameObject);
             foreach (var chest in Chests()) ZNetScene.instance.Destroy(chest.gameObject);

@@ -8,8 +8,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
 
 namespace LegendaryLoot.Tests;
 
@@ -20,9 +18,7 @@ public class QuestTests
     /// no quests, world events and hunts kept quiet, and what it set put back when it ends.</summary>
     private sealed class Q : IDisposable
     {
-        static readonly List<string> Said = new();
-        static bool _listening;
-        readonly List<GameObject> _spawned = new();
+        static int _said;
         readonly string[] _keys;
         readonly bool _events = DataStore.Events.Enabled, _hunted = DataStore.Events.Hunted.Enabled;
         readonly int _offers = DataStore.Quests.OffersPerVendor;
@@ -30,11 +26,6 @@ public class QuestTests
         public Q(params string[] keys)
         {
             TestGame.Start();
-            if (!_listening)
-            {
-                _listening = true;
-                Application.logMessageReceived += (text, stack, type) => { lock (Said) Said.Add(text); };
-            }
             // A disabled host clears its events and their circles on its next tick.
             DataStore.Events.Enabled = DataStore.Events.Hunted.Enabled = false;
             Engine.Seconds(1.5f, 0.5f);
@@ -50,25 +41,22 @@ public class QuestTests
         public static StoreGui Store => StoreGui.instance;
         public static List<Trader.TradeItem> Items => Store.m_trader.GetAvailableItems();
         public static int Index(string name) => Items.FindIndex(t => t.m_name.Contains(name));
-        public static bool Told(string text) { lock (Said) return Said.Contains(text); }
-        public static string Last { get { lock (Said) return Said.LastOrDefault(s => !s.StartsWith("[")) ?? ""; } }
+        public static bool Told(string text) => TestGame.SaidSince(_said).Contains(text);
+        public static string Last => TestGame.SaidSince(_said).LastOrDefault(s => !s.StartsWith("[")) ?? "";
 
         static void Clean()
         {
-            if (StoreGui.IsVisible()) Store.Hide();
-            if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
-            P.transform.position = Vector3.zero;
+            TestGame.CleanUp();
             Bags.RemoveAll();
             QuestBoard.ResetAll();
             foreach (var c in Character.GetAllCharacters().ToList()) if (!c.IsPlayer()) ZNetScene.instance.Destroy(c.gameObject);
             Engine.Frame();
-            lock (Said) Said.Clear();
+            _said = TestGame.SaidMark();
         }
 
         public void Dispose()
         {
             Clean();
-            foreach (var go in _spawned) if (go != null) ZNetScene.instance.Destroy(go);
             foreach (string key in _keys) ZoneSystem.instance.RemoveGlobalKey(key);
             DataStore.Quests.OffersPerVendor = _offers;
             DataStore.Events.Enabled = _events;
@@ -76,21 +64,11 @@ public class QuestTests
             Engine.Frame();
         }
 
-        public void Keep(GameObject go) => _spawned.Add(go);
-
         /// <summary>Meets the vendor at the origin, opens its store and switches to the Quests tab.</summary>
-        public void Board(string vendor)
+        public static void Board(string vendor)
         {
-            if (StoreGui.IsVisible()) Store.Hide();
             P.transform.position = Vector3.zero;
-            var trader = _spawned.Select(g => g != null ? g.GetComponent<Trader>() : null).FirstOrDefault(t => t != null && t.name.StartsWith(vendor));
-            if (trader == null)
-            {
-                trader = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(vendor), new Vector3(0f, 0f, 2f), Quaternion.identity).GetComponent<Trader>();
-                Keep(trader.gameObject);
-                Engine.Frame();
-            }
-            Assert.True(trader.Interact(P, false, false));
+            TestGame.OpenStore(vendor);
             StoreNote.FindTitle(Store).transform.parent.Find("LLA_Tab_QUESTS").GetComponent<Button>().Press();
             Assert.Equal(Tabs.Tab.Quests, Tabs.Current);
         }
@@ -122,17 +100,15 @@ public class QuestTests
         public static List<Character> Spawned(string id) => Character.GetAllCharacters()
             .Where(c => !c.IsDead() && c.m_nview.IsValid() && c.m_nview.GetZDO().GetString("LLA_Quest") == id).ToList();
 
-        public static void Kill(Character c) => c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1e7f } });
-
         /// <summary>Accepts the bounty row, walks into its circle, kills what comes and walks back.</summary>
-        public void Bounty(string title, int difficulty)
+        public static void Bounty(string title, int difficulty)
         {
             Board("Haldor");
             Press(Index(title) + difficulty);
             var f = Saved(title);
             P.transform.position = Pin(f);
             Engine.Seconds(1.5f, 0.5f);
-            foreach (var c in Spawned(f[0])) Kill(c);
+            foreach (var c in Spawned(f[0])) TestGame.Kill(c);
             Engine.Frame();
             Board("Haldor");
         }
@@ -141,8 +117,7 @@ public class QuestTests
         public static void With(Action<QuestFile> change, Action check)
         {
             var saved = DataStore.Quests;
-            var copy = new DeserializerBuilder().WithNamingConvention(CamelCaseNamingConvention.Instance).IgnoreUnmatchedProperties().Build()
-                .Deserialize<QuestFile>(System.IO.File.ReadAllText(System.IO.Path.Combine(DataStore.Folder, "quests.yml")));
+            var copy = TestGame.ReadData<QuestFile>("quests.yml");
             copy.Prepare();
             change(copy);
             DataStore.Quests = copy;
@@ -158,7 +133,7 @@ public class QuestTests
     public void TheBoardShowsYourQuestsFirstThenTodaysOffersWithTooltipsRewardsAndTheLimit()
     {
         using var q = new Q();
-        q.Board("Haldor");
+        Q.Board("Haldor");
         Assert.Equal(9, Q.Items.Count);
         Assert.All(Q.Items, t => Assert.StartsWith("<color=#E8C547>BOUNTY:</color> ", t.m_name));
         int tusker = Q.Index("The Old Tusker");
@@ -177,7 +152,7 @@ public class QuestTests
             Assert.False(Q.Store.m_itemList[tusker + d].transform.Find("icon").gameObject.activeSelf);
         }
         var order = Q.Items.Select(t => t.m_name).ToList();
-        q.Board("Haldor");
+        Q.Board("Haldor");
         Assert.Equal(order, Q.Items.Select(t => t.m_name));
 
         // An accepted quest comes first, and its title leaves the offers.
@@ -190,7 +165,7 @@ public class QuestTests
         // At the vendor's limit the offers grey out, warn and refuse.
         Q.With(f => f.MaxActivePerVendor = 1, () =>
         {
-            q.Board("Haldor");
+            Q.Board("Haldor");
             Assert.All(Q.Items.Skip(1), t => Assert.False(Q.Store.CanAfford(t)));
             Assert.EndsWith("<color=#E06060>You have too many quests here. Finish or abandon one first.</color>", Q.Items[1].m_tooltip);
             Assert.Equal(Color.grey, Q.Text(1, "name").color);
@@ -205,16 +180,16 @@ public class QuestTests
             var seen = new HashSet<string>();
             for (int day = 0; day < 6; day++)
             {
-                q.Board("Haldor");
+                Q.Board("Haldor");
                 string today = Q.Items[1].m_name;
-                q.Board("Haldor");
+                Q.Board("Haldor");
                 Assert.Equal(today, Q.Items[1].m_name);
                 seen.Add(today);
                 ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + EnvMan.instance.m_dayLengthSec);
             }
             Assert.True(seen.Count > 1);
         });
-        q.Board("Hildir");
+        Q.Board("Hildir");
         Assert.Empty(Q.Items);
         Assert.Equal(StoreNote.EmptyText, StoreNote.FindTitle(Q.Store).transform.parent.Find("LLA_ShopNote").GetComponent<TMP_Text>().text);
     }
@@ -223,7 +198,7 @@ public class QuestTests
     public void TheBuyButtonAcceptsThenAbandonsOnTheSecondPressAndTheSelectionStaysInTheList()
     {
         using var q = new Q();
-        q.Board("Haldor");
+        Q.Board("Haldor");
         int last = Q.Items.Count - 1;
         string title = Q.Items[last].m_name.Split("</color> ")[1].Split(" <color")[0];
         Q.Store.SelectItem(last, false);
@@ -260,7 +235,7 @@ public class QuestTests
     public void ABountyMarksItsSpotAndCircleSpawnsFoesThatHuntYouAndCountsTheirDeaths(string title, string key, int count)
     {
         using var q = new Q(key != null ? new[] { key } : new string[0]);
-        q.Board("Haldor");
+        Q.Board("Haldor");
         Q.Press(Q.Index(title));
         var f = Q.Saved(title);
         Assert.Equal(new[] { count == 1 ? "Hunt" : "Camp", "haldor", title }, f[1..4]);
@@ -294,7 +269,7 @@ public class QuestTests
 
         for (int i = 0; i < count; i++)
         {
-            Q.Kill(foes[i]);
+            TestGame.Kill(foes[i]);
             if (i < count - 1) Assert.Equal(title + ": " + (i + 1) + " of " + count, Q.Last);
         }
         Assert.Equal("BOUNTY complete: " + title + ". Return to haldor.", Q.Last);
@@ -304,7 +279,7 @@ public class QuestTests
         Engine.Seconds(1.5f, 0.5f);
         Assert.Empty(Q.Spawned(f[0]));
 
-        q.Board("Haldor");
+        Q.Board("Haldor");
         Assert.StartsWith("<color=#7CFC7C>DONE:</color> " + title, Q.Items[0].m_name);
         Assert.Equal("Done! Claim your reward.", Q.Text(0, "price").text);
         Q.Store.SelectItem(0, false);
@@ -318,7 +293,7 @@ public class QuestTests
     public void ADelvePlacesAGlowingChestDeepInTheDungeonRefillsItAndOpeningTheChestFindsIt()
     {
         using var q = new Q("defeated_eikthyr");
-        q.Board("Hildir");
+        Q.Board("Hildir");
         Assert.Equal("<color=#E8C547>DELVE:</color> Burial Chambers", Assert.Single(Q.Items).m_name);
         Assert.Contains("+ a piece of armor", Q.Items[0].m_tooltip);
         Q.Press(0);
@@ -339,7 +314,7 @@ public class QuestTests
         Assert.True(Q.Told("Somewhere in here, a chest glows... and the dead stir."));
         f = Q.Saved("Burial Chambers");
         var chest = ZNetScene.instance.FindInstance(new ZDOID(long.Parse(f[14]), uint.Parse(f[15])));
-        q.Keep(chest);
+        TestGame.Track(chest);
         Assert.Equal("TreasureChest_forestcrypt", Utils.GetPrefabName(chest));
         Assert.Equal(dungeon.transform.position + new Vector3(-10f, 0.05f, 34f), chest.transform.position);
         Assert.NotNull(chest.GetComponent<LightShaft>());
@@ -353,7 +328,7 @@ public class QuestTests
         Assert.Null(chest.GetComponent<LightShaft>());
         Assert.Equal("1", Q.Saved("Burial Chambers")[13]);
         Assert.Empty(Q.Pins("Burial Chambers"));
-        q.Board("Hildir");
+        Q.Board("Hildir");
         Assert.StartsWith("<color=#7CFC7C>DONE:</color> Burial Chambers", Q.Items[0].m_name);
     }
 
@@ -363,7 +338,7 @@ public class QuestTests
     public void ATrophyQuestCountsTheTrophiesInTheBagsAndTakesThemOnClaim()
     {
         using var q = new Q();
-        q.Board("BogWitch");
+        Q.Board("BogWitch");
         Q.Press(Q.Index("Boar Heads"));
         Assert.True(Q.Told("QUEST: Boar Heads"));
         Assert.Equal("<color=#8FD3FF>ACTIVE:</color> Boar Heads", Q.Items[0].m_name);
@@ -371,7 +346,7 @@ public class QuestTests
         Assert.Empty(Q.Pins("Boar Heads"));
 
         Q.Bags.AddItem("TrophyBoar", 4, 1, 0, 0L, "");
-        q.Board("BogWitch");
+        Q.Board("BogWitch");
         Assert.Equal("You have 4 of 3. Claim it!", Q.Text(0, "price").text);
         Q.Store.SelectItem(0, false);
         Engine.Frame();
@@ -391,7 +366,7 @@ public class QuestTests
     {
         using var q = new Q(key != null ? new[] { key } : new string[0]);
         UnityEngine.Random.InitState(8);
-        q.Bounty(title, difficulty);
+        Q.Bounty(title, difficulty);
         Assert.Contains("<color=#E8C547>" + coins + " coins</color>", Q.Items[0].m_tooltip);
         if (bagsFull) while (Q.Bags.HaveEmptySlot()) Q.Bags.AddItem("Wood", 50, 1, 0, 0L, "");
         var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
@@ -400,7 +375,7 @@ public class QuestTests
         Assert.StartsWith("Quest complete! " + coins + " coins and <color=#", Q.Last);
         Assert.Null(Q.Saved(title));
         var dropped = ItemDrop.s_instances.Where(d => !before.Contains(d)).ToList();
-        dropped.ForEach(d => q.Keep(d.gameObject));
+        dropped.ForEach(d => TestGame.Track(d.gameObject));
         if (bagsFull)
         {
             Assert.True(Q.Told("Your bags are full. The coins fell at your feet."));
@@ -423,7 +398,7 @@ public class QuestTests
     public void QuestsAndTakenOffersAreSavedWithTheCharacterAndReadBackInTheNextSession()
     {
         using var q = new Q();
-        q.Board("Haldor");
+        Q.Board("Haldor");
         Q.Press(Q.Index("The Old Tusker") + 1);
         var f = Q.Saved("The Old Tusker");
         Assert.Equal(17, f.Length);
@@ -434,11 +409,11 @@ public class QuestTests
         int log = TestGame.LogMark();
         Q.P.m_customData["LLA.quests"] += "\nold|Trophy|bogwitch|Boar Heads|0|0|0|0|0|0|0|0|3|0\nbad|Nothing|haldor|X|0|0|0|0|0|0|0|0|1|0";
         Game.instance.Start();
-        q.Board("BogWitch");
+        Q.Board("BogWitch");
         Assert.Equal("<color=#8FD3FF>ACTIVE:</color> Boar Heads", Q.Items[0].m_name);
         Assert.Equal("You have 0 of 3.", Q.Text(0, "price").text);
         Assert.Contains("Couldn't read a saved quest", TestGame.LogSince(log));
-        q.Board("Haldor");
+        Q.Board("Haldor");
         Assert.Equal("<color=#8FD3FF>ACTIVE:</color> The Old Tusker <color=#FFA040>(Hard)</color>", Q.Items[0].m_name);
 
         // Abandoned, it stays off the board for the rest of the day.
@@ -446,25 +421,28 @@ public class QuestTests
         Q.Press(0);
         Assert.Equal(-1, Q.Index("The Old Tusker"));
         ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + EnvMan.instance.m_dayLengthSec);
-        q.Board("Haldor");
+        Q.Board("Haldor");
         Assert.Equal("<color=#E8C547>BOUNTY:</color> The Old Tusker <color=#7CFC7C>(Normal)</color>", Q.Items[Q.Index("The Old Tusker")].m_name);
     }
 
     [Fact]
-    public void ResetMyQuestsDropsEveryQuestWithItsPinsAndBringsTodaysOffersBack()
+    public void ResetMyQuestsRunsOnceUnticksItselfDropsEveryQuestWithItsPinsAndBringsTodaysOffersBack()
     {
         using var q = new Q();
-        q.Board("Haldor");
+        Q.Board("Haldor");
         Q.Press(Q.Index("The Old Tusker"));
-        q.Board("BogWitch");
+        Q.Board("BogWitch");
         Q.Press(Q.Index("Boar Heads"));
         var map = Minimap.instance;
         map.AddPin(new Vector3(5000f, 0f, 5000f), Minimap.PinType.Boss, "Bridge Troll", true, false);
         var home = map.AddPin(new Vector3(10f, 0f, 10f), Minimap.PinType.Boss, "Home", true, false);
 
+        int log = TestGame.LogMark();
         Plugin.ResetQuests.Value = true;
         Assert.False(Plugin.ResetQuests.Value);
         Assert.True(Q.Told("Quests reset."));
+        Assert.Single(TestGame.LogSince(log).Split('\n'), l => l.StartsWith("Quests reset"));
+        Assert.Contains("Reset my quests = false", System.IO.File.ReadAllText(System.IO.Path.Combine(TestGame.ConfigPath, Plugin.ModGuid + ".cfg")));
         Assert.Equal("", Q.P.m_customData["LLA.quests"]);
         Assert.False(Q.P.m_customData.ContainsKey("LLA.questsTaken"));
         Assert.Empty(Q.Pins("The Old Tusker").Concat(Q.Pins("Bridge Troll")).Concat(Q.Circles));
@@ -472,7 +450,7 @@ public class QuestTests
         map.RemovePin(home);
         Assert.Equal(2, Q.Items.Count);
         Assert.StartsWith("<color=#E8C547>QUEST:</color>", Q.Items[0].m_name);
-        q.Board("Haldor");
+        Q.Board("Haldor");
         Assert.Equal(9, Q.Items.Count);
     }
 
@@ -495,7 +473,7 @@ public class QuestTests
             if (kind == "hunt") f.SearchMin = f.SearchMax = 3000f;
         }, () =>
         {
-            q.Board(kind == "delve" ? "Hildir" : "Haldor");
+            Q.Board(kind == "delve" ? "Hildir" : "Haldor");
             int rows = Q.Items.Count;
             Q.Press(Q.Index(title));
             Engine.Seconds(11f, 1f);
@@ -529,7 +507,7 @@ public class QuestTests
         Assert.Equal("Placed: this dungeon (SunkenCrypt4_Dungeon): 5 rooms, 4 spawners, 1 chests, entrance found, 0 spots without floor; "
             + "placed TreasureChest_forestcrypt at the room tomb, 35 m in", TestGame.Run("lla-delve"));
         var chest = UnityEngine.Object.FindObjectsOfType<LightShaft>().Single(s => Vector3.Distance(s.transform.position, entrance) < 40f).gameObject;
-        q.Keep(chest);
+        TestGame.Track(chest);
         Assert.Equal(entrance + new Vector3(-10f, 0.05f, 34f), chest.transform.position);
     }
 }

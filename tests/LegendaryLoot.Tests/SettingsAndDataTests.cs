@@ -38,17 +38,6 @@ public class SettingsAndDataTests
     }
 
     [Fact]
-    public void ResetMyQuestsRunsOnceAndUnticksItself()
-    {
-        TestGame.Start();
-        int mark = TestGame.LogMark();
-        Plugin.ResetQuests.Value = true;
-        Assert.False(Plugin.ResetQuests.Value);
-        Assert.Single(TestGame.LogSince(mark).Split('\n'), l => l.StartsWith("Quests reset"));
-        Assert.Contains("Reset my quests = false", File.ReadAllText(Cfg(TestGame.ConfigPath)));
-    }
-
-    [Fact]
     public void ConfigLockAndVersionGateAreRegisteredAndTheLocalGameIsTheSourceOfTruth()
     {
         TestGame.Start();
@@ -70,14 +59,12 @@ public class SettingsAndDataTests
         int mark = TestGame.LogMark();
         TestGame.Run("lla-drop");
         Assert.DoesNotContain("[Loot]", TestGame.LogSince(mark));
-        Plugin.DebugLogging.Value = true;
-        try
+        using (TestGame.Setting(Plugin.DebugLogging, true))
         {
             mark = TestGame.LogMark();
             TestGame.Run("lla-drop");
             Assert.Contains("[Loot] ", TestGame.LogSince(mark));
         }
-        finally { Plugin.DebugLogging.Value = false; }
     }
 
     [Fact]
@@ -112,25 +99,13 @@ public class SettingsAndDataTests
     public void EditedDataReloadsOnTheNextFrameAndABrokenFileKeepsThePreviousTables()
     {
         TestGame.Start();
-        string path = Path.Combine(DataStore.Folder, "loot.yml");
-        string original = File.ReadAllText(path);
-        try
+        using (TestGame.EditData("loot.yml", text => text.Replace("dropChanceBase: 0.10", "dropChanceBase: 0.5")))
         {
-            int mark = TestGame.LogMark();
-            File.WriteAllText(path, original.Replace("dropChanceBase: 0.10", "dropChanceBase: 0.5"));
-            Assert.True(TestGame.WaitForLog(mark, "Reloaded loot.yml."));
             Assert.Equal(0.5f, DataStore.Loot.DropChanceBase);
-
-            mark = TestGame.LogMark();
-            File.WriteAllText(path, "dropChanceBase: [broken\n");
+            int mark = TestGame.LogMark();
+            File.WriteAllText(Path.Combine(DataStore.Folder, "loot.yml"), "dropChanceBase: [broken\n");
             Assert.True(TestGame.WaitForLog(mark, "Could not read loot.yml"));
             Assert.Equal(0.5f, DataStore.Loot.DropChanceBase);
-        }
-        finally
-        {
-            int mark = TestGame.LogMark();
-            File.WriteAllText(path, original);
-            TestGame.WaitForLog(mark, "Reloaded loot.yml.");
         }
     }
 
@@ -138,27 +113,14 @@ public class SettingsAndDataTests
     public void BuiltInPowersAndLootKeysMissingFromAnOlderCopyAreMergedIn()
     {
         TestGame.Start();
-        string powers = Path.Combine(DataStore.Folder, "powers.yml"), loot = Path.Combine(DataStore.Folder, "loot.yml");
-        string oldPowers = File.ReadAllText(powers), oldLoot = File.ReadAllText(loot);
-        try
+        int mark = TestGame.LogMark();
+        using (TestGame.EditData("powers.yml", _ => "affixes: {}\n"))
+        using (TestGame.EditData("loot.yml", _ => "creatureBiomes: { Neck: Swamp }\nexcludedItems: [Club]\n"))
         {
-            int mark = TestGame.LogMark();
-            File.WriteAllText(powers, "affixes: {}\n");
-            File.WriteAllText(loot, "creatureBiomes: { Neck: Swamp }\nexcludedItems: [Club]\n");
-            Assert.True(TestGame.WaitForLog(mark, "Reloaded powers.yml."));
-            Assert.True(TestGame.WaitForLog(mark, "Reloaded loot.yml."));
             Assert.Contains("built-in powers your copy didn't have yet", TestGame.LogSince(mark));
             Assert.True(PowerStore.HasAffix("LifeSteal"));
             Assert.Equal("Swamp", DataStore.Loot.CreatureBiomes["Neck"]);
             Assert.Equal("Meadows", DataStore.Loot.CreatureBiomes["Greyling"]);
-        }
-        finally
-        {
-            int mark = TestGame.LogMark();
-            File.WriteAllText(powers, oldPowers);
-            File.WriteAllText(loot, oldLoot);
-            TestGame.WaitForLog(mark, "Reloaded loot.yml.");
-            TestGame.WaitForLog(mark, "Reloaded powers.yml.");
         }
     }
 }

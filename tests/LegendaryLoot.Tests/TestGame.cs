@@ -4,10 +4,16 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using LegendaryLoot;
+using LegendaryLoot.Core;
+using LegendaryLoot.Data;
 using UnityEngine;
 using Xunit;
+using YamlDotNet.Serialization;
+using YamlDotNet.Serialization.NamingConventions;
+using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -15,13 +21,18 @@ namespace LegendaryLoot.Tests;
 
 /// <summary>
 /// Starts the plug-in and the single-player world once per test run, as the host does, and keeps
-/// the log. Also runs the host program in its own process for tests that need a fresh start.
+/// the log. Also runs the host program in its own process for tests that need a fresh start, and
+/// holds the helpers the areas' tests share.
 /// </summary>
 public static class TestGame
 {
     public static readonly List<string> Log = new();
     public static string ConfigPath { get; private set; }
     static bool _started;
+    static readonly List<string> Said = new();
+    static readonly List<GameObject> Spawned = new();
+    static readonly List<ItemDrop.ItemData> Given = new();
+    static readonly IDeserializer Yaml = new DeserializerBuilder().WithNamingConvention(CamelCaseNamingConvention.Instance).IgnoreUnmatchedProperties().Build();
 
     private sealed class Listener : ILogListener
     {
@@ -35,6 +46,7 @@ public static class TestGame
         ConfigPath = Path.Combine(Path.GetTempPath(), "lla-tests-" + Guid.NewGuid().ToString("N"), "config");
         Paths.ConfigPath = ConfigPath;
         BepInEx.Logging.Logger.Listeners.Add(new Listener());
+        Application.logMessageReceived += (text, _, _) => { lock (Said) Said.Add(text); };
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         World.Load();
         Terminal.m_cheat = true;
@@ -83,4 +95,147 @@ public static class TestGame
     }
 
     public static string TempFolder() => Path.Combine(Path.GetTempPath(), "lla-tests-" + Guid.NewGuid().ToString("N"));
+
+    /// <summary>What the game has told the player (its messages, as logged) since the mark.</summary>
+    public static int SaidMark() { lock (Said) return Said.Count; }
+    public static List<string> SaidSince(int mark) { lock (Said) return Said.Skip(mark).ToList(); }
+
+    /// <summary>Runs its action when disposed: a test's change put back.</summary>
+    public sealed class Undo : IDisposable
+    {
+        readonly Action _undo;
+        public Undo(Action undo) => _undo = undo;
+        public void Dispose() => _undo();
+    }
+
+    public static IDisposable Setting<T>(ConfigEntry<T> entry, T value)
+    {
+        T old = entry.Value;
+        entry.Value = value;
+        return new Undo(() => entry.Value = old);
+    }
+
+    /// <summary>A fresh copy of a data file as the plug-in reads it, for a test to change and swap in.</summary>
+    public static T ReadData<T>(string file) => Yaml.Deserialize<T>(File.ReadAllText(Path.Combine(DataStore.Folder, file)));
+
+    /// <summary>Edits a data file as an admin would and waits for the hot reload; undone the same way.</summary>
+    public static IDisposable EditData(string file, Func<string, string> change)
+    {
+        string path = Path.Combine(DataStore.Folder, file), original = File.ReadAllText(path);
+        void Write(string text)
+        {
+            int mark = LogMark();
+            File.WriteAllText(path, text);
+            Assert.True(WaitForLog(mark, "Reloaded " + file + "."));
+        }
+        var undo = new Undo(() => Write(original));
+        try { Write(change(original)); }
+        catch { undo.Dispose(); throw; }
+        return undo;
+    }
+
+    /// <summary>Leaves the object to CleanUp.</summary>
+    public static GameObject Track(GameObject go)
+    {
+        Spawned.Add(go);
+        return go;
+    }
+
+    /// <summary>An instance of the prefab as the game spawns it: awake now, set up, started on the next frame.</summary>
+    public static GameObject Spawn(string prefab, Vector3 at, float yaw = 0f, Action<GameObject> setup = null)
+    {
+        var go = Track(Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.Euler(0f, yaw, 0f)));
+        setup?.Invoke(go);
+        Engine.Frame();
+        return go;
+    }
+
+    /// <summary>A creature spawned so: its ZDO can be filled before it starts, as a peer would receive it.</summary>
+    public static Character Creature(string prefab, Vector3 at, Action<ZDO> zdo = null, int level = 0) =>
+        Spawn(prefab, at, 0f, go =>
+        {
+            var c = go.GetComponent<Character>();
+            zdo?.Invoke(c.m_nview.GetZDO());
+            if (level > 0) c.SetLevel(level);
+        }).GetComponent<Character>();
+
+    public static Player OtherPlayer(long id, string name, Vector3 at)
+    {
+        var p = Track(Object.Instantiate(Content.PlayerPrefab, at, Quaternion.identity)).GetComponent<Player>();
+        p.SetPlayerID(id, name);
+        return p;
+    }
+
+    /// <summary>A melee blow from the attacker that lands at the point.</summary>
+    public static HitData Blow(Character from, Vector3 at, float slash)
+    {
+        var hit = new HitData { m_point = at, m_dir = (at - from.transform.position).normalized,
+            m_hitType = from is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
+        hit.m_damage.m_slash = slash;
+        hit.SetAttacker(from);
+        return hit;
+    }
+
+    /// <summary>The blow (by default a slash at the target's centre) sent to the target's owner as
+    /// the game does; returns the health it took.</summary>
+    public static float Hit(Character from, Character to, float slash = 10f, HitData hit = null)
+    {
+        float before = to.GetHealth();
+        to.Damage(hit ?? Blow(from, to.GetCenterPoint(), slash));
+        return before - to.GetHealth();
+    }
+
+    public static void Kill(Character c, Character by = null)
+    {
+        var hit = new HitData { m_point = c.transform.position };
+        hit.m_damage.m_damage = 1e7f;
+        hit.SetAttacker(by);
+        c.Damage(hit);
+    }
+
+    /// <summary>A new item of the prefab with the magic, if any, in the player's bags.</summary>
+    public static ItemDrop.ItemData Give(string prefab, MagicItem magic = null)
+    {
+        var item = Player.m_localPlayer.GetInventory().AddItem(prefab, 1, 1, 0, 0L, "");
+        item.SetMagic(magic);
+        Given.Add(item);
+        return item;
+    }
+
+    public static ItemDrop.ItemData Equip(string prefab, MagicItem magic = null)
+    {
+        var item = Give(prefab, magic);
+        Assert.True(Player.m_localPlayer.EquipItem(item));
+        return item;
+    }
+
+    /// <summary>Meets the trader standing before the player (spawned there if none is) and opens its
+    /// store, as the player's interaction does.</summary>
+    public static Trader OpenStore(string prefab)
+    {
+        if (StoreGui.IsVisible()) StoreGui.instance.Hide();
+        var trader = Spawned.Where(g => g != null && g.name.StartsWith(prefab)).Select(g => g.GetComponent<Trader>()).FirstOrDefault(t => t != null)
+            ?? Spawn(prefab, new Vector3(0f, 0f, 2f)).GetComponent<Trader>();
+        Assert.True(trader.Interact(Player.m_localPlayer, false, false));
+        return trader;
+    }
+
+    /// <summary>Puts the shared world back after a test: the store and the inventory closed, what was
+    /// given taken back, what was spawned or tracked destroyed, the player at the origin.</summary>
+    public static void CleanUp()
+    {
+        var me = Player.m_localPlayer;
+        if (StoreGui.IsVisible()) StoreGui.instance.Hide();
+        if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+        foreach (var item in Given)
+        {
+            me.UnequipItem(item, false);
+            me.GetInventory().RemoveItem(item);
+        }
+        foreach (var go in Spawned) if (go != null) ZNetScene.instance.Destroy(go);
+        Given.Clear();
+        Spawned.Clear();
+        me.transform.position = Vector3.zero;
+        Engine.Frame();
+    }
 }

@@ -20,9 +20,7 @@ public class VendorTests
     /// everything it spawns, sets or learns put back when it ends.</summary>
     private sealed class Scene : IDisposable
     {
-        static readonly List<string> Said = new();
-        static bool _listening;
-        readonly List<GameObject> _spawned = new();
+        static int _said;
         readonly List<string> _keys = new();
         readonly HashSet<string> _recipes;
         readonly HashSet<ItemDrop> _drops = new(ItemDrop.s_instances);
@@ -30,11 +28,6 @@ public class VendorTests
         public Scene()
         {
             TestGame.Start();
-            if (!_listening)
-            {
-                _listening = true;
-                Application.logMessageReceived += (text, stack, type) => { lock (Said) Said.Add(text); };
-            }
             _recipes = new HashSet<string>(P.m_knownRecipes);
             Clean();
             P.m_knownRecipes.Clear();
@@ -49,20 +42,17 @@ public class VendorTests
 
         static void Clean()
         {
-            if (StoreGui.IsVisible()) Store.Hide();
-            if (InventoryGui.IsVisible()) Gui.Hide();
+            TestGame.CleanUp();
             foreach (var item in Bags.GetAllItems().ToList()) if (item.m_equipped) P.UnequipItem(item);
             Bags.RemoveAll();
             foreach (string key in new[] { "LLA.shop", "LLA.specials", "LLA.mystery", "LLA.stallsMet" }) P.m_customData.Remove(key);
-            P.transform.position = Vector3.zero;
             P.transform.rotation = Quaternion.identity;
-            lock (Said) Said.Clear();
+            _said = TestGame.SaidMark();
         }
 
         public void Dispose()
         {
             Clean();
-            foreach (var go in _spawned) if (go != null) ZNetScene.instance.Destroy(go);
             foreach (string key in _keys) { ZoneSystem.instance.RemoveGlobalKey(key); P.m_uniques.Remove(key); }
             P.m_knownRecipes.Clear();
             P.m_knownRecipes.UnionWith(_recipes);
@@ -70,7 +60,7 @@ public class VendorTests
             Engine.Frame();
         }
 
-        public static bool Told(string text) { lock (Said) return Said.Contains(text); }
+        public static bool Told(string text) => TestGame.SaidSince(_said).Contains(text);
 
         public void Learn(params string[] items) { foreach (string i in items) P.m_knownRecipes.Add("$item_" + i.ToLowerInvariant()); }
 
@@ -81,22 +71,6 @@ public class VendorTests
             if (own) P.m_uniques.Add(key); else ZoneSystem.instance.SetGlobalKey(key);
         }
 
-        public GameObject Spawn(string prefab, Vector3 at, float yaw = 0f)
-        {
-            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.Euler(0f, yaw, 0f));
-            _spawned.Add(go);
-            Engine.Frame();
-            return go;
-        }
-
-        /// <summary>Meets the trader and opens its store, as the player's interaction does.</summary>
-        public Trader Open(string prefab)
-        {
-            var trader = Spawn(prefab, new Vector3(0f, 0f, 2f)).GetComponent<Trader>();
-            Assert.True(trader.Interact(P, false, false));
-            return trader;
-        }
-
         public static void Reopen()
         {
             var trader = Store.m_trader;
@@ -104,12 +78,8 @@ public class VendorTests
             trader.Interact(P, false, false);
         }
 
-        public static ItemDrop.ItemData Gear(string prefab, Tier? tier, bool crafted = false)
-        {
-            var item = Bags.AddItem(prefab, 1, 1, 0, 0L, "");
-            if (tier != null) item.SetMagic(new MagicItem { Tier = tier.Value, Crafted = crafted, Affixes = { new RolledAffix("IncreaseHealth", 5f) } });
-            return item;
-        }
+        public static ItemDrop.ItemData Gear(string prefab, Tier? tier, bool crafted = false) =>
+            TestGame.Give(prefab, tier == null ? null : new MagicItem { Tier = tier.Value, Crafted = crafted, Affixes = { new RolledAffix("IncreaseHealth", 5f) } });
 
         public static void Give(int coins) => Bags.AddItem("Coins", coins, 1, 0, 0L, "");
 
@@ -127,25 +97,6 @@ public class VendorTests
         public ItemDrop DroppedNear(string prefab) =>
             ItemDrop.s_instances.FirstOrDefault(d => d != null && !_drops.Contains(d) && d.gameObject.activeInHierarchy
                 && Utils.GetPrefabName(d.gameObject) == prefab && d.transform.position.magnitude < 3f);
-
-        /// <summary>Edits the data folder's vendors.yml, checks, and puts it back, each through a hot reload.</summary>
-        public static void WithVendors(Func<string, string> edit, Action check)
-        {
-            string path = Path.Combine(DataStore.Folder, "vendors.yml"), original = File.ReadAllText(path);
-            int mark = TestGame.LogMark();
-            try
-            {
-                File.WriteAllText(path, edit(original));
-                Assert.True(TestGame.WaitForLog(mark, "Reloaded vendors.yml."));
-                check();
-            }
-            finally
-            {
-                mark = TestGame.LogMark();
-                File.WriteAllText(path, original);
-                TestGame.WaitForLog(mark, "Reloaded vendors.yml.");
-            }
-        }
     }
 
     // ----- coins -----
@@ -157,11 +108,11 @@ public class VendorTests
         var shared = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>().m_itemData.m_shared;
         Assert.Equal(999999, shared.m_maxStackSize);
         shared.m_weight = 0.1f;
-        Scene.WithVendors(yml => yml.Replace("coinStackSize: 999999", "coinStackSize: 5000"), () =>
+        using (TestGame.EditData("vendors.yml", yml => yml.Replace("coinStackSize: 999999", "coinStackSize: 5000")))
         {
             Assert.Equal(5000, shared.m_maxStackSize);
             Assert.Equal(0f, shared.m_weight);
-        });
+        }
         Assert.Equal(999999, shared.m_maxStackSize);
     }
 
@@ -199,9 +150,9 @@ public class VendorTests
     // ----- selling gear -----
 
     /// <summary>Opens Haldor's store and presses Sell gear; the sell box opens a frame later.</summary>
-    private static Container OpenSellBox(Scene scene)
+    private static Container OpenSellBox()
     {
-        scene.Open("Haldor");
+        TestGame.OpenStore("Haldor");
         Scene.Button("LLA_SellGearButton").Press();
         Engine.Frames(2);
         return Scene.Gui.m_currentContainer;
@@ -218,7 +169,7 @@ public class VendorTests
         using var scene = new Scene();
         var axe = Scene.Gear("AxeFlint", Tier.Uncommon);
         var club = Scene.Gear("Club", Tier.Rare);
-        var box = OpenSellBox(scene);
+        var box = OpenSellBox();
 
         Assert.False(StoreGui.IsVisible());
         Assert.True(InventoryGui.IsVisible());
@@ -257,7 +208,7 @@ public class VendorTests
         using var scene = new Scene();
         var axe = Scene.Gear("AxeFlint", Tier.Legendary);
         var club = Scene.Gear("Club", Tier.Uncommon);
-        var box = OpenSellBox(scene);
+        var box = OpenSellBox();
         var take = Scene.Gui.m_takeAllButton;
 
         Move(axe);
@@ -287,7 +238,7 @@ public class VendorTests
         using var scene = new Scene();
         var axe = Scene.Gear("AxeFlint", what == "unpriced" ? Tier.None : Tier.Rare);
         var plain = Scene.Gear("Club", null);
-        var box = OpenSellBox(scene).m_inventory;
+        var box = OpenSellBox().m_inventory;
         var gui = Scene.Gui;
         switch (what)
         {
@@ -325,7 +276,7 @@ public class VendorTests
         using var scene = new Scene();
         var player = Scene.P;
         var axe = Scene.Gear("AxeFlint", Tier.Rare);
-        var box = OpenSellBox(scene).m_inventory;
+        var box = OpenSellBox().m_inventory;
         Move(axe);
         if (bagsFull) Scene.FillBags();
         try
@@ -365,7 +316,7 @@ public class VendorTests
         using var scene = new Scene();
         if (bossKey != null) scene.Key(bossKey, own);
         scene.Learn("AxeFlint");
-        scene.Open("Haldor");
+        TestGame.OpenStore("Haldor");
         var items = Scene.Items;
         int Price(float p) => Mathf.RoundToInt(p * blood);
 
@@ -405,7 +356,7 @@ public class VendorTests
         UnityEngine.Random.InitState(7);
         scene.Learn("AxeFlint", "StaffEmberling");
         if (row == "gamble") scene.Key("defeated_fader");
-        scene.Open(row == "gamble" ? "BogWitch" : "Haldor");
+        TestGame.OpenStore(row == "gamble" ? "BogWitch" : "Haldor");
         Scene.Give(30000);
         int mystery = Scene.Index("Mystery");
         int index = row switch { "special" => 0, "mystery" => mystery, "tier" => mystery + 3, _ => mystery + 6 };
@@ -449,7 +400,7 @@ public class VendorTests
         using var scene = new Scene();
         if (why != "nothing") scene.Learn("AxeFlint");
         if (why == "sold out") Scene.P.m_customData["LLA.mystery"] = "haldor=" + DateTime.UtcNow.Ticks;
-        scene.Open("Haldor");
+        TestGame.OpenStore("Haldor");
         Scene.Give(why == "coins" ? 100 : 30000);
         if (why == "full") Scene.FillBags();
         int before = Scene.Bags.NrOfItems();
@@ -469,7 +420,7 @@ public class VendorTests
         using var scene = new Scene();
         scene.Learn("AxeFlint");
         Scene.P.m_customData["LLA.mystery"] = "haldor=" + (DateTime.UtcNow - TimeSpan.FromHours(23.5)).Ticks;
-        scene.Open("Haldor");
+        TestGame.OpenStore("Haldor");
         Scene.Give(100);
         int i = Scene.Index("Mystery");
         var name = Scene.Store.m_itemList[i].transform.Find("name").GetComponent<TMP_Text>();
@@ -495,7 +446,7 @@ public class VendorTests
     {
         using var scene = new Scene();
         scene.Learn("AxeFlint", "KnifeEmberling");
-        scene.Open("Haldor");
+        TestGame.OpenStore("Haldor");
         Scene.Give(100);
         var reroll = Scene.Button("LLA_RerollButton");
         string Type()
@@ -531,7 +482,7 @@ public class VendorTests
     public void TheShelfOffersOnlyKnownRecipesAndIsRebuiltOnEachShow()
     {
         using var scene = new Scene();
-        scene.Open("BogWitch");
+        TestGame.OpenStore("BogWitch");
         Assert.DoesNotContain(Scene.Items, t => t.m_name.EndsWith(" Staff") || t.m_tooltip.Contains("Daily special"));
         Assert.Contains(Scene.Items, t => t.m_name == "Mystery magic item");
 
@@ -548,7 +499,7 @@ public class VendorTests
     {
         using var scene = new Scene();
         scene.Learn("AxeFlint");
-        scene.Open("Haldor");
+        TestGame.OpenStore("Haldor");
         var panel = Scene.Store.m_rootPanel.transform;
         var sell = Scene.Button("LLA_SellGearButton");
         var reroll = Scene.Button("LLA_RerollButton");
@@ -569,7 +520,7 @@ public class VendorTests
         Assert.True(Scene.Store.m_itemList[Scene.Index("Mystery")].transform.Find("name").GetComponent<MysteryText>().enabled);
 
         Scene.Store.Hide();
-        var stall = scene.Spawn("LLA_Stall_Tavern", new Vector3(0f, 0f, 2f));
+        var stall = TestGame.Spawn("LLA_Stall_Tavern", new Vector3(0f, 0f, 2f));
         stall.GetComponentInChildren<Trader>().Interact(Scene.P, false, false);
         Assert.True(sell.gameObject.activeSelf);
         Assert.Equal(0f, ((RectTransform)sell.transform).anchoredPosition.x);
@@ -584,7 +535,7 @@ public class VendorTests
     {
         using var scene = new Scene();
         scene.Learn("AxeFlint");
-        scene.Open("Haldor");
+        TestGame.OpenStore("Haldor");
         var title = StoreNote.FindTitle(Scene.Store);
         var note = title.transform.parent.Find("LLA_ShopNote").GetComponent<TMP_Text>();
         ZInput.s_gamepadActive = true;
@@ -653,7 +604,7 @@ public class VendorTests
     public void APlacedStallSellsTheKnownKindsAtBiomePricesAndItsBossItemOnceBeaten()
     {
         using var scene = new Scene();
-        var stall = scene.Spawn("LLA_Stall_Tavern", new Vector3(0f, 0f, 2f));
+        var stall = TestGame.Spawn("LLA_Stall_Tavern", new Vector3(0f, 0f, 2f));
         var vendor = stall.GetComponentInChildren<Trader>();
         Assert.True(vendor.Interact(Scene.P, false, false));
         Assert.Empty(Scene.Items);
@@ -667,7 +618,7 @@ public class VendorTests
         Scene.Reopen();
         Assert.Equal("MeadTasty x1 20, QueensJam x5 15, HardAntler x1 50", Goods());
         Scene.Store.Hide();
-        Scene.WithVendors(yml => yml.Replace("biomeBuyMultiplier: [1.0,", "biomeBuyMultiplier: [1.5,"), () =>
+        using (TestGame.EditData("vendors.yml", yml => yml.Replace("biomeBuyMultiplier: [1.0,", "biomeBuyMultiplier: [1.5,")))
         {
             vendor.Interact(Scene.P, false, false);
             Assert.Equal("MeadTasty x1 30, QueensJam x5 23, HardAntler x1 50", Goods());
@@ -676,7 +627,7 @@ public class VendorTests
             Scene.Store.BuySelectedItem();
             Assert.Equal(0, Scene.Coins);
             Assert.Equal(1, Scene.Bags.CountItems("$item_meadtasty"));
-        });
+        }
     }
 
     [Fact]
@@ -689,7 +640,7 @@ public class VendorTests
         try
         {
             // Turned away: the vendor stands a metre in front of the player, facing away.
-            var stall = scene.Spawn("LLA_Stall_Tavern", new Vector3(0f, 0f, 2f), 180f);
+            var stall = TestGame.Spawn("LLA_Stall_Tavern", new Vector3(0f, 0f, 2f), 180f);
             var vendor = stall.GetComponentInChildren<Trader>();
             Assert.True(vendor.transform.forward.z > 0.9f);
             Engine.Frame();
@@ -716,7 +667,7 @@ public class VendorTests
     public void TheShopInputGuardLeavesEverythingAloneWithoutTheOtherCombatPlugin()
     {
         using var scene = new Scene();
-        scene.Open("Haldor");
+        TestGame.OpenStore("Haldor");
         Assert.True(MenuInputGuard.ShopOpen);
         Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains("MiviTix.LegendaryLootARPG.menuguard"));
         Assert.DoesNotContain(TestGame.Log, l => l.StartsWith("Shop input guard"));
