@@ -20,13 +20,6 @@ public class LootTests
     {
         public static Player Me => Player.m_localPlayer;
 
-        private sealed class Undo : IDisposable
-        {
-            private readonly Action _undo;
-            public Undo(Action undo) => _undo = undo;
-            public void Dispose() => _undo();
-        }
-
         /// <summary>Starts the world at midday, so no night bonus joins the rolls; returns the drops there are.</summary>
         public static HashSet<ItemDrop> Start(int seed)
         {
@@ -36,68 +29,23 @@ public class LootTests
             return new HashSet<ItemDrop>(ItemDrop.s_instances);
         }
 
-        public static IDisposable Setting<T>(ConfigEntry<T> entry, T value)
+        /// <summary>Loot tables read afresh from loot.yml, for the test to change; the loaded ones come back when disposed.</summary>
+        public static IDisposable Tables(out LootTables tables)
         {
-            T old = entry.Value;
-            entry.Value = value;
-            return new Undo(() => entry.Value = old);
-        }
-
-        /// <summary>Sets a field of the loaded loot tables for the test.</summary>
-        public static IDisposable Loot(string field, object value)
-        {
-            var f = typeof(LootTables).GetField(field);
-            object old = f.GetValue(DataStore.Loot);
-            f.SetValue(DataStore.Loot, value);
-            return new Undo(() => f.SetValue(DataStore.Loot, old));
-        }
-
-        /// <summary>Edits a data file as an admin would and waits for the hot reload; undone the same way.</summary>
-        public static IDisposable Edit(string file, Func<string, string> change)
-        {
-            string path = Path.Combine(DataStore.Folder, file), original = File.ReadAllText(path);
-            void Write(string text)
-            {
-                int mark = TestGame.LogMark();
-                File.WriteAllText(path, text);
-                Assert.True(TestGame.WaitForLog(mark, "Reloaded " + file + "."));
-            }
-            Write(change(original));
-            return new Undo(() => Write(original));
+            var saved = DataStore.Loot;
+            DataStore.Loot = tables = TestGame.ReadData<LootTables>("loot.yml");
+            tables.Prepare();
+            return new TestGame.Undo(() => DataStore.Loot = saved);
         }
 
         /// <summary>A creature as spawned, its stars already rolled (so no random stars or affixes).</summary>
-        public static Character Creature(string prefab, Vector3 at, int stars = 0, bool unique = false)
-        {
-            var c = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
-            ZDO zdo = c.m_nview.GetZDO();
-            zdo.Set("LLA_Stars", stars + 1);
-            if (unique) zdo.Set("LLA_Unique", true);
-            c.SetLevel(stars + 1);
-            Engine.Frame();
-            return c;
-        }
+        public static Character Creature(string prefab, Vector3 at, int stars = 0, bool unique = false) =>
+            TestGame.Creature(prefab, at, z => { z.Set("LLA_Stars", stars + 1); if (unique) z.Set("LLA_Unique", true); }, stars + 1);
 
         public static void Twins(Character a, Character b)
         {
             a.m_nview.GetZDO().Set("LLA_Twin", b.GetZDOID());
             b.m_nview.GetZDO().Set("LLA_Twin", a.GetZDOID());
-        }
-
-        public static Player OtherPlayer(long id, string name, Vector3 at)
-        {
-            var p = Object.Instantiate(Content.PlayerPrefab, at, Quaternion.identity).GetComponent<Player>();
-            p.SetPlayerID(id, name);
-            return p;
-        }
-
-        /// <summary>A killing blow through the game's damage path.</summary>
-        public static void Kill(Character c, Character by)
-        {
-            var hit = new HitData { m_point = c.transform.position };
-            hit.m_damage.m_blunt = 1e7f;
-            hit.SetAttacker(by);
-            c.Damage(hit);
         }
 
         /// <summary>The magic drops that appear while the action runs.</summary>
@@ -112,12 +60,11 @@ public class LootTests
 
         public static int Step(ItemDrop d) => ItemPool.GetItemBiomeStep(d.m_itemData.m_dropPrefab);
 
-        /// <summary>Removes the drops that came since the start and the other things spawned.</summary>
-        public static void Tidy(HashSet<ItemDrop> before, params Component[] spawned)
+        /// <summary>Removes the drops that came since the start and what the test spawned.</summary>
+        public static void Tidy(HashSet<ItemDrop> before)
         {
-            foreach (var c in ItemDrop.s_instances.Where(d => !before.Contains(d)).Concat(spawned).Where(c => c != null).ToList())
-                ZNetScene.instance.Destroy(c.gameObject);
-            Engine.Frame();
+            foreach (var d in ItemDrop.s_instances.Where(d => !before.Contains(d)).ToList()) ZNetScene.instance.Destroy(d.gameObject);
+            TestGame.CleanUp();
         }
 
         public static List<ItemDrop.ItemData> Inventory(string prefab) =>
@@ -142,30 +89,30 @@ public class LootTests
     public void AKillDropsGearByChanceBiomeAndStarsReservedToTheKillerOnceWithOrWithoutRagdoll()
     {
         var world = W.Start(1);
-        using var debug = W.Setting(Plugin.DebugLogging, true);
-        using var b = W.Loot(nameof(LootTables.DropChanceBase), 0f);
-        using var s = W.Loot(nameof(LootTables.DropChancePerBiomeStep), 0f);
-        using var p = W.Loot(nameof(LootTables.DropChancePerStar), 0.5f);
-        Ragdoll ragdoll = null;
+        using var debug = TestGame.Setting(Plugin.DebugLogging, true);
+        using var tables = W.Tables(out var loot);
+        loot.DropChanceBase = loot.DropChancePerBiomeStep = 0f;
+        loot.DropChancePerStar = 0.5f;
         try
         {
             int mark = TestGame.LogMark();
             var plain = W.Creature("Greyling", new Vector3(3, 0, 3));
-            Assert.Empty(W.Drops(() => W.Kill(plain, W.Me)));
+            Assert.Empty(W.Drops(() => TestGame.Kill(plain, W.Me)));
             Assert.Contains("[Loot] Greyling (0 stars): no drop (0% chance)", TestGame.LogSince(mark));
 
             var starred = W.Creature("Greyling", new Vector3(3, 0, 3), stars: 2);
-            var drop = Assert.Single(W.Drops(() => W.Kill(starred, W.Me)));
+            var drop = Assert.Single(W.Drops(() => TestGame.Kill(starred, W.Me)));
             Assert.Equal(0, W.Step(drop));
             Assert.Equal(W.Me.GetPlayerID().ToString(), W.Owner(drop));
             Assert.Contains("[Loot] Greyling (2 stars): ", TestGame.LogSince(mark));
-            using (W.Loot(nameof(LootTables.SwarmDropMultiplier), 0f))
-                Assert.Empty(W.Drops(() => W.Kill(W.Creature("Tick", new Vector3(3, 0, 3), stars: 2), W.Me)));
+            loot.SwarmDropMultiplier = 0f;
+            Assert.Empty(W.Drops(() => TestGame.Kill(W.Creature("Tick", new Vector3(3, 0, 3), stars: 2), W.Me)));
 
             // A ragdoll holds the roll until it spills its loot, once. Skeletons are BlackForest's.
             var skeleton = W.Creature("Skeleton", new Vector3(2000, 0, 0), stars: 2);
-            Assert.Empty(W.Drops(() => W.Kill(skeleton, W.Me)));
-            ragdoll = Object.FindObjectsOfType<Ragdoll>().Single(r => r.name.StartsWith("Skeleton_ragdoll"));
+            Assert.Empty(W.Drops(() => TestGame.Kill(skeleton, W.Me)));
+            var ragdoll = Object.FindObjectsOfType<Ragdoll>().Single(r => r.name.StartsWith("Skeleton_ragdoll"));
+            TestGame.Track(ragdoll.gameObject);
             var held = W.Drops(() =>
             {
                 ragdoll.SpawnLoot(ragdoll.transform.position);
@@ -175,19 +122,19 @@ public class LootTests
             Assert.Equal(1, W.Step(drop));
             Assert.Equal(W.Me.GetPlayerID().ToString(), W.Owner(drop));
         }
-        finally { W.Tidy(world, ragdoll); }
+        finally { W.Tidy(world); }
     }
 
     [Fact]
     public void ABossDropsForEachPlayerInRangeAndNothingWhileItsTwinLives()
     {
         var world = W.Start(2);
-        var near = W.OtherPlayer(4242, "Astrid", new Vector3(10, 0, 0));
-        var far = W.OtherPlayer(4343, "Bjorn", new Vector3(300, 0, 0));
+        var near = TestGame.OtherPlayer(4242, "Astrid", new Vector3(10, 0, 0));
+        var far = TestGame.OtherPlayer(4343, "Bjorn", new Vector3(300, 0, 0));
         try
         {
             var boss = W.Creature("Eikthyr", new Vector3(0, 0, 5));
-            var drops = W.Drops(() => W.Kill(boss, W.Me));
+            var drops = W.Drops(() => TestGame.Kill(boss, W.Me));
             Assert.Equal(2, drops.Count(d => W.Owner(d) == W.Me.GetPlayerID().ToString()));
             Assert.Equal(2, drops.Count(d => W.Owner(d) == "4242"));
             Assert.Equal(4, drops.Count);
@@ -195,14 +142,14 @@ public class LootTests
             var first = W.Creature("Eikthyr", new Vector3(0, 0, 5));
             var second = W.Creature("Eikthyr", new Vector3(0, 0, 5));
             W.Twins(first, second);
-            Assert.Empty(W.Drops(() => W.Kill(first, W.Me)));
+            Assert.Empty(W.Drops(() => TestGame.Kill(first, W.Me)));
             Engine.Frame();
-            using var range = W.Setting(Plugin.BossLootRange, 10f);
-            drops = W.Drops(() => W.Kill(second, W.Me));
+            using var range = TestGame.Setting(Plugin.BossLootRange, 10f);
+            drops = W.Drops(() => TestGame.Kill(second, W.Me));
             Assert.Equal(2, drops.Count);
             Assert.All(drops, d => Assert.Equal(W.Me.GetPlayerID().ToString(), W.Owner(d)));
         }
-        finally { W.Tidy(world, near, far); }
+        finally { W.Tidy(world); }
     }
 
     [Fact]
@@ -214,9 +161,9 @@ public class LootTests
             var first = W.Creature("Greyling", new Vector3(4, 0, 4), stars: 2, unique: true);
             var second = W.Creature("Greyling", new Vector3(4, 0, 4), stars: 2, unique: true);
             W.Twins(first, second);
-            Assert.Empty(W.Drops(() => W.Kill(first, W.Me)));
+            Assert.Empty(W.Drops(() => TestGame.Kill(first, W.Me)));
             Engine.Frame();
-            var drops = W.Drops(() => W.Kill(second, W.Me));
+            var drops = W.Drops(() => TestGame.Kill(second, W.Me));
             Assert.Equal(Mathf.Max(1, DataStore.Enemies.Uniques.Drops), drops.Count);
             Assert.True(drops.Count > 1);
             Assert.All(drops, d => Assert.Equal(W.Me.GetPlayerID().ToString(), W.Owner(d)));
@@ -233,7 +180,7 @@ public class LootTests
     public void DropChanceAddsBiomeAndStarsThenScalesBySettingAndSwarm(int step, int stars, bool swarm, float multiplier, float expected)
     {
         W.Start(4);
-        using var m = W.Setting(Plugin.DropMultiplier, multiplier);
+        using var m = TestGame.Setting(Plugin.DropMultiplier, multiplier);
         var ctx = new LootRoller.Context { BiomeStep = step, Stars = stars, Swarm = swarm };
         Assert.Equal(expected, LootRoller.DropChance(in ctx), 4);
     }
@@ -251,8 +198,8 @@ public class LootTests
     public void UniqueChanceFollowsThePresetTheDropRateAndTheBossRule(UniqueChancePreset preset, float rate, bool boss, float expected)
     {
         W.Start(5);
-        using var p = W.Setting(Plugin.UniqueChance, preset);
-        using var r = W.Setting(Plugin.UniqueDropRate, rate);
+        using var p = TestGame.Setting(Plugin.UniqueChance, preset);
+        using var r = TestGame.Setting(Plugin.UniqueDropRate, rate);
         var ctx = new LootRoller.Context { BiomeStep = 5, Boss = boss };
         Assert.Equal(expected, LootRoller.UniqueChancePercent(in ctx), 3);
     }
@@ -261,7 +208,7 @@ public class LootTests
     public void RolledTiersFollowTheOddsAndBumpsAndAffixesFitTheirTierRanges()
     {
         W.Start(6);
-        using var noUniques = W.Setting(Plugin.UniqueChance, UniqueChancePreset.Off);
+        using var noUniques = TestGame.Setting(Plugin.UniqueChance, UniqueChancePreset.Off);
         // Meadows odds stop at Rare; stars or a boss bump one tier at most.
         foreach (var (stars, boss, top) in new[] { (0, false, Tier.Rare), (5, false, Tier.Epic), (0, true, Tier.Epic) })
         {
@@ -293,14 +240,15 @@ public class LootTests
         W.Start(7);
         bool IsWeapon(LootRoller.Result r) => ItemClassifier.IsWeaponCategory(ItemClassifier.Classify(r.Prefab.GetComponent<ItemDrop>().m_itemData.m_shared));
         int Step(LootRoller.Result r) => ItemPool.GetItemBiomeStep(r.Prefab);
-        using (W.Setting(Plugin.WeaponShare, 1f))
+        using (TestGame.Setting(Plugin.WeaponShare, 1f))
             Assert.All(Enumerable.Range(0, 30).Select(_ => W.Roll(1)), r => Assert.True(IsWeapon(r)));
-        using (W.Setting(Plugin.WeaponShare, 0f))
+        using (TestGame.Setting(Plugin.WeaponShare, 0f))
             Assert.All(Enumerable.Range(0, 30).Select(_ => W.Roll(1)), r => Assert.False(IsWeapon(r)));
 
-        using var chance = W.Loot(nameof(LootTables.NextBiomeChance), 1f);
+        using var tables = W.Tables(out var loot);
+        loot.NextBiomeChance = 1f;
         Assert.All(Enumerable.Range(0, 30).Select(_ => W.Roll(0)), r => Assert.Equal(0, Step(r)));
-        using var next = W.Setting(Plugin.NextBiomeDrops, true);
+        using var next = TestGame.Setting(Plugin.NextBiomeDrops, true);
         Assert.All(Enumerable.Range(0, 30).Select(_ => W.Roll(0)), r => Assert.Equal(1, Step(r)));
     }
 
@@ -308,9 +256,9 @@ public class LootTests
     public void AUniqueDropsOnlyWhereItsBiomeSlotAndItemFitAndItsPowerIsCodedOrUnfinishedAreOn()
     {
         W.Start(8);
-        using var always = W.Setting(Plugin.UniqueChance, UniqueChancePreset.Always);
-        using var weapons = W.Setting(Plugin.WeaponShare, 1f);
-        using var file = W.Edit("uniques.yml", text => @"
+        using var always = TestGame.Setting(Plugin.UniqueChance, UniqueChancePreset.Always);
+        using var weapons = TestGame.Setting(Plugin.WeaponShare, 1f);
+        using var file = TestGame.EditData("uniques.yml", text => @"
 - id: OneEyedKing
   name: One-Eyed King
   minBiome: Mistlands
@@ -330,7 +278,7 @@ public class LootTests
         Assert.Null(meadows.Magic.UniqueId);
         // The blade has no power yet: it drops only with Unfinished Uniques on, and only on its sword.
         Assert.Null(W.Roll(1).Magic.UniqueId);
-        using (W.Setting(Plugin.UnfinishedUniques, true))
+        using (TestGame.Setting(Plugin.UnfinishedUniques, true))
             for (int i = 0; i < 20; i++)
             {
                 var r = W.Roll(1);
@@ -374,7 +322,7 @@ public class LootTests
             Assert.Equal(2, upgraded.m_quality);
             Assert.Equal(before, upgraded.m_customData[MagicItemExtensions.Key]);
 
-            using var off = W.Setting(Plugin.CraftedItemsRoll, false);
+            using var off = TestGame.Setting(Plugin.CraftedItemsRoll, false);
             Craft(null);
             Assert.Single(W.Inventory("SwordBronze"), i => !i.IsMagic());
         }
@@ -390,18 +338,17 @@ public class LootTests
     public void AnotherPlayersDropIsReservedUntilItExpiresAndPickingUpClearsTheReservation()
     {
         var world = W.Start(10);
-        using var chance = W.Loot(nameof(LootTables.DropChanceBase), 1f);
-        var astrid = W.OtherPlayer(4242, "Astrid", new Vector3(2, 0, 0));
-        var messages = new List<string>();
-        Application.LogCallback listen = (text, _, _) => messages.Add(text);
-        Application.logMessageReceived += listen;
+        using var tables = W.Tables(out var loot);
+        loot.DropChanceBase = 1f;
+        var astrid = TestGame.OtherPlayer(4242, "Astrid", new Vector3(2, 0, 0));
+        int said = TestGame.SaidMark();
         double now = ZNet.instance.GetTimeSeconds();
         try
         {
-            var hers = Assert.Single(W.Drops(() => W.Kill(W.Creature("Greyling", new Vector3(2, 0, 2)), astrid)));
+            var hers = Assert.Single(W.Drops(() => TestGame.Kill(W.Creature("Greyling", new Vector3(2, 0, 2)), astrid)));
             Assert.False(hers.CanPickup());
             Assert.False(hers.Interact(W.Me, false, false));
-            Assert.Contains("This loot belongs to Astrid", messages);
+            Assert.Contains("This loot belongs to Astrid", TestGame.SaidSince(said));
             Assert.Contains("Reserved for Astrid", hers.GetHoverText());
 
             ZNet.instance.SetNetTime(now + Plugin.PersonalLootMinutes.Value * 60 + 1);
@@ -411,7 +358,7 @@ public class LootTests
             Assert.False(taken.m_customData.ContainsKey(DropSound.DropTimeKey));
             W.Me.GetInventory().RemoveItem(taken);
 
-            var mine = Assert.Single(W.Drops(() => W.Kill(W.Creature("Greyling", new Vector3(2, 0, 2)), W.Me)));
+            var mine = Assert.Single(W.Drops(() => TestGame.Kill(W.Creature("Greyling", new Vector3(2, 0, 2)), W.Me)));
             Assert.DoesNotContain("Reserved", mine.GetHoverText());
             Assert.True(mine.Interact(W.Me, false, false));
             taken = W.Me.GetInventory().GetAllItems().Single(i => i.m_customData == mine.m_itemData.m_customData);
@@ -420,9 +367,8 @@ public class LootTests
         }
         finally
         {
-            Application.logMessageReceived -= listen;
             ZNet.instance.SetNetTime(now);
-            W.Tidy(world, astrid);
+            W.Tidy(world);
         }
     }
 
@@ -430,12 +376,9 @@ public class LootTests
     public void UniqueFindIsPublishedOnThePlayersZdoAndRaisesTheKillersUniqueChance()
     {
         var world = W.Start(11);
-        var trinket = ObjectDB.instance.GetItemPrefab("TrinketBronzeHealth").GetComponent<ItemDrop>().m_itemData.Clone();
-        trinket.SetMagic(new MagicItem { Tier = Tier.Rare, Affixes = { new RolledAffix("Luck", 2f) } });
-        W.Me.GetInventory().AddItem(trinket);
-        W.Me.EquipItem(trinket);
-        var lucky = W.OtherPlayer(4242, "Astrid", new Vector3(2, 0, 0));
-        var plain = W.OtherPlayer(4343, "Bjorn", new Vector3(-2, 0, 0));
+        TestGame.Equip("TrinketBronzeHealth", new MagicItem { Tier = Tier.Rare, Affixes = { new RolledAffix("Luck", 2f) } });
+        var lucky = TestGame.OtherPlayer(4242, "Astrid", new Vector3(2, 0, 0));
+        var plain = TestGame.OtherPlayer(4343, "Bjorn", new Vector3(-2, 0, 0));
         try
         {
             Engine.Frame();
@@ -443,21 +386,17 @@ public class LootTests
 
             // Mistlands kills with no Unique chance of their own: only the killer's Unique Find counts.
             lucky.m_nview.GetZDO().Set(DropPatches.UniqueFindZdoKey, 200f);
-            using var chance = W.Loot(nameof(LootTables.DropChanceBase), 1f);
-            using var cap = W.Loot(nameof(LootTables.UniqueChanceCap), 100f);
-            using var rate = W.Setting(Plugin.UniqueDropRate, 2f);
-            using var none = W.Loot(nameof(LootTables.UniqueBaseChance), new Dictionary<string, float> { ["Mistlands"] = 0f });
-            var drop = Assert.Single(W.Drops(() => W.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), lucky)));
+            using var tables = W.Tables(out var loot);
+            loot.DropChanceBase = 1f;
+            loot.UniqueChanceCap = 100f;
+            loot.UniqueBaseChance = new Dictionary<string, float> { ["Mistlands"] = 0f };
+            using var rate = TestGame.Setting(Plugin.UniqueDropRate, 2f);
+            var drop = Assert.Single(W.Drops(() => TestGame.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), lucky)));
             Assert.Equal(Tier.Unique, drop.m_itemData.GetMagic().Tier);
-            drop = Assert.Single(W.Drops(() => W.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), plain)));
+            drop = Assert.Single(W.Drops(() => TestGame.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), plain)));
             Assert.NotEqual(Tier.Unique, drop.m_itemData.GetMagic().Tier);
         }
-        finally
-        {
-            W.Me.UnequipItem(trinket);
-            W.Me.GetInventory().RemoveItem(trinket);
-            W.Tidy(world, lucky, plain);
-        }
+        finally { W.Tidy(world); }
     }
 
     [Fact]
@@ -477,7 +416,7 @@ public class LootTests
             Assert.DoesNotContain(name, pool.Keys);
         Assert.Equal(30f, feast.m_foodEitr);
 
-        using (W.Edit("loot.yml", text => text
+        using (TestGame.EditData("loot.yml", text => text
                    .Replace("excludedItems: []", "excludedItems: [SwordBronze]")
                    .Replace("  FeastMistlands: 30", "  {}").Replace("feastEitr:\n", "feastEitr:")
                    .Replace("  BeltStrength: BlackForest", "  BeltStrength: BlackForest\n  SwordCheat: Plains")))
@@ -536,7 +475,7 @@ public class LootTests
             Assert.Equal(2, made.Count(d => d.m_itemData.GetAffix("Luck") > 0f && d.m_itemData.GetMagic().Tier == Tier.Epic));
             Assert.Matches(@"^Mistlands, 2 stars: \d+ drops from 100 kills\. Green \d+, Blue \d+, Yellow \d+, Purple \d+, Orange \d+, Unique \d+$",
                 TestGame.Run("lla-kill100 Mistlands 2"));
-            using (W.Setting(Plugin.DropMultiplier, 3f))
+            using (TestGame.Setting(Plugin.DropMultiplier, 3f))
                 Assert.StartsWith("DeepNorth, 5 stars: 100 drops from 100 kills.", TestGame.Run("lla-kill100 DeepNorth 5"));
 
             Assert.StartsWith("Usage: lla-tier", TestGame.Run("lla-tier bogus"));
@@ -555,11 +494,9 @@ public class LootTests
         var me = W.Me;
         ItemDrop.ItemData Gear(string prefab, params (string id, float value)[] affixes)
         {
-            var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
             var magic = new MagicItem { Tier = Tier.Legendary };
             foreach (var (id, value) in affixes) magic.Affixes.Add(new RolledAffix(id, value));
-            item.SetMagic(magic);
-            return item;
+            return TestGame.Equip(prefab, magic);
         }
         float Skill(Skills.SkillType skill) => me.GetSkills().GetSkillLevel(skill);
         float Modifier(string field) => me.m_equipmentModifierValues[Array.FindIndex(Player.s_equipmentModifierSourceFields, f => f.Name == field)];
@@ -572,18 +509,17 @@ public class LootTests
         }
         float hp = me.GetMaxHealth(), stamina = me.GetMaxStamina(), eitr = me.GetMaxEitr(), carry = me.GetMaxCarryWeight();
         float swords = Skill(Skills.SkillType.Swords), run = Skill(Skills.SkillType.Run);
-        var gear = new[]
-        {
-            Gear("SwordBronze", ("ModifyDamage", 20f), ("AddFireDamage", 10f), ("AddSwordsSkill", 5f), ("ModifyAttackStaminaUse", 10f)),
-            Gear("ShieldBronzeBuckler", ("ModifyBlockPower", 20f), ("AddSpiritResistancePercentage", 100f)),
-            Gear("ArmorIronChest", ("ModifyArmor", 5f), ("IncreaseHealth", 10f), ("IncreaseStamina", 20f), ("RemoveSpeedPenalty", 1f),
-                ("AddFireResistancePercentage", 30f), ("AddElementalResistancePercentage", 10f), ("ModifyHealthRegen", 25f)),
-            Gear("ArmorLeatherLegs", ("ModifyMovementSpeed", 5f), ("ModifyJumpStaminaUse", 20f), ("AddAllSkills", 2f), ("IncreaseEitr", 15f)),
-            Gear("BeltStrength", ("hercules", 10f), ("AddCarryWeight", 50f), ("ModifyStaminaRegen", 50f)),
-        };
         try
         {
-            foreach (var item in gear) Assert.True(me.EquipItem(item));
+            var gear = new[]
+            {
+                Gear("SwordBronze", ("ModifyDamage", 20f), ("AddFireDamage", 10f), ("AddSwordsSkill", 5f), ("ModifyAttackStaminaUse", 10f)),
+                Gear("ShieldBronzeBuckler", ("ModifyBlockPower", 20f), ("AddSpiritResistancePercentage", 100f)),
+                Gear("ArmorIronChest", ("ModifyArmor", 5f), ("IncreaseHealth", 10f), ("IncreaseStamina", 20f), ("RemoveSpeedPenalty", 1f),
+                    ("AddFireResistancePercentage", 30f), ("AddElementalResistancePercentage", 10f), ("ModifyHealthRegen", 25f)),
+                Gear("ArmorLeatherLegs", ("ModifyMovementSpeed", 5f), ("ModifyJumpStaminaUse", 20f), ("AddAllSkills", 2f), ("IncreaseEitr", 15f)),
+                Gear("BeltStrength", ("hercules", 10f), ("AddCarryWeight", 50f), ("ModifyStaminaRegen", 50f)),
+            };
             Engine.Frame();
             var damage = gear[0].GetDamage();
             Assert.Equal(42f, damage.m_slash, 3);
@@ -616,8 +552,7 @@ public class LootTests
         }
         finally
         {
-            foreach (var item in gear) me.UnequipItem(item);
-            Engine.Frame();
+            TestGame.CleanUp();
             me.SetHealth(me.GetMaxHealth());
         }
     }
@@ -626,7 +561,7 @@ public class LootTests
     public void AnAffixWithNoCodedEffectNeverRolls()
     {
         var world = W.Start(16);
-        using var file = W.Edit("affixes.yml", text => text + @"
+        using var file = TestGame.EditData("affixes.yml", text => text + @"
 - id: TestUncoded
   name: ""+X Test""
   weight: 1000
