@@ -90,17 +90,15 @@ public sealed class PowersFixture : IDisposable
         """;
 
     public readonly string LoadLog;
-    readonly string _path = Path.Combine(DataStore.Folder, "powers.yml"), _original;
+    readonly IDisposable _file;
     readonly bool _enemies;
     readonly Player.Food _meal = new() { m_name = "TestMeal", m_health = 100f, m_stamina = 50f, m_eitr = 50f };
 
     public PowersFixture()
     {
         TestGame.Start();
-        _original = File.ReadAllText(_path);
         int mark = TestGame.LogMark();
-        File.WriteAllText(_path, Powers());
-        Assert.True(TestGame.WaitForLog(mark, "Reloaded powers.yml."));
+        _file = TestGame.EditData("powers.yml", _ => Powers());
         LoadLog = TestGame.LogSince(mark);
         _enemies = DataStore.Enemies.Enabled;
         DataStore.Enemies.Enabled = false;
@@ -112,9 +110,7 @@ public sealed class PowersFixture : IDisposable
     {
         DataStore.Enemies.Enabled = _enemies;
         Player.m_localPlayer?.m_foods.Remove(_meal);
-        int mark = TestGame.LogMark();
-        File.WriteAllText(_path, _original);
-        TestGame.WaitForLog(mark, "Reloaded powers.yml.");
+        _file.Dispose();
     }
 }
 
@@ -122,60 +118,22 @@ public sealed class PowersFixture : IDisposable
 file static class H
 {
     public static Player P => Player.m_localPlayer;
-    static readonly List<GameObject> Spawned = new();
-    static readonly List<ItemDrop.ItemData> Worn = new();
 
-    /// <summary>Equips a copy of the item with affixes written "Id:value,Id:value", or as the Unique.</summary>
+    /// <summary>Equips an item with affixes written "Id:value,Id:value", or as the Unique.</summary>
     public static ItemDrop.ItemData Equip(string prefab, string affixes = "", string unique = null)
     {
-        GameObject source = ObjectDB.instance.GetItemPrefab(prefab);
-        var item = source.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = source;
         var magic = new MagicItem { Tier = unique == null ? Tier.Legendary : Tier.Unique, UniqueId = unique };
         foreach (string a in affixes.Split(',', StringSplitOptions.RemoveEmptyEntries))
             magic.Affixes.Add(new RolledAffix(a.Split(':')[0], float.Parse(a.Split(':')[1], CultureInfo.InvariantCulture)));
-        item.SetMagic(magic);
-        P.GetInventory().AddItem(item);
-        P.EquipItem(item);
-        Worn.Add(item);
+        var item = TestGame.Equip(prefab, magic);
         Engine.Frame();
         return item;
     }
 
-    /// <summary>Destroyed by the next Reset.</summary>
-    public static GameObject Track(GameObject go)
-    {
-        Spawned.Add(go);
-        return go;
-    }
+    public static Character Spawn(string prefab, float x, float z, int level = 0) => TestGame.Creature(prefab, new Vector3(x, 0f, z), level: level);
 
-    public static Character Spawn(string prefab, float x, float z, int level = 1)
-    {
-        var c = Track(Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, 0f, z), Quaternion.identity)).GetComponent<Character>();
-        if (level > 1) c.SetLevel(level);
-        Engine.Frame();
-        return c;
-    }
-
-    public static HitData Blow(Character from, Vector3 at, float slash)
-    {
-        var hit = new HitData { m_point = at, m_dir = (at - from.transform.position).normalized,
-            m_hitType = from is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
-        hit.m_damage.m_slash = slash;
-        hit.SetAttacker(from);
-        return hit;
-    }
-
-    /// <summary>The damage a blow from one to the other did.</summary>
-    public static float Hit(Character from, Character to, float slash = 10f, HitData hit = null)
-    {
-        float before = to.GetHealth();
-        to.Damage(hit ?? Blow(from, to.GetCenterPoint(), slash));
-        return before - to.GetHealth();
-    }
-
-    public static float Hit(Character target, float slash = 10f) => Hit(P, target, slash);
-    public static float Struck(Character attacker, float slash = 10f) => Hit(attacker, P, slash);
+    public static float Hit(Character target, float slash = 10f) => TestGame.Hit(P, target, slash);
+    public static float Struck(Character attacker, float slash = 10f) => TestGame.Hit(attacker, P, slash);
     public static int Count(string counter) => Mathf.RoundToInt(Buffs.Get("n_" + counter));
     public static List<GameObject> Named(string name) => Engine.GameObjects.Where(g => g != null && g.name == name).ToList();
     public static List<GameObject> Clones(string prefab) => Named(prefab + "(Clone)");
@@ -187,27 +145,18 @@ file static class H
     /// <summary>Takes the gear off, removes what the tests made, and puts the player back as it was.</summary>
     public static void Reset()
     {
-        foreach (var item in Worn)
-        {
-            P.UnequipItem(item, false);
-            P.GetInventory().RemoveItem(item);
-        }
         P.GetInventory().RemoveItem("$item_coins", 99999);
         var shots = Object.FindObjectsOfType<Projectile>().Select(p => p.gameObject);
-        foreach (var go in Spawned.Concat(Summoned().Select(s => s.gameObject)).Concat(shots))
-            if (go != null) ZNetScene.instance.Destroy(go);
-        Worn.Clear();
-        Spawned.Clear();
+        foreach (var go in Summoned().Select(s => s.gameObject).Concat(shots)) ZNetScene.instance.Destroy(go);
         Buffs.Clear();
         P.GetSEMan().RemoveAllStatusEffects();
-        P.transform.position = Vector3.zero;
         P.m_body.velocity = Vector3.zero;
         P.m_blockTimer = -1f;
         P.m_dodgeInvincible = false;
         P.m_currentAttack = null;
         P.m_currentAttackIsSecondary = false;
         P.GetComponentInChildren<Animator>().speed = 1f;
-        Engine.Frame();
+        TestGame.CleanUp();
         P.SetHealth(P.GetMaxHealth());
         P.AddStamina(999f);
         P.AddEitr(999f);
@@ -487,9 +436,9 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.Equal(36f * 1.35f, number.fontSize, 2);
 
         var unaware = H.Spawn("Wolf", 2f, 3f);
-        var sneak = H.Blow(P, unaware.GetCenterPoint(), 10f);
+        var sneak = TestGame.Blow(P, unaware.GetCenterPoint(), 10f);
         sneak.m_backstabBonus = 3f;
-        Assert.Equal(30f, H.Hit(P, unaware, hit: sneak), 2);
+        Assert.Equal(30f, TestGame.Hit(P, unaware, hit: sneak), 2);
         Assert.Equal("30", texts[^1].m_textField.text);
     }
 
@@ -607,8 +556,8 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.Equal((P.GetPlayerName(), P.GetPlayerName()), (zdo.GetString(ZDOVars.s_follow), zdo.GetString("LLA_SummonOwner")));
         Assert.Same(P.gameObject, ally.GetComponent<MonsterAI>().m_follow);
         Assert.Equal((160f, 1.5f), (ally.GetMaxHealth(), ally.transform.localScale.x));
-        Assert.Equal(5f, H.Hit(ally, wolf, 10f), 2);
-        Assert.Equal(0f, H.Hit(ally, P, 10f));
+        Assert.Equal(5f, TestGame.Hit(ally, wolf, 10f), 2);
+        Assert.Equal(0f, TestGame.Hit(ally, P, 10f));
         Assert.Empty(ally.GetComponent<CharacterDrop>().GenerateDropList());
         Engine.Seconds(3.5f);
         Assert.Empty(H.Summoned());
@@ -627,15 +576,15 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.Equal((true, false, false), (wings.GetBool("flying"), wings.GetBool("landed"), wings.GetBool("idle")));
         Assert.False(raven.transform.Find("Visual").GetComponent<Renderer>().enabled);
         Assert.NotNull(look.GetComponent<FaceTravel>());
-        Assert.Equal(0f, H.Hit(wolf, raven, 10f));
+        Assert.Equal(0f, TestGame.Hit(wolf, raven, 10f));
         Assert.False(BaseAI.IsEnemy(wolf, raven));
-        Assert.Equal(17.5f, H.Hit(raven, wolf, 40f), 2);
+        Assert.Equal(17.5f, TestGame.Hit(raven, wolf, 40f), 2);
 
-        var wall = H.Track(new GameObject("wall", typeof(ZNetView), typeof(WearNTear))).GetComponent<WearNTear>();
-        var crate = H.Track(new GameObject("crate", typeof(ZNetView), typeof(Piece), typeof(Destructible))).GetComponent<Destructible>();
-        var rock = H.Track(new GameObject("rock", typeof(ZNetView), typeof(Destructible))).GetComponent<Destructible>();
+        var wall = TestGame.Track(new GameObject("wall", typeof(ZNetView), typeof(WearNTear))).GetComponent<WearNTear>();
+        var crate = TestGame.Track(new GameObject("crate", typeof(ZNetView), typeof(Piece), typeof(Destructible))).GetComponent<Destructible>();
+        var rock = TestGame.Track(new GameObject("rock", typeof(ZNetView), typeof(Destructible))).GetComponent<Destructible>();
         rock.m_health = crate.m_health = 100f;
-        foreach (IDestructible thing in new IDestructible[] { wall, crate, rock }) thing.Damage(H.Blow(raven, Vector3.zero, 10f));
+        foreach (IDestructible thing in new IDestructible[] { wall, crate, rock }) thing.Damage(TestGame.Blow(raven, Vector3.zero, 10f));
         Assert.Equal((100f, 100f, 90f), (wall.GetHealth(), crate.GetHealth(), rock.GetHealth()));
 
         Game.instance.SpawnPlayer(Vector3.zero);
@@ -660,7 +609,7 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
     {
         var staff = H.Equip("StaffFireball", "", "OneEyedKing");
         // A summoning staff's projectile: an ability that spawns three wolves, kept out of the scene.
-        var summoner = H.Track(new GameObject("Summoner"));
+        var summoner = TestGame.Track(new GameObject("Summoner"));
         summoner.transform.SetParent(Content.Root.transform, false);
         var ability = summoner.AddComponent<SpawnAbility>();
         ability.m_spawnPrefab = new[] { ZNetScene.instance.GetPrefab("Wolf") };
@@ -673,12 +622,12 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
             var before = Character.GetAllCharacters().ToList();
             Assert.True(cast.Clone().Start(P, staff, null, 0f, 0f));
             Engine.Frames(2);
-            return H.Track(Assert.Single(Character.GetAllCharacters().Except(before)).gameObject).GetComponent<Character>();
+            return TestGame.Track(Assert.Single(Character.GetAllCharacters().Except(before)).gameObject).GetComponent<Character>();
         }
         var king = Cast();
         Assert.Equal((160f, 160f, 1.5f), (king.GetMaxHealth(), king.GetHealth(), king.transform.localScale.x));
         Assert.Equal("<color=#D4AF37>One-Eyed King</color>", king.GetHoverName());
-        Assert.Equal(25f, H.Hit(king, wolf, 10f), 2);
+        Assert.Equal(25f, TestGame.Hit(king, wolf, 10f), 2);
         var next = Cast();
         Assert.True(king == null);
         Assert.True(next.m_nview.GetZDO().GetBool("LLA_King"));
@@ -723,15 +672,12 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         H.Equip("ArmorLeatherChest", "T_Body:1", "RavenMantle");
         Assert.Equal(3, Specials.Feathers);
         var wolf = H.Spawn("Wolf", 0f, 3f);
-        var shot = H.Blow(wolf, P.GetCenterPoint(), 10f);
+        var shot = TestGame.Blow(wolf, P.GetCenterPoint(), 10f);
         shot.m_ranged = true;
-        var said = new List<string>();
-        Application.LogCallback listen = (text, _, _) => said.Add(text);
-        Application.logMessageReceived += listen;
-        try { Assert.Equal(0f, H.Hit(wolf, P, hit: shot)); }
-        finally { Application.logMessageReceived -= listen; }
+        int said = TestGame.SaidMark();
+        Assert.Equal(0f, TestGame.Hit(wolf, P, hit: shot));
         Assert.Equal(2, Specials.Feathers);
-        Assert.Contains("A feather turns the shot aside (2 left)", said);
+        Assert.Contains("A feather turns the shot aside (2 left)", TestGame.SaidSince(said));
         Assert.NotEmpty(H.Clones("vfx_seagull_death"));
         Assert.NotEmpty(H.Clones("sfx_archery_target_hit"));
         Engine.Seconds(10.5f, 0.5f);
@@ -785,9 +731,9 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.True(Mathf.Abs(shown.r - season.r) + Mathf.Abs(shown.g - season.g) + Mathf.Abs(shown.b - season.b) < 0.1f);
 
         var wolf = H.Spawn("Wolf", 0f, 3f);
-        var blow = H.Blow(P, wolf.GetCenterPoint(), 0f);
+        var blow = TestGame.Blow(P, wolf.GetCenterPoint(), 0f);
         blow.m_damage.m_fire = blow.m_damage.m_frost = blow.m_damage.m_lightning = blow.m_damage.m_poison = 10f;
-        Assert.Equal(47.5f, H.Hit(P, wolf, hit: blow), 2);
+        Assert.Equal(47.5f, TestGame.Hit(P, wolf, hit: blow), 2);
         var bolt = Assert.Single(H.Named("LLA_Bolt")).GetComponent<LineRenderer>();
         Assert.Equal((9, wolf.GetCenterPoint() + Vector3.up * 6f), (bolt.positionCount, bolt.GetPosition(0)));
         Engine.Seconds(0.3f, 0.05f);
