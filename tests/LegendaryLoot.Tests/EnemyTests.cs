@@ -7,8 +7,6 @@ using LegendaryLoot.Data;
 using LegendaryLoot.Enemies;
 using UnityEngine;
 using Xunit;
-using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
 
 namespace LegendaryLoot.Tests;
 
@@ -33,8 +31,7 @@ public class EnemyTests
             Engine.Frame();
             _before = new HashSet<GameObject>(Engine.GameObjects);
             _netTime = ZNet.instance.GetTimeSeconds();
-            Data = new DeserializerBuilder().WithNamingConvention(CamelCaseNamingConvention.Instance).IgnoreUnmatchedProperties().Build()
-                .Deserialize<EnemyFile>(File.ReadAllText(Path.Combine(DataStore.Folder, "enemies.yml")));
+            Data = TestGame.ReadData<EnemyFile>("enemies.yml");
             Data.Prepare();
             DataStore.Enemies = Data;
             EnvMan.instance.SetDayFraction(0.5f);
@@ -54,7 +51,7 @@ public class EnemyTests
             DataStore.Enemies = _saved;
             Plugin.EnemyCount.Value = 1f;
             ZNet.instance.SetNetTime(_netTime);
-            Me.transform.position = Vector3.zero;
+            TestGame.CleanUp();
             Me.m_inBed = false;
             Me.m_foods.Remove(Food);
             Me.SetupMaxHealth();
@@ -73,32 +70,13 @@ public class EnemyTests
 
         /// <summary>The creature as a spawn makes it: awake now, started on the next frame. The
         /// ZDO can be filled in between, as a peer would receive it.</summary>
-        public Character Spawn(string prefab, Vector3 at, Action<ZDO> zdo = null, int level = 0)
-        {
-            var c = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
-            zdo?.Invoke(c.m_nview.GetZDO());
-            if (level > 0) c.SetLevel(level);
-            Engine.Frame();
-            return c;
-        }
-
-        public Character Spawn(string prefab, int stars, string affixes, Vector3 at = default) =>
-            Spawn(prefab, at == default ? new Vector3(3, 0, 0) : at, z => { z.Set("LLA_Stars", stars + 1); z.Set("LLA_Aff", affixes); }, stars + 1);
-
-        /// <summary>A melee hit from the attacker, sent to the target's owner as the game does.</summary>
-        public static void Hit(Character attacker, Character target, float slash)
-        {
-            var hit = new HitData { m_point = target.GetCenterPoint() };
-            hit.m_damage.m_slash = slash;
-            hit.SetAttacker(attacker);
-            target.Damage(hit);
-        }
+        /// <summary>A creature whose stars and affixes were rolled already.</summary>
+        public static Character Spawn(string prefab, int stars, string affixes, Vector3 at = default) =>
+            TestGame.Creature(prefab, at == default ? new Vector3(3, 0, 0) : at, z => { z.Set("LLA_Stars", stars + 1); z.Set("LLA_Aff", affixes); }, stars + 1);
     }
 
     static List<Character> Creatures(string prefab) =>
         Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == prefab).ToList();
-
-    static string Messages(int from) => string.Join("\n", MessageHud.instance.m_messages.Skip(from).Select(m => m.Value));
 
     [Fact]
     public void StarsAndAffixesAreRolledOnceWhenACreatureStartsAndAppliedFromItsZdoOnEveryPeer()
@@ -111,7 +89,7 @@ public class EnemyTests
         var prefab = ZNetScene.instance.GetPrefab("Greydwarf");
 
         // In the Black Forest (1000-2000 m out) the cap is 3 stars; from 3 stars on it grows.
-        var c = w.Spawn("Greydwarf", new Vector3(1500, 0, 0));
+        var c = TestGame.Creature("Greydwarf", new Vector3(1500, 0, 0));
         ZDO zdo = c.m_nview.GetZDO();
         Assert.Equal(4, zdo.GetInt("LLA_Stars"));
         Assert.Equal(4, c.GetLevel());
@@ -123,7 +101,7 @@ public class EnemyTests
         Assert.Equal(new Color(1f, 0.35f, 0.10f), c.transform.Find("LLA_InfusionGlow").GetComponent<Light>().color);
 
         // Another peer owns this one and has rolled it: it is applied as stored, never rerolled.
-        var d = w.Spawn("Greydwarf", new Vector3(3, 0, 0), z =>
+        var d = TestGame.Creature("Greydwarf", new Vector3(3, 0, 0), z =>
         {
             z.SetOwner(12345L);
             z.Set("LLA_Stars", 2);
@@ -158,7 +136,7 @@ public class EnemyTests
         w.Data.Effects.Clear();
         w.Data.Infusions.Clear();
         if (kind == "Excluded") { w.Data.Excluded = new() { "greyling" }; w.Data.Prepare(); }
-        var c = w.Spawn("Greyling", new Vector3(3, 0, 0), z =>
+        var c = TestGame.Creature("Greyling", new Vector3(3, 0, 0), z =>
         {
             if (kind == "Tamed") z.Set(ZDOVars.s_tamed, true);
             if (kind == "Summon") z.Set("LLA_Summon", true);
@@ -189,7 +167,7 @@ public class EnemyTests
             ["Armored"] = new() { ["weight"] = 0 },
             ["Curious"] = new() { ["minBiome"] = 1 },
         };
-        var c = w.Spawn("Greyling", new Vector3(x, 0, 0));
+        var c = TestGame.Creature("Greyling", new Vector3(x, 0, 0));
         Assert.Equal(2, c.m_nview.GetZDO().GetInt("LLA_Stars"));
         Assert.Equal(picked, c.m_nview.GetZDO().GetString("LLA_Aff"));
     }
@@ -211,7 +189,7 @@ public class EnemyTests
         var me = Arena.Me;
         w.Data.Effects["Deadly"]["chance"] = 100;
         w.Data.Effects["Rending"]["chance"] = 100;
-        var c = w.Spawn("Greydwarf", 3, affix, new Vector3(2, 0, 0));
+        var c = Arena.Spawn("Greydwarf", 3, affix, new Vector3(2, 0, 0));
         if (affix == "Poison-infused")
         {
             // One cloud: the first roll wins, the cloud's own hit does not roll another.
@@ -219,15 +197,15 @@ public class EnemyTests
             UnityEngine.Random.InitState(seed);
         }
         if (affix == "Leeching") c.SetHealth(20f);
-        int messages = MessageHud.instance.m_messages.Count;
+        int messages = TestGame.SaidMark();
         float before = me.GetHealth(), stamina = me.GetStamina(), eitr = me.GetEitr();
 
         if (affix == "Armored" || affix == "Splitting")
         {
             if (affix == "Splitting") c.SetHealth(5f);
-            Arena.Hit(me, c, 10f);
+            TestGame.Hit(me, c, 10f);
         }
-        else Arena.Hit(c, me, 10f);
+        else TestGame.Hit(c, me, 10f);
 
         float lost = before - me.GetHealth();
         switch (affix)
@@ -246,7 +224,7 @@ public class EnemyTests
             case "Exhausting": Assert.Equal(125f * 0.15f, stamina - me.GetStamina(), 3); break;
             case "Sapping": Assert.Equal(60f * 0.3f, eitr - me.GetEitr(), 3); break;
             case "Rending":
-                Assert.Contains("You're bleeding!", Messages(messages));
+                Assert.Contains("You're bleeding!", TestGame.SaidSince(messages));
                 float hurt = me.GetHealth();
                 Engine.Seconds(5.5f, 0.25f);
                 // 10% of max health over 5 s (a regeneration tick may land meanwhile).
@@ -269,14 +247,14 @@ public class EnemyTests
     {
         using var w = new Arena();
         w.Data.Effects["Rending"]["chance"] = 100;
-        var c = w.Spawn("Greydwarf", 1, "Rending");
-        int messages = MessageHud.instance.m_messages.Count;
-        Arena.Hit(c, Arena.Me, 1f);
-        Arena.Hit(c, Arena.Me, 1f);
-        Assert.Single(MessageHud.instance.m_messages.Skip(messages), m => m.Value == "You're bleeding!");
+        var c = Arena.Spawn("Greydwarf", 1, "Rending");
+        int messages = TestGame.SaidMark();
+        TestGame.Hit(c, Arena.Me, 1f);
+        TestGame.Hit(c, Arena.Me, 1f);
+        Assert.Single(TestGame.SaidLines(messages), m => m == "You're bleeding!");
         Engine.Seconds(30.5f, 0.5f);
-        Arena.Hit(c, Arena.Me, 1f);
-        Assert.Equal(2, MessageHud.instance.m_messages.Skip(messages).Count(m => m.Value == "You're bleeding!"));
+        TestGame.Hit(c, Arena.Me, 1f);
+        Assert.Equal(2, TestGame.SaidLines(messages).Count(m => m == "You're bleeding!"));
     }
 
     [Theory]
@@ -288,7 +266,7 @@ public class EnemyTests
     public void HoverNamesCarryAffixStarApexAndUniqueTags(string kind, string name)
     {
         using var w = new Arena();
-        var c = w.Spawn(kind == "boss" ? "Eikthyr" : "Greydwarf", new Vector3(3, 0, 0), z =>
+        var c = TestGame.Creature(kind == "boss" ? "Eikthyr" : "Greydwarf", new Vector3(3, 0, 0), z =>
         {
             z.Set("LLA_Stars", 3);
             z.Set("LLA_Aff", kind switch { "plain" => "", "affix" => "Quick,Curious", "apex" => "Quick", _ => "Enraged,Quick" });
@@ -303,7 +281,7 @@ public class EnemyTests
     public void LevelVisualsPastThePrefabsSetupsReuseTheLastOne()
     {
         using var w = new Arena();
-        var c = w.Spawn("Greydwarf", 4, "");
+        var c = Arena.Spawn("Greydwarf", 4, "");
         var look = c.GetComponentInChildren<LevelEffects>();
         Assert.Equal(5, c.GetLevel());
         Assert.Equal(Vector3.one * 1.2f, look.transform.localScale);
@@ -318,7 +296,7 @@ public class EnemyTests
         w.Data.BossAffixes = new() { ["Enraged"] = new() { ["damage"] = 20 } };
         w.Data.Effects = new() { ["Quick"] = new(), ["Curious"] = new() };
         w.Data.Infusions.Clear();
-        var boss = w.Spawn("Eikthyr", new Vector3(3, 0, 0));
+        var boss = TestGame.Creature("Eikthyr", new Vector3(3, 0, 0));
         ZDO zdo = boss.m_nview.GetZDO();
         Assert.Equal(3, zdo.GetInt("LLA_Stars"));
         Assert.True(zdo.GetBool("LLA_Boss"));
@@ -329,7 +307,7 @@ public class EnemyTests
         Assert.Equal(500f * 1.2f, boss.GetMaxHealth(), 2);
         Assert.Equal(boss.GetMaxHealth(), boss.GetHealth());
         float before = Arena.Me.GetHealth();
-        Arena.Hit(boss, Arena.Me, 10f);
+        TestGame.Hit(boss, Arena.Me, 10f);
         Assert.Equal(10f * 1.2f * 1.1f, before - Arena.Me.GetHealth(), 3);
     }
 
@@ -341,7 +319,7 @@ public class EnemyTests
     {
         using var w = new Arena();
         bool boss = kind != "twin";
-        var c = w.Spawn(boss ? "Eikthyr" : "Greyling", new Vector3(3, 0, 0), z =>
+        var c = TestGame.Creature(boss ? "Eikthyr" : "Greyling", new Vector3(3, 0, 0), z =>
         {
             z.Set("LLA_Stars", 1);
             z.Set("LLA_Aff", "");
@@ -362,15 +340,15 @@ public class EnemyTests
     public void HealthGrowsPerExtraPlayerInRangeAndKeepsTheShare()
     {
         using var w = new Arena();
-        var c = w.Spawn("Greyling", 0, "");
+        var c = Arena.Spawn("Greyling", 0, "");
         c.SetHealth(10f);
-        var friend = UnityEngine.Object.Instantiate(Content.PlayerPrefab, new Vector3(0, 0, 20), Quaternion.identity);
-        var far = UnityEngine.Object.Instantiate(Content.PlayerPrefab, new Vector3(0, 0, 200), Quaternion.identity);
+        var friend = TestGame.OtherPlayer(4242, "Astrid", new Vector3(0, 0, 20));
+        TestGame.OtherPlayer(4343, "Bjorn", new Vector3(0, 0, 200));
         Engine.Seconds(5.5f, 0.5f);
         Assert.Equal(1, c.m_nview.GetZDO().GetInt("LLA_Players"));
         Assert.Equal(20f * 1.3f, c.GetMaxHealth(), 2);
         Assert.Equal(13f, c.GetHealth(), 2);
-        ZNetScene.instance.Destroy(friend);
+        ZNetScene.instance.Destroy(friend.gameObject);
         Engine.Seconds(5.5f, 0.5f);
         Assert.Equal(0, c.m_nview.GetZDO().GetInt("LLA_Players"));
         Assert.Equal(20f, c.GetMaxHealth(), 2);
@@ -420,7 +398,7 @@ public class EnemyTests
         Assert.Equal(1, source.GetInt("LLA_UPick"));
         Assert.Equal(new[] { 1, 2, 2 }, spawners.Select(s => s.m_nview.GetZDO().GetInt("LLA_UPick")).OrderBy(n => n));
         unique.SetHealth(1f);
-        Arena.Hit(Arena.Me, unique, 10f);
+        TestGame.Hit(Arena.Me, unique, 10f);
         Assert.Equal(3, source.GetInt("LLA_UPick"));
     }
 
@@ -456,14 +434,14 @@ public class EnemyTests
         w.Data.BossAffixes["Black Hole"] = new() { ["interval"] = 1, ["range"] = 20 };
         w.Data.BossAffixes["Reflective"] = new() { ["chance"] = 100, ["percent"] = 30 };
         bool boss = affix == "BossSummoner";
-        var c = w.Spawn(boss ? "Eikthyr" : "Greydwarf", new Vector3(10, 0, 0), z =>
+        var c = TestGame.Creature(boss ? "Eikthyr" : "Greydwarf", new Vector3(10, 0, 0), z =>
         {
             z.Set("LLA_Stars", 3);
             z.Set("LLA_Aff", boss ? "Summoner" : affix);
             z.Set(boss ? "LLA_Boss" : "LLA_Unique", true);
         }, boss ? 1 : 3);
         Engine.Frame();
-        int messages = MessageHud.instance.m_messages.Count;
+        int messages = TestGame.SaidMark();
         float health = me.GetHealth();
         switch (affix)
         {
@@ -479,7 +457,7 @@ public class EnemyTests
                 Assert.Equal(120f * 0.75f, c.GetMaxHealth(), 2);
                 break;
             case "Mending":
-                Arena.Hit(me, c, 50f);
+                TestGame.Hit(me, c, 50f);
                 Assert.Equal(70f, c.GetHealth(), 2);
                 Engine.Seconds(3f, 0.25f);
                 Assert.Equal(120f, c.GetHealth(), 2);
@@ -490,16 +468,16 @@ public class EnemyTests
                 Assert.Equal(Vector3.zero, me.transform.position);
                 c.GetComponent<BaseAI>().SetAlerted(true);
                 Engine.Seconds(2f, 0.05f);
-                Assert.Contains("You're pulled in!", Messages(messages));
+                Assert.Contains("You're pulled in!", TestGame.SaidSince(messages));
                 Assert.Equal(new Vector3(7.5f, 0.1f, 0f), me.transform.position);
                 break;
             case "Reflective":
-                Arena.Hit(me, c, 10f);
+                TestGame.Hit(me, c, 10f);
                 Assert.Equal(3f, health - me.GetHealth(), 3);
-                Assert.Contains("Damage reflected!", Messages(messages));
+                Assert.Contains("Damage reflected!", TestGame.SaidSince(messages));
                 break;
             default:
-                Arena.Hit(me, c, boss ? 200f : 50f);
+                TestGame.Hit(me, c, boss ? 200f : 50f);
                 Engine.Frame();
                 var adds = Creatures(boss ? "Greyling" : "Greydwarf").Where(x => x != c).ToList();
                 Assert.Equal(2, adds.Count);
@@ -514,46 +492,41 @@ public class EnemyTests
     public void NightBringsItsMessagesAndStrongerCreatures()
     {
         using var w = new Arena();
-        int messages = MessageHud.instance.m_messages.Count;
+        int messages = TestGame.SaidMark();
         Engine.Seconds(1.1f, 0.1f);
         EnvMan.instance.SetDayFraction(0.8f);
         Engine.Seconds(1.1f, 0.1f);
-        Assert.Contains("Night falls.", Messages(messages));
+        Assert.Contains("Night falls.", TestGame.SaidSince(messages));
         Assert.True(Night.Active);
-        var c = w.Spawn("Greyling", 0, "");
+        var c = Arena.Spawn("Greyling", 0, "");
         float health = Arena.Me.GetHealth();
-        Arena.Hit(c, Arena.Me, 10f);
+        TestGame.Hit(c, Arena.Me, 10f);
         Assert.Equal(13f, health - Arena.Me.GetHealth(), 3);
-        Arena.Hit(Arena.Me, c, 13f);
+        TestGame.Hit(Arena.Me, c, 13f);
         Assert.Equal(10f, c.GetMaxHealth() - c.GetHealth(), 3);
         EnvMan.instance.SetDayFraction(0.3f);
         Engine.Seconds(1.1f, 0.1f);
-        Assert.Contains("Dawn breaks.", Messages(messages));
+        Assert.Contains("Dawn breaks.", TestGame.SaidSince(messages));
     }
 
     [Fact]
     public void NightDropsRollBetterTiers()
     {
         using var w = new Arena();
-        var unique = Plugin.UniqueChance.Value;
-        Plugin.UniqueChance.Value = UniqueChancePreset.Off;
+        using var unique = TestGame.Setting(Plugin.UniqueChance, UniqueChancePreset.Off);
         w.Data.Night.Quality = 100000;
-        try
+        int Best(float dayFraction)
         {
-            int Best(float dayFraction)
-            {
-                EnvMan.instance.SetDayFraction(dayFraction);
-                var before = new HashSet<GameObject>(Engine.GameObjects);
-                var c = w.Spawn("Greyling", new Vector3(3, 0, 40), z => { z.Set("LLA_Stars", 2); z.Set("LLA_Unique", true); }, 2);
-                UnityEngine.Random.InitState(7);
-                Arena.Hit(Arena.Me, c, 1000f);
-                Engine.Frame();
-                return Engine.GameObjects.Where(g => g != null && !before.Contains(g) && g.GetComponent<ItemDrop>()?.m_itemData.GetMagic() != null)
-                    .Max(g => (int)g.GetComponent<ItemDrop>().m_itemData.GetMagic().Tier);
-            }
-            Assert.True(Best(0.8f) > Best(0.3f));
+            EnvMan.instance.SetDayFraction(dayFraction);
+            var before = new HashSet<GameObject>(Engine.GameObjects);
+            var c = TestGame.Creature("Greyling", new Vector3(3, 0, 40), z => { z.Set("LLA_Stars", 2); z.Set("LLA_Unique", true); }, 2);
+            UnityEngine.Random.InitState(7);
+            TestGame.Hit(Arena.Me, c, 1000f);
+            Engine.Frame();
+            return Engine.GameObjects.Where(g => g != null && !before.Contains(g) && g.GetComponent<ItemDrop>()?.m_itemData.GetMagic() != null)
+                .Max(g => (int)g.GetComponent<ItemDrop>().m_itemData.GetMagic().Tier);
         }
-        finally { Plugin.UniqueChance.Value = unique; }
+        Assert.True(Best(0.8f) > Best(0.3f));
     }
 
     [Fact]
@@ -575,8 +548,8 @@ public class EnemyTests
 
         // A nest with its 2 near still spawns a third.
         var nest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Spawner_GreydwarfNest"), new Vector3(0, 0, 20), Quaternion.identity).GetComponent<SpawnArea>();
-        w.Spawn("Greydwarf", 0, "", new Vector3(1, 0, 20));
-        w.Spawn("Greydwarf", 0, "", new Vector3(-1, 0, 20));
+        Arena.Spawn("Greydwarf", 0, "", new Vector3(1, 0, 20));
+        Arena.Spawn("Greydwarf", 0, "", new Vector3(-1, 0, 20));
         nest.m_spawnTimer = 100f;
         Engine.Seconds(2f, 0.5f);
         Assert.Equal(3, Creatures("Greydwarf").Count);

@@ -279,7 +279,7 @@ public class EventTests
         int mark = TestGame.SaidMark();
         ZRoutedRpc.instance.InvokeRoutedRPC(0L, "LLA_EvMsg", new Vector3(0f, 0f, 140f), "Near the bridge!");
         ZRoutedRpc.instance.InvokeRoutedRPC(0L, "LLA_EvMsg", new Vector3(0f, 0f, 160f), "Far off!");
-        string said = string.Join("\n", TestGame.SaidSince(mark));
+        string said = TestGame.SaidSince(mark);
         Assert.Contains("Near the bridge!", said);
         Assert.DoesNotContain("Far off!", said);
     }
@@ -473,6 +473,7 @@ public class EventTests
                 File.PerPlayer = 0;
                 File.Hunted.Enabled = false;
                 DataStore.Events = File;
+                Clean();
                 File.Enabled = false;
                 Tick(1.5f);
                 File.Enabled = true;
@@ -480,7 +481,7 @@ public class EventTests
             }
 
             /// <summary>What the player was told since the data was swapped in.</summary>
-            public string Said => string.Join("\n", TestGame.SaidSince(_said));
+            public string Said => TestGame.SaidSince(_said);
 
             public void Dispose()
             {
@@ -494,7 +495,6 @@ public class EventTests
         public static Data Fresh()
         {
             TestGame.Start();
-            Clean();
             return new Data();
         }
 

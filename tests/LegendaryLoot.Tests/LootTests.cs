@@ -348,7 +348,7 @@ public class LootTests
             var hers = Assert.Single(W.Drops(() => TestGame.Kill(W.Creature("Greyling", new Vector3(2, 0, 2)), astrid)));
             Assert.False(hers.CanPickup());
             Assert.False(hers.Interact(W.Me, false, false));
-            Assert.Contains("This loot belongs to Astrid", TestGame.SaidSince(said));
+            Assert.Contains("This loot belongs to Astrid", TestGame.SaidLines(said));
             Assert.Contains("Reserved for Astrid", hers.GetHoverText());
 
             ZNet.instance.SetNetTime(now + Plugin.PersonalLootMinutes.Value * 60 + 1);
@@ -494,9 +494,11 @@ public class LootTests
         var me = W.Me;
         ItemDrop.ItemData Gear(string prefab, params (string id, float value)[] affixes)
         {
+            var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
             var magic = new MagicItem { Tier = Tier.Legendary };
             foreach (var (id, value) in affixes) magic.Affixes.Add(new RolledAffix(id, value));
-            return TestGame.Equip(prefab, magic);
+            item.SetMagic(magic);
+            return item;
         }
         float Skill(Skills.SkillType skill) => me.GetSkills().GetSkillLevel(skill);
         float Modifier(string field) => me.m_equipmentModifierValues[Array.FindIndex(Player.s_equipmentModifierSourceFields, f => f.Name == field)];
@@ -509,17 +511,18 @@ public class LootTests
         }
         float hp = me.GetMaxHealth(), stamina = me.GetMaxStamina(), eitr = me.GetMaxEitr(), carry = me.GetMaxCarryWeight();
         float swords = Skill(Skills.SkillType.Swords), run = Skill(Skills.SkillType.Run);
+        var gear = new[]
+        {
+            Gear("SwordBronze", ("ModifyDamage", 20f), ("AddFireDamage", 10f), ("AddSwordsSkill", 5f), ("ModifyAttackStaminaUse", 10f)),
+            Gear("ShieldBronzeBuckler", ("ModifyBlockPower", 20f), ("AddSpiritResistancePercentage", 100f)),
+            Gear("ArmorIronChest", ("ModifyArmor", 5f), ("IncreaseHealth", 10f), ("IncreaseStamina", 20f), ("RemoveSpeedPenalty", 1f),
+                ("AddFireResistancePercentage", 30f), ("AddElementalResistancePercentage", 10f), ("ModifyHealthRegen", 25f)),
+            Gear("ArmorLeatherLegs", ("ModifyMovementSpeed", 5f), ("ModifyJumpStaminaUse", 20f), ("AddAllSkills", 2f), ("IncreaseEitr", 15f)),
+            Gear("BeltStrength", ("hercules", 10f), ("AddCarryWeight", 50f), ("ModifyStaminaRegen", 50f)),
+        };
         try
         {
-            var gear = new[]
-            {
-                Gear("SwordBronze", ("ModifyDamage", 20f), ("AddFireDamage", 10f), ("AddSwordsSkill", 5f), ("ModifyAttackStaminaUse", 10f)),
-                Gear("ShieldBronzeBuckler", ("ModifyBlockPower", 20f), ("AddSpiritResistancePercentage", 100f)),
-                Gear("ArmorIronChest", ("ModifyArmor", 5f), ("IncreaseHealth", 10f), ("IncreaseStamina", 20f), ("RemoveSpeedPenalty", 1f),
-                    ("AddFireResistancePercentage", 30f), ("AddElementalResistancePercentage", 10f), ("ModifyHealthRegen", 25f)),
-                Gear("ArmorLeatherLegs", ("ModifyMovementSpeed", 5f), ("ModifyJumpStaminaUse", 20f), ("AddAllSkills", 2f), ("IncreaseEitr", 15f)),
-                Gear("BeltStrength", ("hercules", 10f), ("AddCarryWeight", 50f), ("ModifyStaminaRegen", 50f)),
-            };
+            foreach (var item in gear) Assert.True(me.EquipItem(item));
             Engine.Frame();
             var damage = gear[0].GetDamage();
             Assert.Equal(42f, damage.m_slash, 3);
@@ -552,7 +555,8 @@ public class LootTests
         }
         finally
         {
-            TestGame.CleanUp();
+            foreach (var item in gear) me.UnequipItem(item);
+            Engine.Frame();
             me.SetHealth(me.GetMaxHealth());
         }
     }

@@ -132,8 +132,22 @@ file static class H
 
     public static Character Spawn(string prefab, float x, float z, int level = 0) => TestGame.Creature(prefab, new Vector3(x, 0f, z), level: level);
 
-    public static float Hit(Character target, float slash = 10f) => TestGame.Hit(P, target, slash);
-    public static float Struck(Character attacker, float slash = 10f) => TestGame.Hit(attacker, P, slash);
+    /// <summary>A melee blow as an attack sends it: from the attacker, landing at the point.</summary>
+    public static HitData Blow(Character from, Vector3 at, float slash)
+    {
+        var hit = new HitData { m_point = at, m_dir = (at - from.transform.position).normalized,
+            m_hitType = from is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
+        hit.m_damage.m_slash = slash;
+        hit.SetAttacker(from);
+        return hit;
+    }
+
+    /// <summary>The damage a blow from one to the other did.</summary>
+    public static float Hit(Character from, Character to, float slash = 10f, HitData hit = null) =>
+        TestGame.Hit(from, to, hit: hit ?? Blow(from, to.GetCenterPoint(), slash));
+
+    public static float Hit(Character target, float slash = 10f) => Hit(P, target, slash);
+    public static float Struck(Character attacker, float slash = 10f) => Hit(attacker, P, slash);
     public static int Count(string counter) => Mathf.RoundToInt(Buffs.Get("n_" + counter));
     public static List<GameObject> Named(string name) => Engine.GameObjects.Where(g => g != null && g.name == name).ToList();
     public static List<GameObject> Clones(string prefab) => Named(prefab + "(Clone)");
@@ -436,9 +450,9 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.Equal(36f * 1.35f, number.fontSize, 2);
 
         var unaware = H.Spawn("Wolf", 2f, 3f);
-        var sneak = TestGame.Blow(P, unaware.GetCenterPoint(), 10f);
+        var sneak = H.Blow(P, unaware.GetCenterPoint(), 10f);
         sneak.m_backstabBonus = 3f;
-        Assert.Equal(30f, TestGame.Hit(P, unaware, hit: sneak), 2);
+        Assert.Equal(30f, H.Hit(P, unaware, hit: sneak), 2);
         Assert.Equal("30", texts[^1].m_textField.text);
     }
 
@@ -556,8 +570,8 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.Equal((P.GetPlayerName(), P.GetPlayerName()), (zdo.GetString(ZDOVars.s_follow), zdo.GetString("LLA_SummonOwner")));
         Assert.Same(P.gameObject, ally.GetComponent<MonsterAI>().m_follow);
         Assert.Equal((160f, 1.5f), (ally.GetMaxHealth(), ally.transform.localScale.x));
-        Assert.Equal(5f, TestGame.Hit(ally, wolf, 10f), 2);
-        Assert.Equal(0f, TestGame.Hit(ally, P, 10f));
+        Assert.Equal(5f, H.Hit(ally, wolf, 10f), 2);
+        Assert.Equal(0f, H.Hit(ally, P, 10f));
         Assert.Empty(ally.GetComponent<CharacterDrop>().GenerateDropList());
         Engine.Seconds(3.5f);
         Assert.Empty(H.Summoned());
@@ -576,15 +590,15 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.Equal((true, false, false), (wings.GetBool("flying"), wings.GetBool("landed"), wings.GetBool("idle")));
         Assert.False(raven.transform.Find("Visual").GetComponent<Renderer>().enabled);
         Assert.NotNull(look.GetComponent<FaceTravel>());
-        Assert.Equal(0f, TestGame.Hit(wolf, raven, 10f));
+        Assert.Equal(0f, H.Hit(wolf, raven, 10f));
         Assert.False(BaseAI.IsEnemy(wolf, raven));
-        Assert.Equal(17.5f, TestGame.Hit(raven, wolf, 40f), 2);
+        Assert.Equal(17.5f, H.Hit(raven, wolf, 40f), 2);
 
         var wall = TestGame.Track(new GameObject("wall", typeof(ZNetView), typeof(WearNTear))).GetComponent<WearNTear>();
         var crate = TestGame.Track(new GameObject("crate", typeof(ZNetView), typeof(Piece), typeof(Destructible))).GetComponent<Destructible>();
         var rock = TestGame.Track(new GameObject("rock", typeof(ZNetView), typeof(Destructible))).GetComponent<Destructible>();
         rock.m_health = crate.m_health = 100f;
-        foreach (IDestructible thing in new IDestructible[] { wall, crate, rock }) thing.Damage(TestGame.Blow(raven, Vector3.zero, 10f));
+        foreach (IDestructible thing in new IDestructible[] { wall, crate, rock }) thing.Damage(H.Blow(raven, Vector3.zero, 10f));
         Assert.Equal((100f, 100f, 90f), (wall.GetHealth(), crate.GetHealth(), rock.GetHealth()));
 
         Game.instance.SpawnPlayer(Vector3.zero);
@@ -627,7 +641,7 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         var king = Cast();
         Assert.Equal((160f, 160f, 1.5f), (king.GetMaxHealth(), king.GetHealth(), king.transform.localScale.x));
         Assert.Equal("<color=#D4AF37>One-Eyed King</color>", king.GetHoverName());
-        Assert.Equal(25f, TestGame.Hit(king, wolf, 10f), 2);
+        Assert.Equal(25f, H.Hit(king, wolf, 10f), 2);
         var next = Cast();
         Assert.True(king == null);
         Assert.True(next.m_nview.GetZDO().GetBool("LLA_King"));
@@ -672,12 +686,12 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         H.Equip("ArmorLeatherChest", "T_Body:1", "RavenMantle");
         Assert.Equal(3, Specials.Feathers);
         var wolf = H.Spawn("Wolf", 0f, 3f);
-        var shot = TestGame.Blow(wolf, P.GetCenterPoint(), 10f);
+        var shot = H.Blow(wolf, P.GetCenterPoint(), 10f);
         shot.m_ranged = true;
         int said = TestGame.SaidMark();
-        Assert.Equal(0f, TestGame.Hit(wolf, P, hit: shot));
+        Assert.Equal(0f, H.Hit(wolf, P, hit: shot));
         Assert.Equal(2, Specials.Feathers);
-        Assert.Contains("A feather turns the shot aside (2 left)", TestGame.SaidSince(said));
+        Assert.Contains("A feather turns the shot aside (2 left)", TestGame.SaidLines(said));
         Assert.NotEmpty(H.Clones("vfx_seagull_death"));
         Assert.NotEmpty(H.Clones("sfx_archery_target_hit"));
         Engine.Seconds(10.5f, 0.5f);
@@ -731,9 +745,9 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.True(Mathf.Abs(shown.r - season.r) + Mathf.Abs(shown.g - season.g) + Mathf.Abs(shown.b - season.b) < 0.1f);
 
         var wolf = H.Spawn("Wolf", 0f, 3f);
-        var blow = TestGame.Blow(P, wolf.GetCenterPoint(), 0f);
+        var blow = H.Blow(P, wolf.GetCenterPoint(), 0f);
         blow.m_damage.m_fire = blow.m_damage.m_frost = blow.m_damage.m_lightning = blow.m_damage.m_poison = 10f;
-        Assert.Equal(47.5f, TestGame.Hit(P, wolf, hit: blow), 2);
+        Assert.Equal(47.5f, H.Hit(P, wolf, hit: blow), 2);
         var bolt = Assert.Single(H.Named("LLA_Bolt")).GetComponent<LineRenderer>();
         Assert.Equal((9, wolf.GetCenterPoint() + Vector3.up * 6f), (bolt.positionCount, bolt.GetPosition(0)));
         Engine.Seconds(0.3f, 0.05f);

@@ -41,8 +41,8 @@ public class QuestTests
         public static StoreGui Store => StoreGui.instance;
         public static List<Trader.TradeItem> Items => Store.m_trader.GetAvailableItems();
         public static int Index(string name) => Items.FindIndex(t => t.m_name.Contains(name));
-        public static bool Told(string text) => TestGame.SaidSince(_said).Contains(text);
-        public static string Last => TestGame.SaidSince(_said).LastOrDefault(s => !s.StartsWith("[")) ?? "";
+        public static bool Told(string text) => TestGame.SaidLines(_said).Contains(text);
+        public static string Last => TestGame.SaidLines(_said).LastOrDefault(s => !s.StartsWith("[")) ?? "";
 
         static void Clean()
         {

@@ -50,6 +50,8 @@ public static class TestGame
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         World.Load();
         Terminal.m_cheat = true;
+        // No hunt rolls in the shared world; a test that wants them turns them on in its own copy of the data.
+        DataStore.Events.Hunted.Enabled = false;
     }
 
     /// <summary>Runs a console line as typed and returns the console's new lines.</summary>
@@ -98,7 +100,8 @@ public static class TestGame
 
     /// <summary>What the game has told the player (its messages, as logged) since the mark.</summary>
     public static int SaidMark() { lock (Said) return Said.Count; }
-    public static List<string> SaidSince(int mark) { lock (Said) return Said.Skip(mark).ToList(); }
+    public static List<string> SaidLines(int mark) { lock (Said) return Said.Skip(mark).ToList(); }
+    public static string SaidSince(int mark) => string.Join("\n", SaidLines(mark));
 
     /// <summary>Runs its action when disposed: a test's change put back.</summary>
     public sealed class Undo : IDisposable
@@ -166,22 +169,18 @@ public static class TestGame
         return p;
     }
 
-    /// <summary>A melee blow from the attacker that lands at the point.</summary>
-    public static HitData Blow(Character from, Vector3 at, float slash)
-    {
-        var hit = new HitData { m_point = at, m_dir = (at - from.transform.position).normalized,
-            m_hitType = from is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
-        hit.m_damage.m_slash = slash;
-        hit.SetAttacker(from);
-        return hit;
-    }
-
-    /// <summary>The blow (by default a slash at the target's centre) sent to the target's owner as
-    /// the game does; returns the health it took.</summary>
+    /// <summary>A slash from one to the other (or the given blow), sent to the target's owner as the
+    /// game does; returns the health it took.</summary>
     public static float Hit(Character from, Character to, float slash = 10f, HitData hit = null)
     {
+        if (hit == null)
+        {
+            hit = new HitData { m_point = to.GetCenterPoint() };
+            hit.m_damage.m_slash = slash;
+            hit.SetAttacker(from);
+        }
         float before = to.GetHealth();
-        to.Damage(hit ?? Blow(from, to.GetCenterPoint(), slash));
+        to.Damage(hit);
         return before - to.GetHealth();
     }
 

@@ -60,7 +60,7 @@ public class VendorTests
             Engine.Frame();
         }
 
-        public static bool Told(string text) => TestGame.SaidSince(_said).Contains(text);
+        public static bool Told(string text) => TestGame.SaidLines(_said).Contains(text);
 
         public void Learn(params string[] items) { foreach (string i in items) P.m_knownRecipes.Add("$item_" + i.ToLowerInvariant()); }
 
