@@ -13,12 +13,12 @@ namespace LegendaryLoot.Tests;
 public class InterfaceTests
 {
     /// <summary>Small helpers for these tests: creatures near the player, items in the player's
-    /// inventory, the plug-in's objects on the screen.</summary>
+    /// inventory, the plug-in's objects on the screen. TestGame.CleanUp removes the creatures and items.</summary>
     private static class Ui
     {
         public static Character Creature(string name, bool boss, int level)
         {
-            var c = new GameObject(name).AddComponent<Character>();
+            var c = TestGame.Track(new GameObject(name)).AddComponent<Character>();
             c.m_name = name;
             c.m_boss = boss;
             c.transform.position = new Vector3(3f, 0f, 3f);
@@ -28,15 +28,9 @@ public class InterfaceTests
 
         public static ItemDrop.ItemData Item(string prefab, int x, int y, MagicItem magic)
         {
-            var item = Player.m_localPlayer.GetInventory().AddItem(prefab, 1, 1, 0, 0L, "", new Vector2i(x, y), false, true, true);
+            var item = TestGame.Give(prefab, magic, new Vector2i(x, y));
             Assert.Equal(new Vector2i(x, y), item.m_gridPos);
-            item.SetMagic(magic);
             return item;
-        }
-
-        public static void Remove(params ItemDrop.ItemData[] items)
-        {
-            foreach (var item in items) Player.m_localPlayer.GetInventory().RemoveItem(item);
         }
 
         public static Image Plate(Transform slot)
@@ -74,12 +68,6 @@ public class InterfaceTests
         }
 
         public static T Part<T>(GameObject popup, string name) => Utils.FindChild(popup.transform, name).GetComponent<T>();
-
-        public static void Destroy(Component c)
-        {
-            Object.Destroy(c.gameObject);
-            Engine.Frame();
-        }
     }
 
     [Fact]
@@ -111,7 +99,7 @@ public class InterfaceTests
         {
             CultureInfo.CurrentCulture = culture;
             Plugin.BossHealthNumbers.Value = true;
-            Ui.Destroy(boss);
+            TestGame.CleanUp();
         }
     }
 
@@ -138,7 +126,7 @@ public class InterfaceTests
             Assert.True(row.gameObject.activeSelf);
             Assert.All(extra, t => Assert.False(t.gameObject.activeSelf));
         }
-        finally { Ui.Destroy(enemy); }
+        finally { TestGame.CleanUp(); }
     }
 
     [Fact]
@@ -191,12 +179,7 @@ public class InterfaceTests
             Assert.False(foil.transform.Find("LLA_Sparkles").gameObject.activeSelf);
             Assert.False(glint.gameObject.activeSelf);
         }
-        finally
-        {
-            InventoryGui.instance.Hide();
-            Ui.Remove(rare, unique, plain);
-            Engine.Frame();
-        }
+        finally { TestGame.CleanUp(); }
     }
 
     [Fact]
@@ -209,13 +192,14 @@ public class InterfaceTests
         ItemDrop Drop(MagicItem magic, float x)
         {
             item.SetMagic(magic);
-            return ItemDrop.DropItem(item, 1, new Vector3(x, 0f, 30f), Quaternion.identity);
+            var drop = ItemDrop.DropItem(item, 1, new Vector3(x, 0f, 30f), Quaternion.identity);
+            TestGame.Track(drop.gameObject);
+            return drop;
         }
         var rare = Drop(new MagicItem { Tier = Tier.Rare }, 0f);
         var unique = Drop(new MagicItem { Tier = Tier.Unique, UniqueId = "OneEyedKing" }, 2f);
         var plain = Drop(null, 4f);
-        var chest = new GameObject("TestChest").AddComponent<Container>();
-        ItemDrop off = null;
+        var chest = TestGame.Track(new GameObject("TestChest")).AddComponent<Container>();
         try
         {
             Engine.Frame();
@@ -235,7 +219,7 @@ public class InterfaceTests
 
             // With the setting off no flame is added; a marked chest still gets one.
             Plugin.ShowLightShafts.Value = false;
-            off = Drop(new MagicItem { Tier = Tier.Epic }, 6f);
+            var off = Drop(new MagicItem { Tier = Tier.Epic }, 6f);
             Assert.Same(LightShaft.Mark(chest.gameObject, Tier.Legendary), chest.GetComponent<LightShaft>());
             Engine.Frame();
             Assert.Null(off.GetComponent<LightShaft>());
@@ -244,8 +228,7 @@ public class InterfaceTests
         finally
         {
             Plugin.ShowLightShafts.Value = true;
-            foreach (var drop in new[] { rare, unique, plain, off }) if (drop != null) ZNetScene.instance.Destroy(drop.gameObject);
-            Ui.Destroy(chest);
+            TestGame.CleanUp();
         }
     }
 
@@ -296,7 +279,7 @@ public class InterfaceTests
         TestGame.Start();
         var gui = InventoryGui.instance;
         var learned = Ui.Recipes.Where(Player.m_localPlayer.m_knownRecipes.Add).ToList();
-        var hint = new GameObject("TestHint").AddComponent<UIGamePad>();
+        var hint = TestGame.Track(new GameObject("TestHint")).AddComponent<UIGamePad>();
         hint.m_zinputKey = "JoyButtonA";
         int clicks = 0;
         hint.gameObject.AddComponent<Button>().onClick.AddListener(() => clicks++);
@@ -353,7 +336,7 @@ public class InterfaceTests
             Plugin.AlwaysModKeyboard.Value = false;
             gui.Hide();
             foreach (var r in learned) Player.m_localPlayer.m_knownRecipes.Remove(r);
-            Ui.Destroy(hint);
+            TestGame.CleanUp();
         }
     }
 
@@ -392,9 +375,7 @@ public class InterfaceTests
         finally
         {
             dialog.gameObject.SetActive(false);
-            player.UnequipItem(club);
-            player.UnequipItem(axe);
-            Ui.Remove(axe, club);
+            TestGame.CleanUp();
         }
     }
 
@@ -405,7 +386,6 @@ public class InterfaceTests
         string rare = Tiers.GetHex(Tier.Rare);
         var axe = Ui.Item("AxeFlint", 7, 2, new MagicItem { Tier = Tier.Rare, Crafted = true, Affixes = { new RolledAffix("ModifyDamage", 10), new RolledAffix("IncreaseHealth", 5.5f) } });
         var club = Ui.Item("Club", 7, 3, new MagicItem { Tier = Tier.Unique, UniqueId = "OneEyedKing" });
-        ItemDrop drop = null;
         try
         {
             string tip = axe.GetTooltip();
@@ -425,20 +405,15 @@ public class InterfaceTests
             Assert.Equal(king, Ui.GridSlot(7, 3).GetComponent<UITooltip>().m_topic);
 
             // On the ground: the hover name and text, and whom someone else's loot is kept for.
-            drop = ItemDrop.DropItem(club, 1, new Vector3(0f, 0f, 30f), Quaternion.identity);
+            var drop = ItemDrop.DropItem(club, 1, new Vector3(0f, 0f, 30f), Quaternion.identity);
+            TestGame.Track(drop.gameObject);
             Assert.Equal(king, drop.GetHoverName());
             Assert.StartsWith(king + "\n", drop.GetHoverText());
             Assert.DoesNotContain("Reserved", drop.GetHoverText());
             LegendaryLoot.Loot.PersonalLoot.Reserve(drop.m_itemData, 42L, "Astrid");
             Assert.EndsWith("\n<color=#9a9a9a>Reserved for Astrid</color>", drop.GetHoverText());
         }
-        finally
-        {
-            InventoryGui.instance.Hide();
-            Ui.Remove(axe, club);
-            if (drop != null) ZNetScene.instance.Destroy(drop.gameObject);
-            Engine.Frame();
-        }
+        finally { TestGame.CleanUp(); }
     }
 
     [Fact]
@@ -531,9 +506,7 @@ public class InterfaceTests
             Plugin.TooltipTextureStrength.Value = 0.3f;
             Plugin.TooltipMaxHeight.Value = 0.8f;
             UITooltip.HideTooltip();
-            InventoryGui.instance.Hide();
-            Ui.Remove(rare, unique);
-            Engine.Frame();
+            TestGame.CleanUp();
         }
     }
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using LegendaryLoot.Core;
 using LegendaryLoot.Data;
 using LegendaryLoot.Loot;

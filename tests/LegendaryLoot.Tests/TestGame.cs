@@ -6,7 +6,6 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using LegendaryLoot;
 using LegendaryLoot.Core;
 using LegendaryLoot.Data;
 using UnityEngine;
@@ -192,10 +191,10 @@ public static class TestGame
         c.Damage(hit);
     }
 
-    /// <summary>A new item of the prefab with the magic, if any, in the player's bags.</summary>
-    public static ItemDrop.ItemData Give(string prefab, MagicItem magic = null)
+    /// <summary>A new item of the prefab with the magic, if any, in the player's bags (in the slot, if given).</summary>
+    public static ItemDrop.ItemData Give(string prefab, MagicItem magic = null, Vector2i? slot = null)
     {
-        var item = Player.m_localPlayer.GetInventory().AddItem(prefab, 1, 1, 0, 0L, "");
+        var item = Player.m_localPlayer.GetInventory().AddItem(prefab, 1, 1, 0, 0L, "", slot ?? new Vector2i(-1, -1), false, true, true);
         item.SetMagic(magic);
         Given.Add(item);
         return item;
