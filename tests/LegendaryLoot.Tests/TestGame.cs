@@ -200,7 +200,7 @@ public static class TestGame
         return item;
     }
 
-    public static ItemDrop.ItemData Equip(string prefab, MagicItem magic = null)
+    public static ItemDrop.ItemData Equip(string prefab, MagicItem magic)
     {
         var item = Give(prefab, magic);
         Assert.True(Player.m_localPlayer.EquipItem(item));
@@ -209,13 +209,12 @@ public static class TestGame
 
     /// <summary>Meets the trader standing before the player (spawned there if none is) and opens its
     /// store, as the player's interaction does.</summary>
-    public static Trader OpenStore(string prefab)
+    public static void OpenStore(string prefab)
     {
         if (StoreGui.IsVisible()) StoreGui.instance.Hide();
         var trader = Spawned.Where(g => g != null && g.name.StartsWith(prefab)).Select(g => g.GetComponent<Trader>()).FirstOrDefault(t => t != null)
             ?? Spawn(prefab, new Vector3(0f, 0f, 2f)).GetComponent<Trader>();
         Assert.True(trader.Interact(Player.m_localPlayer, false, false));
-        return trader;
     }
 
     /// <summary>Puts the shared world back after a test: the store and the inventory closed, what was
