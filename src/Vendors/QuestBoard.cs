@@ -1490,13 +1490,12 @@ namespace LegendaryLoot.Vendors
                 if (ti == null || !Rows.TryGetValue(ti, out row)) return true;
                 string vendor;
                 Shop.ShopOf(__instance.m_trader, out vendor);
-                // Read before the press changes the list, which then holds new rows.
-                int index = __instance.GetSelectedItemIndex();
                 if (row.Offer != null) Accept(vendor, row.Offer);
                 else Use(row.Quest);
                 // The list has to be rebuilt: accepting removes an offer's rows and adds an active
                 // one.
                 Refresh();
+                int index = __instance.GetSelectedItemIndex();
                 __instance.FillList();
                 // The list may have shortened, so the old index is clamped to the new end.
                 if (index >= 0) __instance.SelectItem(Mathf.Min(index, __instance.m_itemList.Count - 1), false);

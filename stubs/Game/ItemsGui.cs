@@ -402,6 +402,8 @@ public class StoreGui : MonoBehaviour
     public float m_itemSpacing = 64f;
     [NonSerialized] public List<GameObject> m_itemList = new List<GameObject>();
     [NonSerialized] public Trader.TradeItem m_selectedItem;
+    // The items the list shows, row by row, until the next FillList.
+    readonly List<Trader.TradeItem> m_shownItems = new List<Trader.TradeItem>();
     [NonSerialized] public Trader m_trader;
     [NonSerialized] public bool m_visible;
 
@@ -462,8 +464,10 @@ public class StoreGui : MonoBehaviour
         int selected = GetSelectedItemIndex();
         foreach (var go in m_itemList) Destroy(go);
         m_itemList.Clear();
+        m_shownItems.Clear();
         if (m_trader == null) return;
         List<Trader.TradeItem> items = m_trader.GetAvailableItems();
+        m_shownItems.AddRange(items);
         for (int i = 0; i < items.Count; i++)
         {
             var ti = items[i];
@@ -500,8 +504,7 @@ public class StoreGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SelectItem(int index, bool center)
     {
-        List<Trader.TradeItem> items = m_trader != null ? m_trader.GetAvailableItems() : new List<Trader.TradeItem>();
-        int count = Mathf.Min(items.Count, m_itemList.Count);
+        int count = Mathf.Min(m_shownItems.Count, m_itemList.Count);
         if (count == 0) index = -1;
         else index = Mathf.Clamp(index, 0, count - 1);
         for (int i = 0; i < m_itemList.Count; i++)
@@ -509,11 +512,11 @@ public class StoreGui : MonoBehaviour
             var mark = m_itemList[i].transform.Find("selected");
             if (mark != null) mark.gameObject.SetActive(i == index);
         }
-        m_selectedItem = index >= 0 ? items[index] : null;
+        m_selectedItem = index >= 0 ? m_shownItems[index] : null;
         UpdateBuyButton();
     }
 
-    public int GetSelectedItemIndex() => m_selectedItem == null || m_trader == null ? -1 : m_trader.GetAvailableItems().IndexOf(m_selectedItem);
+    public int GetSelectedItemIndex() => m_selectedItem == null ? -1 : m_shownItems.IndexOf(m_selectedItem);
 
     public void UpdateBuyButton()
     {
