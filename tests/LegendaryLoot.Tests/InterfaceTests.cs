@@ -133,6 +133,9 @@ public class InterfaceTests
     public void MagicItemsGetTierPlatesInTheGridAndHotbarAndUniquesTheirFoilSparklesAndGlint()
     {
         TestGame.Start();
+        // Hotbar slot 3 shows bag slot (3,0), which this test expects empty.
+        var bags = Player.m_localPlayer.GetInventory();
+        if (bags.GetItemAt(3, 0) is { } left) bags.RemoveItem(left);
         var rare = Ui.Item("AxeFlint", 2, 0, new MagicItem { Tier = Tier.Rare, Affixes = { new RolledAffix("ModifyDamage", 10) } });
         var unique = Ui.Item("Club", 3, 1, new MagicItem { Tier = Tier.Unique, UniqueId = "OneEyedKing" });
         var plain = Ui.Item("Wood", 4, 1, null);
