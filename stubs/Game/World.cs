@@ -28,8 +28,6 @@ public static class StringExtensionMethods
 
 public struct Vector2i : IEquatable<Vector2i>
 {
-    public static readonly Vector2i zero = new Vector2i(0, 0);
-
     public int x;
     public int y;
 
@@ -63,14 +61,9 @@ public class ZoneSystem : MonoBehaviour
     [Serializable]
     public class ZoneLocation
     {
-        public bool m_enable = true;
         public string m_prefabName = "";
         public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
-        public int m_quantity = 1;
-        public bool m_unique;
         public GameObject m_prefab;
-
-        public int Hash => m_prefabName.GetStableHashCode();
     }
 
     public struct LocationInstance
@@ -91,14 +84,10 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) => !string.IsNullOrEmpty(name) && m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
-    public void ResetGlobalKeys() => m_globalKeys.Clear();
 
     // ---- zones: 64 m squares centred on multiples of 64 ----
     public static Vector2i GetZone(Vector3 point) =>
         new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
 
     // ---- heights: the ground is flat at the generator's height ----
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
@@ -111,12 +100,6 @@ public class ZoneSystem : MonoBehaviour
 
     /// <summary>Ground plus whatever stands on it; nothing stands on the flat ground here.</summary>
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
-    {
-        height = GetGroundHeight(p);
-        return true;
-    }
-
-    public bool FindFloor(Vector3 p, out float height)
     {
         height = GetGroundHeight(p);
         return true;
@@ -165,7 +148,6 @@ public class WorldGenerator
     public WorldGenerator(int seed) => m_seed = seed;
 
     public static void Initialize(int seed) => instance = new WorldGenerator(seed);
-    public static void Deinitialize() => instance = null;
 
     public int GetSeed() => m_seed;
 
@@ -187,7 +169,6 @@ public class Heightmap : MonoBehaviour
     [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
 
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.None;
-    public Biome GetBiome(Vector3 point) => FindBiome(point);
 }
 
 /// <summary>Day and night follow the game time of ZNet.</summary>
@@ -219,9 +200,6 @@ public class EnvMan : MonoBehaviour
         return f < 0.25f || f > 0.75f;
     }
 
-    public static bool IsDay() => instance != null && !IsNight();
-    public static bool IsDaylight() => IsDay();
-
     /// <summary>Moves ZNet time forward to the next moment with this day fraction (today, or tomorrow when
     /// it has passed).</summary>
     public void SetDayFraction(float fraction)
@@ -232,8 +210,6 @@ public class EnvMan : MonoBehaviour
         if (target < now) target += m_dayLengthSec;
         ZNet.instance.SetNetTime(target);
     }
-
-    public void SkipToMorning() => SetDayFraction(0.25f);
 }
 
 /// <summary>Rolls a creature's level: from the minimum, each further level with the given chance in percent.</summary>
@@ -521,7 +497,6 @@ public class RandEventSystem : MonoBehaviour
 {
     public static RandEventSystem instance;
 
-    public List<RandomEvent> m_events = new List<RandomEvent>();
     public RandomEvent m_activeEvent;
 
     public void Awake() => instance = this;
@@ -531,19 +506,10 @@ public class RandEventSystem : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public static bool HaveActiveEvent() => instance != null && instance.m_activeEvent != null;
-    public RandomEvent GetActiveEvent() => m_activeEvent;
-    public void SetActiveEvent(RandomEvent ev) => m_activeEvent = ev;
-}
+    public static bool HaveActiveEvent() => instance != null && instance.m_activeEvent != null;}
 
 [Serializable]
-public class RandomEvent
-{
-    public string m_name = "";
-    public bool m_enabled = true;
-    public float m_duration = 60f;
-    public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
-}
+public class RandomEvent { }
 
 /// <summary>Hides its object when it wakes, unless the roll of m_chanceToSpawn (percent) succeeds.</summary>
 public class RandomSpawn : MonoBehaviour
@@ -565,15 +531,9 @@ public class Room : MonoBehaviour
 {
     public bool m_entrance;
     public bool m_endCap;
-    public float m_weight = 1f;
 }
 
-public class DungeonGenerator : MonoBehaviour
-{
-    public string m_themes = "";
-
-    public List<Room> GetRooms() => new List<Room>(GetComponentsInChildren<Room>());
-}
+public class DungeonGenerator : MonoBehaviour { }
 
 /// <summary>An area with effects (fire warmth, a player base...); m_radius stands for its trigger collider.</summary>
 public class EffectArea : MonoBehaviour
@@ -593,8 +553,6 @@ public class EffectArea : MonoBehaviour
     public void OnEnable() => m_allAreas.Add(this);
     public void OnDisable() => m_allAreas.Remove(this);
 
-    public Type GetEffectType() => m_type;
-
     /// <summary>An active area of the type whose radius, widened by the given radius, holds the point.</summary>
     public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
     {
@@ -605,21 +563,8 @@ public class EffectArea : MonoBehaviour
     }
 }
 
-/// <summary>A ward: protects the pieces within its radius.</summary>
-public class PrivateArea : MonoBehaviour
-{
-    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
-
-    public float m_radius = 10f;
-    public bool m_enabledByDefault = true;
-
-    public void OnEnable() => m_allAreas.Add(this);
-    public void OnDisable() => m_allAreas.Remove(this);
-
-    public bool IsInside(Vector3 point, float radius) => Vector3.Distance(transform.position, point) <= m_radius + radius;
-
-    public static bool InsideFactionArea(Vector3 point) => m_allAreas.Exists(a => a != null && a.IsInside(point, 0f));
-}
+/// <summary>A ward.</summary>
+public class PrivateArea : MonoBehaviour { }
 
 public static class Utils
 {

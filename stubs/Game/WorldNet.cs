@@ -46,14 +46,11 @@ public class ZNet : MonoBehaviour
     /// <summary>Sets the game time to the given seconds (it then runs on with Time.time).</summary>
     public void SetNetTime(double time) => m_netTimeOffset = time - Time.time;
 
-    public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
     public List<ZNetPeer> GetConnectedPeers() => m_peers.FindAll(p => p.IsReady());
 }
 
 public class ZNetPeer
 {
-    public long m_uid;
-    public string m_playerName = "";
     public ZDOID m_characterID = ZDOID.None;
     public Vector3 m_refPos;
     public bool m_connected = true;
@@ -108,61 +105,38 @@ public static class ZDOVars
     public static readonly int s_tamedName = "TamedName".GetStableHashCode();
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_aliveTime = "alive_time".GetStableHashCode();
-    public static readonly int s_level = "level".GetStableHashCode();
 }
 
 /// <summary>The networked state of one object: a key-value store per value type, keyed by the
 /// stable hash of the key's name.</summary>
 public class ZDO
 {
-    public enum ObjectType : sbyte { Default, Prioritized, Solid, Terrain }
-
     public ZDOID m_uid;
-    public bool Persistent;
-    public bool Distant;
-    public ObjectType Type;
 
     bool m_valid = true;
     long m_owner;
     int m_prefab;
-    Vector3 m_position;
-    Quaternion m_rotation = Quaternion.identity;
     ZDOConnection m_connection;
 
     readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
     readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
 
-    public ZDO(ZDOID id, Vector3 position)
-    {
-        m_uid = id;
-        m_position = position;
-    }
+    public ZDO(ZDOID id) => m_uid = id;
 
     public bool IsValid() => m_valid;
     internal void Invalidate() => m_valid = false;
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public void SetOwner(long uid) => m_owner = uid;
 
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
-    public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) => m_position = pos;
-    public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
-    public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
 
     public ZDOConnection GetConnection() => m_connection;
-    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) =>
-        m_connection != null && m_connection.m_type == type ? m_connection.m_target : ZDOID.None;
     public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) =>
         m_connection = type == ZDOExtraData.ConnectionType.None || target.IsNone() ? null : new ZDOConnection(type, target);
 
@@ -177,12 +151,6 @@ public class ZDO
     public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, string value) => m_strings[hash] = value ?? "";
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Quaternion value) => m_quats[hash] = value;
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, byte[] value) => m_byteArrays[hash] = value;
     public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, ZDOID value) => m_zdoids[hash] = value;
 
@@ -197,12 +165,6 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out var v) ? v : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out var v) ? v : defaultValue;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out var v) ? v : defaultValue;
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out var v) ? v : defaultValue;
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out var v) ? v : defaultValue;
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
     public ZDOID GetZDOID(int hash) => m_zdoids.TryGetValue(hash, out var v) ? v : ZDOID.None;
 
@@ -228,9 +190,9 @@ public class ZDOMan
 
     public static long GetSessionID() => s_sessionID;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO(int prefabHash)
     {
-        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++), position);
+        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++));
         zdo.SetPrefab(prefabHash);
         zdo.SetOwner(s_sessionID);
         m_objectsByID[zdo.m_uid] = zdo;
@@ -245,11 +207,6 @@ public class ZDOMan
         m_objectsByID.Remove(zdo.m_uid);
         zdo.Invalidate();
     }
-
-    /// <summary>Single player: there is no one to send to.</summary>
-    public void ForceSendZDO(ZDOID id) { }
-
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 }
 
 /// <summary>One registered RPC handler: its argument types and a typed call.</summary>
@@ -271,11 +228,9 @@ internal sealed class RpcMethod
         new RpcMethod(new[] { typeof(T), typeof(U), typeof(V) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
     public static RpcMethod Of<T, U, V, B>(Action<long, T, U, V, B> f) =>
         new RpcMethod(new[] { typeof(T), typeof(U), typeof(V), typeof(B) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2], (B)a[3]));
-    public static RpcMethod Of<T, U, V, B, K>(Action<long, T, U, V, B, K> f) =>
-        new RpcMethod(new[] { typeof(T), typeof(U), typeof(V), typeof(B), typeof(K) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2], (B)a[3], (K)a[4]));
 
     /// <summary>Calls the handler as if the arguments had crossed the network: a package arrives as a
-    /// fresh reader at its start, arrays as copies; an argument of another type than the handler
+    /// fresh reader at its start; an argument of another type than the handler
     /// takes is an error, as it would garble the real stream.</summary>
     public void Invoke(string name, long sender, object[] args)
     {
@@ -287,8 +242,6 @@ internal sealed class RpcMethod
         {
             object a = args[i];
             if (a is ZPackage pkg) a = new ZPackage(pkg.GetArray());
-            else if (a is byte[] bytes) a = bytes.Clone();
-            else if (a is List<string> list) a = new List<string>(list);
             if (a == null ? m_types[i].IsValueType : !m_types[i].IsInstanceOfType(a))
                 throw new ArgumentException($"RPC {name}: argument {i} is {(a == null ? "null" : a.GetType().Name)}, the handler takes {m_types[i].Name}");
             delivered[i] = a;
@@ -305,7 +258,6 @@ public class ZRoutedRpc
     public long m_id;
     public bool m_server;
     readonly Dictionary<int, RpcMethod> m_functions = new Dictionary<int, RpcMethod>();
-    readonly Dictionary<int, string> m_names = new Dictionary<int, string>();
 
     public ZRoutedRpc(bool server)
     {
@@ -315,26 +267,14 @@ public class ZRoutedRpc
     }
 
     public long GetServerPeerID() => m_id;
-    public void SetUID(long uid) => m_id = uid;
 
-    void Add(string name, RpcMethod m)
-    {
-        int hash = name.GetStableHashCode();
-        m_functions[hash] = m;
-        m_names[hash] = name;
-    }
+    void Add(string name, RpcMethod m) => m_functions[name.GetStableHashCode()] = m;
 
     public void Register(string name, Action<long> f) => Add(name, RpcMethod.Of(f));
     public void Register<T>(string name, Action<long, T> f) => Add(name, RpcMethod.Of(f));
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, RpcMethod.Of(f));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, RpcMethod.Of(f));
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, RpcMethod.Of(f));
-    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, RpcMethod.Of(f));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-    public bool IsRegistered(string name) => m_functions.ContainsKey(name.GetStableHashCode());
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
-        InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
@@ -363,9 +303,6 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
 
     public bool m_persistent;
-    public bool m_distant;
-    public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
 
     public ZDO m_zdo;
     bool m_initDone;
@@ -379,11 +316,7 @@ public class ZNetView : MonoBehaviour
         if (m_initDone) return;
         m_initDone = true;
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
-        m_zdo.Persistent = m_persistent;
-        m_zdo.Distant = m_distant;
-        m_zdo.Type = m_type;
-        m_zdo.SetRotation(transform.rotation);
+        m_zdo = ZDOMan.instance.CreateNewZDO(GetPrefabName().GetStableHashCode());
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -401,17 +334,11 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => GetZDO() != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership()
     {
         if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
     }
     public void ResetZDO() => m_zdo = null;
-    public void SetPersistent(bool persistent)
-    {
-        m_persistent = persistent;
-        if (m_zdo != null) m_zdo.Persistent = persistent;
-    }
 
     public string GetPrefabName() => Utils.GetPrefabName(gameObject);
 
@@ -425,13 +352,8 @@ public class ZNetView : MonoBehaviour
     }
 
     void Add(string name, RpcMethod m) => m_functions[name.GetStableHashCode()] = m;
-    public void Register(string name, Action<long> f) => Add(name, RpcMethod.Of(f));
     public void Register<T>(string name, Action<long, T> f) => Add(name, RpcMethod.Of(f));
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, RpcMethod.Of(f));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, RpcMethod.Of(f));
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, RpcMethod.Of(f));
-    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, RpcMethod.Of(f));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>Sent to the object's owner, which is this session.</summary>
     public void InvokeRPC(string method, params object[] parameters)
@@ -491,8 +413,6 @@ public class ZNetScene : MonoBehaviour
         return m_namedPrefabs.TryGetValue(hash, out prefab) && prefab != null ? prefab : null;
     }
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-
     internal void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
 
     internal void RemoveInstance(ZDO zdo, ZNetView nview)
@@ -508,8 +428,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject FindInstance(ZDO zdo) =>
         zdo != null && m_instances.TryGetValue(zdo, out var nview) && nview != null ? nview.gameObject : null;
-
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
 
     /// <summary>Destroys the object (at the end of the frame) and, when this session owns it, its ZDO.</summary>
     public void Destroy(GameObject go)
@@ -527,18 +445,6 @@ public class ZNetScene : MonoBehaviour
     }
 
     public bool IsAreaReady(Vector3 point) => true;
-    public bool InActiveArea(Vector2i zone, Vector3 refPoint) => true;
-
-    /// <summary>The owner keeps each loaded object's ZDO at its place, as the game's transform sync does.</summary>
-    public void LateUpdate()
-    {
-        foreach (var kv in m_instances)
-        {
-            if (kv.Value == null || !kv.Key.IsOwner()) continue;
-            kv.Key.SetPosition(kv.Value.transform.position);
-            kv.Key.SetRotation(kv.Value.transform.rotation);
-        }
-    }
 }
 
 /// <summary>A binary writer and reader over one buffer.</summary>
@@ -554,107 +460,28 @@ public class ZPackage
         m_reader = new BinaryReader(m_stream);
     }
 
-    public ZPackage(string base64) : this()
+    public ZPackage(byte[] data) : this()
     {
-        if (!string.IsNullOrEmpty(base64)) Load(Convert.FromBase64String(base64));
-    }
-
-    public ZPackage(byte[] data) : this() => Load(data);
-
-    public ZPackage(byte[] data, int dataSize) : this()
-    {
-        m_stream.Write(data, 0, dataSize);
+        m_stream.Write(data, 0, data.Length);
         m_stream.Position = 0;
     }
 
-    public void Load(byte[] data)
-    {
-        Clear();
-        if (data != null) m_stream.Write(data, 0, data.Length);
-        m_stream.Position = 0;
-    }
-
-    public void Clear()
-    {
-        m_writer.Flush();
-        m_stream.SetLength(0);
-        m_stream.Position = 0;
-    }
-
-    public void Write(ZPackage pkg) => Write(pkg.GetArray());
-    public void Write(byte[] array)
-    {
-        m_writer.Write(array.Length);
-        m_writer.Write(array);
-    }
-    public void Write(byte data) => m_writer.Write(data);
-    public void Write(sbyte data) => m_writer.Write(data);
-    public void Write(char data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
-    public void Write(short data) => m_writer.Write(data);
-    public void Write(ushort data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(double data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
-    public void Write(ZDOID id)
-    {
-        m_writer.Write(id.UserID);
-        m_writer.Write(id.ID);
-    }
     public void Write(Vector3 v3)
     {
         m_writer.Write(v3.x);
         m_writer.Write(v3.y);
         m_writer.Write(v3.z);
     }
-    public void Write(Vector2i v2)
-    {
-        m_writer.Write(v2.x);
-        m_writer.Write(v2.y);
-    }
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
-    }
-    public void Write(List<string> list)
-    {
-        m_writer.Write(list.Count);
-        foreach (string s in list) Write(s);
-    }
 
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
-    public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public string ReadString() => m_reader.ReadString();
-    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public List<string> ReadStringList()
-    {
-        int n = m_reader.ReadInt32();
-        var list = new List<string>(n);
-        for (int i = 0; i < n; i++) list.Add(ReadString());
-        return list;
-    }
 
     public byte[] GetArray()
     {
@@ -662,8 +489,6 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
-    public void SetPos(int pos) => m_stream.Position = pos;
     public int GetPos() => (int)m_stream.Position;
     public int Size()
     {

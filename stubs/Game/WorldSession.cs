@@ -31,7 +31,6 @@ public class Game : MonoBehaviour
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
-    public bool IsShuttingDown() => m_shuttingDown;
 
     /// <summary>Makes the local player from m_playerPrefab, or moves the one there is, to the spawn point.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -178,9 +177,6 @@ public class Terminal : MonoBehaviour
         while (m_chatBuffer.Count > m_maxBufferLength) m_chatBuffer.RemoveAt(0);
     }
 
-    /// <summary>All output lines joined by newlines.</summary>
-    public string GetOutput() => string.Join("\n", m_chatBuffer);
-
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
         string line = text?.Trim();
@@ -211,16 +207,5 @@ public class ConsoleEventArgs
         FullLine = line;
         Context = context;
         Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-    }
-
-    public int Length => Args.Length;
-    public string this[int i] => Args[i];
-
-    public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-    {
-        value = defaultValue;
-        if (parameterIndex >= Args.Length || !int.TryParse(Args[parameterIndex], out int parsed)) return false;
-        value = parsed;
-        return true;
     }
 }
