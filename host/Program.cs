@@ -17,6 +17,5 @@ while ((line = Console.ReadLine()) != null)
 {
     World.Run(line, 10);
     var buffer = World.Console.m_chatBuffer;
-    for (int i = Math.Min(shown, buffer.Count); i < buffer.Count; i++) Console.WriteLine(buffer[i]);
-    shown = buffer.Count;
+    for (; shown < buffer.Count; shown++) Console.WriteLine(buffer[shown]);
 }

@@ -591,25 +591,13 @@ public static class Utils
     public static Transform FindChild(Transform aParent, string aName, IterativeSearchType searchType = IterativeSearchType.BreadthFirst)
     {
         if (aParent == null) return null;
-        if (searchType == IterativeSearchType.DepthFirst)
+        var pending = new List<Transform>(aParent.m_children);
+        while (pending.Count > 0)
         {
-            var stack = new Stack<Transform>();
-            for (int i = aParent.childCount - 1; i >= 0; i--) stack.Push(aParent.GetChild(i));
-            while (stack.Count > 0)
-            {
-                Transform t = stack.Pop();
-                if (t.name == aName) return t;
-                for (int i = t.childCount - 1; i >= 0; i--) stack.Push(t.GetChild(i));
-            }
-            return null;
-        }
-        var queue = new Queue<Transform>();
-        for (int i = 0; i < aParent.childCount; i++) queue.Enqueue(aParent.GetChild(i));
-        while (queue.Count > 0)
-        {
-            Transform t = queue.Dequeue();
+            Transform t = pending[0];
+            pending.RemoveAt(0);
             if (t.name == aName) return t;
-            for (int i = 0; i < t.childCount; i++) queue.Enqueue(t.GetChild(i));
+            pending.InsertRange(searchType == IterativeSearchType.DepthFirst ? 0 : pending.Count, t.m_children);
         }
         return null;
     }

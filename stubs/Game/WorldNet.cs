@@ -25,7 +25,7 @@ public class ZNet : MonoBehaviour
         instance = this;
         m_netTimeOffset = StartTime - Time.time;
         new ZDOMan();
-        new ZRoutedRpc(m_isServer);
+        new ZRoutedRpc();
         if (WorldGenerator.instance == null) WorldGenerator.Initialize(m_worldName.GetStableHashCode());
     }
 
@@ -46,16 +46,13 @@ public class ZNet : MonoBehaviour
     /// <summary>Sets the game time to the given seconds (it then runs on with Time.time).</summary>
     public void SetNetTime(double time) => m_netTimeOffset = time - Time.time;
 
-    public List<ZNetPeer> GetConnectedPeers() => m_peers.FindAll(p => p.IsReady());
+    public List<ZNetPeer> GetConnectedPeers() => new List<ZNetPeer>(m_peers);
 }
 
 public class ZNetPeer
 {
     public ZDOID m_characterID = ZDOID.None;
     public Vector3 m_refPos;
-    public bool m_connected = true;
-
-    public bool IsReady() => m_connected;
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -174,19 +171,12 @@ public class ZDO
 public class ZDOMan
 {
     public static ZDOMan instance;
-    static readonly long s_sessionID = NewSessionID();
+    static readonly long s_sessionID = new System.Random().NextInt64(1L, long.MaxValue);
 
     public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     uint m_nextUid = 1;
 
     public ZDOMan() => instance = this;
-
-    static long NewSessionID()
-    {
-        long id = 0;
-        while (id == 0) id = new System.Random().NextInt64(1L, long.MaxValue);
-        return id;
-    }
 
     public static long GetSessionID() => s_sessionID;
 
@@ -230,8 +220,8 @@ internal sealed class RpcMethod
         new RpcMethod(new[] { typeof(T), typeof(U), typeof(V), typeof(B) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2], (B)a[3]));
 
     /// <summary>Calls the handler as if the arguments had crossed the network: a package arrives as a
-    /// fresh reader at its start; an argument of another type than the handler
-    /// takes is an error, as it would garble the real stream.</summary>
+    /// fresh reader at its start; an argument of another type than the handler takes is an error, as
+    /// it would garble the real stream.</summary>
     public void Invoke(string name, long sender, object[] args)
     {
         args ??= Array.Empty<object>();
@@ -256,13 +246,11 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
 
     public long m_id;
-    public bool m_server;
     readonly Dictionary<int, RpcMethod> m_functions = new Dictionary<int, RpcMethod>();
 
-    public ZRoutedRpc(bool server)
+    public ZRoutedRpc()
     {
         instance = this;
-        m_server = server;
         m_id = ZDOMan.GetSessionID();
     }
 
@@ -380,7 +368,6 @@ public class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
 
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -399,9 +386,8 @@ public class ZNetScene : MonoBehaviour
     /// <summary>Adds to the name index the prefabs listed since the last look.</summary>
     void IndexPrefabs()
     {
-        foreach (var list in new[] { m_prefabs, m_nonNetViewPrefabs })
-            foreach (GameObject prefab in list)
-                if (prefab != null) m_namedPrefabs.TryAdd(prefab.name.GetStableHashCode(), prefab);
+        foreach (GameObject prefab in m_prefabs)
+            if (prefab != null) m_namedPrefabs.TryAdd(prefab.name.GetStableHashCode(), prefab);
     }
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());

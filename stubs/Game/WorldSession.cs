@@ -25,7 +25,7 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
-        if (ZRoutedRpc.instance == null) new ZRoutedRpc(true);
+        if (ZRoutedRpc.instance == null) new ZRoutedRpc();
         ZRoutedRpc.instance.Register<string, int, Vector3, bool>("DiscoverLocationResponse", RPC_DiscoverLocationResponse);
         if (m_playerPrefab != null || Player.m_localPlayer != null) SpawnPlayer(m_spawnPoint);
     }
@@ -49,13 +49,9 @@ public class Game : MonoBehaviour
         return player;
     }
 
+    /// <summary>Writing the profile to disk is not rebuilt; the patches on it run.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SavePlayerProfile(bool setLogoutPoint)
-    {
-        Player player = Player.m_localPlayer;
-        if (setLogoutPoint && player != null) m_playerProfile.SetLogoutPoint(player.transform.position);
-        m_playerProfile.Save();
-    }
+    public void SavePlayerProfile(bool setLogoutPoint) { }
 
     /// <summary>Saves, then leaves the world: the local player is removed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -90,26 +86,9 @@ public class PlayerProfile
 {
     public string m_playerName = "Player";
     public long m_playerID = 1L;
-    public bool m_haveLogoutPoint;
-    public Vector3 m_logoutPoint;
-    public int m_saveCount;
-    public DateTime m_lastSave;
 
     public string GetName() => m_playerName;
     public long GetPlayerID() => m_playerID;
-
-    public void SetLogoutPoint(Vector3 point)
-    {
-        m_haveLogoutPoint = true;
-        m_logoutPoint = point;
-    }
-
-    public bool Save()
-    {
-        m_saveCount++;
-        m_lastSave = DateTime.Now;
-        return true;
-    }
 }
 
 public class Terminal : MonoBehaviour
@@ -118,14 +97,12 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Command;
         public string Description;
         public bool IsCheat;
         readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
-            Command = command;
             Description = description;
             IsCheat = isCheat;
             m_action = action;
@@ -143,7 +120,6 @@ public class Terminal : MonoBehaviour
     public static bool m_cheat;
     public static bool m_terminalInitialized;
 
-    public int m_maxBufferLength = 300;
     /// <summary>The console's output lines, oldest first.</summary>
     public readonly List<string> m_chatBuffer = new List<string>();
 
@@ -171,11 +147,7 @@ public class Terminal : MonoBehaviour
 
     public bool IsCheatsEnabled() => m_cheat;
 
-    public void AddString(string text)
-    {
-        m_chatBuffer.Add(text);
-        while (m_chatBuffer.Count > m_maxBufferLength) m_chatBuffer.RemoveAt(0);
-    }
+    public void AddString(string text) => m_chatBuffer.Add(text);
 
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
@@ -199,12 +171,10 @@ public class Terminal : MonoBehaviour
 public class ConsoleEventArgs
 {
     public string[] Args;
-    public string FullLine;
     public Terminal Context;
 
     public ConsoleEventArgs(string line, Terminal context)
     {
-        FullLine = line;
         Context = context;
         Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
     }
