@@ -55,7 +55,6 @@ public class ZoneSystem : MonoBehaviour
     /// <summary>Below the flat ground at y = 0, so all the land is dry.</summary>
     public float m_waterLevel = -10f;
     public readonly HashSet<string> m_globalKeys = new HashSet<string>();
-    public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
 
     [Serializable]
@@ -110,11 +109,8 @@ public class ZoneSystem : MonoBehaviour
 
     // ---- locations ----
     /// <summary>Records a location instance at its zone (one per zone, as the game keeps them).</summary>
-    public void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
-    {
-        if (!m_locations.Contains(location)) m_locations.Add(location);
+    public void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated) =>
         m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
-    }
 
     public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
     {
