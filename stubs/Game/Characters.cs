@@ -326,7 +326,6 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? (m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow ? m_leftItem : m_unarmedWeapon?.m_itemData);
     public ItemDrop.ItemData GetCurrentBlocker() => m_leftItem ?? m_rightItem;
 
@@ -409,7 +408,6 @@ public class Humanoid : Character
 
     // ---- blocking
 
-    public void SetBlocking(bool blocking) => m_blockTimer = blocking ? 0f : -1f;
     public bool IsBlocking() => m_blockTimer >= 0f && GetCurrentBlocker() != null;
 
     protected void UpdateBlock(float dt)
@@ -747,7 +745,6 @@ public class HitData
     public float m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
-    public int m_statusEffectHash;
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
     public float m_skillLevel;
@@ -940,7 +937,6 @@ public class StatusEffect : ScriptableObject
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public void ResetTime() => m_time = 0f;
-    public float GetRemaningTime() => m_ttl - m_time;
     public virtual void Stop() { }
     public virtual void OnDamaged(HitData hit, Character attacker) { }
     public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
@@ -1055,6 +1051,8 @@ public class Attack
     public float m_attackStamina = 20f, m_attackEitr;
     public float m_attackHitNoise = 30f;
     public float m_attackDuration = 0.5f;
+    public bool m_requiresReload;
+    public float m_reloadTime = 1f;
     public EffectList m_startEffect = new(), m_triggerEffect = new(), m_hitEffect = new();
 
     [NonSerialized] public Humanoid m_character;
@@ -1723,48 +1721,30 @@ public class DamageText : MonoBehaviour
 public class Destructible : MonoBehaviour, IDestructible
 {
     public float m_health = 1f;
-    public HitData.DamageModifiers m_damages;
-    public EffectList m_destroyedEffect = new();
-    public GameObject m_spawnWhenDestroyed;
 
     [NonSerialized] public ZNetView m_nview;
-    float m_currentHealth = -1f;
 
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
+    // The hit goes to the owner; the health lives in the ZDO.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit.Clone());
-        else RPC_Damage(0L, hit.Clone());
     }
 
-    public float GetHealth()
-    {
-        ZDO zdo = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
-        float fallback = m_currentHealth < 0f ? m_health : m_currentHealth;
-        return zdo != null ? zdo.GetFloat("health", fallback) : fallback;
-    }
+    public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (hit == null || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())) return;
-        hit.ApplyResistance(m_damages, out _);
-        m_currentHealth = Mathf.Max(0f, GetHealth() - hit.GetTotalDamage());
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("health", m_currentHealth);
-        if (m_currentHealth <= 0f) DestroyNow();
-    }
-
-    void DestroyNow()
-    {
-        m_destroyedEffect?.Create(transform.position, transform.rotation);
-        if (m_spawnWhenDestroyed != null) Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation);
-        if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else Destroy(gameObject);
+        if (!m_nview.IsOwner()) return;
+        float health = Mathf.Max(0f, GetHealth() - hit.GetTotalDamage());
+        m_nview.GetZDO().Set("health", health);
+        if (health <= 0f) m_nview.Destroy();
     }
 }
 
@@ -1774,55 +1754,33 @@ public class WearNTear : MonoBehaviour, IDestructible
     public float m_health = 100f;
     public bool m_noRoofWear = true;
     public bool m_noSupportWear = true;
-    public HitData.DamageModifiers m_damages;
-    public EffectList m_destroyedEffect = new();
-    public EffectList m_hitEffect = new();
 
     [NonSerialized] public ZNetView m_nview;
-    float m_currentHealth = -1f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
+    // The hit goes to the owner; the health lives in the ZDO.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit.Clone());
-        else RPC_Damage(0L, hit.Clone());
     }
 
-    public float GetHealth()
-    {
-        ZDO zdo = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
-        float fallback = m_currentHealth < 0f ? m_health : m_currentHealth;
-        return zdo != null ? zdo.GetFloat("health", fallback) : fallback;
-    }
-
+    public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
     public float GetHealthPercentage() => Mathf.Clamp01(GetHealth() / Mathf.Max(m_health, 0.0001f));
 
     // The owner lowers the health; at zero the piece breaks.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (hit == null || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())) return;
-        if (GetHealth() <= 0f) return;
-        hit.ApplyResistance(m_damages, out _);
-        float damage = hit.GetTotalDamage();
-        if (damage <= 0f) return;
-        m_currentHealth = Mathf.Max(0f, GetHealth() - damage);
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("health", m_currentHealth);
-        m_hitEffect?.Create(hit.m_point, Quaternion.identity, transform);
-        if (m_currentHealth <= 0f) Break();
-    }
-
-    void Break()
-    {
-        m_destroyedEffect?.Create(transform.position, transform.rotation);
-        if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else Destroy(gameObject);
+        if (!m_nview.IsOwner() || GetHealth() <= 0f || hit.GetTotalDamage() <= 0f) return;
+        float health = Mathf.Max(0f, GetHealth() - hit.GetTotalDamage());
+        m_nview.GetZDO().Set("health", health);
+        if (health <= 0f) m_nview.Destroy();
     }
 }
