@@ -442,7 +442,7 @@ public class Player : Humanoid, Interactable
 
     public static readonly FieldInfo[] s_equipmentModifierSourceFields = new[]
         { "m_movementModifier", "m_jumpStaminaModifier", "m_runStaminaModifier", "m_dodgeStaminaModifier", "m_attackStaminaModifier", "m_blockStaminaModifier" }
-        .Select(n => typeof(ItemDrop.ItemData.SharedData).GetField(n)).Where(f => f != null).ToArray();
+        .Select(n => typeof(ItemDrop.ItemData.SharedData).GetField(n)).ToArray();
     public static readonly string[] s_equipmentModifierTooltips = s_equipmentModifierSourceFields
         .Select(f => "$item_" + f.Name.Substring(2).Replace("Modifier", "_modifier").ToLowerInvariant() + ":").ToArray();
 
@@ -596,8 +596,6 @@ public class Player : Humanoid, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateModifiers()
     {
-        if (m_equipmentModifierValues == null || m_equipmentModifierValues.Length != s_equipmentModifierSourceFields.Length)
-            m_equipmentModifierValues = new float[s_equipmentModifierSourceFields.Length];
         for (int i = 0; i < s_equipmentModifierSourceFields.Length; i++)
         {
             float sum = 0f;
