@@ -1,6 +1,6 @@
 // Plain stand-in for the game's content, loot part: the materials, stations, gear, food and
-// creatures that loot.yml and affixes.yml name, written from this project's calls and data files.
-// Each gear row lands in a biome through its materials and station (loot.yml).
+// creature drops that loot.yml and affixes.yml name, written from this project's calls and data
+// files. Each gear row lands in a biome through its materials and station (loot.yml).
 using UnityEngine;
 using ItemType = ItemDrop.ItemData.ItemType;
 using SkillType = Skills.SkillType;
@@ -52,27 +52,11 @@ public static partial class Content
         var feast = Item("FeastMistlands", "$item_feastmistlands", ItemType.Consumable).m_itemData.m_shared;
         feast.m_food = 35f; feast.m_foodStamina = 35f; feast.m_foodEitr = 15f; feast.m_foodBurnTime = 3000f;
 
-        // Creatures: name, health, boss, ragdoll. Each drops resin as its own loot.
-        foreach (var c in new[] { "Greyling", "Skeleton:ragdoll", "Draugr", "Wolf", "Goblin", "Seeker", "Charred_Melee", "Tick", "Bat", "Deathsquito", "Eikthyr:boss" })
-        {
-            string[] parts = c.Split(':');
-            LootCreature(parts[0], parts.Length > 1 && parts[1] == "boss" ? 500f : 20f, parts.Length > 1 && parts[1] == "boss", parts.Length > 1 && parts[1] == "ragdoll");
-        }
-    }
-
-    /// <summary>A creature (Content.Creature) with its own drop; with a ragdoll, the death effect spawns one that takes the drops.</summary>
-    public static Character LootCreature(string name, float health, bool boss, bool ragdoll)
-    {
-        var go = Creature(name, name, true, health, boss ? Character.Faction.Boss : Character.Faction.ForestMonsters);
-        var character = go.GetComponent<Character>();
-        character.m_boss = boss;
-        go.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = Find("Resin") });
-        if (ragdoll)
-        {
-            var body = Prefab(name + "_ragdoll", typeof(ZNetView), typeof(Ragdoll));
-            Prefabs.Add(body);
-            character.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = body } };
-        }
-        return character;
+        // Each creature drops resin as its own loot; the skeleton's death effect spawns a ragdoll that
+        // takes the drops.
+        foreach (var c in new[] { "Greyling", "Skeleton", "Draugr", "Wolf", "Goblin", "Seeker", "Charred_Melee", "Tick", "Bat", "Deathsquito", "Eikthyr" })
+            Find(c).GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = Find("Resin") });
+        EffectPrefab("Skeleton_ragdoll", typeof(ZNetView), typeof(Ragdoll));
+        Find("Skeleton").GetComponent<Character>().m_deathEffects = Effect("Skeleton_ragdoll");
     }
 }

@@ -32,8 +32,7 @@ public static partial class Content
     static partial void AddQuests()
     {
         foreach (var trophy in new[] { "TrophyBoar", "TrophyNeck", "TrophyGreydwarf", "TrophyDraugr", "TrophyWolf", "TrophyGoblin" })
-            if (Find(trophy) == null)
-                Item(trophy, "$item_" + trophy.ToLowerInvariant(), ItemType.Trophy).m_itemData.m_shared.m_maxStackSize = 20;
+            Item(trophy, "$item_" + trophy.ToLowerInvariant(), ItemType.Trophy).m_itemData.m_shared.m_maxStackSize = 20;
 
         foreach (var l in QuestLocations)
         {
@@ -56,7 +55,7 @@ public static partial class Content
             room.m_endCap = r.EndCap;
             if (r.Spawner)
             {
-                var spawner = Child("Spawner_" + dweller, room.transform, Vector3.zero);
+                var spawner = Child("Spawner_" + dweller, room.transform);
                 spawner.AddComponent<ZNetView>();
                 spawner.AddComponent<CreatureSpawner>().m_creaturePrefab = Find(dweller);
             }
@@ -68,14 +67,5 @@ public static partial class Content
             }
         }
         return location;
-    }
-
-    /// <summary>An empty child, parented before anything is added so nothing in it wakes.</summary>
-    static GameObject Child(string name, Transform parent, Vector3 at)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        go.transform.localPosition = at;
-        return go;
     }
 }

@@ -4,6 +4,7 @@
 // out of the scene until they are instantiated.
 using System.Collections.Generic;
 using UnityEngine;
+using Faction = Character.Faction;
 using ItemType = ItemDrop.ItemData.ItemType;
 using SkillType = Skills.SkillType;
 
@@ -16,6 +17,31 @@ public static partial class Content
     public static readonly List<StatusEffect> StatusEffects = new();
     public static readonly Dictionary<string, CraftingStation> Stations = new();
     public static GameObject PlayerPrefab;
+
+    /// <summary>Creatures: name, shown name, base health, faction.</summary>
+    static readonly (string Name, string Shown, float Health, Faction Faction)[] Creatures =
+    {
+        ("Greyling", "Greyling", 20, Faction.ForestMonsters), ("Greydwarf", "Greydwarf", 40, Faction.ForestMonsters),
+        ("Skeleton", "Skeleton", 20, Faction.Undead), ("Draugr", "Draugr", 20, Faction.Undead), ("Wolf", "Wolf", 80, Faction.MountainMonsters),
+        ("Bat", "Bat", 20, Faction.MountainMonsters), ("Goblin", "Goblin", 20, Faction.PlainsMonsters), ("Deathsquito", "Deathsquito", 20, Faction.PlainsMonsters),
+        ("Seeker", "Seeker", 20, Faction.MistlandsMonsters), ("Tick", "Tick", 20, Faction.MistlandsMonsters), ("Charred_Melee", "Charred_Melee", 20, Faction.Demon),
+        ("Boar", "$enemy_boar", 10, Faction.AnimalsVeg), ("Neck", "$enemy_neck", 5, Faction.AnimalsVeg),
+        ("Greydwarf_Shaman", "$enemy_greydwarf_shaman", 60, Faction.ForestMonsters), ("Troll", "$enemy_troll", 600, Faction.ForestMonsters),
+        ("Blob", "$enemy_blob", 50, Faction.Undead), ("Leech", "$enemy_leech", 60, Faction.Undead), ("Abomination", "$enemy_abomination", 800, Faction.Undead),
+        ("Drake", "$enemy_drake", 100, Faction.MountainMonsters), ("Fenring", "$enemy_fenring", 150, Faction.MountainMonsters),
+        ("StoneGolem", "$enemy_stonegolem", 1000, Faction.MountainMonsters), ("GoblinBrute", "$enemy_goblinbrute", 800, Faction.PlainsMonsters),
+        ("Gjall", "$enemy_gjall", 1500, Faction.MistlandsMonsters), ("Charred_Archer", "$enemy_charred_archer", 400, Faction.Demon),
+        ("Morgen", "$enemy_morgen", 2500, Faction.Demon), ("Dverger", "$enemy_dverger", 10, Faction.Dverger),
+    };
+
+    /// <summary>Bosses: name, shown name, base health, the global key their defeat sets.</summary>
+    static readonly (string Name, string Shown, float Health, string Key)[] Bosses =
+    {
+        ("Eikthyr", "Eikthyr", 500, "defeated_eikthyr"), ("gd_king", "The Elder", 2500, "defeated_gdking"),
+        ("Bonemass", "$enemy_bonemass", 5000, "defeated_bonemass"), ("Dragon", "$enemy_dragon", 7500, "defeated_dragon"),
+        ("GoblinKing", "$enemy_goblinking", 10000, "defeated_goblinking"), ("SeekerQueen", "$enemy_seekerqueen", 12500, "defeated_queen"),
+        ("Fader", "$enemy_fader", 20000, "defeated_fader"),
+    };
 
     public static void Build()
     {
@@ -39,6 +65,14 @@ public static partial class Content
             Weapon("AxeFlint", ItemType.OneHandedWeapon, SkillType.Axes, "slash 15 chop 20", "piece_workbench", "Wood", 4, "Flint", 6);
             Weapon("Club", ItemType.OneHandedWeapon, SkillType.Clubs, "blunt 12", "piece_workbench", "Wood", 6);
             Armor("ArmorLeatherChest", ItemType.Chest, 6, "piece_workbench", "LeatherScraps", 6);
+
+            foreach (var c in Creatures) Creature(c.Name, c.Shown, c.Health, c.Faction);
+            foreach (var b in Bosses)
+            {
+                var boss = Creature(b.Name, b.Shown, b.Health, Faction.Boss).GetComponent<Character>();
+                boss.m_boss = true;
+                boss.m_defeatSetGlobalKey = b.Key;
+            }
 
             // Each area's content, in Content.<Area>.cs.
             AddLoot();
@@ -135,6 +169,50 @@ public static partial class Content
         station.m_name = "$" + name;
         Prefabs.Add(station.gameObject);
         return Stations[name] = station;
+    }
+
+    /// <summary>A creature with its AI, drops, a collider and a body: a renderer, an animator and
+    /// level looks for levels 2 and 3.</summary>
+    public static GameObject Creature(string name, string shown, float health, Faction faction, bool humanoid = true)
+    {
+        var go = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(Collider), humanoid ? typeof(Humanoid) : typeof(Character), typeof(MonsterAI), typeof(CharacterDrop));
+        var c = go.GetComponent<Character>();
+        c.m_name = shown;
+        c.m_health = health;
+        c.m_faction = faction;
+        go.GetComponent<MonsterAI>().m_minAttackInterval = 2f;
+        var body = Child("Visual", go.transform);
+        foreach (var type in new[] { typeof(SkinnedMeshRenderer), typeof(Animator), typeof(LevelEffects) }) body.AddComponent(type);
+        body.GetComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = name + "_mat" };
+        foreach (float scale in new[] { 1.1f, 1.2f })
+        {
+            var star = Child("star" + scale, body.transform);
+            star.SetActive(false);
+            body.GetComponent<LevelEffects>().m_levelSetups.Add(new LevelEffects.LevelSetup { m_scale = scale, m_enableObject = star });
+        }
+        Prefabs.Add(go);
+        return go;
+    }
+
+    /// <summary>An effect prefab with these parts, made when the catalogue lacks it.</summary>
+    public static GameObject EffectPrefab(string name, params System.Type[] parts)
+    {
+        var go = Find(name);
+        if (go == null) Prefabs.Add(go = Prefab(name, parts));
+        return go;
+    }
+
+    /// <summary>An effect list of the named effect prefab, scaled with the effect.</summary>
+    public static EffectList Effect(string prefab) =>
+        new() { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = EffectPrefab(prefab), m_scale = true } } };
+
+    /// <summary>An empty child, parented before anything is added so nothing in it wakes.</summary>
+    public static GameObject Child(string name, Transform parent, Vector3 at = default)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        go.transform.localPosition = at;
+        return go;
     }
 
     public static GameObject Find(string name) => Prefabs.Find(p => p.name == name);
