@@ -9,24 +9,16 @@ public static partial class World
     static partial void LoadEvents(GameObject hud)
     {
         var map = hud.GetComponent<Minimap>();
-        if (map.m_largeRoot == null)
-        {
-            map.m_largeRoot = new GameObject("large", typeof(RectTransform));
-            map.m_largeRoot.transform.SetParent(hud.transform, false);
-            map.m_largeRoot.SetActive(false);
-        }
-        if (map.m_biomeNameLarge == null)
-        {
-            var caption = new GameObject("biome", typeof(RectTransform));
-            caption.transform.SetParent(map.m_largeRoot.transform, false);
-            map.m_biomeNameLarge = caption.AddComponent<TextMeshProUGUI>();
-            map.m_biomeNameLarge.fontSize = 36f;
-        }
-        if (Camera.main == null)
-        {
-            var camera = new GameObject("_MainCamera") { tag = "MainCamera" };
-            camera.AddComponent<Camera>();
-            camera.transform.position = new Vector3(0f, 2f, -4f);
-        }
+        map.m_largeRoot = new GameObject("large", typeof(RectTransform));
+        map.m_largeRoot.transform.SetParent(hud.transform, false);
+        map.m_largeRoot.SetActive(false);
+        var caption = new GameObject("biome", typeof(RectTransform));
+        caption.transform.SetParent(map.m_largeRoot.transform, false);
+        map.m_biomeNameLarge = caption.AddComponent<TextMeshProUGUI>();
+        map.m_biomeNameLarge.fontSize = 36f;
+
+        var camera = new GameObject("_MainCamera") { tag = "MainCamera" };
+        camera.AddComponent<Camera>();
+        camera.transform.position = new Vector3(0f, 2f, -4f);
     }
 }

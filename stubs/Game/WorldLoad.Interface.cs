@@ -14,7 +14,7 @@ public static partial class World
 {
     static partial void LoadInterface(GameObject hud)
     {
-        if (hud.GetComponent<Canvas>() == null) hud.AddComponent<Canvas>();
+        hud.AddComponent<Canvas>();
         var prefabs = new GameObject("_GuiPrefabs", typeof(RectTransform)).transform;
         prefabs.gameObject.SetActive(false);
 
@@ -71,12 +71,9 @@ public static partial class World
         dialog.m_textArea = InterfaceText(texts, "TextArea", body, 16f);
         texts.SetActive(false);
 
-        if (AudioMan.instance != null && AudioMan.instance.m_masterMixer == null)
-        {
-            var mixer = new AudioMixer { name = "Master" };
-            foreach (var group in new[] { "SFX", "GUI" }) mixer.groups.Add(new AudioMixerGroup { name = group, audioMixer = mixer });
-            AudioMan.instance.m_masterMixer = mixer;
-        }
+        var mixer = new AudioMixer { name = "Master" };
+        foreach (var group in new[] { "SFX", "GUI" }) mixer.groups.Add(new AudioMixerGroup { name = group, audioMixer = mixer });
+        AudioMan.instance.m_masterMixer = mixer;
     }
 
     static GameObject InterfaceEnemyHud(string name, Transform parent, TMP_FontAsset font, float width)

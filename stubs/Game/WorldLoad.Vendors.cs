@@ -1,7 +1,8 @@
 // Plain stand-in for the parts of the game's scene that the vendors' code reads, written from this
 // project's calls: the store window (its panel, title, coin counter, the item list with its row
 // template and scrollbar, the buy and sell buttons with their gamepad hints) and the inventory
-// screen's grids and Take-all and Stack-all buttons. Nothing is drawn; sizes are plain numbers.
+// screen's container grid and Take-all and Stack-all buttons. Nothing is drawn; sizes are plain
+// numbers.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -42,24 +43,15 @@ public static partial class World
         coin.sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
         coin.sprite.name = "coins";
 
-        // The inventory screen's grids and buttons, unless another part of the scene made them.
+        // The inventory screen's container side: its grid, name and buttons.
         var gui = hud.GetComponent<InventoryGui>();
         GameObject inventory = StoreNode("Inventory_screen", hud.transform, new Vector2(800f, 800f), Vector2.zero);
-        if (gui.m_playerGrid == null)
-            gui.m_playerGrid = StoreNode("PlayerGrid", inventory.transform, new Vector2(560f, 280f), new Vector2(0f, -200f)).AddComponent<InventoryGrid>();
-        if (gui.m_containerGrid == null)
-            gui.m_containerGrid = StoreNode("ContainerGrid", inventory.transform, new Vector2(560f, 280f), new Vector2(0f, 200f)).AddComponent<InventoryGrid>();
-        if (gui.m_containerName == null) gui.m_containerName = StoreText(inventory.transform, "container_name", "", 24f, new Vector2(0f, 360f));
-        if (gui.m_takeAllButton == null)
-        {
-            gui.m_takeAllButton = StoreButton(inventory.transform, "TakeAll", "Take all", "JoyButtonY", new Vector2(-100f, 60f));
-            gui.m_takeAllButton.onClick.AddListener(gui.OnTakeAll);
-        }
-        if (gui.m_stackAllButton == null)
-        {
-            gui.m_stackAllButton = StoreButton(inventory.transform, "StackAll", "Stack all", "JoyButtonX", new Vector2(100f, 60f));
-            gui.m_stackAllButton.onClick.AddListener(gui.OnStackAll);
-        }
+        gui.m_containerGrid = StoreNode("ContainerGrid", inventory.transform, new Vector2(560f, 280f), new Vector2(0f, 200f)).AddComponent<InventoryGrid>();
+        gui.m_containerName = StoreText(inventory.transform, "container_name", "", 24f, new Vector2(0f, 360f));
+        gui.m_takeAllButton = StoreButton(inventory.transform, "TakeAll", "Take all", "JoyButtonY", new Vector2(-100f, 60f));
+        gui.m_takeAllButton.onClick.AddListener(gui.OnTakeAll);
+        gui.m_stackAllButton = StoreButton(inventory.transform, "StackAll", "Stack all", "JoyButtonX", new Vector2(100f, 60f));
+        gui.m_stackAllButton.onClick.AddListener(gui.OnStackAll);
     }
 
     static GameObject StoreNode(string name, Transform parent, Vector2 size, Vector2 position)
