@@ -22,16 +22,18 @@ public static partial class Content
     static readonly (string Name, string Shown, float Health, Faction Faction)[] Creatures =
     {
         ("Greyling", "Greyling", 20, Faction.ForestMonsters), ("Greydwarf", "Greydwarf", 40, Faction.ForestMonsters),
-        ("Skeleton", "Skeleton", 20, Faction.Undead), ("Draugr", "Draugr", 20, Faction.Undead), ("Wolf", "Wolf", 80, Faction.MountainMonsters),
-        ("Bat", "Bat", 20, Faction.MountainMonsters), ("Goblin", "Goblin", 20, Faction.PlainsMonsters), ("Deathsquito", "Deathsquito", 20, Faction.PlainsMonsters),
-        ("Seeker", "Seeker", 20, Faction.MistlandsMonsters), ("Tick", "Tick", 20, Faction.MistlandsMonsters), ("Charred_Melee", "Charred_Melee", 20, Faction.Demon),
+        ("Skeleton", "Skeleton", 20, Faction.Undead), ("Draugr", "Draugr", 20, Faction.Undead),
+        ("Wolf", "Wolf", 80, Faction.MountainMonsters), ("Bat", "Bat", 20, Faction.MountainMonsters),
+        ("Goblin", "Goblin", 20, Faction.PlainsMonsters), ("Deathsquito", "Deathsquito", 20, Faction.PlainsMonsters),
+        ("Seeker", "Seeker", 20, Faction.MistlandsMonsters), ("Tick", "Tick", 20, Faction.MistlandsMonsters),
+        ("Charred_Melee", "Charred_Melee", 20, Faction.Demon), ("Dverger", "$enemy_dverger", 10, Faction.Dverger),
         ("Boar", "$enemy_boar", 10, Faction.AnimalsVeg), ("Neck", "$enemy_neck", 5, Faction.AnimalsVeg),
         ("Greydwarf_Shaman", "$enemy_greydwarf_shaman", 60, Faction.ForestMonsters), ("Troll", "$enemy_troll", 600, Faction.ForestMonsters),
-        ("Blob", "$enemy_blob", 50, Faction.Undead), ("Leech", "$enemy_leech", 60, Faction.Undead), ("Abomination", "$enemy_abomination", 800, Faction.Undead),
-        ("Drake", "$enemy_drake", 100, Faction.MountainMonsters), ("Fenring", "$enemy_fenring", 150, Faction.MountainMonsters),
-        ("StoneGolem", "$enemy_stonegolem", 1000, Faction.MountainMonsters), ("GoblinBrute", "$enemy_goblinbrute", 800, Faction.PlainsMonsters),
-        ("Gjall", "$enemy_gjall", 1500, Faction.MistlandsMonsters), ("Charred_Archer", "$enemy_charred_archer", 400, Faction.Demon),
-        ("Morgen", "$enemy_morgen", 2500, Faction.Demon), ("Dverger", "$enemy_dverger", 10, Faction.Dverger),
+        ("Blob", "$enemy_blob", 50, Faction.Undead), ("Leech", "$enemy_leech", 60, Faction.Undead),
+        ("Abomination", "$enemy_abomination", 800, Faction.Undead), ("Drake", "$enemy_drake", 100, Faction.MountainMonsters),
+        ("Fenring", "$enemy_fenring", 150, Faction.MountainMonsters), ("StoneGolem", "$enemy_stonegolem", 1000, Faction.MountainMonsters),
+        ("GoblinBrute", "$enemy_goblinbrute", 800, Faction.PlainsMonsters), ("Gjall", "$enemy_gjall", 1500, Faction.MistlandsMonsters),
+        ("Charred_Archer", "$enemy_charred_archer", 400, Faction.Demon), ("Morgen", "$enemy_morgen", 2500, Faction.Demon),
     };
 
     /// <summary>Bosses: name, shown name, base health, the global key their defeat sets.</summary>
@@ -66,6 +68,7 @@ public static partial class Content
             Weapon("Club", ItemType.OneHandedWeapon, SkillType.Clubs, "blunt 12", "piece_workbench", "Wood", 6);
             Armor("ArmorLeatherChest", ItemType.Chest, 6, "piece_workbench", "LeatherScraps", 6);
 
+            // Creatures and bosses; the areas add their drops and parts.
             foreach (var c in Creatures) Creature(c.Name, c.Shown, c.Health, c.Faction);
             foreach (var b in Bosses)
             {
