@@ -283,7 +283,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public void Remove()
     {
-        if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        if (m_nview != null) m_nview.Destroy();
         else Destroy(gameObject);
     }
 }
@@ -1278,7 +1278,7 @@ public class Projectile : MonoBehaviour, IProjectile
     void Remove()
     {
         ZNetView nview = GetComponent<ZNetView>();
-        if (nview != null && nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        if (nview != null) nview.Destroy();
         else Destroy(gameObject);
     }
 }
@@ -1514,7 +1514,7 @@ public class Ragdoll : MonoBehaviour
     public void DestroyNow()
     {
         SpawnLoot(transform.position);
-        if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        if (m_nview != null) m_nview.Destroy();
         else Destroy(gameObject);
     }
 
