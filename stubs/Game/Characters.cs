@@ -1052,7 +1052,6 @@ public class Attack
     public bool m_requiresReload;
     public float m_reloadTime = 1f;
     public EffectList m_startEffect = new(), m_triggerEffect = new(), m_hitEffect = new();
-    public bool m_requiresReload; public float m_reloadTime = 1f;
 
     [NonSerialized] public Humanoid m_character;
     [NonSerialized] public ItemDrop.ItemData m_weapon;
