@@ -9,39 +9,32 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioType { OGGVORBIS = 14 }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {
-        public int samples { get; private set; }
-        public int frequency { get; private set; }
-        public int channels { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        public float length { get; private set; }
 
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
-
-        /// <summary>A clip from an Ogg Vorbis file's bytes: rate and channels from the identification
-        /// header, sample count from the last page's granule position. Other data gives an empty clip.</summary>
+        /// <summary>A clip from an Ogg Vorbis file's bytes: the length is the last page's granule
+        /// position (its sample count) over the identification header's rate. Other data gives an empty clip.</summary>
         internal static AudioClip FromOgg(string name, byte[] data)
         {
             var clip = new AudioClip { name = name };
-            int id = IndexOf(data, "\u0001vorbis", 0);
+            int id = IndexOf(data, "\u0001vorbis");
             if (id < 0 || id + 16 > data.Length) return clip;
-            clip.channels = data[id + 11];
-            clip.frequency = BitConverter.ToInt32(data, id + 12);
+            int frequency = BitConverter.ToInt32(data, id + 12);
             for (int i = data.Length - 27; i >= 0; i--)
                 if (data[i] == 'O' && data[i + 1] == 'g' && data[i + 2] == 'g' && data[i + 3] == 'S')
                 {
                     long granule = BitConverter.ToInt64(data, i + 6);
-                    if (granule > 0 && granule <= int.MaxValue) { clip.samples = (int)granule; break; }
+                    if (granule > 0 && granule <= int.MaxValue && frequency > 0) { clip.length = (float)granule / frequency; break; }
                 }
             return clip;
         }
-        static int IndexOf(byte[] data, string pattern, int from)
+        static int IndexOf(byte[] data, string pattern)
         {
-            for (int i = from; i + pattern.Length <= data.Length; i++)
+            for (int i = 0; i + pattern.Length <= data.Length; i++)
             {
                 int k = 0;
                 while (k < pattern.Length && data[i + k] == pattern[k]) k++;
@@ -51,12 +44,9 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Records each clip it plays (Play and PlayOneShot) in <see cref="played"/>.</summary>
+    /// <summary>Records each clip it plays in <see cref="played"/>.</summary>
     public class AudioSource : Behaviour
     {
-        public AudioClip clip;
-        public float volume = 1f;
-        public bool loop;
         public float spatialBlend;
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
@@ -66,19 +56,9 @@ namespace UnityEngine
 
         /// <summary>Stand-in state: every clip played, in order, with its volume scale.</summary>
         [NonSerialized] public List<(AudioClip clip, float volumeScale)> played = new();
-        [NonSerialized] float m_playStart = float.NaN;
 
         public AudioClip lastPlayed => played.Count > 0 ? played[played.Count - 1].clip : null;
-        public bool isPlaying => clip != null && !float.IsNaN(m_playStart) && (loop || Time.time - m_playStart < clip.length);
 
-        public void Play()
-        {
-            if (clip == null) return;
-            played.Add((clip, 1f));
-            m_playStart = Time.time;
-        }
-        public void Stop() => m_playStart = float.NaN;
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) throw new NullReferenceException("PlayOneShot was called with a null AudioClip.");
@@ -109,86 +89,46 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler : IDisposable
+    public sealed class DownloadHandlerAudioClip
     {
-        public byte[] data { get; protected set; }
-        internal virtual void Receive(byte[] bytes, string url) => data = bytes;
-        public virtual void Dispose() { }
-    }
-
-    public sealed class DownloadHandlerAudioClip : DownloadHandler
-    {
-        readonly AudioType m_type;
-        public AudioClip audioClip { get; private set; }
-        public DownloadHandlerAudioClip(string url, AudioType audioType) => m_type = audioType;
-
-        internal override void Receive(byte[] bytes, string url)
-        {
-            base.Receive(bytes, url);
-            audioClip = AudioClip.FromOgg(Path.GetFileNameWithoutExtension(UnityWebRequest.LocalPath(url)), bytes);
-        }
-        public static AudioClip GetContent(UnityWebRequest www)
-        {
-            if (www?.downloadHandler is not DownloadHandlerAudioClip h) throw new InvalidOperationException("The request has no DownloadHandlerAudioClip.");
-            return h.audioClip;
-        }
-    }
-
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
+        public AudioClip audioClip { get; internal set; }
+        public static AudioClip GetContent(UnityWebRequest www) => www.downloadHandler.audioClip;
     }
 
     /// <summary>Reads file:// uris from disk at SendWebRequest; any other scheme fails as unreachable.</summary>
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError }
 
-        public string url;
-        public string method;
-        public DownloadHandler downloadHandler;
+        public readonly string url;
+        public readonly DownloadHandlerAudioClip downloadHandler;
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone { get; private set; }
 
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, object uploadHandler)
+        public UnityWebRequest(string url, DownloadHandlerAudioClip downloadHandler)
         {
-            this.url = url; this.method = method; this.downloadHandler = downloadHandler;
+            this.url = url; this.downloadHandler = downloadHandler;
         }
 
-        public UnityWebRequestAsyncOperation SendWebRequest()
+        /// <summary>Done at once: the coroutine that yields it goes on at the next frame.</summary>
+        public AsyncOperation SendWebRequest()
         {
-            if (!isDone) Perform();
-            var op = new UnityWebRequestAsyncOperation { webRequest = this };
-            op.Complete();
-            return op;
-        }
-
-        void Perform()
-        {
-            isDone = true;
-            if (url == null || !url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+            var path = url != null && url.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ? LocalPath(url) : null;
+            if (path == null || !File.Exists(path))
             {
                 result = Result.ConnectionError;
                 error = "Cannot connect to destination host";
-                return;
             }
-            var path = LocalPath(url);
-            if (!File.Exists(path))
+            else
             {
-                result = Result.ConnectionError;
-                error = "Cannot connect to destination host (file not found: " + path + ")";
-                return;
+                downloadHandler.audioClip = AudioClip.FromOgg(Path.GetFileNameWithoutExtension(path), File.ReadAllBytes(path));
+                result = Result.Success;
             }
-            byte[] bytes;
-            try { bytes = File.ReadAllBytes(path); }
-            catch (Exception e) { result = Result.ConnectionError; error = e.Message; return; }
-            downloadHandler?.Receive(bytes, url);
-            result = Result.Success;
+            return new AsyncOperation();
         }
 
         /// <summary>file:///C:/x, file:////home/x and file:///home/x all give the local path.</summary>
-        internal static string LocalPath(string uri)
+        static string LocalPath(string uri)
         {
             var p = Uri.UnescapeDataString(uri.Substring(uri.IndexOf(':') + 1)).Replace('\\', '/');
             p = "/" + p.TrimStart('/');
@@ -196,12 +136,11 @@ namespace UnityEngine.Networking
             return p;
         }
 
-        public void Dispose() { downloadHandler?.Dispose(); downloadHandler = null; }
+        public void Dispose() { }
     }
 
     public static class UnityWebRequestMultimedia
     {
-        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
-            => new(uri, "GET", new DownloadHandlerAudioClip(uri, audioType), null);
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new(uri, new DownloadHandlerAudioClip());
     }
 }

@@ -11,9 +11,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         static int s_nextId;
@@ -21,7 +18,6 @@ namespace UnityEngine
         internal bool m_destroyed;
         int m_id = ++s_nextId;
         string m_name = "";
-        public HideFlags hideFlags;
 
         /// <summary>Unity's types live in module assemblies (UnityEngine.CoreModule,
         /// UnityEngine.ImageConversionModule, Unity.TextMeshPro, ...); here they are all in this one,
@@ -41,7 +37,6 @@ namespace UnityEngine
         }
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public int GetInstanceID() => m_id;
 
         public static bool operator ==(Object a, Object b)
         {
@@ -50,7 +45,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object o) => o is Object x ? this == x : o == null && m_destroyed;
         public override int GetHashCode() => m_id;
         public override string ToString() => $"{name} ({GetType().Name})";
@@ -62,7 +56,6 @@ namespace UnityEngine
             Engine.QueueDestroy(obj, t);
         }
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false, null, null);
@@ -70,8 +63,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Engine.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Engine.Clone(original, null, true, position, rotation);
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
@@ -103,7 +94,6 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type t) => (ScriptableObject)Activator.CreateInstance(t);
     }
 
     public sealed class GameObject : Object
@@ -114,7 +104,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -140,7 +129,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy
         {
@@ -151,7 +139,6 @@ namespace UnityEngine
                 return p is null || p.gameObject.activeInHierarchy;
             }
         }
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -173,8 +160,7 @@ namespace UnityEngine
             c.m_gameObject = this;
             m_components.Add(c);
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var rt in new[] { rc.m_Type0, rc.m_Type1 })
-                    if (rt != null && GetComponent(rt) == null) AddComponent(rt);
+                if (GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
             if (activeInHierarchy) Engine.Wake(c);
             return c;
         }
@@ -204,23 +190,16 @@ namespace UnityEngine
             foreach (var c in m_components) if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) => m_components.Where(c => !c.m_destroyed && type.IsInstanceOfType(c)).ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type t) => GetComponentsInChildren<Component>(false).FirstOrDefault(t.IsInstanceOfType);
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             Collect(this, includeInactive, list);
             return list.ToArray();
         }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
         {
             if (!includeInactive && !go.activeInHierarchy) return;
@@ -252,13 +231,9 @@ namespace UnityEngine
             return null;
         }
 
-        public void SendMessage(string method, object value = null) => Engine.SendToObject(this, method, value);
-        public void SendMessage(string method, object value, SendMessageOptions options) => Engine.SendToObject(this, method, value);
 
         internal override Object CloneAsset() => throw new InvalidOperationException();
     }
-
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Component : Object
     {
@@ -267,23 +242,14 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name ?? ""; set { if (m_gameObject is not null) m_gameObject.name = value; } }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         public bool CompareTag(string t) => m_gameObject.tag == t;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => m_gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string method, object value = null) => m_gameObject.SendMessage(method, value);
 
         internal override Object CloneAsset() => throw new InvalidOperationException();
     }
@@ -321,26 +287,10 @@ namespace UnityEngine
             Engine.Step(co);
             return co;
         }
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
         public void StopCoroutine(Coroutine co) { if (co != null) { co.m_done = true; m_coroutines.Remove(co); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in m_coroutines.Where(c => c.m_stack.Contains(routine)).ToList()) StopCoroutine(co);
-        }
-        public void StopAllCoroutines() { foreach (var co in m_coroutines.ToList()) StopCoroutine(co); }
 
         public void Invoke(string methodName, float time) => m_invokes.Add(new Engine.Invocation(methodName, Time.time + time, -1));
         public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes.Add(new Engine.Invocation(methodName, Time.time + time, repeatRate));
-        public void CancelInvoke() => m_invokes.Clear();
-        public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.Method == methodName);
-        public bool IsInvoking(string methodName) => m_invokes.Any(i => i.Method == methodName);
-        public bool IsInvoking() => m_invokes.Count > 0;
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -352,7 +302,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => m_parent is null || m_parent.m_destroyed ? null : m_parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.parent is not null) t = t.parent; return t; } }
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
         public int GetSiblingIndex() => m_parent is null ? 0 : m_parent.m_children.IndexOf(this);
@@ -367,7 +316,6 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
         public bool IsChildOf(Transform p) { for (var t = this; t is not null; t = t.parent) if (t == p) return true; return false; }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, m_parent)) return;
@@ -377,7 +325,6 @@ namespace UnityEngine
             m_parent?.m_children.Remove(this);
             m_parent = p;
             p?.m_children.Add(this);
-            Engine.SetRoot(gameObject, p is null);
             if (worldPositionStays)
             {
                 position = pos; rotation = rot;
@@ -393,7 +340,6 @@ namespace UnityEngine
         internal virtual object BeforeParentChange() => null;
         internal virtual void AfterParentChange(object state, bool worldPositionStays) { }
         static float Div(float a, float b) => Math.Abs(b) < 1e-8f ? a : a / b;
-        public void DetachChildren() { foreach (var c in m_children.ToList()) c.SetParent(null, true); }
 
         public Transform Find(string n)
         {
@@ -418,44 +364,24 @@ namespace UnityEngine
             get => parent is null ? localRotation : parent.rotation * localRotation;
             set => localRotation = parent is null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parent is null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         public Vector3 TransformPoint(Vector3 p) => rotation * Vector3.Scale(lossyScale, p) + position;
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var s = lossyScale;
             var v = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-        public Vector3 InverseTransformVector(Vector3 v) { var s = lossyScale; var x = Quaternion.Inverse(rotation) * v; return new Vector3(Div(x.x, s.x), Div(x.y, s.y), Div(x.z, s.z)); }
 
-        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-        public void LookAt(Vector3 target, Vector3 worldUp) { var d = target - position; if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d, worldUp); }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-        public void Rotate(Vector3 euler, Space space) { if (space == Space.World) rotation = Quaternion.Euler(euler) * rotation; else Rotate(euler); }
-        public void Rotate(Vector3 axis, float angle, Space space) { if (space == Space.World) rotation = Quaternion.AngleAxis(angle, axis) * rotation; else Rotate(axis, angle); }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)
         {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
+            var q = Quaternion.Euler(xAngle, yAngle, zAngle);
+            if (relativeTo == Space.World) rotation = q * rotation; else localRotation *= q;
         }
-        public void Translate(Vector3 t) => position += rotation * t;
-        public void Translate(Vector3 t, Space space) => position += space == Space.World ? t : rotation * t;
     }
 
     public enum Space { World, Self }
@@ -463,18 +389,12 @@ namespace UnityEngine
     public static class Time
     {
         public static float time;
-        public static double timeAsDouble => time;
         public static float deltaTime = 0.02f;
         public static float unscaledTime;
         public static float unscaledDeltaTime = 0.02f;
         public static float fixedDeltaTime = 0.02f;
-        public static float fixedTime;
-        public static float fixedUnscaledTime;
         public static float timeScale = 1f;
         public static int frameCount;
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time;
-        public static float smoothDeltaTime => deltaTime;
     }
 
     public class YieldInstruction { }
@@ -482,10 +402,10 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_owner;
-        internal readonly List<IEnumerator> m_stack = new();
+        internal readonly IEnumerator m_routine;
         internal object m_wait;
         internal bool m_done;
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_stack.Add(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_routine = routine; }
     }
 
     public sealed class WaitForSeconds : YieldInstruction
@@ -494,55 +414,15 @@ namespace UnityEngine
         internal float m_until = float.NaN;
         public WaitForSeconds(float seconds) => m_Seconds = seconds;
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float m_until;
-        public WaitForSecondsRealtime(float time) => m_until = Time.unscaledTime + time;
-        public override bool keepWaiting => Time.unscaledTime < m_until;
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_p;
-        public WaitUntil(Func<bool> predicate) => m_p = predicate;
-        public override bool keepWaiting => !m_p();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_p;
-        public WaitWhile(Func<bool> predicate) => m_p = predicate;
-        public override bool keepWaiting => m_p();
-    }
+    /// <summary>Done at once here (a web request reads a local file when sent).</summary>
+    public class AsyncOperation : YieldInstruction { }
 
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1 : 0;
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { isDone = true; completed?.Invoke(this); }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string t) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float a, float b) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Class)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1;
+        public Type m_Type0;
         public RequireComponent(Type t) => m_Type0 = t;
-        public RequireComponent(Type t, Type t2) { m_Type0 = t; m_Type1 = t2; }
     }
 
     /// <summary>
@@ -567,7 +447,6 @@ namespace UnityEngine
         }
 
         internal static void Register(GameObject go) => s_objects.Add(go);
-        internal static void SetRoot(GameObject go, bool root) { }
 
         /// <summary>Runs one frame of deltaTime seconds.</summary>
         public static void Frame(float deltaTime = 0.02f)
@@ -581,8 +460,6 @@ namespace UnityEngine
                 Time.fixedDeltaTime = Time.deltaTime;
                 Time.time += Time.deltaTime;
                 Time.unscaledTime += deltaTime;
-                Time.fixedTime = Time.time;
-                Time.fixedUnscaledTime = Time.unscaledTime;
 
                 foreach (var b in Live())
                     if (b is MonoBehaviour mb && !mb.m_started)
@@ -594,10 +471,9 @@ namespace UnityEngine
                 foreach (var b in Live()) if (b is MonoBehaviour { m_started: true } mb) Call(mb, "FixedUpdate");
                 foreach (var b in Live()) if (b is MonoBehaviour { m_started: true } mb) Call(mb, "Update");
                 foreach (var b in Live()) if (b is MonoBehaviour mb) RunInvokes(mb);
-                ResumeCoroutines(endOfFrame: false);
+                ResumeCoroutines();
                 foreach (var b in Live()) if (b is MonoBehaviour { m_started: true } mb) Call(mb, "LateUpdate");
                 Canvas.SendWillRenderCanvases();
-                ResumeCoroutines(endOfFrame: true);
                 ProcessDestroys();
             }
             finally { InFrame = false; }
@@ -627,7 +503,8 @@ namespace UnityEngine
             }
         }
 
-        static void ResumeCoroutines(bool endOfFrame)
+        /// <summary>Coroutines go on after a yielded null, or once their WaitForSeconds has passed.</summary>
+        static void ResumeCoroutines()
         {
             var all = new List<Coroutine>();
             foreach (var go in s_objects.ToList())
@@ -636,41 +513,18 @@ namespace UnityEngine
             foreach (var co in all)
             {
                 if (co.m_done || co.m_owner.m_destroyed || !co.m_owner.gameObject.activeInHierarchy) continue;
-                bool ready = co.m_wait switch
-                {
-                    null => !endOfFrame,
-                    WaitForEndOfFrame => endOfFrame,
-                    WaitForFixedUpdate => !endOfFrame,
-                    WaitForSeconds w => !endOfFrame && Time.time >= w.m_until - 1e-5f,
-                    Coroutine c => c.m_done,
-                    AsyncOperation a => a.isDone,
-                    CustomYieldInstruction c => !c.keepWaiting,
-                    _ => !endOfFrame,
-                };
-                if (ready) Step(co);
+                if (co.m_wait is not WaitForSeconds w || Time.time >= w.m_until - 1e-5f) Step(co);
             }
         }
 
         internal static void Step(Coroutine co)
         {
-            while (!co.m_done)
-            {
-                var top = co.m_stack[co.m_stack.Count - 1];
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); more = false; co.m_stack.Clear(); }
-                if (!more)
-                {
-                    if (co.m_stack.Count > 0) co.m_stack.RemoveAt(co.m_stack.Count - 1);
-                    if (co.m_stack.Count == 0) { co.m_done = true; co.m_owner.m_coroutines.Remove(co); return; }
-                    continue;
-                }
-                var cur = top.Current;
-                if (cur is IEnumerator nested && cur is not CustomYieldInstruction) { co.m_stack.Add(nested); continue; }
-                if (cur is WaitForSeconds w) w.m_until = Time.time + w.m_Seconds;
-                co.m_wait = cur;
-                return;
-            }
+            bool more;
+            try { more = co.m_routine.MoveNext(); }
+            catch (Exception e) { Debug.LogException(e); more = false; }
+            if (!more) { co.m_done = true; co.m_owner.m_coroutines.Remove(co); return; }
+            co.m_wait = co.m_routine.Current;
+            if (co.m_wait is WaitForSeconds w) w.m_until = Time.time + w.m_Seconds;
         }
 
         static MethodInfo Find(Type t, string name)
@@ -690,18 +544,6 @@ namespace UnityEngine
             if (m == null) return null;
             try { return m.Invoke(c, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
-        }
-
-        internal static void SendToObject(GameObject go, string method, object value)
-        {
-            foreach (var c in go.m_components.ToList())
-            {
-                var m = c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (m == null) continue;
-                var ps = m.GetParameters();
-                try { m.Invoke(c, ps.Length == 0 ? null : new[] { value }); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            }
         }
 
         /// <summary>Awake, then OnEnable when enabled; on an active object.</summary>
@@ -880,7 +722,7 @@ namespace UnityEngine
                 foreach (var fi in x.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if ((fi.Attributes & FieldAttributes.NotSerialized) != 0 || (fi.IsInitOnly && !builtIn)) continue;
-                    if (builtIn || fi.IsPublic || fi.IsDefined(typeof(SerializeField), false)) list.Add(fi);
+                    if (builtIn || fi.IsPublic) list.Add(fi);
                 }
             return s_fields[t] = list.ToArray();
         }
@@ -932,38 +774,21 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Application.Emit(message?.ToString(), "", LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Application.Emit(message?.ToString(), "", LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message) => Application.Emit(message?.ToString(), "", LogType.Error);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => Application.Emit(e.GetType().Name + ": " + e.Message, e.StackTrace, LogType.Exception);
-        public static void LogException(Exception e, Object context) => LogException(e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0) { }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum RuntimePlatform { WindowsPlayer, OSXPlayer, LinuxPlayer, WindowsEditor }
 
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static bool isPlaying = true;
-        public static bool isBatchMode = true;
-        public static bool isFocused = true;
-        public static RuntimePlatform platform = RuntimePlatform.LinuxPlayer;
-        public static string dataPath = AppContext.BaseDirectory;
-        public static string persistentDataPath = System.IO.Path.GetTempPath();
-        public static string version = "1.0";
-        public static int targetFrameRate = 60;
 
         internal static void Emit(string message, string stack, LogType type)
         {
             Console.WriteLine(type == LogType.Log ? message : $"[{type}] {message}" + (type == LogType.Exception ? "\n" + stack : ""));
             logMessageReceived?.Invoke(message, stack ?? "", type);
         }
-        public static void Quit() { }
-        public static void OpenURL(string url) { }
     }
 }
