@@ -31,59 +31,31 @@ namespace TMPro
 
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
 
-    public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
+    public class TMP_SpriteAsset : ScriptableObject { }
 
-    public abstract class TMP_Asset : ScriptableObject
+    /// <summary>Created from a font file; keeps its name, hashes, material and fallback list.</summary>
+    public class TMP_FontAsset : ScriptableObject
     {
         public int hashCode;
         public Material material;
         public int materialHashCode;
-    }
-
-    public class TMP_SpriteAsset : TMP_Asset { }
-
-    /// <summary>Created from a Font or a font file; keeps its name, render settings, material and fallback list.</summary>
-    public class TMP_FontAsset : TMP_Asset
-    {
         public List<TMP_FontAsset> fallbackFontAssetTable = new();
         public bool getFontFeatures = true;
-        public GlyphRenderMode atlasRenderMode;
-        public int atlasPadding, atlasWidth, atlasHeight, samplingPointSize;
 
-        public static TMP_FontAsset CreateFontAsset(Font font)
-            => CreateFontAsset(font, 90, 9, GlyphRenderMode.SDFAA, 1024, 1024);
-        public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode, int atlasWidth, int atlasHeight,
-            AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
-        {
-            if (font == null) { Debug.LogWarning("Unable to load font face: no font given."); return null; }
-            return Make(font.name, samplingPointSize, atlasPadding, renderMode, atlasWidth, atlasHeight);
-        }
-        /// <summary>From a font file on disk; null (with a warning) when the file is missing.</summary>
-        public static TMP_FontAsset CreateFontAsset(string fontFilePath, int faceIndex, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode, int atlasWidth, int atlasHeight,
-            AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
+        /// <summary>From a font file on disk, with a distance-field material over an empty atlas;
+        /// null (with a warning) when the file is missing.</summary>
+        public static TMP_FontAsset CreateFontAsset(string fontFilePath, int faceIndex, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode, int atlasWidth, int atlasHeight)
         {
             if (string.IsNullOrEmpty(fontFilePath) || !File.Exists(fontFilePath))
             {
                 Debug.LogWarning("Unable to load font face at path " + fontFilePath + ".");
                 return null;
             }
-            return Make(Path.GetFileNameWithoutExtension(fontFilePath), samplingPointSize, atlasPadding, renderMode, atlasWidth, atlasHeight);
-        }
-
-        static TMP_FontAsset Make(string name, int pointSize, int padding, GlyphRenderMode mode, int w, int h)
-        {
             var asset = CreateInstance<TMP_FontAsset>();
-            asset.name = name;
-            asset.hashCode = TMP_TextUtilities.GetHashCode(name);
-            asset.samplingPointSize = pointSize;
-            asset.atlasPadding = padding;
-            asset.atlasRenderMode = mode;
-            asset.atlasWidth = w;
-            asset.atlasHeight = h;
-            bool sdf = mode is GlyphRenderMode.SDF or GlyphRenderMode.SDF8 or GlyphRenderMode.SDF16 or GlyphRenderMode.SDF32 or GlyphRenderMode.SDFAA or GlyphRenderMode.SDFAA_HINTED;
-            var shader = Shader.Find(sdf ? "TextMeshPro/Distance Field" : "TextMeshPro/Bitmap");
-            asset.material = new Material(shader) { name = name + " Atlas Material" };
-            asset.material.SetTexture("_MainTex", new Texture2D(w, h, TextureFormat.Alpha8, false) { name = name + " Atlas" });
+            asset.name = Path.GetFileNameWithoutExtension(fontFilePath);
+            asset.hashCode = TMP_TextUtilities.GetHashCode(asset.name);
+            asset.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = asset.name + " Atlas Material" };
+            asset.material.SetTexture("_MainTex", new Texture2D(atlasWidth, atlasHeight, TextureFormat.Alpha8, false) { name = asset.name + " Atlas" });
             asset.materialHashCode = TMP_TextUtilities.GetSimpleHashCode(asset.material.name);
             return asset;
         }
@@ -110,13 +82,10 @@ namespace TMPro
     public class MaterialReferenceManager
     {
         static readonly Dictionary<int, TMP_FontAsset> s_fontAssets = new();
-        static readonly Dictionary<int, Material> s_materials = new();
 
         public static void AddFontAsset(TMP_FontAsset fontAsset)
         {
-            if (fontAsset == null) return;
-            s_fontAssets[fontAsset.hashCode] = fontAsset;
-            if (fontAsset.material != null) s_materials[fontAsset.materialHashCode] = fontAsset.material;
+            if (fontAsset != null) s_fontAssets[fontAsset.hashCode] = fontAsset;
         }
         public static bool TryGetFontAsset(int hashCode, out TMP_FontAsset fontAsset)
             => s_fontAssets.TryGetValue(hashCode, out fontAsset) && fontAsset != null;
@@ -147,7 +116,7 @@ namespace TMPro
         public TMP_MeshInfo[] meshInfo = Array.Empty<TMP_MeshInfo>();
     }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : Graphic
     {
         static readonly HashSet<TMP_Text> s_dirty = new();
         static TMP_Text() => Canvas.willRenderCanvases += RebuildDirty;
@@ -167,8 +136,6 @@ namespace TMPro
         float m_outlineWidth;
         Color32 m_outlineColor = new(0, 0, 0, 255);
         bool m_havePropertiesChanged;
-        [NonSerialized] TMP_TextInfo m_textInfo;
-        [NonSerialized] bool m_infoStale = true;
 
         /// <summary>Raised with the fresh textInfo each time the mesh is rebuilt, before it is drawn.</summary>
         [field: NonSerialized] public event Action<TMP_TextInfo> OnPreRenderText;
@@ -209,48 +176,25 @@ namespace TMPro
         }
 
         /// <summary>Marks the text for rebuilding at the next canvas update.</summary>
-        public override void SetVerticesDirty()
-        {
-            m_infoStale = true;
-            s_dirty.Add(this);
-        }
-        protected virtual void OnEnable() => SetAllDirty();
+        public override void SetVerticesDirty() => s_dirty.Add(this);
+        protected virtual void OnEnable() => SetVerticesDirty();
 
-        /// <summary>The last built text info; rebuilt (without the event) when the text changed since.</summary>
-        public TMP_TextInfo textInfo
-        {
-            get
-            {
-                if (m_textInfo == null || m_infoStale) { m_textInfo = Parse(m_text); m_infoStale = false; }
-                return m_textInfo;
-            }
-        }
-
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
-        {
-            if (!ignoreActiveState && !isActiveAndEnabled) return;
-            m_textInfo = Parse(m_text);
-            m_infoStale = false;
-            m_havePropertiesChanged = false;
-            s_dirty.Remove(this);
-            OnPreRenderText?.Invoke(m_textInfo);
-        }
-
+        /// <summary>Rebuilds the active dirty texts and hands each its fresh textInfo.</summary>
         static void RebuildDirty()
         {
             foreach (var t in s_dirty.ToList())
             {
                 if (t == null) { s_dirty.Remove(t); continue; }
                 if (!t.isActiveAndEnabled) continue;
-                try { t.ForceMeshUpdate(); }
+                s_dirty.Remove(t);
+                t.m_havePropertiesChanged = false;
+                try { t.OnPreRenderText?.Invoke(t.Parse(t.m_text)); }
                 catch (Exception e) { Debug.LogException(e); }
             }
         }
 
-        public float preferredWidth => Measure(textInfo).x;
-        public float preferredHeight => Measure(textInfo).y;
-        public Vector2 GetPreferredValues() => Measure(textInfo);
-        public Vector2 GetPreferredValues(string text) => Measure(Parse(text));
+        public float preferredWidth => Measure(Parse(m_text)).x;
+        public float preferredHeight => Measure(Parse(m_text)).y;
 
         /// <summary>Widest line × half the font size, line count × font size, plus the margins.</summary>
         Vector2 Measure(TMP_TextInfo info)
@@ -445,12 +389,10 @@ namespace TMPro
             base.Select();
             ActivateInputField();
         }
-        /// <summary>What pressing Enter sends.</summary>
-        public void SendOnSubmit() => m_OnSubmit.Invoke(m_Text);
     }
 }
 
 namespace UnityEngine.TextCore.LowLevel
 {
-    public enum GlyphRenderMode { SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4122, RASTER = 4118, SDF = 4134, SDF8 = 8230, SDF16 = 16422, SDF32 = 32806, SDFAA_HINTED = 4169, SDFAA = 4165 }
+    public enum GlyphRenderMode { SDFAA = 4165 }
 }

@@ -1,5 +1,5 @@
-// Plain stand-in for Unity's UI: RectTransform, Canvas, UnityEngine.Events, UnityEngine.EventSystems
-// and UnityEngine.UI, written from this project's calls. RectTransform computes its rect, offsets
+// Plain stand-in for Unity's UI: RectTransform, Canvas, UnityEngine.Events and UnityEngine.UI,
+// written from this project's calls. RectTransform computes its rect, offsets
 // and corners for real from anchors, pivot and sizeDelta; there is no layout pass (LayoutRebuilder
 // does nothing) and nothing is drawn. Graphics keep their colour, sprite and settings; buttons and
 // events invoke their listeners.
@@ -7,11 +7,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     /// <summary>
     /// localPosition stays the truth (the Transform's field); anchoredPosition is read from it
@@ -20,8 +19,6 @@ namespace UnityEngine
     /// </summary>
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
-
         Vector2 m_anchorMin = new(0.5f, 0.5f), m_anchorMax = new(0.5f, 0.5f), m_sizeDelta = new(100f, 100f), m_pivot = new(0.5f, 0.5f);
 
         Rect ParentRect() => parent is RectTransform p ? p.rect : default;
@@ -79,26 +76,15 @@ namespace UnityEngine
                 else
                 {
                     var canvas = GetComponent<Canvas>();
-                    size = canvas != null && canvas.renderMode != RenderMode.WorldSpace
-                        ? new Vector2(Screen.width, Screen.height) / Math.Max(canvas.scaleFactor, 1e-4f)
-                        : m_sizeDelta;
+                    size = canvas != null && canvas.renderMode != RenderMode.WorldSpace ? new Vector2(Screen.width, Screen.height) : m_sizeDelta;
                 }
                 return new Rect(-m_pivot.x * size.x, -m_pivot.y * size.y, size.x, size.y);
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            var sd = m_sizeDelta;
-            sd[i] = size - ParentRect().size[i] * (m_anchorMax[i] - m_anchorMin[i]);
-            sizeDelta = sd;
-        }
-
         /// <summary>Clockwise from bottom-left, in world space.</summary>
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
-            if (fourCornersArray == null || fourCornersArray.Length < 4) { Debug.LogError("Calling GetWorldCorners with an array that is null or has less than 4 elements."); return; }
             var r = rect;
             fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0));
             fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0));
@@ -151,7 +137,6 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
-        public float scaleFactor = 1f;
 
         /// <summary>The top-most canvas above (or at) this one.</summary>
         public Canvas rootCanvas
@@ -174,14 +159,6 @@ namespace UnityEngine
         public static void ForceUpdateCanvases() => SendWillRenderCanvases();
         internal static void SendWillRenderCanvases() => willRenderCanvases?.Invoke();
     }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        public float alpha = 1f;
-        public bool interactable = true;
-        public bool blocksRaycasts = true;
-        public bool ignoreParentGroups;
-    }
 }
 
 namespace UnityEngine.Events
@@ -202,7 +179,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
         public void Invoke() { foreach (UnityAction c in Calls()) c(); }
     }
 
@@ -210,16 +186,7 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> c in Calls()) c(arg0); }
-    }
-}
-
-namespace UnityEngine.EventSystems
-{
-    public abstract class UIBehaviour : MonoBehaviour
-    {
-        public virtual bool IsActive() => isActiveAndEnabled;
     }
 }
 
@@ -227,7 +194,7 @@ namespace UnityEngine.UI
 {
     /// <summary>Keeps its colour and settings; the dirty calls only mark it for the next canvas update.</summary>
     [RequireComponent(typeof(RectTransform))]
-    public abstract class Graphic : UIBehaviour
+    public abstract class Graphic : MonoBehaviour
     {
         Color m_Color = Color.white;
         bool m_RaycastTarget = true;
@@ -237,64 +204,37 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
 
         public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
     }
 
-    public abstract class MaskableGraphic : Graphic
+    public class Image : Graphic
     {
-        public bool maskable = true;
-    }
-
-    public class Image : MaskableGraphic
-    {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
 
         Sprite m_Sprite;
         Type m_Type = Type.Simple;
 
-        public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
+        public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetVerticesDirty(); } }
         public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
         public bool preserveAspect;
     }
 
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture;
-    }
-
-    public class Text : MaskableGraphic
-    {
-        public string text = "";
-        public Font font;
-        public int fontSize = 14;
-    }
-
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
-        public static ColorBlock defaultColorBlock => new()
-        {
-            normalColor = new Color32(255, 255, 255, 255), highlightedColor = new Color32(245, 245, 245, 255),
-            pressedColor = new Color32(200, 200, 200, 255), selectedColor = new Color32(245, 245, 245, 255),
-            disabledColor = new Color32(200, 200, 200, 128), colorMultiplier = 1f, fadeDuration = 0.1f,
-        };
+        public Color normalColor, highlightedColor;
     }
 
     public struct SpriteState
     {
-        public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
+        public Sprite highlightedSprite;
     }
 
-    public class Selectable : UIBehaviour
+    public class Selectable : MonoBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint, SpriteSwap }
 
         public bool interactable = true;
         public Transition transition = Transition.ColorTint;
-        public ColorBlock colors = ColorBlock.defaultColorBlock;
+        public ColorBlock colors = new() { normalColor = Color.white, highlightedColor = new Color32(245, 245, 245, 255) };
         public SpriteState spriteState;
         public Graphic targetGraphic;
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
@@ -305,21 +245,6 @@ namespace UnityEngine.UI
             if (targetGraphic == null) targetGraphic = GetComponent<Graphic>();
         }
 
-        /// <summary>Interactable, and no CanvasGroup above it blocks interaction.</summary>
-        public virtual bool IsInteractable()
-        {
-            if (!interactable) return false;
-            for (var t = transform; t != null; t = t.parent)
-            {
-                var g = t.GetComponent<CanvasGroup>();
-                if (g != null && g.enabled)
-                {
-                    if (!g.interactable) return false;
-                    if (g.ignoreParentGroups) break;
-                }
-            }
-            return true;
-        }
         public virtual void Select() { }
     }
 
@@ -333,38 +258,19 @@ namespace UnityEngine.UI
         /// <summary>A click (Unity's pointer click and submit call this): invokes onClick when active and interactable.</summary>
         public void Press()
         {
-            if (!IsActive() || !IsInteractable()) return;
+            if (!isActiveAndEnabled || !interactable) return;
             m_OnClick.Invoke();
         }
     }
 
-    public class Toggle : Selectable
-    {
-        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
-
-        bool m_IsOn;
-        public Graphic graphic;
-        public ToggleEvent onValueChanged = new();
-        public bool isOn
-        {
-            get => m_IsOn;
-            set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); }
-        }
-        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
-    }
-
-    /// <summary>Holds its content and scroll position; nothing moves.</summary>
-    public class ScrollRect : UIBehaviour
+    /// <summary>Holds its content; nothing scrolls.</summary>
+    public class ScrollRect : MonoBehaviour
     {
         public RectTransform content;
-        public RectTransform viewport;
-        public bool horizontal = true;
-        public bool vertical = true;
-        public float verticalNormalizedPosition = 1f;
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class LayoutElement : UIBehaviour
+    public class LayoutElement : MonoBehaviour
     {
         public bool ignoreLayout;
         public float minWidth = -1f, minHeight = -1f;
@@ -372,22 +278,15 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class RectMask2D : UIBehaviour
+    public class RectMask2D : MonoBehaviour
     {
         public Vector4 padding;
         public Vector2Int softness;
-    }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic = true;
     }
 
     /// <summary>No layout pass in this stand-in: rebuild requests are accepted and do nothing.</summary>
     public class LayoutRebuilder
     {
         public static void MarkLayoutForRebuild(RectTransform rect) { }
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
     }
 }
