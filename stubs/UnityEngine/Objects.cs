@@ -206,31 +206,16 @@ namespace UnityEngine
             foreach (var c in go.m_components) if (!c.m_destroyed && c is T t) list.Add(t);
             foreach (var ch in go.transform.m_children.ToArray()) Collect(ch.gameObject, includeInactive, list);
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive)
+        public T GetComponentInParent<T>()
         {
             for (var t = transform; t is not null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy || t == transform)
+                if (t.gameObject.activeInHierarchy || t == transform)
                 {
                     var c = t.gameObject.GetComponent<T>();
                     if (c != null) return c;
                 }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = transform; t is not null; t = t.parent) list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in Engine.GameObjects)
-                if (go.activeInHierarchy && go.name == name) return go;
-            return null;
-        }
-
 
         internal override Object CloneAsset() => throw new InvalidOperationException();
     }
@@ -365,8 +350,8 @@ namespace UnityEngine
             set => localRotation = parent is null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
         public Vector3 lossyScale => parent is null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p) => rotation * Vector3.Scale(lossyScale, p) + position;
         public Vector3 InverseTransformPoint(Vector3 p)

@@ -8,21 +8,17 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { Alpha8 = 1, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
-    public enum LightShadows { None, Hard, Soft }
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
-    public enum LineAlignment { View, TransformZ, Local = 1 }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
+    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
+    public enum LineAlignment { View, TransformZ }
+    public enum LineTextureMode { Stretch }
 
-    public class UnityException : Exception
-    {
-        public UnityException() { }
-        public UnityException(string message) : base(message) { }
-    }
+    public class UnityException : Exception { }
 
     public class Texture : Object
     {
@@ -32,34 +28,18 @@ namespace UnityEngine
         public TextureWrapMode wrapMode;
         public FilterMode filterMode = FilterMode.Bilinear;
         public int anisoLevel = 1;
-        public float mipMapBias;
     }
 
-    /// <summary>Keeps its pixels (bottom row first, as Unity does); Apply only records the upload.</summary>
+    /// <summary>Keeps its pixels (bottom row first, as Unity does); Apply uploads nothing.</summary>
     public class Texture2D : Texture
     {
         Color32[] m_pixels;
-        public TextureFormat format { get; private set; }
-        public bool isReadable { get; private set; } = true;
-        /// <summary>Stand-in state: how many times Apply uploaded the pixels.</summary>
-        public int appliedCount;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
-            Resize(width, height);
-        }
-
-        internal void Resize(int w, int h)
-        {
-            if (w < 0 || h < 0) throw new ArgumentException("Texture dimensions must be positive.");
-            m_width = w; m_height = h;
-            m_pixels = new Color32[w * h];
-        }
-        void Readable()
-        {
-            if (!isReadable) throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts.");
+            if (width < 0 || height < 0) throw new ArgumentException("Texture dimensions must be positive.");
+            LoadPixels(width, height, new Color32[width * height]);
         }
         int Index(int x, int y)
         {
@@ -72,13 +52,12 @@ namespace UnityEngine
             return wrapMode == TextureWrapMode.Repeat ? ((v % n) + n) % n : Math.Clamp(v, 0, n - 1);
         }
 
-        public void SetPixel(int x, int y, Color color) { Readable(); if (m_pixels.Length > 0) m_pixels[Index(x, y)] = color; }
-        public Color GetPixel(int x, int y) { Readable(); return m_pixels.Length == 0 ? Color.clear : m_pixels[Index(x, y)]; }
+        public void SetPixel(int x, int y, Color color) { if (m_pixels.Length > 0) m_pixels[Index(x, y)] = color; }
+        public Color GetPixel(int x, int y) => m_pixels.Length == 0 ? Color.clear : m_pixels[Index(x, y)];
 
         /// <summary>u, v in 0..1 across the texture; pixel centres at (i + 0.5) / size.</summary>
         public Color GetPixelBilinear(float u, float v)
         {
-            Readable();
             if (m_pixels.Length == 0) return Color.clear;
             float fx = u * m_width - 0.5f, fy = v * m_height - 0.5f;
             int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
@@ -88,28 +67,19 @@ namespace UnityEngine
             return Color.LerpUnclamped(Color.LerpUnclamped(a, b, tx), Color.LerpUnclamped(c, d, tx), ty);
         }
 
-        public Color[] GetPixels() { Readable(); return m_pixels.Select(p => (Color)p).ToArray(); }
-        public Color32[] GetPixels32() { Readable(); return (Color32[])m_pixels.Clone(); }
+        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void SetPixels(Color[] colors)
         {
-            Readable();
             if (colors == null || colors.Length < m_pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = colors[i];
         }
         public void SetPixels32(Color32[] colors)
         {
-            Readable();
             if (colors == null || colors.Length < m_pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, m_pixels, m_pixels.Length);
         }
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
-        {
-            Readable();
-            appliedCount++;
-            if (makeNoLongerReadable) isReadable = false;
-        }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         internal void LoadPixels(int w, int h, Color32[] pixels)
         {
@@ -127,27 +97,14 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
-        public Vector4 border { get; private set; }
-        public SpriteMeshType meshType { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
-        /// <summary>pivot is given normalised (0..1) and kept in pixels, as Unity does.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
             if (rect.x < 0 || rect.y < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
                 throw new ArgumentException("Could not create sprite: the rect is outside the texture.");
-            return new Sprite
-            {
-                texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit, border = border, meshType = meshType,
-            };
+            return new Sprite { texture = texture };
         }
     }
 
@@ -241,38 +198,22 @@ namespace UnityEngine
         public Color GetColor(int nameID) => Get(nameID, HasProperty(nameID) ? Color.white : new Color(0, 0, 0, 0));
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => Get(nameID, 0f);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => m_values[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => Get(nameID, Vector4.zero);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_values[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Get<Texture>(nameID, null);
 
         Vector4 ST(int id) => m_st.TryGetValue(id, out var v) ? v : new Vector4(1, 1, 0, 0);
-        public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
         public void SetTextureScale(int nameID, Vector2 value) { var v = ST(nameID); m_st[nameID] = new Vector4(value.x, value.y, v.z, v.w); }
-        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
         public Vector2 GetTextureScale(int nameID) { var v = ST(nameID); return new Vector2(v.x, v.y); }
-        public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
         public void SetTextureOffset(int nameID, Vector2 value) { var v = ST(nameID); m_st[nameID] = new Vector4(v.x, v.y, value.x, value.y); }
-        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
         public Vector2 GetTextureOffset(int nameID) { var v = ST(nameID); return new Vector2(v.z, v.w); }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+        static int MainTex => Shader.PropertyToID("_MainTex");
+        public Texture mainTexture { get => GetTexture(MainTex); set => SetTexture(MainTex, value); }
+        public Vector2 mainTextureScale { get => GetTextureScale(MainTex); set => SetTextureScale(MainTex, value); }
+        public Vector2 mainTextureOffset { get => GetTextureOffset(MainTex); set => SetTextureOffset(MainTex, value); }
 
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
-        public string[] shaderKeywords { get => m_keywords.ToArray(); set => m_keywords = new HashSet<string>(value ?? Array.Empty<string>()); }
 
         internal override Object CloneAsset()
         {
@@ -285,28 +226,7 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> m_values = new();
-        public bool isEmpty => m_values.Count == 0;
-        public void Clear() => m_values.Clear();
         public void SetColor(string name, Color value) => m_values[Shader.PropertyToID(name)] = value;
-        public void SetColor(int nameID, Color value) => m_values[nameID] = value;
-        public Color GetColor(string name) => m_values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color c ? c : new Color(0, 0, 0, 0);
-        public void SetFloat(string name, float value) => m_values[Shader.PropertyToID(name)] = value;
-        public float GetFloat(string name) => m_values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float f ? f : 0f;
-        public void SetVector(string name, Vector4 value) => m_values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(string name, Texture value) => m_values[Shader.PropertyToID(name)] = value;
-    }
-
-    public struct Bounds
-    {
-        public Vector3 center, extents;
-        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
-        public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
-        public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-        public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 
     /// <summary>Arrays are copied in and out, as Unity does.</summary>
@@ -315,8 +235,6 @@ namespace UnityEngine
         Vector3[] m_vertices = Array.Empty<Vector3>();
         Vector2[] m_uv = Array.Empty<Vector2>();
         int[] m_triangles = Array.Empty<int>();
-        public Bounds bounds;
-        public bool isDynamic { get; private set; }
 
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
         public Vector2[] uv { get => (Vector2[])m_uv.Clone(); set => m_uv = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
@@ -332,15 +250,10 @@ namespace UnityEngine
             }
         }
 
-        public void RecalculateBounds()
-        {
-            if (m_vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(m_vertices[0], Vector3.zero);
-            foreach (var v in m_vertices) b.Encapsulate(v);
-            bounds = b;
-        }
-        public void Clear() { m_vertices = Array.Empty<Vector3>(); m_uv = Array.Empty<Vector2>(); m_triangles = Array.Empty<int>(); bounds = default; }
-        public void MarkDynamic() => isDynamic = true;
+        /// <summary>Nothing is drawn, so bounds and the dynamic hint are not kept.</summary>
+        public void RecalculateBounds() { }
+        public void MarkDynamic() { }
+        public void Clear() { m_vertices = Array.Empty<Vector3>(); m_uv = Array.Empty<Vector2>(); m_triangles = Array.Empty<int>(); }
 
         internal override Object CloneAsset()
         {
@@ -398,26 +311,20 @@ namespace UnityEngine
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
-            if (properties == null || properties.isEmpty) { m_block = null; return; }
+            if (properties == null || properties.m_values.Count == 0) { m_block = null; return; }
             m_block = new MaterialPropertyBlock();
             foreach (var kv in properties.m_values) m_block.m_values[kv.Key] = kv.Value;
         }
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
-            dest.Clear();
+            dest.m_values.Clear();
             if (m_block != null) foreach (var kv in m_block.m_values) dest.m_values[kv.Key] = kv.Value;
         }
-        public bool HasPropertyBlock() => m_block != null;
     }
 
     public class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh;
-        public Transform rootBone;
-        public Transform[] bones = Array.Empty<Transform>();
-    }
+    public class SkinnedMeshRenderer : Renderer { }
 
     public class LineRenderer : Renderer
     {
@@ -456,14 +363,8 @@ namespace UnityEngine
         public static int height = 1080;
     }
 
-    /// <summary>A perspective camera at its transform, looking along its forward.</summary>
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
-        public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
-
         /// <summary>The first enabled camera tagged MainCamera.</summary>
         public static Camera main
         {
@@ -474,20 +375,6 @@ namespace UnityEngine
                 return null;
             }
         }
-
-        /// <summary>z is the depth in front of the camera; x, y run 0..1 across the view.</summary>
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            var v = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float f = 1f / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
-            float z = Math.Abs(v.z) < 1e-6f ? 1e-6f : v.z;
-            return new Vector3(v.x * f / aspect / z * 0.5f + 0.5f, v.y * f / z * 0.5f + 0.5f, v.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var p = WorldToViewportPoint(position);
-            return new Vector3(p.x * pixelWidth, p.y * pixelHeight, p.z);
-        }
     }
 
     /// <summary>All live objects and assets of a type, including inactive ones.</summary>
@@ -495,15 +382,9 @@ namespace UnityEngine
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
     }
-
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-    }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
