@@ -3,49 +3,28 @@
 // casts hit it from above when they cross it within range. OverlapSphere finds live colliders by
 // their object's position. Bodies keep their velocity; nothing is simulated.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
+    public enum ForceMode { VelocityChange = 2 }
 
-    public class Collider : Component
-    {
-        public bool enabled = true;
-        public bool isTrigger;
-    }
+    public class Collider : Component { }
 
     public class Rigidbody : Component
     {
         public Vector3 velocity;
-        public float mass = 1f;
-        public bool isKinematic;
         public Vector3 position { get => transform.position; set => transform.position = value; }
 
-        /// <summary>Changes the velocity at once as one physics step of the force would.</summary>
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return;
-            float m = Math.Max(mass, 1e-7f);
-            velocity += mode switch
-            {
-                ForceMode.Force => force / m * Time.fixedDeltaTime,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                ForceMode.Impulse => force / m,
-                _ => force,
-            };
-        }
+        /// <summary>A velocity change, the one mode the code uses, applies at once.</summary>
+        public void AddForce(Vector3 force, ForceMode mode) => velocity += force;
     }
 
     public struct RaycastHit
     {
         public Vector3 point;
-        public Vector3 normal;
         public float distance;
-        public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     /// <summary>Layer names from a fixed table: Unity's built-in layers and the ones this project names.</summary>
@@ -59,12 +38,7 @@ namespace UnityEngine
             s_names[13] = "character"; s_names[14] = "item";
         }
 
-        public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int intVal) => new() { value = intVal };
-
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -79,23 +53,22 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
         static int GroundLayer => LayerMask.NameToLayer("terrain");
         static bool SeesGround(int layerMask) => (layerMask & (1 << GroundLayer)) != 0;
+        /// <summary>The floor under a point: y = 0 outside, y = 5000 inside the interiors, which sit above 4000 m.</summary>
+        static float Floor(Vector3 p) => p.y > 4000f ? 5000f : 0f;
 
-        /// <summary>Distance along a (normalised) direction until a point lifted by `lift` meets the
-        /// floor from above: y = 0 outside, y = 5000 inside the interiors, which sit above 4000 m.</summary>
+        /// <summary>Distance along a (normalised) direction until a point lifted by `lift` meets the floor from above.</summary>
         static bool GroundHit(Vector3 origin, Vector3 direction, float lift, float maxDistance, int layerMask, out RaycastHit hit)
         {
             hit = default;
             var dir = direction.normalized;
-            float floor = origin.y > 4000f ? 5000f : 0f;
+            float floor = Floor(origin);
             if (!SeesGround(layerMask) || dir.y >= 0 || origin.y < floor + lift) return false;
             float t = (origin.y - floor - lift) / -dir.y;
             if (t > maxDistance) return false;
             var at = origin + dir * t;
-            hit = new RaycastHit { point = new Vector3(at.x, floor, at.z), normal = Vector3.up, distance = t };
+            hit = new RaycastHit { point = new Vector3(at.x, floor, at.z), distance = t };
             return true;
         }
 
@@ -104,22 +77,19 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
             => GroundHit(origin, direction, 0f, maxDistance, layerMask, out hitInfo);
 
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Linecast(start, end, out _, layerMask);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask)
-            => GroundHit(start, end - start, 0f, (end - start).magnitude, layerMask, out hitInfo);
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask)
+            => GroundHit(start, end - start, 0f, (end - start).magnitude, layerMask, out _);
 
         /// <summary>The sphere hits the ground when its centre comes down to y = radius.</summary>
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
             => GroundHit(origin, direction, radius, maxDistance, layerMask, out hitInfo);
 
-        /// <summary>Enabled colliders on active objects whose position is within the radius.</summary>
-        public static Collider[] OverlapSphere(Vector3 position, float radius) => OverlapSphere(position, radius, AllLayers);
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask)
-            => Object.FindObjectsOfType<Collider>()
-                .Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && Vector3.Distance(c.transform.position, position) <= radius)
-                .ToArray();
+        /// <summary>Colliders on active objects whose position is within the radius.</summary>
+        public static Collider[] OverlapSphere(Vector3 position, float radius)
+            => Object.FindObjectsOfType<Collider>().Where(c => Vector3.Distance(c.transform.position, position) <= radius).ToArray();
 
-        /// <summary>Nothing stands on the plain ground, so a capsule is never blocked.</summary>
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
+        /// <summary>Nothing stands on the plain ground, so a capsule is blocked only where it reaches into the floor.</summary>
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => SeesGround(layerMask) && Math.Min(start.y, end.y) - radius < Floor(start);
     }
 }
