@@ -27,20 +27,18 @@ namespace BepInEx
     public static class Paths
     {
         public static string ConfigPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
-        public static string PluginPath { get; set; } = AppContext.BaseDirectory;
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
-        public BepInPlugin Info { get; }
 
         protected BaseUnityPlugin()
         {
-            Info = GetType().GetCustomAttribute<BepInPlugin>();
-            Config = new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, Info.GUID + ".cfg"), true, Info);
-            Logger = BepInEx.Logging.Logger.CreateLogSource(Info.Name);
+            var info = GetType().GetCustomAttribute<BepInPlugin>();
+            Config = new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true, info);
+            Logger = BepInEx.Logging.Logger.CreateLogSource(info.Name);
         }
     }
 }
@@ -48,7 +46,7 @@ namespace BepInEx
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public class LogEventArgs : EventArgs
     {
@@ -84,11 +82,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) => SourceName = sourceName;
         public void Log(LogLevel level, object data) => Logger.Send(this, level, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

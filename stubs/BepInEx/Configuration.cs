@@ -11,8 +11,6 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -21,7 +19,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
         public override object Clamp(object value)
         {
             if (MinValue.CompareTo(value) > 0) return MinValue;
@@ -76,7 +74,7 @@ namespace BepInEx.Configuration
         }
 
         protected object Clamp(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
-        internal void Changed() { ConfigFile.OnSettingChanged(this); }
+        internal void Changed() => ConfigFile.OnSettingChanged();
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -104,12 +102,6 @@ namespace BepInEx.Configuration
         }
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
-    }
-
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase e) => ChangedSetting = e;
     }
 
     internal static class TomlTypeConverter
@@ -141,10 +133,7 @@ namespace BepInEx.Configuration
         readonly BepInPlugin _owner;
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;
@@ -152,13 +141,6 @@ namespace BepInEx.Configuration
             if (File.Exists(configPath)) Reload();
             else if (saveOnInit) Save();
         }
-
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-            => Bind(section, key, defaultValue, new ConfigDescription(description));
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -177,9 +159,8 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        internal void OnSettingChanged(ConfigEntryBase e)
+        internal void OnSettingChanged()
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(e));
             if (SaveOnConfigSet) Save();
         }
 
@@ -199,7 +180,6 @@ namespace BepInEx.Configuration
                 if (_entries.TryGetValue(def, out var entry)) entry.SetSerializedValue(value);
                 else _orphans[def] = value;
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()

@@ -9,26 +9,24 @@ namespace ServerSync
 {
     public class ConfigSync
     {
-        public readonly string Name;
         public string DisplayName;
         public string CurrentVersion;
         public string MinimumRequiredVersion;
         public bool ModRequired;
-        public static readonly List<ConfigSync> All = new();
         /// <summary>The entries registered for syncing, in order.</summary>
         public readonly List<OwnConfigEntryBase> Entries = new();
         internal readonly List<CustomSyncedValueBase> Values = new();
         public ConfigEntryBase LockingConfigEntry { get; private set; }
 
-        public ConfigSync(string name) { Name = name; All.Add(this); }
+        public ConfigSync(string name) { }
 
-        /// <summary>True on the server; a single-player game is its own server.</summary>
-        public bool IsSourceOfTruth => true;
+        /// <summary>True on the server, and while no network runs; a single-player game is its own server.</summary>
+        public bool IsSourceOfTruth => ZNet.instance == null || ZNet.instance.IsServer();
 
         /// <summary>Locked when the locking entry is on; the source of truth may still edit.</summary>
         public bool IsLocked => LockingConfigEntry != null && Convert.ToBoolean(LockingConfigEntry.BoxedValue);
 
-        public OwnConfigEntry<T> AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig) where T : IConvertible
+        public SyncedConfigEntry<T> AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig) where T : IConvertible
         {
             LockingConfigEntry = lockingConfig;
             return AddConfigEntry(lockingConfig);
@@ -51,27 +49,19 @@ namespace ServerSync
         internal void AddCustomValue(CustomSyncedValueBase v)
         {
             foreach (var other in Values)
-                if (other.Identifier == v.Identifier) throw new Exception("Cannot have multiple settings with the same name or with a reserved name (serverversion)");
+                if (other.Identifier == v.Identifier) throw new Exception($"A synced value named {v.Identifier} is already registered.");
             Values.Add(v);
         }
     }
 
-    public abstract class OwnConfigEntryBase
+    public class OwnConfigEntryBase
     {
-        public object LocalBaseValue;
+        public readonly ConfigEntryBase BaseConfig;
         public bool SynchronizedConfig = true;
-        public abstract ConfigEntryBase BaseConfig { get; }
+        public OwnConfigEntryBase(ConfigEntryBase baseConfig) => BaseConfig = baseConfig;
     }
 
-    public class OwnConfigEntry<T> : OwnConfigEntryBase
-    {
-        public readonly ConfigEntry<T> SourceConfig;
-        public override ConfigEntryBase BaseConfig => SourceConfig;
-        public OwnConfigEntry(ConfigEntry<T> sourceConfig) => SourceConfig = sourceConfig;
-        public T Value { get => SourceConfig.Value; set => SourceConfig.Value = value; }
-    }
-
-    public class SyncedConfigEntry<T> : OwnConfigEntry<T>
+    public class SyncedConfigEntry<T> : OwnConfigEntryBase
     {
         public SyncedConfigEntry(ConfigEntry<T> sourceConfig) : base(sourceConfig) { }
     }
@@ -79,12 +69,10 @@ namespace ServerSync
     public abstract class CustomSyncedValueBase
     {
         public readonly string Identifier;
-        public readonly Type Type;
         public event Action ValueChanged;
-        protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type)
+        protected CustomSyncedValueBase(ConfigSync configSync, string identifier)
         {
             Identifier = identifier;
-            Type = type;
             configSync.AddCustomValue(this);
         }
         protected void RaiseValueChanged() => ValueChanged?.Invoke();
@@ -93,7 +81,7 @@ namespace ServerSync
     public sealed class CustomSyncedValue<T> : CustomSyncedValueBase
     {
         T _value;
-        public CustomSyncedValue(ConfigSync configSync, string identifier, T value = default) : base(configSync, identifier, typeof(T))
+        public CustomSyncedValue(ConfigSync configSync, string identifier, T value = default) : base(configSync, identifier)
             => _value = value;
 
         public T Value
