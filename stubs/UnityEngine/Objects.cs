@@ -106,18 +106,13 @@ namespace UnityEngine
 
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
+            : this(name, components.FirstOrDefault(t => typeof(Transform).IsAssignableFrom(t)) ?? typeof(Transform), false)
         {
-            this.name = name;
-            var tt = components.FirstOrDefault(t => typeof(Transform).IsAssignableFrom(t)) ?? typeof(Transform);
-            transform = (Transform)Activator.CreateInstance(tt);
-            transform.m_gameObject = this;
-            m_components.Add(transform);
-            Engine.Register(this);
             foreach (var t in components)
                 if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
-        /// <summary>For the cloner: a GameObject with a Transform of the given type and no callbacks yet.</summary>
+        /// <summary>A GameObject with a Transform of the given type; the cloner builds with no callbacks yet.</summary>
         internal GameObject(string name, Type transformType, bool building)
         {
             this.name = name;
