@@ -758,7 +758,7 @@ namespace UnityEngine
         public static void LogException(Exception e) => Application.Emit(e.GetType().Name + ": " + e.Message, e.StackTrace, LogType.Exception);
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Warning = 2, Log = 3, Exception = 4 }
 
     public static class Application
     {

@@ -197,10 +197,9 @@ namespace UnityEngine.UI
     public abstract class Graphic : MonoBehaviour
     {
         Color m_Color = Color.white;
-        bool m_RaycastTarget = true;
 
-        public virtual Color color { get => m_Color; set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); } }
-        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+        public Color color { get => m_Color; set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); } }
+        public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
 
         public virtual void SetVerticesDirty() { }
@@ -210,11 +209,8 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple, Sliced }
 
-        Sprite m_Sprite;
-        Type m_Type = Type.Simple;
-
-        public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetVerticesDirty(); } }
-        public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
+        public Sprite sprite;
+        public Type type = Type.Simple;
         public bool preserveAspect;
     }
 
