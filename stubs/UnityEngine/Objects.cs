@@ -20,15 +20,12 @@ namespace UnityEngine
         string m_name = "";
 
         /// <summary>Unity's types live in module assemblies (UnityEngine.CoreModule,
-        /// UnityEngine.ImageConversionModule, Unity.TextMeshPro, ...); here they are all in this one,
-        /// so assembly-qualified lookups by those names resolve to it.</summary>
+        /// UnityEngine.ImageConversionModule, ...); here they are all in this one, so
+        /// assembly-qualified lookups by those names resolve to it.</summary>
         static Object()
         {
             AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
-            {
-                var n = new AssemblyName(e.Name).Name;
-                return n == "UnityEngine" || n.StartsWith("UnityEngine.") || n == "Unity.TextMeshPro" ? typeof(Object).Assembly : null;
-            };
+                new AssemblyName(e.Name).Name.StartsWith("UnityEngine") ? typeof(Object).Assembly : null;
         }
 
         public Object()
@@ -693,11 +690,14 @@ namespace UnityEngine
 
         static readonly Dictionary<Type, FieldInfo[]> s_fields = new();
 
+        /// <summary>Unity's and TMP's own types: all their fields are copied.</summary>
+        static bool BuiltIn(Type t) => t.Namespace != null && (t.Namespace.StartsWith("UnityEngine") || t.Namespace.StartsWith("TMPro"));
+
         static FieldInfo[] Fields(Type t)
         {
             if (s_fields.TryGetValue(t, out var f)) return f;
             var list = new List<FieldInfo>();
-            bool builtIn = t.Namespace != null && (t.Namespace.StartsWith("UnityEngine") || t.Namespace.StartsWith("TMPro"));
+            bool builtIn = BuiltIn(t);
             for (var x = t; x != null && x != typeof(MonoBehaviour) && x != typeof(Behaviour) && x != typeof(Component) && x != typeof(Object) && x != typeof(object); x = x.BaseType)
                 foreach (var fi in x.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
@@ -709,15 +709,12 @@ namespace UnityEngine
 
         static void CopyFields(object from, object to, Dictionary<Object, Object> map, int depth = 0)
         {
-            bool builtIn = from.GetType().Namespace?.StartsWith("UnityEngine") == true || from.GetType().Namespace?.StartsWith("TMPro") == true;
+            bool builtIn = BuiltIn(from.GetType());
             foreach (var f in Fields(from.GetType()))
-            {
-                var v = f.GetValue(from);
-                if (TryCopy(v, f.FieldType, map, depth, builtIn, out var copy)) f.SetValue(to, copy);
-            }
+                if (TryCopy(f.GetValue(from), map, depth, builtIn, out var copy)) f.SetValue(to, copy);
         }
 
-        static bool TryCopy(object v, Type type, Dictionary<Object, Object> map, int depth, bool builtIn, out object copy)
+        static bool TryCopy(object v, Dictionary<Object, Object> map, int depth, bool builtIn, out object copy)
         {
             copy = v;
             if (v == null) return true;
@@ -730,15 +727,14 @@ namespace UnityEngine
                 var et = t.GetElementType();
                 var na = Array.CreateInstance(et, arr.Length);
                 for (int i = 0; i < arr.Length; i++)
-                    if (TryCopy(arr.GetValue(i), et, map, depth + 1, builtIn, out var e)) na.SetValue(e, i);
+                    if (TryCopy(arr.GetValue(i), map, depth + 1, builtIn, out var e)) na.SetValue(e, i);
                 copy = na; return true;
             }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
             {
-                var et = t.GetGenericArguments()[0];
                 var nl = (IList)Activator.CreateInstance(t);
                 foreach (var item in (IList)v)
-                    nl.Add(TryCopy(item, et, map, depth + 1, builtIn, out var e) ? e : null);
+                    nl.Add(TryCopy(item, map, depth + 1, builtIn, out var e) ? e : null);
                 copy = nl; return true;
             }
             if (t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && !(t.IsGenericType && t.Namespace == "System.Collections.Generic"))
