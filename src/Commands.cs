@@ -142,9 +142,9 @@ namespace LegendaryLoot
                     var magic = AffixRoller.Roll(new ItemDrop.ItemData { m_shared = pick.Shared }, Tier.Unique, def);
                     if (magic == null) continue;
                     SpawnOne(new LootRoller.Result { Prefab = pick.Prefab, Magic = magic }, player);
-                    // The power counts as coded only when both the effect and the power store know
-                    // the ID.
-                    var coded = UniqueEffects.IsImplemented(def.Id) && Powers.PowerStore.HasUnique(def.Id);
+                    // The power counts as coded when code registers the ID or powers.yml gives it a
+                    // power; the testing switch alone does not.
+                    var coded = UniqueEffects.IsRegistered(def.Id) || Powers.PowerStore.HasUnique(def.Id);
                     Say(t, $"Spawned {def.Name} on {pick.Prefab.name}." + (coded ? "" : " Its power isn't coded yet, so it does nothing."));
                     return;
                 }

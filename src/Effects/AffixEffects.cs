@@ -29,7 +29,7 @@ namespace LegendaryLoot.Effects
             "IncreaseHealth", "IncreaseStamina", "IncreaseEitr",
             "ModifyHealthRegen", "ModifyStaminaRegen", "ModifyEitrRegen",
             "AddCarryWeight", "hercules",
-            "ModifyMovementSpeed", "RemoveSpeedPenalty",
+            "ModifyMovementSpeed", "RemoveSpeedPenalty", "SwimSpeed",
             "ModifyJumpStaminaUse", "ModifySprintStaminaUse", "ModifyDodgeStaminaUse", "ModifyAttackStaminaUse", "ModifyBlockStaminaUse",
             // skills
             "AddSwordsSkill", "AddKnivesSkill", "AddClubsSkill", "AddPolearmsSkill", "AddSpearsSkill",

@@ -271,5 +271,6 @@ namespace LegendaryLoot.Effects
         /// </summary>
         public static bool IsImplemented(string id) => Implemented.Contains(id) || PowerStore.HasUnique(id) || Plugin.AllUniquesForTesting;
         public static void Register(string id) => Implemented.Add(id);
+        public static bool IsRegistered(string id) => Implemented.Contains(id);
     }
 }

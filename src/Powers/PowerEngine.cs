@@ -159,9 +159,9 @@ namespace LegendaryLoot.Powers
                     {
                         if (target == null) return false;
                         Vector3 dir = target.transform.position - self.transform.position;
-                        // Passes only when the dot product is 0 or less, meaning the target is
-                        // beside or behind the player's facing.
-                        if (Vector3.Dot(self.transform.forward, dir) > 0f) return false;
+                        // Passes only when the target faces away from the player (its facing
+                        // points along the line from the player to it), so the blow lands on its back.
+                        if (Vector3.Dot(target.transform.forward, dir) <= 0f) return false;
                         break;
                     }
                     case "secondaryAttack":     if (!self.m_currentAttackIsSecondary) return false; break;

@@ -18,6 +18,7 @@ public static partial class Content
         Weapon("SpearFlint", ItemType.OneHandedWeapon, SkillType.Spears, "pierce 20", "piece_workbench", "Wood", 5, "Flint", 10);
         Weapon("Bow", ItemType.Bow, SkillType.Bows, "pierce 22", "piece_workbench", "Wood", 10, "LeatherScraps", 8);
         Weapon("SwordBronze", ItemType.OneHandedWeapon, SkillType.Swords, "slash 35", "forge", "Bronze", 8, "Wood", 2).m_itemData.m_shared.m_maxQuality = 4;
+        Weapon("SpearWolfFang", ItemType.OneHandedWeapon, SkillType.Spears, "pierce 70", "piece_workbench", "Wood", 10, "Silver", 2);
         Weapon("AtgeirBronze", ItemType.Attach_Atgeir, SkillType.Polearms, "pierce 55", "forge", "Bronze", 20, "Wood", 5);
         Weapon("MaceIron", ItemType.OneHandedWeapon, SkillType.Clubs, "blunt 55", "forge", "Iron", 20, "Wood", 4);
         Weapon("Battleaxe", ItemType.TwoHandedWeapon, SkillType.Axes, "slash 70 chop 50", "forge", "Iron", 30, "Wood", 6);
@@ -37,6 +38,7 @@ public static partial class Content
         Armor("HelmetLeather", ItemType.Helmet, 2, "piece_workbench", "LeatherScraps", 6);
         Armor("ArmorLeatherLegs", ItemType.Legs, 2, "piece_workbench", "LeatherScraps", 6);
         Armor("CapeDeerHide", ItemType.Shoulder, 1, "piece_workbench", "LeatherScraps", 4);
+        Armor("CapeWolf", ItemType.Shoulder, 1, "piece_workbench", "WolfPelt", 6, "Silver", 4);
         Armor("HelmetCrownGold", ItemType.Helmet, 1, "piece_workbench", "Resin", 2);
         Armor("HelmetBronze", ItemType.Helmet, 8, "forge", "Bronze", 5);
         Armor("ArmorBronzeChest", ItemType.Chest, 8, "forge", "Bronze", 5);
@@ -47,6 +49,7 @@ public static partial class Content
         Armor("ArmorCarapaceChest", ItemType.Chest, 32, "blackforge", "Carapace", 20);
         Armor("ArmorFlametalChest", ItemType.Chest, 38, "blackforge", "FlametalNew", 20);
         Armor("BeltStrength", ItemType.Utility, 0, null);
+        Armor("Wishbone", ItemType.Utility, 0, null);
 
         // A feast whose eitr loot.yml overrides.
         var feast = Item("FeastMistlands", "$item_feastmistlands", ItemType.Consumable).m_itemData.m_shared;

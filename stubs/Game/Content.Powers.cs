@@ -1,5 +1,6 @@
 // Plain stand-in content for the item powers, written from this project's calls: the staffs and
-// the bomb whose projectiles lend the powers their hit effects, meteors and lobs; the creatures
+// the bomb whose projectiles lend the powers their hit effects, meteors and lobs; the skeleton
+// staff whose cast raises the One-Eyed King; the thrown spears; the creatures
 // the powers summon (Wolf), borrow a body from (Seagal) or a stomp from (Eikthyr); the effect
 // prefabs the code and powers.yml name; the status effects the powers copy or block; and the
 // player's animated body, whose speed the attack-speed powers change.
@@ -26,6 +27,15 @@ public static partial class Content
         thrown.m_respawnItemOnHit = true;
         Prefabs.Add(thrown.gameObject);
         spear.m_secondaryAttack.m_attackProjectile = thrown.gameObject;
+        Find("SpearWolfFang").GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack = spear.m_secondaryAttack.Clone();
+
+        // The skeleton staff's cast: an ability that raises a friendly skeleton where it lands.
+        var raise = Prefab("staff_skeleton_action", typeof(SpawnAbility)).GetComponent<SpawnAbility>();
+        raise.m_spawnPrefab = new[] { Creature("Skeleton_Friendly", "$enemy_skeleton", 20f, Character.Faction.PlayerSpawned) };
+        Prefabs.Add(raise.gameObject);
+        var cast = Find("StaffSkeleton").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
+        cast.m_attackProjectile = raise.gameObject;
+        cast.m_attackStamina = 0f;
 
         var wolf = Find("Wolf");
         wolf.AddComponent<Tameable>();

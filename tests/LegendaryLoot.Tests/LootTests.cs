@@ -486,6 +486,21 @@ public class LootTests
     }
 
     [Fact]
+    public void EveryUniqueSpawnsWithLlaUniqueOnAnItemItFitsAndItsPowerCoded()
+    {
+        var world = W.Start(16);
+        try
+        {
+            var said = DataStore.Uniques.ToDictionary(u => u.Id, u => TestGame.Run("lla-unique " + u.Id.ToLowerInvariant()));
+            Assert.All(DataStore.Uniques, u => Assert.Matches($@"^Spawned {u.Name} on \w+\.$", said[u.Id]));
+            // The King only on a staff that summons.
+            Assert.Equal("Spawned One-Eyed King on StaffSkeleton.", said["OneEyedKing"]);
+            Assert.Equal("Spawned Thunderstroke on SpearWolfFang.", TestGame.Run("lla-unique thunderstroke spear"));
+        }
+        finally { W.Tidy(world); }
+    }
+
+    [Fact]
     public void EquippedAffixesChangeDamageArmourStatsSkillsMovementAndIncomingHits()
     {
         W.Start(15);

@@ -270,7 +270,7 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Character target;
         if (met)
         {
-            target = H.Spawn("Wolf", 0f, -3f, level: 2);
+            target = H.Spawn("Wolf", 0f, 3f, level: 2);
             target.SetHealth(target.GetMaxHealth() * 0.4f);
             target.GetBaseAI().SetAlerted(true);
             Debuffs.Send(target, DebuffKind.Paralyze, 100f, 5f);
@@ -281,7 +281,7 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         }
         else
         {
-            target = H.Spawn("Eikthyr", 0f, 3f);
+            target = H.Spawn("Eikthyr", 0f, -3f);
             P.m_body.velocity = Vector3.right * 3f;
             Engine.Frame();
             P.m_body.velocity = Vector3.zero;
@@ -620,30 +620,44 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
     [Fact]
     public void TheOneEyedKingRisesFromTheCastStrongerAndNamedAndReplacesTheLastOne()
     {
-        var staff = H.Equip("StaffFireball", "", "OneEyedKing");
-        // A summoning staff's projectile: an ability that spawns three wolves, kept out of the scene.
-        var summoner = TestGame.Track(new GameObject("Summoner"));
-        summoner.transform.SetParent(Content.Root.transform, false);
-        var ability = summoner.AddComponent<SpawnAbility>();
-        ability.m_spawnPrefab = new[] { ZNetScene.instance.GetPrefab("Wolf") };
-        ability.m_minToSpawn = ability.m_maxToSpawn = 3;
-        var cast = new Attack { m_attackProjectile = summoner, m_attackStamina = 0f };
+        H.Equip("StaffSkeleton", "", "OneEyedKing");
         var wolf = H.Spawn("Wolf", 0f, 8f);
 
+        // The staff's cast, as the game swings it: its ability raises a skeleton.
         Character Cast()
         {
             var before = Character.GetAllCharacters().ToList();
-            Assert.True(cast.Clone().Start(P, staff, null, 0f, 0f));
-            Engine.Frames(2);
+            Assert.True(P.StartAttack(null, false));
+            Engine.Seconds(1f);
             return TestGame.Track(Assert.Single(Character.GetAllCharacters().Except(before)).gameObject).GetComponent<Character>();
         }
         var king = Cast();
-        Assert.Equal((160f, 160f, 1.5f), (king.GetMaxHealth(), king.GetHealth(), king.transform.localScale.x));
+        Assert.Equal("Skeleton_Friendly", Utils.GetPrefabName(king.gameObject));
+        Assert.Equal((40f, 40f, 1.5f), (king.GetMaxHealth(), king.GetHealth(), king.transform.localScale.x));
         Assert.Equal("<color=#D4AF37>One-Eyed King</color>", king.GetHoverName());
         Assert.Equal(25f, H.Hit(king, wolf, 10f), 2);
         var next = Cast();
         Assert.True(king == null);
         Assert.True(next.m_nview.GetZDO().GetBool("LLA_King"));
+    }
+
+    [Fact]
+    public void AssassinGivesTheWeaponsSneakBonusAndXMoreOnceToABlowOnTheBack()
+    {
+        var knife = H.Equip("KnifeFlint", "Assassin:30,T_NoCrit:1");
+        var wolf = H.Spawn("Wolf", 0f, 3f);
+        float Blow()
+        {
+            var hit = H.Blow(P, wolf.GetCenterPoint(), 5f);
+            hit.m_backstabBonus = knife.m_shared.m_backstabBonus;
+            return H.Hit(P, wolf, hit: hit);
+        }
+        // Its back to the player, unaware and then aware: 5 × 4 × 1.3.
+        Assert.Equal(26f, Blow(), 2);
+        Assert.True(wolf.GetBaseAI().IsAlerted());
+        Assert.Equal(26f, Blow(), 2);
+        wolf.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        Assert.Equal(5f, Blow(), 2);
     }
 
     [Fact]
@@ -705,6 +719,10 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.Equal(3f, P.m_swimSpeed, 3);
         H.Reset();
         Assert.Equal(2f, P.m_swimSpeed, 3);
+        // The swim speed affix counts once.
+        H.Equip("ArmorLeatherChest", "SwimSpeed:8");
+        Engine.Frame();
+        Assert.Equal(2.16f, P.m_swimSpeed, 3);
     }
 
     [Theory]

@@ -353,7 +353,7 @@ public class VendorTests
     {
         using var scene = new Scene();
         UnityEngine.Random.InitState(7);
-        scene.Learn("AxeFlint", "StaffEmberling");
+        scene.Learn("AxeFlint", "StaffSkeleton");
         if (row == "gamble") scene.Key("defeated_fader");
         TestGame.OpenStore(row == "gamble" ? "BogWitch" : "Haldor");
         Scene.Give(30000);
@@ -384,7 +384,7 @@ public class VendorTests
                 break;
             case "gamble":
                 Assert.True(magic.IsUnique);
-                Assert.Equal("StaffEmberling", bought.m_dropPrefab.name);
+                Assert.Equal("StaffSkeleton", bought.m_dropPrefab.name);
                 break;
         }
     }
