@@ -10,6 +10,6 @@ public enum FontRole
     Value,
     Affix,
     SkillName,
-    /// <summary>Plain body text; no font file of its own, so it stays in the game's font.</summary>
-    Body,
+    /// <summary>Plain body text; no font file of its own, so it is drawn in the Label font.</summary>
+    Body = Label,
 }

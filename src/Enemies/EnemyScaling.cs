@@ -356,7 +356,8 @@ namespace LegendaryLoot.Enemies
                 var hit = new HitData { m_point = p.transform.position };
                 hit.m_damage.m_poison = poison;
                 hit.SetAttacker(source);
-                p.Damage(hit);
+                // Through ApplyDamage, as Bleed's ticks: the cloud cannot trigger affixes again.
+                p.ApplyDamage(hit, showDamageText: true, triggerEffects: true, HitData.DamageModifier.Normal);
             }
         }
 

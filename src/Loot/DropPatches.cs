@@ -366,8 +366,6 @@ public static class DropPatches
 [HarmonyPatch(typeof(Player), nameof(Player.UpdateModifiers))]
 public static class PublishUniqueFind
 {
-    static float _last = -1f;
-
     static void Postfix(Player __instance)
     {
         if (__instance != Player.m_localPlayer) return;
@@ -376,10 +374,9 @@ public static class PublishUniqueFind
 
         float luck = LegendaryLoot.Effects.PlayerStats.Get(__instance, "Luck") +
                      LegendaryLoot.Powers.Buffs.Get("uniqueFind");
-        // Written only when the value changes, so an unchanged luck adds no ZDO updates. The -1
-        // start makes the first real value go out.
-        if (Mathf.Approximately(luck, _last)) return;
-        _last = luck;
+        // Written only when the value differs from what the ZDO holds, so an unchanged luck adds no
+        // ZDO updates. A ZDO without one reads -1, so the first real value goes out.
+        if (Mathf.Approximately(luck, view.GetZDO()?.GetFloat(DropPatches.UniqueFindZdoKey, -1f) ?? -1f)) return;
         view.GetZDO()?.Set(DropPatches.UniqueFindZdoKey, luck);
     }
 }

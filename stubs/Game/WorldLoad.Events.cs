@@ -19,6 +19,16 @@ public static partial class World
 
         var camera = new GameObject("_MainCamera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
+        camera.AddComponent<Follow>();
         camera.transform.position = new Vector3(0f, 2f, -4f);
+    }
+
+    /// <summary>Keeps the camera 2 m above and 4 m behind the local player, each frame.</summary>
+    sealed class Follow : MonoBehaviour
+    {
+        void LateUpdate()
+        {
+            if (Player.m_localPlayer != null) transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 2f, -4f);
+        }
     }
 }

@@ -256,6 +256,18 @@ public class EnemyTests
         Assert.Equal(2, TestGame.SaidLines(messages).Count(m => m == "You're bleeding!"));
     }
 
+    [Fact]
+    public void PoisonCloudsDoNotTriggerTheAttackersAffixesAgain()
+    {
+        using var w = new Arena();
+        using var file = TestGame.EditData("enemies.yml", t => t.Replace("Poison-infused: { extra: 50, chance: 10,", "Poison-infused: { extra: 50, chance: 100,"));
+        var c = Arena.Spawn("Greydwarf", 1, "Poison-infused,Exhausting", new Vector3(2, 0, 0));
+        float health = Arena.Me.GetHealth(), stamina = Arena.Me.GetStamina();
+        TestGame.Hit(c, Arena.Me, 10f);
+        Assert.Equal(15f, health - Arena.Me.GetHealth(), 3);
+        Assert.Equal(125f * 0.15f, stamina - Arena.Me.GetStamina(), 3);
+    }
+
     [Theory]
     [InlineData("plain", "Greydwarf")]
     [InlineData("affix", "<color=#FFB347>Quick Curious</color> Greydwarf")]
@@ -424,7 +436,6 @@ public class EnemyTests
     [InlineData("Black Hole")]
     [InlineData("Reflective")]
     [InlineData("Summoner")]
-    [InlineData("BossSummoner")]
     public void UniqueBehavioursRunOnTheOwner(string affix)
     {
         using var w = new Arena();
@@ -432,13 +443,12 @@ public class EnemyTests
         w.Data.BossAffixes["Mending"] = new() { ["chance"] = 100, ["duration"] = 2, ["percent"] = 50 };
         w.Data.BossAffixes["Black Hole"] = new() { ["interval"] = 1, ["range"] = 20 };
         w.Data.BossAffixes["Reflective"] = new() { ["chance"] = 100, ["percent"] = 30 };
-        bool boss = affix == "BossSummoner";
-        var c = TestGame.Creature(boss ? "Eikthyr" : "Greydwarf", new Vector3(10, 0, 0), z =>
+        var c = TestGame.Creature("Greydwarf", new Vector3(10, 0, 0), z =>
         {
             z.Set("LLA_Stars", 3);
-            z.Set("LLA_Aff", boss ? "Summoner" : affix);
-            z.Set(boss ? "LLA_Boss" : "LLA_Unique", true);
-        }, boss ? 1 : 3);
+            z.Set("LLA_Aff", affix);
+            z.Set("LLA_Unique", true);
+        }, 3);
         Engine.Frame();
         int messages = TestGame.SaidMark();
         float health = me.GetHealth();
@@ -476,14 +486,32 @@ public class EnemyTests
                 Assert.Contains("Damage reflected!", TestGame.SaidSince(messages));
                 break;
             default:
-                TestGame.Hit(me, c, boss ? 200f : 50f);
+                TestGame.Hit(me, c, 50f);
                 Engine.Frame();
-                var adds = Creatures(boss ? "Greyling" : "Greydwarf").Where(x => x != c).ToList();
+                var adds = Creatures("Greydwarf").Where(x => x != c).ToList();
                 Assert.Equal(2, adds.Count);
                 Assert.All(adds, a => Assert.Equal(2, a.GetLevel()));
                 Assert.All(adds, a => Assert.True(EnemyScaling.NoLoot(a) && a.GetComponent<BaseAI>().IsAlerted()));
                 Assert.Equal(1, c.m_nview.GetZDO().GetInt("LLA_SumStage"));
                 break;
+        }
+    }
+
+    [Fact]
+    public void EveryBossOfTheCatalogueCallsItsAddsAsASummoner()
+    {
+        using var w = new Arena();
+        foreach (var prefab in Content.Prefabs.Where(p => p.GetComponent<Character>() is { m_boss: true }))
+        {
+            var boss = TestGame.Creature(prefab.name, new Vector3(10, 0, 0), z => { z.Set("LLA_Stars", 1); z.Set("LLA_Aff", "Summoner"); z.Set("LLA_Boss", true); });
+            TestGame.Hit(Arena.Me, boss, boss.GetMaxHealth() * 0.4f);
+            Engine.Frame();
+            var adds = Character.GetAllCharacters().Where(EnemyScaling.NoLoot).ToList();
+            Assert.Equal(2, adds.Count);
+            Assert.All(adds, a => Assert.Contains(Utils.GetPrefabName(a.gameObject), w.Data.Bosses.Adds[prefab.name]));
+            Assert.All(adds, a => Assert.True(a.GetLevel() == 2 && a.GetComponent<BaseAI>().IsAlerted()));
+            foreach (var c in adds.Append(boss)) ZNetScene.instance.Destroy(c.gameObject);
+            Engine.Frame();
         }
     }
 

@@ -238,7 +238,9 @@ public class EventTests
     public void DefendRaisesAShrineOfProtectionThatRaidersTargetAndPlayersCannotHurtAndItsFallFailsTheEvent()
     {
         using var data = Ev.Fresh();
-        var ev = Ev.Place("Defend", 30f);
+        // Far from the origin; the player goes there, and the camera with them.
+        var ev = Ev.Place("Defend", 130f);
+        Ev.Me.transform.position = ev.Pos - new Vector3(0f, 0f, 10f);
         Ev.Claim();
         var shrine = UnityEngine.Object.FindObjectsOfType<WearNTear>().Single(w => w.m_nview.GetZDO()?.GetInt("LLA_Event") == ev.Id);
         Assert.Equal("Shrine of Protection", shrine.GetComponent<Piece>().m_name);
@@ -261,6 +263,7 @@ public class EventTests
         Assert.Equal(300f, shrine.GetHealth());
         Ev.Hit(shrine, raiders[0], 160f);
         Ev.Tick(1.5f);
+        Assert.True(shrine.transform.Find("LLA_WardBar").gameObject.activeSelf);
         var fill = shrine.transform.Find("LLA_WardBar/Fill").GetComponent<UnityEngine.UI.Image>();
         Assert.Equal(140f / 300f, fill.rectTransform.anchorMax.x, 3);
         Assert.Contains("The shrine is at half strength!", data.Said);

@@ -436,7 +436,7 @@ public class InterfaceTests
             var text = Ui.Part<TMP_Text>(popup, "Text");
             Assert.Equal("LLA-Heading", topic.font.name);
             Assert.StartsWith("<smallcaps>", topic.text);
-            Assert.Equal("Norsebold SDF", text.font.name);
+            Assert.Equal("LLA-Label", text.font.name);
             Assert.StartsWith("<link=\"lla_styled\"></link><smallcaps>", text.text);
             Assert.Equal(new Vector4(30f, 30f, 30f, 0f), topic.margin);
             Assert.Equal(new Vector4(30f, 4f, 30f, 30f), text.margin);

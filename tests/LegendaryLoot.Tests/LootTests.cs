@@ -374,6 +374,7 @@ public class LootTests
     public void UniqueFindIsPublishedOnThePlayersZdoAndRaisesTheKillersUniqueChance()
     {
         var world = W.Start(11);
+        var me = W.Me;
         TestGame.Equip("TrinketBronzeHealth", new MagicItem { Tier = Tier.Rare, Affixes = { new RolledAffix("Luck", 2f) } });
         var lucky = TestGame.OtherPlayer(4242, "Astrid", new Vector3(2, 0, 0));
         var plain = TestGame.OtherPlayer(4343, "Bjorn", new Vector3(-2, 0, 0));
@@ -393,8 +394,21 @@ public class LootTests
             Assert.Equal(Tier.Unique, drop.m_itemData.GetMagic().Tier);
             drop = Assert.Single(W.Drops(() => TestGame.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), plain)));
             Assert.NotEqual(Tier.Unique, drop.m_itemData.GetMagic().Tier);
+
+            // Logout and login: the new player, with the same Luck, publishes it on its own ZDO.
+            Player.m_localPlayer = null;
+            Game.instance.ContinueLogout();
+            var again = TestGame.Track(Game.instance.SpawnPlayer(Vector3.zero).gameObject).GetComponent<Player>();
+            TestGame.Equip("TrinketBronzeHealth", new MagicItem { Tier = Tier.Rare, Affixes = { new RolledAffix("Luck", 2f) } });
+            Engine.Frame();
+            Assert.Equal(2f, again.m_nview.GetZDO().GetFloat(DropPatches.UniqueFindZdoKey));
         }
-        finally { W.Tidy(world); }
+        finally
+        {
+            me.SetLocalPlayer();
+            Game.instance.m_shuttingDown = false;
+            W.Tidy(world);
+        }
     }
 
     [Fact]
