@@ -84,11 +84,12 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (effects != null && GetLevel() > 1) effects.SetupLevelVisualization(GetLevel());
     }
 
-    // A creature's frame runs its status effects; the player's own frame does this for it.
+    // A creature's frame runs its status effects and its attack; the player's own frame does this for it.
     public void FixedUpdate()
     {
         if (this is Player || IsDead() || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())) return;
         m_seman.Update(Time.fixedDeltaTime);
+        (this as Humanoid)?.UpdateAttack(Time.fixedDeltaTime);
     }
 
     public static List<Character> GetAllCharacters() => s_characters;
@@ -301,6 +302,9 @@ public class Humanoid : Character
 
     protected Inventory m_inventory;
     float m_attackDrawTime = -1f;
+    // A weapon that needs reloading fires only once loaded: the weapon loaded, and how long it has been loading.
+    ItemDrop.ItemData m_loadedWeapon;
+    float m_loadingTime;
 
     protected override void OnAwake() => m_inventory = new Inventory("Inventory", null, 8, 4);
 
@@ -385,20 +389,36 @@ public class Humanoid : Character
 
     // ---- attacks
 
+    // A swing started while the running one can chain continues its chain.
     public bool StartAttack(Character target, bool secondaryAttack)
     {
-        if (InAttack() || IsDead()) return false;
+        if ((InAttack() && !m_currentAttack.CanChain()) || IsDead()) return false;
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         Attack template = secondaryAttack ? weapon?.m_shared.m_secondaryAttack : weapon?.m_shared.m_attack;
-        if (template == null) return false;
+        if (template == null || (template.m_requiresReload && m_loadedWeapon != weapon)) return false;
         Attack attack = template.Clone();
         if (!attack.Start(this, weapon, m_currentAttack, 0f, GetAttackDrawPercentage())) return false;
+        if (attack.m_requiresReload) m_loadedWeapon = null;
         m_currentAttack = attack;
         m_currentAttackIsSecondary = secondaryAttack;
         return true;
     }
 
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
+
+    // The attack runs its course; between attacks a weapon that needs reloading loads in its loading time.
+    internal void UpdateAttack(float dt)
+    {
+        if (m_currentAttack != null)
+        {
+            m_currentAttack.Update(dt);
+            if (m_currentAttack.IsDone()) m_currentAttack = null;
+        }
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        bool loading = weapon != null && weapon.m_shared.m_attack.m_requiresReload && m_loadedWeapon != weapon && !InAttack();
+        m_loadingTime = loading ? m_loadingTime + dt : 0f;
+        if (loading && m_loadingTime >= weapon.GetWeaponLoadingTime()) m_loadedWeapon = weapon;
+    }
 
     public void SetAttackDraw(bool drawing) => m_attackDrawTime = drawing ? Time.time : -1f;
 
@@ -531,11 +551,7 @@ public class Player : Humanoid, Interactable
         m_seman.Update(dt);
         if (IsDead()) return;
         UpdateStats(dt);
-        if (m_currentAttack != null)
-        {
-            m_currentAttack.Update(dt);
-            if (m_currentAttack.IsDone()) m_currentAttack = null;
-        }
+        UpdateAttack(dt);
     }
 
     // A player's max health is its food plus the base.
@@ -1058,11 +1074,12 @@ public class Attack
     [NonSerialized] public int m_currentAttackCainLevel;
     [NonSerialized] public float m_attackDrawPercentage;
     float m_time;
+    ItemDrop.ItemData m_ammoItem;
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
-    // Starts the swing: pays stamina and eitr, plays the start effect and, for a ranged attack,
-    // fires its projectiles.
+    // Starts the swing: takes a bow's or crossbow's ammo (its projectile and added damage), pays
+    // stamina and eitr, plays the start effect and, for a ranged attack, fires its projectiles.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Start(Humanoid character, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
     {
@@ -1070,12 +1087,22 @@ public class Attack
         m_weapon = weapon;
         m_attackDrawPercentage = attackDrawPercentage;
         m_time = 0f;
+        if (weapon != null && weapon.m_shared.m_ammoType != "")
+        {
+            m_ammoItem = character.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && i.m_shared.m_ammoType == weapon.m_shared.m_ammoType);
+            if (m_ammoItem == null) return false;
+        }
         if (character is Player player)
         {
             if (m_attackStamina > 0f && !player.HaveStamina(m_attackStamina)) return false;
             if (m_attackEitr > 0f && !player.HaveEitr(m_attackEitr)) return false;
             player.UseStamina(m_attackStamina);
             player.UseEitr(m_attackEitr);
+        }
+        if (m_ammoItem != null)
+        {
+            character.GetInventory().RemoveItem(m_ammoItem, 1);
+            m_attackProjectile = m_ammoItem.m_shared.m_attack.m_attackProjectile;
         }
         m_currentAttackCainLevel = previousAttack != null && !previousAttack.IsDone() ? previousAttack.m_currentAttackCainLevel + 1 : 0;
         m_startEffect?.Create(character.transform.position, character.transform.rotation, character.transform);
@@ -1089,6 +1116,8 @@ public class Attack
 
     public void Update(float dt) => m_time += dt;
     public bool IsDone() => m_time >= m_attackDuration;
+    // A melee swing can be chained from its second half on.
+    internal bool CanChain() => m_attackProjectile == null && m_time >= m_attackDuration * 0.5f;
 
     // Spawns m_projectiles copies of the projectile, spread by the accuracy, each set up with
     // the weapon's hit.
@@ -1113,9 +1142,10 @@ public class Attack
                 m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit,
                 m_ranged = true,
             };
+            if (m_ammoItem != null) hit.m_damage.Add(m_ammoItem.GetDamage());
             hit.SetAttacker(m_character);
             IProjectile projectile = go.GetComponent<IProjectile>();
-            projectile?.Setup(m_character, dir * speed, m_attackHitNoise, hit, m_weapon, null);
+            projectile?.Setup(m_character, dir * speed, m_attackHitNoise, hit, m_weapon, m_ammoItem);
         }
         // A weapon its projectile carries (a thrown spear) leaves the hand and the inventory.
         if (m_weapon != null && m_attackProjectile.GetComponent<Projectile>() is { m_respawnItemOnHit: true } && m_character.GetInventory().ContainsItem(m_weapon))
@@ -1625,7 +1655,7 @@ public class CharacterAnimEvent : MonoBehaviour
 {
     [NonSerialized] public Character m_character;
     [NonSerialized] public Animator m_animator;
-    // While above zero the animation holds (a hit pause); it runs on at normal speed after.
+    // While above zero the animation holds (a hit pause); otherwise each step it runs at its base speed.
     [NonSerialized] public float m_pauseTimer;
 
     public void Awake()
@@ -1639,8 +1669,7 @@ public class CharacterAnimEvent : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
-        if (m_pauseTimer <= 0f) return;
-        m_pauseTimer -= fixedDeltaTime;
+        if (m_pauseTimer > 0f) m_pauseTimer -= fixedDeltaTime;
         if (m_animator != null) m_animator.speed = m_pauseTimer > 0f ? 0.001f : 1f;
     }
 }

@@ -26,6 +26,10 @@ public static partial class Content
         thrown.m_respawnItemOnHit = true;
         Prefabs.Add(thrown.gameObject);
         spear.m_secondaryAttack.m_attackProjectile = thrown.gameObject;
+        // Bows shoot arrows and crossbows bolts from the bags; the crossbow loads each bolt before it fires.
+        Ammo("Bow", "ArrowWood", "$ammo_arrows", "pierce 22", "bow_projectile");
+        Ammo("CrossbowArbalest", "BoltBone", "$ammo_bolts", "pierce 32", "arbalest_projectile_bone");
+        Find("CrossbowArbalest").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_requiresReload = true;
 
         var wolf = Find("Wolf");
         wolf.AddComponent<Tameable>();
@@ -38,6 +42,7 @@ public static partial class Content
 
         // The boss whose default stomp attack has a trigger effect.
         var stomp = Prefab("Eikthyr_stomp", typeof(ItemDrop)).GetComponent<ItemDrop>();
+        stomp.m_itemData.m_shared.m_itemType = ItemType.TwoHandedWeapon;
         stomp.m_itemData.m_shared.m_attack.m_triggerEffect = Effect("vfx_stomp");
         Find("Eikthyr").GetComponent<Humanoid>().m_defaultItems = new[] { stomp.gameObject };
 
@@ -54,6 +59,16 @@ public static partial class Content
         var body = Child("Visual", PlayerPrefab.transform);
         body.AddComponent<Animator>();
         body.AddComponent<CharacterAnimEvent>();
+    }
+
+    static void Ammo(string weapon, string name, string kind, string damages, string projectile)
+    {
+        Find(weapon).GetComponent<ItemDrop>().m_itemData.m_shared.m_ammoType = kind;
+        var ammo = Weapon(name, ItemType.Ammo, SkillType.None, damages, null).m_itemData.m_shared;
+        ammo.m_ammoType = kind;
+        ammo.m_maxStackSize = 100;
+        ammo.m_attack.m_attackProjectile = Prefab(projectile, typeof(ZNetView), typeof(Projectile));
+        Prefabs.Add(ammo.m_attack.m_attackProjectile);
     }
 
     static Projectile Launcher(ItemDrop weapon, string projectile, string hitEffect, float aoe)

@@ -242,6 +242,19 @@ public class EnemyTests
     }
 
     [Fact]
+    public void AnAggressiveCreatureSwingsFasterUntilItsAttackEnds()
+    {
+        using var w = new Arena();
+        var boss = (Humanoid)Arena.Spawn("Eikthyr", 1, "Aggressive");
+        var body = boss.GetComponentInChildren<Animator>();
+        Assert.True(boss.StartAttack(Arena.Me, false));
+        Engine.Frame();
+        Assert.Equal(1.25f, body.speed, 3);
+        Engine.Seconds(1f);
+        Assert.Equal((false, 1f), (boss.InAttack(), body.speed));
+    }
+
+    [Fact]
     public void RendingWaitsForItsCooldownPerAttacker()
     {
         using var w = new Arena();

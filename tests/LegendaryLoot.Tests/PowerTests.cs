@@ -72,13 +72,11 @@ public sealed class PowersFixture : IDisposable
           T_Chain: [{ trigger: onHit, effects: [{ type: chainLightning, percentOfDamage: 50, jumps: 2, range: 6 }] }]
           T_Around: [{ trigger: onHit, effects: [{ type: slowNearby, radius: 5, percent: 40, duration: 5 }, { type: root, radius: 5, duration: 5 }, { type: zone, radius: 5, duration: 2, value: 20 }] }]
           T_Aura: [{ effects: [{ type: slowAura, radius: 5, percent: 40 }] }]
-          T_Multi: [{ trigger: onShoot, effects: [{ type: extraProjectiles, count: 2, spread: 20, percent: 50 }] }]
           T_Pierce: [{ trigger: onShoot, effects: [{ type: pierce, max: 2, falloff: 50 }] }]
           T_Explode: [{ trigger: onShoot, effects: [{ type: explosive, percent: 50, radius: 3 }] }]
           T_Split: [{ trigger: onShoot, effects: [{ type: split, count: 3, percent: 50 }] }]
           T_Lob: [{ trigger: onHit, effects: [{ type: lob, item: BombOoze }] }]
           T_Windfury: [{ trigger: onHit, effects: [{ type: extraAttack, count: 2, fx: windfury }] }]
-          T_Thrasher: [{ trigger: onHit, effects: [{ type: extraAttack, count: 1 }] }]
           T_Summon: [{ trigger: onHit, effects: [{ type: summon, max: 2, group: pack, duration: 3, damageMult: 0.5, healthMult: 2, scale: 1.5 }] }]
           T_Raven: [{ trigger: onHit, effects: [{ type: summon, at: target, group: ravens, duration: 60, weaponDamagePercent: 50, invulnerable: "true", look: raven }] }]
           T_LobSummon: [{ trigger: onHit, effects: [{ type: lob, item: BombOoze, summon: Wolf, duration: 60, max: 1 }] }]
@@ -458,28 +456,41 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
     [Fact]
     public void AttackDrawAndReloadSpeedFollowTheStats()
     {
-        var axe = H.Equip("AxeFlint", "ModifyAttackSpeed:30");
+        H.Equip("AxeFlint", "ModifyAttackSpeed:30");
         H.Equip("ArmorLeatherChest", "QuickDraw:20");
         var body = P.GetComponentInChildren<Animator>();
-        Assert.True(P.StartAttack(null, false));
-        Engine.Frames(2);
-        Assert.Equal(1.3f, body.speed, 3);
+        // Each swing plays at the base speed times the bonus, the second one too.
+        for (int swing = 0; swing < 2; swing++)
+        {
+            Assert.True(P.StartAttack(null, false));
+            Engine.Frames(2);
+            Assert.Equal(1.3f, body.speed, 3);
+            Engine.Seconds(0.6f);
+        }
         P.SetAttackDraw(true);
         Engine.Seconds(0.4f);
         Assert.Equal(0.6f, P.GetAttackDrawPercentage(), 2);
         P.SetAttackDraw(false);
-        Assert.Equal(1f / 1.5f, axe.GetWeaponLoadingTime(), 3);
+        // At +100% the crossbow loads each bolt in 0.5 s instead of 1 s, before the first shot and after it.
+        H.Equip("CrossbowArbalest", "QuickDraw:80");
+        TestGame.Give("BoltBone").m_stack = 2;
+        Engine.Seconds(0.6f);
+        Assert.True(P.StartAttack(null, false));
+        Engine.Seconds(1.1f);
+        Assert.True(P.StartAttack(null, false));
     }
 
     [Fact]
     public void ExtraProjectilesFanOutAtTheirShareOfTheDamage()
     {
-        H.Equip("StaffIceShards", "T_Multi:1");
-        var before = H.Clones("staff_iceshard_projectile");
+        H.Equip("Bow", "Multishot:50");
+        TestGame.Give("ArrowWood");
+        var before = H.Clones("bow_projectile");
         Assert.True(P.StartAttack(null, false));
-        var shots = H.Clones("staff_iceshard_projectile").Except(before).Select(g => g.GetComponent<Projectile>()).ToList();
-        Assert.Equal(new[] { -10f, 0f, 10f }, shots.Select(s => Mathf.Round(Mathf.Atan2(s.m_vel.x, s.m_vel.z) * Mathf.Rad2Deg)));
-        Assert.Equal(new[] { 10f, 20f, 10f }, shots.Select(s => s.m_damage.m_frost));
+        var shots = H.Clones("bow_projectile").Except(before).Select(g => g.GetComponent<Projectile>()).ToList();
+        // 6 degrees apart, give or take the bow's spread; the middle arrow carries the bow's and its own pierce, the others half.
+        Assert.Equal(new[] { -1f, 0f, 1f }, shots.Select(s => Mathf.Round(Mathf.Atan2(s.m_vel.x, s.m_vel.z) * Mathf.Rad2Deg / 6f)));
+        Assert.Equal(new[] { 22f, 44f, 22f }, shots.Select(s => s.m_damage.m_pierce));
         Assert.Equal(1, P.m_currentAttack.m_projectiles);
     }
 
@@ -536,19 +547,26 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
     }
 
     [Theory]
-    [InlineData("T_Windfury:1", 2, "windfurysound", true)]
-    [InlineData("T_Thrasher:1", 1, "thrashersound", false)]
-    public void ExtraAttacksStrikeAgainWithTheirSlashAndSound(string affixes, int extra, string sound, bool tornado)
+    [InlineData("T_Windfury:1", 1, 2, "windfurysound", true)]
+    [InlineData("Thrasher:1", 3, 1, "thrashersound", false)]
+    public void ExtraAttacksStrikeAgainWithTheirSlashAndSound(string affixes, int swings, int extra, string sound, bool tornado)
     {
         H.Equip("AxeFlint", affixes + ",T_NoCrit:1");
         var wolf = H.Spawn("Wolf", 0f, 3f);
-        int slashes = H.Named("LLA_Slash").Count, tornadoes = H.Named("LLA_Tornado").Count;
-        H.Hit(wolf, 10f);
+        int slashes = 0, tornadoes = 0;
+        // Each swing lands its blow; the next starts in the second half of the last, so they chain.
+        for (int i = 0; i < swings; i++)
+        {
+            if (i > 0) Engine.Seconds(0.3f, 0.02f);
+            (slashes, tornadoes) = (H.Named("LLA_Slash").Count, H.Named("LLA_Tornado").Count);
+            Assert.True(P.StartAttack(null, false));
+            H.Hit(wolf, 10f);
+        }
         Assert.Equal(slashes + 1, H.Named("LLA_Slash").Count);
         Assert.NotNull(H.Sound(sound));
         Assert.Equal(tornadoes + (tornado ? 1 : 0), H.Named("LLA_Tornado").Count);
         Engine.Seconds(0.3f, 0.02f);
-        Assert.Equal(10f * (1 + extra), wolf.GetMaxHealth() - wolf.GetHealth(), 2);
+        Assert.Equal(10f * (swings + extra), wolf.GetMaxHealth() - wolf.GetHealth(), 2);
     }
 
     [Fact]
