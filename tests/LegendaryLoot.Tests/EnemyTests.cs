@@ -15,7 +15,7 @@ public class EnemyTests
     /// removed, and the settings and the time of day put back afterwards.</summary>
     private sealed class Arena : IDisposable
     {
-        readonly EnemyFile _saved = DataStore.Enemies;
+        readonly EnemyFile _saved;
         readonly HashSet<GameObject> _before;
         readonly double _netTime;
         public readonly EnemyFile Data;
@@ -24,6 +24,7 @@ public class EnemyTests
         public Arena()
         {
             TestGame.Start();
+            _saved = DataStore.Enemies;
             // Creatures left by other areas' tests (events, hunts) would count here.
             foreach (var c in Character.GetAllCharacters().ToList())
                 if (c != Me) ZNetScene.instance.Destroy(c.gameObject);

@@ -390,6 +390,7 @@ public class LootTests
             loot.UniqueChanceCap = 100f;
             loot.UniqueBaseChance = new Dictionary<string, float> { ["Mistlands"] = 0f };
             using var rate = TestGame.Setting(Plugin.UniqueDropRate, 2f);
+            using var weapons = TestGame.Setting(Plugin.WeaponShare, 1f); // a weapon drop, which a Unique fits
             var drop = Assert.Single(W.Drops(() => TestGame.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), lucky)));
             Assert.Equal(Tier.Unique, drop.m_itemData.GetMagic().Tier);
             drop = Assert.Single(W.Drops(() => TestGame.Kill(W.Creature("Seeker", new Vector3(2, 0, 2)), plain)));
