@@ -192,8 +192,8 @@ public class EnemyTests
         var c = Arena.Spawn("Greydwarf", 3, affix, new Vector3(2, 0, 0));
         if (affix == "Poison-infused")
         {
-            // One cloud: the first roll wins, the cloud's own hit does not roll another.
-            int seed = Enumerable.Range(0, 1000).First(s => { UnityEngine.Random.InitState(s); return UnityEngine.Random.value < 0.1f && UnityEngine.Random.value >= 0.1f; });
+            // A seed whose first roll wins the cloud.
+            int seed = Enumerable.Range(0, 1000).First(s => { UnityEngine.Random.InitState(s); return UnityEngine.Random.value < 0.1f; });
             UnityEngine.Random.InitState(seed);
         }
         if (affix == "Leeching") c.SetHealth(20f);
