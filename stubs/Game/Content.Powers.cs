@@ -1,9 +1,9 @@
 // Plain stand-in content for the item powers, written from this project's calls: the staffs and
 // the bomb whose projectiles lend the powers their hit effects, meteors and lobs; the skeleton
-// staff whose cast raises the One-Eyed King; the thrown spears; the creatures
-// the powers summon (Wolf), borrow a body from (Seagal) or a stomp from (Eikthyr); the effect
-// prefabs the code and powers.yml name; the status effects the powers copy or block; and the
-// player's animated body, whose speed the attack-speed powers change.
+// staff whose cast raises the One-Eyed King; the melee weapons' secondary swings and the thrown
+// spears; the creatures the powers summon (Wolf, which bites), borrow a body from (Seagal) or a
+// stomp from (Eikthyr); the effect prefabs the code and powers.yml name; the status effects the
+// powers copy or block; and the player's animated body, whose speed the attack-speed powers change.
 using UnityEngine;
 using ItemType = ItemDrop.ItemData.ItemType;
 using SkillType = Skills.SkillType;
@@ -20,6 +20,9 @@ public static partial class Content
         Launcher(Weapon("StaffLightning", ItemType.TwoHandedWeapon, SkillType.ElementalMagic, "lightning 30", null), "staff_lightning_projectile", "vfx_lightning_hit", 0f);
         Launcher(Weapon("StaffIceShards", ItemType.TwoHandedWeapon, SkillType.ElementalMagic, "frost 20", null), "staff_iceshard_projectile", "vfx_iceshard_hit", 0f);
         Launcher(Weapon("BombOoze", ItemType.OneHandedWeapon, SkillType.None, "poison 30", null), "bomb_ooze_projectile", "vfx_ooze_hit", 3f).m_gravity = 20f;
+        // The melee weapons swing a heavier secondary attack.
+        foreach (var name in new[] { "AxeFlint", "Club", "KnifeFlint", "SwordBronze", "AtgeirBronze", "MaceIron", "Battleaxe", "SwordSilver", "AtgeirBlackmetal", "SwordFlametal" })
+            Find(name).GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack = new Attack();
         // A spear is thrown by its secondary attack and comes down as an item where it hits.
         var spear = Find("SpearFlint").GetComponent<ItemDrop>().m_itemData.m_shared;
         spear.m_secondaryAttack = new Attack { m_attackStamina = 0f, m_projectileAccuracy = 0f, m_projectileAccuracyMin = 0f };
@@ -29,9 +32,11 @@ public static partial class Content
         spear.m_secondaryAttack.m_attackProjectile = thrown.gameObject;
         Find("SpearWolfFang").GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack = spear.m_secondaryAttack.Clone();
 
-        // The skeleton staff's cast: an ability that raises a friendly skeleton where it lands.
+        // The skeleton staff's cast: an ability that raises a friendly skeleton where it lands. The
+        // friendly skeleton dies as a skeleton does.
         var raise = Prefab("staff_skeleton_action", typeof(SpawnAbility)).GetComponent<SpawnAbility>();
         raise.m_spawnPrefab = new[] { Creature("Skeleton_Friendly", "$enemy_skeleton", 20f, Character.Faction.PlayerSpawned) };
+        raise.m_spawnPrefab[0].GetComponent<Character>().m_deathEffects = Find("Skeleton").GetComponent<Character>().m_deathEffects;
         Prefabs.Add(raise.gameObject);
         var cast = Find("StaffSkeleton").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
         cast.m_attackProjectile = raise.gameObject;
@@ -51,11 +56,9 @@ public static partial class Content
         foreach (var flag in new[] { "flying", "landed", "idle" })
             wings.m_parameters.Add(new AnimatorControllerParameter { name = flag, type = AnimatorControllerParameterType.Bool });
 
-        // The boss whose default stomp attack has a trigger effect.
-        var stomp = Prefab("Eikthyr_stomp", typeof(ItemDrop)).GetComponent<ItemDrop>();
-        stomp.m_itemData.m_shared.m_itemType = ItemType.TwoHandedWeapon;
-        stomp.m_itemData.m_shared.m_attack.m_triggerEffect = Effect("vfx_stomp");
-        Find("Eikthyr").GetComponent<Humanoid>().m_defaultItems = new[] { stomp.gameObject };
+        // The wolf bites with a start effect; the boss's stomp has a trigger effect.
+        CreatureAttack("Wolf", "Wolf_Attack1", ItemType.OneHandedWeapon).m_startEffect = Effect("sfx_wolf_attack");
+        CreatureAttack("Eikthyr", "Eikthyr_stomp", ItemType.TwoHandedWeapon).m_triggerEffect = Effect("vfx_stomp");
 
         var shield = ScriptableObject.CreateInstance<SE_Shield>();
         shield.name = "Staff_shield";
@@ -70,6 +73,15 @@ public static partial class Content
         var body = Child("Visual", PlayerPrefab.transform);
         body.AddComponent<Animator>();
         body.AddComponent<CharacterAnimEvent>();
+    }
+
+    // A creature's own attack item, which it equips when it starts.
+    static Attack CreatureAttack(string creature, string name, ItemType type)
+    {
+        var attack = Prefab(name, typeof(ItemDrop)).GetComponent<ItemDrop>();
+        attack.m_itemData.m_shared.m_itemType = type;
+        Find(creature).GetComponent<Humanoid>().m_defaultItems = new[] { attack.gameObject };
+        return attack.m_itemData.m_shared.m_attack;
     }
 
     static void Ammo(string weapon, string name, string kind, string damages, string projectile)

@@ -610,6 +610,15 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.Equal(0f, H.Hit(wolf, raven, 10f));
         Assert.False(BaseAI.IsEnemy(wolf, raven));
         Assert.Equal(17.5f, H.Hit(raven, wolf, 40f), 2);
+        // Its own bite sends the raven sound from where it is and not the wolf's bite sound.
+        Engine.Frame();
+        raven.transform.position = new Vector3(6f, 0f, 6f);
+        var bites = H.Clones("sfx_wolf_attack");
+        Assert.True(((Humanoid)raven).StartAttack(wolf, false));
+        Assert.Equal(raven.transform.position, H.Sound("ravenattack").transform.position);
+        Assert.Equal(bites, H.Clones("sfx_wolf_attack"));
+        Assert.True(((Humanoid)wolf).StartAttack(raven, false));
+        Assert.Single(H.Clones("sfx_wolf_attack").Except(bites));
 
         var wall = TestGame.Track(new GameObject("wall", typeof(ZNetView), typeof(WearNTear))).GetComponent<WearNTear>();
         var crate = TestGame.Track(new GameObject("crate", typeof(ZNetView), typeof(Piece), typeof(Destructible))).GetComponent<Destructible>();
@@ -654,9 +663,23 @@ public class PowerTests : IClassFixture<PowersFixture>, IDisposable
         Assert.Equal((40f, 40f, 1.5f), (king.GetMaxHealth(), king.GetHealth(), king.transform.localScale.x));
         Assert.Equal("<color=#D4AF37>One-Eyed King</color>", king.GetHoverName());
         Assert.Equal(25f, H.Hit(king, wolf, 10f), 2);
+        var (at, ragdolls) = (king.transform.position, H.Clones("Skeleton_ragdoll"));
         var next = Cast();
         Assert.True(king == null);
+        Assert.Equal(at, TestGame.Track(Assert.Single(H.Clones("Skeleton_ragdoll").Except(ragdolls))).transform.position);
         Assert.True(next.m_nview.GetZDO().GetBool("LLA_King"));
+    }
+
+    [Fact]
+    public void HeavyBlowCritsTheClubsSecondarySwingOnly()
+    {
+        H.Equip("Club", "HeavyBlow:1,T_NoCrit:1");
+        var wolf = H.Spawn("Wolf", 0f, 3f);
+        Assert.True(P.StartAttack(null, false));
+        Assert.Equal(10f, H.Hit(wolf, 10f), 2);
+        Engine.Seconds(0.6f, 0.02f);
+        Assert.True(P.StartAttack(null, true));
+        Assert.Equal(15f, H.Hit(wolf, 10f), 2);
     }
 
     [Fact]
