@@ -34,9 +34,10 @@ public static partial class Content
 
         // The skeleton staff's cast: an ability that raises a friendly skeleton where it lands. The
         // friendly skeleton dies as a skeleton does.
+        var friend = Creature("Skeleton_Friendly", "$enemy_skeleton", 20f, Character.Faction.PlayerSpawned);
+        friend.GetComponent<Character>().m_deathEffects = Find("Skeleton").GetComponent<Character>().m_deathEffects;
         var raise = Prefab("staff_skeleton_action", typeof(SpawnAbility)).GetComponent<SpawnAbility>();
-        raise.m_spawnPrefab = new[] { Creature("Skeleton_Friendly", "$enemy_skeleton", 20f, Character.Faction.PlayerSpawned) };
-        raise.m_spawnPrefab[0].GetComponent<Character>().m_deathEffects = Find("Skeleton").GetComponent<Character>().m_deathEffects;
+        raise.m_spawnPrefab = new[] { friend };
         Prefabs.Add(raise.gameObject);
         var cast = Find("StaffSkeleton").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
         cast.m_attackProjectile = raise.gameObject;
