@@ -362,7 +362,8 @@ namespace LegendaryLoot.Enemies
             if (!look.Overlay || look.OverlayStrength <= 0f) return null;
             Texture2D source = CoatTexture(look);
             Shader shader = OverlayShader;
-            if (source == null || shader == null) return null;
+            // Lines reads the pixels, so an unreadable coat (CoatTexture's fallback) gets no overlay.
+            if (source == null || shader == null || !source.isReadable) return null;
             // The cached base is rebuilt only when one of these settings changes.
             string key = look.Color + "|" + look.OverlayStrength + "|" + look.OverlayCutoff + "|"
                 + look.TextureTiling + "|" + look.TextureGold;

@@ -79,7 +79,8 @@ namespace UnityEngine
             Array.Copy(colors, m_pixels, m_pixels.Length);
         }
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
+        public bool isReadable { get; private set; } = true;
 
         internal void LoadPixels(int w, int h, Color32[] pixels)
         {
