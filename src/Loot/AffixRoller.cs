@@ -217,19 +217,22 @@ public static class AffixRoller
         // With weights 3 and 1 the total is 4. A roll of 3.2 passes the first (0.2 left) and lands
         // on the second.
         float roll = Random.value * total;
+        AffixDef last = null;
         foreach (var d in pool)
         {
             if (used.Contains(d.Id))
             {
                 continue;
             }
+            if (d.Weight > 0f) last = d;
             roll -= Mathf.Max(0f, d.Weight);
             if (roll <= 0f)
             {
                 return d;
             }
         }
-        return null;
+        // Float rounding can leave a sliver of the roll: it goes to the last weighted affix.
+        return last;
     }
 
     /// <summary>
