@@ -48,12 +48,18 @@ public static class BossHealthText
     {
         private static void Postfix(EnemyHud __instance)
         {
-            if (!Plugin.BossHealthNumbers.Value) return;
             foreach (var kv in __instance.m_huds)
             {
                 var character = kv.Key; var hud = kv.Value;
                 if (character == null || hud == null || hud.m_gui == null || !character.IsBoss()) continue;
                 if (hud.m_healthSlow == null) continue;
+                // Turned off, a label already made goes instead of freezing on its last numbers.
+                if (!Plugin.BossHealthNumbers.Value)
+                {
+                    var old = Utils.FindChild(hud.m_gui.transform, LabelName);
+                    if (old != null) Object.Destroy(old.gameObject);
+                    continue;
+                }
                 var tmp = Label(hud);
                 if (tmp == null) continue;
                 // Health is clamped at 0, max at 1, and both are rounded up. A boss at 0.3 health

@@ -111,8 +111,9 @@ public class LightShaft : MonoBehaviour
         _lightIntensity = tier == Tier.Unique ? 1.6f : 1.2f;
 
         // AddSparkles returns at once if sparks already exist, so rebuilding a unique does not
-        // stack systems.
+        // stack systems. Another tier drops a unique's sparks.
         if (tier == Tier.Unique) AddSparkles(_color);
+        else if (_sparkles != null) { Destroy(_sparkles.gameObject); _sparkles = null; }
         // Running the per-frame placement now means the new flame is never drawn at its default
         // scale or colour.
         LateUpdate();

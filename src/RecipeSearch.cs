@@ -234,7 +234,6 @@ namespace LegendaryLoot
                         // one.
                         return;
                     }
-                    PressRepair();
                     OnScreenKeyboard.Open(_field);
                 }
             }

@@ -30,6 +30,7 @@ public static class TooltipPaging
         public Image Glow;
         public RectTransform Box;
         public float Cut;
+        public LayoutElement TextLayout;
     }
 
     private const string ViewportName = "LLA_Viewport";
@@ -194,7 +195,8 @@ public static class TooltipPaging
             tr.offsetMax = new Vector2(0f, tr.offsetMax.y);
 
             LayoutElement native_le = text.GetComponent<LayoutElement>();
-            if (native_le != null) native_le.enabled = false;
+            // Restore turns back on what is turned off here.
+            if (native_le != null && native_le.enabled) { native_le.enabled = false; state.TextLayout = native_le; }
         }
 
         // On every path the text's parent is now the viewport created above, so this LayoutElement
@@ -218,6 +220,7 @@ public static class TooltipPaging
             tr.SetSiblingIndex(state.OriginalIndex);
             tr.anchorMin = state.AnchorMin; tr.anchorMax = state.AnchorMax; tr.pivot = state.Pivot;
             tr.offsetMin = state.OffsetMin; tr.offsetMax = state.OffsetMax;
+            if (state.TextLayout != null) { state.TextLayout.enabled = true; state.TextLayout = null; }
             // The text is reparented first, so destroying the viewport does not take it along.
             UnityEngine.Object.Destroy(native.gameObject);
             LayoutRebuilder.MarkLayoutForRebuild((RectTransform)state.OriginalParent);

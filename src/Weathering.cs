@@ -143,8 +143,13 @@ public static class Weathering
         return _tooltipWash;
     }
 
-    // Clears the baked wash so a reload picks the changed texture or strength back up.
-    public static void ResetTooltipWash() { _tooltipWash = null; }
+    // Clears the baked wash, freeing its sprite and texture, so a reload picks the changed texture
+    // or strength back up.
+    public static void ResetTooltipWash()
+    {
+        if (_tooltipWash != null) { Object.Destroy(_tooltipWash.texture); Object.Destroy(_tooltipWash); }
+        _tooltipWash = null;
+    }
 
     // The procedural rock: domain-warped ridged fbm stepped into six soft bands, then embossed and
     // varied by a mild noise tint. Values 0.15..1.
@@ -214,6 +219,8 @@ public static class Weathering
             Plugin.Log.LogWarning($"Couldn't read {file}; using the built-in rock pattern.");
             return null;
         }
+        // Only the sampled values are kept.
+        finally { Object.Destroy(tex); Object.Destroy(s); }
         return pat;
     }
 

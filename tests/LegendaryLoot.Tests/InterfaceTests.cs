@@ -286,6 +286,9 @@ public class InterfaceTests
         hint.m_zinputKey = "JoyButtonA";
         int clicks = 0;
         hint.gameObject.AddComponent<Button>().onClick.AddListener(() => clicks++);
+        var worn = TestGame.Give("AxeFlint");
+        worn.m_shared.m_useDurability = true;
+        worn.m_durability = 1f;
         try
         {
             gui.Show(null);
@@ -303,6 +306,7 @@ public class InterfaceTests
             Plugin.AlwaysModKeyboard.Value = true;
             Ui.Press("JoyRStick");
             Assert.True(OnScreenKeyboard.IsOpen);
+            Assert.Equal(1f, worn.m_durability);
             var keyboard = Object.FindObjectOfType<OnScreenKeyboard>();
             Assert.Same(gui.transform, keyboard.transform.parent);
 
@@ -337,6 +341,7 @@ public class InterfaceTests
             ZInput.Reset();
             TMP_InputField.s_virtualKeyboardAvailable = false;
             Plugin.AlwaysModKeyboard.Value = false;
+            worn.m_shared.m_useDurability = false;
             gui.Hide();
             foreach (var r in learned) Player.m_localPlayer.m_knownRecipes.Remove(r);
             TestGame.CleanUp();
