@@ -135,6 +135,13 @@ public class LightShaft : MonoBehaviour
         return go.transform;
     }
 
+    // The flames, glow and sparks are child objects: they go with the component.
+    private void OnDestroy()
+    {
+        foreach (Component part in new Component[] { _outer, _core, _light, _sparkles })
+            if (part != null) Destroy(part.gameObject);
+    }
+
     private void LateUpdate()
     {
         if (_outer == null) return;

@@ -275,6 +275,7 @@ namespace LegendaryLoot.Vendors
             if (p == null) { Plugin.Log.LogInfo("Reset my quests: load into a world first."); return; }
             EnsureLoaded();
             foreach (var q in Active.ToArray()) RemovePin(q);
+            foreach (var beam in Beams.Values) if (beam != null) UnityEngine.Object.Destroy(beam);
             Active.Clear();
             /// Pins the map still holds under any quest's name are swept too.
             RemoveSavedPins(null, null);
@@ -696,6 +697,7 @@ namespace LegendaryLoot.Vendors
             }
             _abandonArmed = null;
             RemovePin(q);
+            if (Beams.TryGetValue(q.Id, out LightShaft beam) && beam != null) UnityEngine.Object.Destroy(beam);
             Active.Remove(q);
             Save();
             p.Message(MessageHud.MessageType.Center, "Abandoned: " + q.Title);

@@ -12,7 +12,7 @@ public static class StoreNote
     private const float Room = 44f;           // height of the line
     public const float TopPad = 10f;          // gap between the title and the note, and note to list
     private static TMP_Text _note;
-    private static bool _shifted;
+    private static StoreGui _shifted;
 
     private static void Ensure(StoreGui store)
     {
@@ -72,16 +72,19 @@ public static class StoreNote
     /// <summary>Shrink the list's height by the note's room and push it down past the note.</summary>
     private static void ShiftList(StoreGui store, Transform title)
     {
-        // Runs at most once, so repeated Shows never push the list further down.
-        if (_shifted) return;
-        _shifted = true;
+        // Runs once per store window, so repeated Shows never push the list further down, and a
+        // window built anew after a world reload is shifted again.
+        if (_shifted == store) return;
+        _shifted = store;
         Transform root = store.m_rootPanel.transform;
+        var moved = new System.Collections.Generic.HashSet<Transform>();
         foreach (Transform start in new[] { store.m_listRoot, store.m_listScroll != null ? store.m_listScroll.transform : null })
         {
             Transform c = start;
             while (c != null && c.parent != null && c.parent != root && !title.IsChildOf(c.parent)) c = c.parent;
-            // Either way the top edge drops by 54 (44 + 10) and the bottom stays put.
-            if (c is RectTransform rt)
+            // Either way the top edge drops by 54 (44 + 10) and the bottom stays put. An ancestor
+            // that the list and the scrollbar share moves once.
+            if (c is RectTransform rt && moved.Add(rt))
             {
                 // Valheim sometimes stretches the list between two anchors (offsets) and sometimes
                 // pins it with an anchor and a size (anchoredPosition) - handle both.
@@ -89,11 +92,11 @@ public static class StoreNote
                     rt.offsetMax = new Vector2(rt.offsetMax.x, rt.offsetMax.y - Room - TopPad);
                 else
                 {
-                    // Pivot 0.5: height shrinks by 54 and the centre drops by 27, so the top moves
-                    // down 54.
+                    // Height shrinks by 54 and the pivot drops by 54 × pivot.y (27 at 0.5), so the
+                    // top moves down 54 whatever the pivot.
                     float h = rt.sizeDelta.y;
                     rt.sizeDelta = new Vector2(rt.sizeDelta.x, h - Room - TopPad);
-                    rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, rt.anchoredPosition.y - (Room + TopPad) * (1f - rt.pivot.y));
+                    rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, rt.anchoredPosition.y - (Room + TopPad) * rt.pivot.y);
                 }
             }
         }

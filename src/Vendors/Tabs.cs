@@ -63,8 +63,8 @@ namespace LegendaryLoot.Vendors
         private static void Ensure(StoreGui store)
         {
             // The tabs are built once. If the title is not found, nothing is kept and the next
-            // showing tries again.
-            if (_store != null) return;
+            // showing tries again; so does widening a panel that was not laid out yet.
+            if (_store != null) { if (!_widened) Widen(store); return; }
 
             _title = StoreNote.FindTitle(store);
             if (_title == null) return;

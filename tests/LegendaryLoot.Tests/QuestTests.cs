@@ -326,6 +326,8 @@ public class QuestTests
         Assert.True(Q.Told("You found the burial gift! Return to hildir."));
         Engine.Frame();
         Assert.Null(chest.GetComponent<LightShaft>());
+        Engine.Frame();
+        Assert.Null(chest.transform.Find("LLA_FlameOuter"));
         Assert.Equal("1", Q.Saved("Burial Chambers")[13]);
         Assert.Empty(Q.Pins("Burial Chambers"));
         Q.Board("Hildir");
