@@ -85,6 +85,12 @@ public class Ring : MonoBehaviour
         return go;
     }
 
+    // A fiery ring's own material copy goes with it.
+    private void OnDestroy()
+    {
+        if (_fiery && _line != null) Destroy(_line.material);
+    }
+
     private void Update()
     {
         // Life is floored at 0.1s, so zero or negative life still gives a brief ring instead of a

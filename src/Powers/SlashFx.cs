@@ -249,6 +249,10 @@ namespace LegendaryLoot.Powers
             r.material = LightShaft.GetSparkleMaterial();
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             ps.Play();
+            // Detached where it was placed, so the sparks outlive the slash: the last one dies
+            // 0.55 s in.
+            go.transform.SetParent(null, true);
+            Destroy(go, 0.6f);
         }
 
         // The blade's texture, shared with the whirlwind's arcs.
@@ -262,8 +266,11 @@ namespace LegendaryLoot.Powers
 
         public static Mesh ArcMesh(float radius, float thickness, float degrees)
         {
-            // The key rounds radius and thickness to two decimals and degrees to whole numbers, so
-            // radii 0.751 and 0.754 share one mesh.
+            // Sizes snap to a coarse grid (radius 0.05, thickness 0.02, 10 degrees), so the random
+            // arcs of every whirlwind share a bounded set of meshes: radii 0.74 and 0.76 share one.
+            radius = Mathf.Round(radius * 20f) / 20f;
+            thickness = Mathf.Round(thickness * 50f) / 50f;
+            degrees = Mathf.Round(degrees / 10f) * 10f;
             string key = $"{radius:0.00}|{thickness:0.00}|{degrees:0}";
             // The null check also catches a cached mesh that has been destroyed, which is then
             // rebuilt. Cached meshes go to every caller, so no caller may destroy one.
