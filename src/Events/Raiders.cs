@@ -170,7 +170,7 @@ namespace LegendaryLoot.Events
             // Fully red at or below 15% health, fully blue at or above 75%, with a smooth blend in
             // between.
             _fillImage.color = Color.Lerp(new Color(0.9f, 0.2f, 0.15f), new Color(0.35f, 0.65f, 1f),
-                Mathf.SmoothStep(0.15f, 0.75f, pct));
+                Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.15f, 0.75f, pct)));
         }
     }
 }
