@@ -90,8 +90,8 @@ namespace LegendaryLoot.Powers
         /// </summary>
         static void StartCooldown(PowerDef p, float x)
         {
-            float trigger = PowerMath.Eval(p.Cooldown, x, 0f);
-            if (trigger <= 0f) return;
+            float cooldown = PowerMath.Eval(p.Cooldown, x, 0f);
+            if (cooldown <= 0f) return;
             // Charges below 1 count as 1, which means a plain cooldown.
             int charges = Mathf.Max(1, Mathf.RoundToInt(PowerMath.Eval(p.Charges, x, 1f)));
             if (charges > 1)
@@ -101,7 +101,7 @@ namespace LegendaryLoot.Powers
                 if (left > 0) { UsesLeft[p.Key] = left; return; }     // still loaded, no lockout
                 UsesLeft.Remove(p.Key);
             }
-            CooldownUntil[p.Key] = Time.time + trigger;
+            CooldownUntil[p.Key] = Time.time + cooldown;
         }
 
         static bool ConditionsMet(PowerDef p, PowerContext ctx, float x)
@@ -272,8 +272,8 @@ namespace LegendaryLoot.Powers
                 case "bleed":
                     if (target != null)
                     {
-                        float perTick = ctx.Damage * PowerMath.Get(e, "percentOfDamage", x, 0f) / 100f;
-                        Debuffs.Send(target, DebuffKind.Bleed, perTick, PowerMath.Get(e, "duration", x, 2f),
+                        float totalDamage = ctx.Damage * PowerMath.Get(e, "percentOfDamage", x, 0f) / 100f;
+                        Debuffs.Send(target, DebuffKind.Bleed, totalDamage, PowerMath.Get(e, "duration", x, 2f),
                                      (int)PowerMath.Get(e, "maxStacks", x, 1f));
                     }
                     break;
@@ -498,13 +498,13 @@ namespace LegendaryLoot.Powers
                                    : self.transform.position + self.transform.right * 1.5f - self.transform.forward * 1.5f;
                     int count = Mathf.Max(1, Mathf.RoundToInt(PowerMath.Get(e, "count", x, 1f)));
                     string id = PowerMath.GetText(e, "creature", "Wolf");
-                    float weaponFx = 0f;
+                    float hitDamage = 0f;
                     float hitPct = PowerMath.Get(e, "weaponDamagePercent", x, 0f);
                     if (hitPct > 0f)
                     {
                         ItemDrop.ItemData weapon = ctx.Weapon ?? self.GetCurrentWeapon();
                         if (weapon != null)
-                            weaponFx = weapon.GetDamage().GetTotalDamage() * hitPct / 100f;
+                            hitDamage = weapon.GetDamage().GetTotalDamage() * hitPct / 100f;
                     }
                     for (int i = 0; i < count; i++)
                     {
@@ -517,7 +517,7 @@ namespace LegendaryLoot.Powers
                             PowerMath.Get(e, "healthMult", x, 1f),
                             PowerMath.Get(e, "scale", x, 1f),
                             Mathf.RoundToInt(PowerMath.Get(e, "max", x, count)),
-                            PowerMath.GetText(e, "group", id), weaponFx,
+                            PowerMath.GetText(e, "group", id), hitDamage,
                             PowerMath.GetText(e, "invulnerable", null) == "true",
                             PowerMath.GetText(e, "look", null));
                     }

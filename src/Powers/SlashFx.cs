@@ -438,7 +438,7 @@ namespace LegendaryLoot.Powers
                 // 8 is Rings - 1, so i / 8 runs from 0 to 1 across the nine arcs and must follow
                 // Rings. Heights go from 0.15 to 2.5, with the middle arc at 1.325.
                 float height = Mathf.Lerp(0.15f, 2.5f, i / 8f);
-                float degrees = Mathf.Lerp(0.75f, 1.35f, i / 8f) + Random.Range(-0.08f, 0.08f);
+                float radius = Mathf.Lerp(0.75f, 1.35f, i / 8f) + Random.Range(-0.08f, 0.08f);
                 var arc = new GameObject("Arc" + i);
                 arc.transform.SetParent(go.transform, false);
                 arc.transform.localPosition = new Vector3(0f, height, 0f);
@@ -447,7 +447,7 @@ namespace LegendaryLoot.Powers
                 // The first argument is the arc's radius, 0.75 to 1.35 from bottom to top; then
                 // come thickness and the arc's span in degrees.
                 arc.AddComponent<MeshFilter>().sharedMesh =
-                    SlashFx.ArcMesh(degrees, Random.Range(0.06f, 0.14f), Random.Range(140f, 220f));
+                    SlashFx.ArcMesh(radius, Random.Range(0.06f, 0.14f), Random.Range(140f, 220f));
                 var mr = arc.AddComponent<MeshRenderer>();
                 mr.sharedMaterial = tornado._mat;
                 mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
