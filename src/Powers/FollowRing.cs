@@ -97,10 +97,10 @@ public class FollowRing : MonoBehaviour
                 // Noise is sampled around a circle so the texture wraps
                 // seamlessly; shifting it by v slants the frost crests
                 // diagonally across the band.
-                var ca = v * 0.9f;
+                var slant = v * 0.9f;
                 // Noise below 0.38 gives no frost, and full frost is reached at about 0.76.
-                var crest = Mathf.Clamp01((Mathf.PerlinNoise(4f + cx * 3f + ca, 9f + sz * 3f - ca) - 0.38f) * 2.6f);
-                var fretting = Mathf.PerlinNoise(17f + cx * 9f + ca * 2f, 3f + sz * 9f);
+                var crest = Mathf.Clamp01((Mathf.PerlinNoise(4f + cx * 3f + slant, 9f + sz * 3f - slant) - 0.38f) * 2.6f);
+                var fretting = Mathf.PerlinNoise(17f + cx * 9f + slant * 2f, 3f + sz * 9f);
                 var frost = crest * Mathf.Lerp(0.6f, 1f, fretting);
 
                 // One bright filament along the core.

@@ -127,27 +127,27 @@ namespace LegendaryLoot.Powers
         /// Both Start patches call this, but the first call clears the window, so a creature that
         /// passes through both rises once.
         /// </summary>
-        private static void Rise(Character __instance)
+        private static void Rise(Character creature)
         {
             // Only the owner raises it, or two clients would make two kings.
-            if (Time.time > _pendingUntil || __instance.m_nview == null || !__instance.m_nview.IsValid() ||
-                !__instance.m_nview.IsOwner())
+            if (Time.time > _pendingUntil || creature.m_nview == null || !creature.m_nview.IsValid() ||
+                !creature.m_nview.IsOwner())
             {
                 return;
             }
             // Only what the weapon spawned may rise, not whatever else happens to start nearby.
-            if (!PendingPrefabs.Contains(Utils.GetPrefabName(__instance.gameObject)))
+            if (!PendingPrefabs.Contains(Utils.GetPrefabName(creature.gameObject)))
             {
                 return;
             }
             // Cleared at once so one cast raises exactly one creature.
             _pendingUntil = 0f;
             UniqueDef def = Def;
-            ZDO zdo = __instance.m_nview.GetZDO();
+            ZDO zdo = creature.m_nview.GetZDO();
             // 0 without a local player; Dismiss then removes nothing.
             long owner = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
             // Whatever this owner raised before goes first, so there is only ever one King.
-            Dismiss(__instance, owner);
+            Dismiss(creature, owner);
             zdo.Set(KeyKing, true);
             zdo.Set(KeyOwner, owner);
             // Stats travel on the ZDO, so every client reads the same health, damage and size;
@@ -159,11 +159,11 @@ namespace LegendaryLoot.Powers
             zdo.Set(KeyScale, 1f + (def?.Value("size", 50f) ?? 50f) / 100f);
             // SetupMaxHealth has already run by the time Start does, so health is raised here
             // and filled in.
-            __instance.SetupMaxHealth();
+            creature.SetupMaxHealth();
             // SetupMaxHealth's patch reads KeyHealth from the ZDO, so the keys must be written
             // before that call. Health is then filled to the new maximum.
-            __instance.SetHealth(__instance.GetMaxHealth());
-            Apply(__instance);
+            creature.SetHealth(creature.GetMaxHealth());
+            Apply(creature);
             Plugin.Debug("[Powers] One-Eyed King: the champion rises.");
         }
 

@@ -359,11 +359,11 @@ namespace LegendaryLoot.Powers
                     if (target != null && !target.IsDead())
                     {
                         float mag = PowerMath.Get(e, "amount", x, 0f) + ctx.Damage * PowerMath.Get(e, "percentOfDamage", x, 0f) / 100f;
-                        float sb = PowerMath.Get(e, "percentOfBlockPower", x, 0f);
-                        if (sb > 0f)
+                        float blockPct = PowerMath.Get(e, "percentOfBlockPower", x, 0f);
+                        if (blockPct > 0f)
                         {
                             ItemDrop.ItemData blk = self.GetCurrentBlocker();
-                            if (blk != null) mag += blk.GetBlockPower(self.GetSkillFactor(Skills.SkillType.Blocking)) * sb / 100f;
+                            if (blk != null) mag += blk.GetBlockPower(self.GetSkillFactor(Skills.SkillType.Blocking)) * blockPct / 100f;
                         }
                         string fx = PowerMath.GetText(e, "fx", "lightning");
                         if (fx == "lightning")
@@ -583,8 +583,8 @@ namespace LegendaryLoot.Powers
                         totals.TryGetValue("SlowAuraRadius", out float r);
                         // Aura radius keeps the largest value, while the slow percent adds up.
                         totals["SlowAuraRadius"] = Mathf.Max(r, PowerMath.Get(e, "radius", x, 5f));
-                        totals.TryGetValue("SlowAuraPercent", out float p2);
-                        totals["SlowAuraPercent"] = p2 + PowerMath.Get(e, "percent", x, 20f);
+                        totals.TryGetValue("SlowAuraPercent", out float percent);
+                        totals["SlowAuraPercent"] = percent + PowerMath.Get(e, "percent", x, 20f);
                         continue;
                     }
                     // An immunity becomes "Immune" plus its target and adds 1 per effect. Other
