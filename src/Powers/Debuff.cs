@@ -86,8 +86,8 @@ public static class Debuffs
                 var zdo = c.m_nview.GetZDO();
                 // These values are written to the ZDO so every client can read the drain window
                 // and heal amount.
-                zdo.Set("LLA_DrainedUntil", (float)ZNet.instance.GetTimeSeconds() + duration); // network time, shared by all clients
-                zdo.Set("LLA_DrainHeal", value);
+                zdo.Set(Specials.KeyDrainedUntil, (float)ZNet.instance.GetTimeSeconds() + duration); // network time, shared by all clients
+                zdo.Set(Specials.KeyDrainHeal, value);
                 break;
             case DebuffKind.Bleed:
                 se.m_tickInterval = 0.5f;

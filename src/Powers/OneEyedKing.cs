@@ -47,7 +47,7 @@ namespace LegendaryLoot.Powers
         {
             private static void Postfix()
             {
-                Effects.UniqueEffects.Register("OneEyedKing");
+                Effects.UniqueEffects.Register(Id);
             }
         }
 

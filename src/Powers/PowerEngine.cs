@@ -522,7 +522,7 @@ namespace LegendaryLoot.Powers
                             PowerMath.GetText(e, "look", null));
                     }
                     if (PowerMath.GetText(e, "look", null) == "raven")
-                        RavenSound.Broadcast("ravenattack.ogg", center);
+                        RavenSound.Broadcast(RavenSound.File, center);
                     break;
                 }
             }
