@@ -96,7 +96,7 @@ public static class Debuffs
                 se.m_healthPerTick = -value / Mathf.Max(1f, duration / se.m_tickInterval); // value = total damage
                 break;
         }
-        sem.AddStatusEffect(se, true, 0, 0f, (short)-1);
+        sem.AddStatusEffect(se, true, 0, 0f, -1);
     }
 
     [HarmonyPatch(typeof(Character), "Awake")]
@@ -107,9 +107,8 @@ public static class Debuffs
             // Characters without a ZDO cannot receive RPCs, so registration is skipped.
             if (__instance.m_nview == null || __instance.m_nview.GetZDO() == null)
                 return;
-            var c = __instance;
             // The handler is registered on every instance and captures its own character.
-            c.m_nview.Register<int, float, float, int>(Rpc, (_, kind, value, duration, maxStacks) => Apply(c, (DebuffKind)kind, value, duration, maxStacks));
+            __instance.m_nview.Register<int, float, float, int>(Rpc, (_, kind, value, duration, maxStacks) => Apply(__instance, (DebuffKind)kind, value, duration, maxStacks));
         }
     }
 
@@ -120,8 +119,7 @@ public static class Debuffs
     {
         private static void Prefix(Character __instance, HitData hit)
         {
-            var c = __instance;
-            var se = Get(c, DebuffKind.Vulnerable);
+            var se = Get(__instance, DebuffKind.Vulnerable);
             if (se != null && hit != null)
                 hit.m_damage.Modify(1f + se.Value / 100f);
         }

@@ -151,7 +151,7 @@ public class Ring : MonoBehaviour
             for (var y = 0; y < h; y++)
             {
                 // d is 0 on the centre rows and approaches 1 at the top and bottom edges.
-                var d = Mathf.Abs(((float)y + 0.5f) / h * 2f - 1f);
+                var d = Mathf.Abs((y + 0.5f) / h * 2f - 1f);
                 var body = Mathf.Clamp01(1f - d / reach);
                 body *= body;                                  // tapered flame
                 var core = Mathf.Clamp01(1f - d / 0.22f);      // tight white core

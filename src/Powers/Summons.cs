@@ -217,11 +217,11 @@ public static class Summons
             ai.m_viewAngle = 180f;
 
             // Wide awareness at first, then drop back to normal.
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(NormalAwareness(ai, 10f));
+            Plugin.Instance.StartCoroutine(NormalAwareness(ai, 10f));
         }
 
         Mine.Add(new Active { Character = character, Group = group, Until = Time.time + duration });
-        ((MonoBehaviour)Plugin.Instance).StartCoroutine(Timer(character, duration));
+        Plugin.Instance.StartCoroutine(Timer(character, duration));
 
         return character;
     }
@@ -338,9 +338,9 @@ public static class Summons
             // Stops the previous loop so entering another world does not run two loops at once.
             if (_loop != null)
             {
-                ((MonoBehaviour)Plugin.Instance).StopCoroutine(_loop);
+                Plugin.Instance.StopCoroutine(_loop);
             }
-            _loop = ((MonoBehaviour)Plugin.Instance).StartCoroutine(SyncLoop());
+            _loop = Plugin.Instance.StartCoroutine(SyncLoop());
             // Entries from the previous world refer to characters that no longer exist.
             Mine.Clear();
         }
