@@ -22,7 +22,7 @@ public static class BossHealthText
         var go = Object.Instantiate(hud.m_name.gameObject, parent, false);
         go.name = LabelName;
         foreach (var c in go.GetComponents<Component>())      // keep only the text behaviour
-            if (c is MonoBehaviour && !(c is TextMeshProUGUI)) Object.Destroy(c as MonoBehaviour);
+            if (c is MonoBehaviour && !(c is TextMeshProUGUI)) Object.Destroy(c);
         var rt = (RectTransform)go.transform;
         // Anchors at 0 and 1 with zero offsets stretch the label over the whole parent, centred on
         // the bar.

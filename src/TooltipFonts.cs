@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using LegendaryLoot.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.TextCore.LowLevel;
@@ -32,7 +33,7 @@ public static class TooltipFonts
 
     // True if the mod's fonts are in use. They can fail to load (missing font,
     // failed atlas), in which case the in-game fonts are used everywhere.
-    public static bool Active => (int)Plugin.TooltipFontChoice.Value == 0 && EnsureLoaded();
+    public static bool Active => Plugin.TooltipFontChoice.Value == TooltipFont.Designed && EnsureLoaded();
 
     public static TMP_FontAsset Get(FontRole role)
     {
