@@ -236,7 +236,7 @@ public static class CharacterSheet
         // Display is capped at 75, but the "(max 75%)" note is driven by the raw sum, e.g. 90
         // shows "75% (max 75%)".
         var total = Mathf.Min(percent, 75f);
-        var sources = vanilla != HitData.DamageModifier.Normal ? " <color=#9a9a9a>(" + ModName(vanilla) + ")</color>" : "";
+        var sources = vanilla != HitData.DamageModifier.Normal ? " <color=" + Muted + ">(" + ModName(vanilla) + ")</color>" : "";
         // The line is skipped when we add nothing and the vanilla modifier is Normal.
         if (total <= 0f && sources.Length == 0) return;
         Line(sb, type + " resistance", Pct(total) + Cap(percent > 75f, "75%") + sources);
@@ -260,13 +260,13 @@ public static class CharacterSheet
         Add("poison", d.m_poison); Add("spirit", d.m_spirit);
         // A breakdown is added only when at least two damage types exceed 0.05, so single-type
         // weapons show just the total.
-        return parts.Count <= 1 ? "" : " <color=#9a9a9a>(" + string.Join(", ", parts) + ")</color>";
+        return parts.Count <= 1 ? "" : " <color=" + Muted + ">(" + string.Join(", ", parts) + ")</color>";
     }
 
     private static string Bonus(float pct, string what)
-        => pct > 0f ? " <color=#9a9a9a>(+" + Pct(pct) + " " + what + ")</color>" : "";
+        => pct > 0f ? " <color=" + Muted + ">(+" + Pct(pct) + " " + what + ")</color>" : "";
 
-    private static string Cap(bool atCap, string cap) => atCap ? $" <color=#9a9a9a>(max {cap})</color>" : "";
+    private static string Cap(bool atCap, string cap) => atCap ? $" <color={Muted}>(max {cap})</color>" : "";
 
     /// <summary>
     /// Whole numbers print without decimals, others with one, e.g. 12 gives "12" and 12.34 gives

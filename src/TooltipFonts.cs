@@ -60,7 +60,7 @@ public static class TooltipFonts
                 return "</smallcaps>" + open + text + "</font><smallcaps>";
             case FontRole.Value:
                 // Values are drawn a little smaller than the surrounding text.
-                return open + "<size=85%>" + text + "</size></font>";
+                return open + "<size=" + ValueSize + ">" + text + "</size></font>";
             default:
                 return open + text + "</font>";
         }
