@@ -46,8 +46,8 @@ public static class CharacterSheet
             Section(sb, "Active effects");
             foreach (var (stat, value, remaining, stacks) in buffs)
             {
-                var ms = stacks > 1 ? $" ({stacks} stacks)" : "";
-                Line(sb, BuffName(stat), BuffValue(stat, value) + ms + $" <color={Muted}>{Mathf.CeilToInt(remaining)} s</color>");
+                var stackNote = stacks > 1 ? $" ({stacks} stacks)" : "";
+                Line(sb, BuffName(stat), BuffValue(stat, value) + stackNote + $" <color={Muted}>{Mathf.CeilToInt(remaining)} s</color>");
             }
             if (zoneBonus > 0f) Line(sb, "Circle of power", "+" + Pct(zoneBonus) + " damage");
             if (Powers.Specials.Feathers > 0) Line(sb, "Raven Mantle feathers", Powers.Specials.Feathers.ToString());

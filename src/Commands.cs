@@ -504,14 +504,14 @@ namespace LegendaryLoot
             // non-numeric first arguments are left in place.
             new Terminal.ConsoleCommand(name, "[count] " + description, args =>
             {
-                var args2 = args.Args;
+                var bodyArgs = args.Args;
                 var count = 1;
-                if (args2.Length > 1 && int.TryParse(args2[1], out var n0) && n0 > 0)
+                if (bodyArgs.Length > 1 && int.TryParse(bodyArgs[1], out var repeat) && repeat > 0)
                 {
-                    count = Mathf.Min(n0, MaxCount);
-                    var rest = new List<string>(args2);
+                    count = Mathf.Min(repeat, MaxCount);
+                    var rest = new List<string>(bodyArgs);
                     rest.RemoveAt(1);
-                    args2 = rest.ToArray();
+                    bodyArgs = rest.ToArray();
                 }
 
                 // Batch state is reset on every call. With a count above one, Say stays silent and
@@ -521,7 +521,7 @@ namespace LegendaryLoot
                 _lastMessage = null;
                 _spawned = 0;
                 Tally.Clear();
-                try { for (var i = 0; i < count; i++) body(args2, args.Context); }
+                try { for (var i = 0; i < count; i++) body(bodyArgs, args.Context); }
                 finally { _quiet = false; }
 
                 if (count <= 1) return;

@@ -191,10 +191,10 @@ public class GoldShine : MonoBehaviour
         float minX = float.MaxValue, maxX = float.MinValue;
         for (int i = first; i <= last; i++)
         {
-            var ci0 = info.characterInfo[i];
-            if (!ci0.isVisible) continue;
-            if (ci0.bottomLeft.x < minX) minX = ci0.bottomLeft.x;
-            if (ci0.topRight.x > maxX) maxX = ci0.topRight.x;
+            var ci = info.characterInfo[i];
+            if (!ci.isVisible) continue;
+            if (ci.bottomLeft.x < minX) minX = ci.bottomLeft.x;
+            if (ci.topRight.x > maxX) maxX = ci.topRight.x;
         }
         // At least 1, so the division stays finite even when nothing in the range is visible.
         var width = Mathf.Max(1f, maxX - minX);

@@ -194,16 +194,16 @@ public static class TooltipPaging
             tr.offsetMin = new Vector2(0f, tr.offsetMin.y);
             tr.offsetMax = new Vector2(0f, tr.offsetMax.y);
 
-            LayoutElement native_le = text.GetComponent<LayoutElement>();
+            LayoutElement textLayout = text.GetComponent<LayoutElement>();
             // Restore turns back on what is turned off here.
-            if (native_le != null && native_le.enabled) { native_le.enabled = false; state.TextLayout = native_le; }
+            if (textLayout != null && textLayout.enabled) { textLayout.enabled = false; state.TextLayout = textLayout; }
         }
 
         // On every path the text's parent is now the viewport created above, so this LayoutElement
         // exists.
-        LayoutElement le2 = tr.parent.GetComponent<LayoutElement>();
-        le2.preferredHeight = cap;
-        le2.minHeight = cap;
+        LayoutElement viewportLayout = tr.parent.GetComponent<LayoutElement>();
+        viewportLayout.preferredHeight = cap;
+        viewportLayout.minHeight = cap;
         state.Scrolling = true;
         LayoutRebuilder.MarkLayoutForRebuild((RectTransform)tr.parent.parent);
     }

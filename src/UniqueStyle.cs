@@ -61,8 +61,8 @@ public static class UniqueStyle
 
         const int n = 64;
         var tex = NewTex(n, n);
-        var db = Hex("#2e1c0d");
-        var da = Hex("#5e3e1d");
+        var inner = Hex("#2e1c0d");
+        var outer = Hex("#5e3e1d");
         var bright = Hex("#e2d2a6");
         var dim = Hex("#3a2508");
 
@@ -78,22 +78,22 @@ public static class UniqueStyle
                 var d = Mathf.Pow(Mathf.Pow(dx, 4f) + Mathf.Pow(dy, 4f), 0.25f);
                 // d is 0 at the centre, 1 at the edge midpoints and about 1.19 in the corners, so
                 // the smoothstep is already saturated before the corners.
-                var c = Color.Lerp(db, da, Mathf.SmoothStep(0f, 1f, d));
+                var c = Color.Lerp(inner, outer, Mathf.SmoothStep(0f, 1f, d));
 
                 var t = Mathf.Clamp01((1f - u + v) * 0.5f); // dark bottom-right -> bright top-left
-                var lg = Color.Lerp(dim, bright, t);
+                var gleam = Color.Lerp(dim, bright, t);
 
                 // edge weight: the gleam takes over toward the rim
                 var wgt = Mathf.Clamp01((d - 0.78f) / 0.4f);
                 // Smoothstep of the ramp. At an edge midpoint (d = 1) the ramp is 0.55 and the
                 // weight about 0.58. Pixels with d below 0.78 get no gleam.
                 wgt = wgt * wgt * (3f - 2f * wgt);
-                c = Color.Lerp(c, lg, wgt);
+                c = Color.Lerp(c, gleam, wgt);
 
                 // faint noise so the foil doesn't look flat
-                var n2 = Mathf.PerlinNoise((x + y) * 0.45f, (x - y) * 0.04f + 7.3f);
+                var noise = Mathf.PerlinNoise((x + y) * 0.45f, (x - y) * 0.04f + 7.3f);
                 // This scales alpha as well; the next line overwrites it.
-                c *= Mathf.Lerp(0.93f, 1.05f, n2);
+                c *= Mathf.Lerp(0.93f, 1.05f, noise);
                 c.a = 0.97f;
                 tex.SetPixel(x, y, c);
             }

@@ -257,7 +257,7 @@ public static class Weathering
         const int W = 64;
         Texture2D tex = NewTexture(W, W);
         var outline = new Color(0.06f, 0.045f, 0.03f, 1f);
-        var front = new Color(0.47f, 0.35f, 0.19f, 1f);
+        var bronze = new Color(0.47f, 0.35f, 0.19f, 1f);
         var lit = new Color(0.82f, 0.66f, 0.38f, 1f);
         for (int y = 0; y < W; y++)
             for (int x = 0; x < W; x++)
@@ -269,18 +269,18 @@ public static class Weathering
                 float roll = Mathf.Lerp(0.7f, 1.1f, Noise(x / 5f, y / 5f, 4.4f));
                 Color c;
                 if (edge == 0) c = outline;
-                else if (edge <= 3) c = front * roll;
+                else if (edge <= 3) c = bronze * roll;
                 else if (edge == 4) c = lit * roll;
                 else if (edge == 5) c = outline;
                 else if (edge <= 9) c = new Color(0f, 0f, 0f, Mathf.Lerp(0.55f, 0f, (edge - 6) / 4f));
                 else c = Color.clear;
                 // Rivet centres are (7,7), (7,56), (56,7) and (56,56); a radius of 5 ends at pixel
                 // 12, inside the 14px unstretched border.
-                int wx = x < 32 ? 7 : W - 8;
-                int wy = y < 32 ? 7 : W - 8;
-                int man = Mathf.Abs(x - wx) + Mathf.Abs(y - wy);
-                if (man <= 5)
-                    c = man <= 1 ? lit : man <= 3 ? front * roll : outline;
+                int rivetX = x < 32 ? 7 : W - 8;
+                int rivetY = y < 32 ? 7 : W - 8;
+                int rivetDist = Mathf.Abs(x - rivetX) + Mathf.Abs(y - rivetY);
+                if (rivetDist <= 5)
+                    c = rivetDist <= 1 ? lit : rivetDist <= 3 ? bronze * roll : outline;
                 // Multiplying by roll (up to 1.1) scales alpha too, so it is capped back at 1.
                 if (c.a > 0f) c.a = Mathf.Min(1f, c.a);
                 tex.SetPixel(x, y, c);
