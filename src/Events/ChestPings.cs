@@ -90,11 +90,11 @@ namespace LegendaryLoot.Events
             }
             if (changed) Save(me);
 
-            var open2 = new HashSet<int>();
+            var pinned = new HashSet<int>();
             foreach (var pos in Pings)
             {
                 int k = Key(pos);
-                open2.Add(k);
+                pinned.Add(k);
                 // A pin is re-added if the map no longer holds it.
                 if (!Pins.TryGetValue(k, out var pin) || pin == null || !map.m_pins.Contains(pin))
                 {
@@ -106,7 +106,7 @@ namespace LegendaryLoot.Events
             // The keys are copied because Pins changes inside the loop.
             foreach (var k in new List<int>(Pins.Keys))
             {
-                if (open2.Contains(k)) continue;
+                if (pinned.Contains(k)) continue;
                 if (Pins[k] != null) map.RemovePin(Pins[k]);
                 Pins.Remove(k);
             }

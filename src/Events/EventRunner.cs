@@ -203,11 +203,11 @@ namespace LegendaryLoot.Events
             }
             // Raiders spawn in a band of ±4 m around at least 12 m, e.g. WaveDistance 20 gives
             // 16–24 m. Ambushes spawn 7–11 m out, other types 10–18 m.
-            float wave = Mathf.Max(12f, _type.WaveDistance);
+            float waveDistance = Mathf.Max(12f, _type.WaveDistance);
             for (int i = 0; i < count; i++)
             {
                 string name = _creatures.Creatures[Random.Range(0, _creatures.Creatures.Count)];
-                Character c = siege ? Spawn(name, around, wave - 4f, wave + 4f, false) : Spawn(name, around, close ? 7f : 10f, close ? 11f : 18f, false);
+                Character c = siege ? Spawn(name, around, waveDistance - 4f, waveDistance + 4f, false) : Spawn(name, around, close ? 7f : 10f, close ? 11f : 18f, false);
                 MonsterAI ai = c != null ? c.GetComponent<MonsterAI>() : null;
                 if (ai != null && shrine != null)
                     ai.m_targetStatic = shrine;
@@ -275,9 +275,9 @@ namespace LegendaryLoot.Events
                 wnt.m_noSupportWear = false;
             }
             Vector3 pos = _ev.Pos;
-            float halt;
-            if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(pos, out halt))
-                pos.y = halt;
+            float ground;
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(pos, out ground))
+                pos.y = ground;
             go.transform.position = pos;
             go.transform.SetParent(null, true);
             Object.Destroy(holder);
@@ -426,9 +426,9 @@ namespace LegendaryLoot.Events
             if (won)
             {
                 Vector3 chest = _ev.Circle;
-                float halt;
-                if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(chest, out halt))
-                    chest.y = halt;
+                float ground;
+                if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(chest, out ground))
+                    chest.y = ground;
                 if (ZoneSystem.instance != null && chest.y < ZoneSystem.instance.m_waterLevel + 0.5f)
                     chest = _ev.Pos;
                 int n = 0;

@@ -22,10 +22,10 @@ public class ShrineStone : MonoBehaviour, Hoverable, Interactable
         // A missing or unparseable colour falls back to white, so the light and the hover text
         // always get a valid colour.
         if (!ColorUtility.TryParseHtmlString(buff.Color ?? "#FFFFFF", out _color)) _color = Color.white;
-        var light = new GameObject("Glow");
-        light.transform.SetParent(transform, false);
-        light.transform.localPosition = Vector3.up * 1.6f;
-        _light = light.AddComponent<Light>();
+        var glow = new GameObject("Glow");
+        glow.transform.SetParent(transform, false);
+        glow.transform.localPosition = Vector3.up * 1.6f;
+        _light = glow.AddComponent<Light>();
         _light.type = LightType.Point;
         _light.color = _color;
         _light.range = 9f;

@@ -615,7 +615,7 @@ namespace LegendaryLoot.Events
         private static class Pins
         {
             private static readonly Dictionary<int, Minimap.PinData> Circles = new Dictionary<int, Minimap.PinData>();
-            private static Minimap _for;
+            private static Minimap _map;
             private static Sprite _blue;
 
             private static Sprite BlueCircle
@@ -666,7 +666,7 @@ namespace LegendaryLoot.Events
                 if (map == null) return;
                 // A new Minimap means the old pins belong to a map that is gone, so they are
                 // forgotten rather than removed.
-                if (_for != map) { Circles.Clear(); _for = map; }
+                if (_map != map) { Circles.Clear(); _map = map; }
 
                 // The keys are copied because entries are removed while looping.
                 var gone = new List<int>(Circles.Keys);
