@@ -92,7 +92,7 @@ namespace LegendaryLoot.Events
             /// </summary>
             private static void Postfix(MonsterAI __instance, ref bool canHearTarget, ref bool canSeeTarget)
             {
-                ZNetView zn = ((BaseAI)__instance).m_nview;
+                ZNetView zn = __instance.m_nview;
                 if (zn == null || !zn.IsValid())
                     return;
                 ZDOID id = zn.GetZDO().GetZDOID(KeyTarget);

@@ -172,7 +172,7 @@ namespace LegendaryLoot.Events
             }
             obj.transform.position = at;
             // Yaw from the id, so a rebuilt shrine faces the same way: id 10 gives 110 degrees.
-            obj.transform.rotation = Quaternion.Euler(0f, (float)((ev.Id * 47) % 360), 0f);
+            obj.transform.rotation = Quaternion.Euler(0f, (ev.Id * 47) % 360, 0f);
             obj.transform.localScale = new Vector3(0.9f, 0.75f, 0.6f);
             // Unparenting, keeping world position, activates the copy; ShrineStone is added
             // afterwards as its only script.
