@@ -30,10 +30,10 @@ namespace LegendaryLoot.Enemies
             int maxStars = Mathf.Clamp(S.MaxStars, 0, 5);
             // StarChance is a percent, and each further star needs another success. At 50%, two or
             // more stars come up 25% of the time.
-            float second = S.StarChance / 100f;
+            float chance = S.StarChance / 100f;
 
             int stars = 0;
-            while (stars < maxStars && UnityEngine.Random.value < second)
+            while (stars < maxStars && UnityEngine.Random.value < chance)
                 stars++;
 
             int step = EnemyScaling.BiomeStepAt(c.transform.position);
@@ -58,19 +58,19 @@ namespace LegendaryLoot.Enemies
 
             // Regular star variants next.
             var effects = Without(Data.Effects, S.ExcludedEffects);
-            var pureEffects = Without(Data.Infusions, S.ExcludedEffects);
+            var infusions = Without(Data.Infusions, S.ExcludedEffects);
             for (int i = 0; i < stars; i++)
             {
                 // The pool is rebuilt each star. An infusion replaces an effect with the same key.
                 var pool = new Dictionary<string, Dictionary<string, float>>(effects);
-                foreach (KeyValuePair<string, Dictionary<string, float>> p in pureEffects)
+                foreach (KeyValuePair<string, Dictionary<string, float>> p in infusions)
                     pool[p.Key] = p.Value;
                 string key = EnemyScaling.Pick(pool, stars, step);
                 if (key == null) break;
                 keys.Add(key);
                 effects.Remove(key); // same effect only once
-                if (pureEffects.ContainsKey(key))
-                    pureEffects.Clear(); // at most one infusion
+                if (infusions.ContainsKey(key))
+                    infusions.Clear(); // at most one infusion
             }
 
             // Stored as stars + 1, so a zero-star boss still records 1.

@@ -110,26 +110,26 @@ namespace LegendaryLoot.Enemies
                     stars = Mathf.Clamp(stars + Mathf.Max(0, DataStore.Events.Hunted.StarBonus), 0, Mathf.Max(Data.MaxStars, stars));    // apex: bonus stars
                 c.SetLevel(stars + 1);
             }
-            var stuck = new List<string>();
+            var affixes = new List<string>();
             // Zero-star creatures never get an effect, whatever EffectChance is.
             if (stars >= 1 && UnityEngine.Random.value * 100f < Data.EffectChance)
             {
                 string e = Pick(Data.Effects, stars, BiomeStepAt(c.transform.position));
-                if (e != null) stuck.Add(e);
+                if (e != null) affixes.Add(e);
             }
             if (stars >= Data.InfusionMinStars && UnityEngine.Random.value * 100f < Data.InfusionChance)
             {
                 string i = Pick(Data.Infusions, stars, BiomeStepAt(c.transform.position));
-                if (i != null) stuck.Add(i);
+                if (i != null) affixes.Add(i);
             }
 
             // Unique enemies return before this line, so this write only happens on the non-unique
             // path.
             zdo.Set(KeyStars, stars + 1);                        // stored +1: 0 means "not rolled yet"
-            zdo.Set(KeyAffixes, string.Join(",", stuck));
+            zdo.Set(KeyAffixes, string.Join(",", affixes));
 
-            if (stuck.Count > 0 || stars > 2)
-                Plugin.Debug($"[Enemies] {Utils.GetPrefabName(c.gameObject)}: {stars} stars" + (stuck.Count > 0 ? ", " + string.Join(" ", stuck) : ""));
+            if (affixes.Count > 0 || stars > 2)
+                Plugin.Debug($"[Enemies] {Utils.GetPrefabName(c.gameObject)}: {stars} stars" + (affixes.Count > 0 ? ", " + string.Join(" ", affixes) : ""));
         }
 
         internal static int BiomeStepAt(Vector3 pos)

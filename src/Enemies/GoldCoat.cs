@@ -516,10 +516,10 @@ namespace LegendaryLoot.Enemies
             if (Runtime.Has("Black Hole") && Time.time >= _nextPull)
             {
                 // The pull waits until the monster is alerted
-                var dying = _c.GetComponent<BaseAI>();
+                var ai = _c.GetComponent<BaseAI>();
                 // Not alerted yet: check again in one second. Nothing after this block is skipped
                 // by the return.
-                if (dying != null && !dying.IsAlerted()) { _nextPull = Time.time + 1f; return; }
+                if (ai != null && !ai.IsAlerted()) { _nextPull = Time.time + 1f; return; }
                 // A successful pull waits a full interval, and a failed one retries after one
                 // second.
                 _nextPull = UniqueEnemies.TryPull(_c)
