@@ -456,7 +456,7 @@ namespace LegendaryLoot.Enemies
         // --------------------------- patches ---------------------------
 
         [HarmonyPatch(typeof(Character), "SetupMaxHealth")]
-        private static class Patch_TwinHealth
+        private static class Patch_MaxHealth
         {
             private static void Postfix(Character __instance)
             {
