@@ -107,7 +107,7 @@ namespace LegendaryLoot.Enemies
         }
 
         // Gold scrolling: pans the armor's own artwork across the creature steadily, horizontal
-        // and vertical drift rates are configurable (Unique_Look). Driven every frame once a unique
+        // and vertical drift rates are configurable (uniques look). Driven every frame once a unique
         // is marked, and the offset lands on the gold and overlay materials the look made.
         public static void Scroll(HashSet<Material> mats)
         {
@@ -187,13 +187,13 @@ namespace LegendaryLoot.Enemies
                 if (coat != null)
                 {
                     // Coat style: the armor artwork filling the creature as its base texture.
-                    // Colors back to pure white unless texture_gold gilds it too, so nothing
+                    // Colors back to pure white unless textureGold gilds it too, so nothing
                     // rides in from _Color.
                     Color tint = look.TextureGold ? gold : UnityEngine.Color.white;
                     m.SetTexture(MainTex, coat);
                     m.mainTextureScale = Vector2.one * Mathf.Max(0.01f, look.TextureTiling);
                     // Keep the creature's own normal map: without it everything reads flat and
-                    // the hide's fur shading is lost (pass keep_detail false for a smooth surface)
+                    // the hide's fur shading is lost (pass keepDetail false for a smooth surface)
                     if (look.KeepDetail && orig.HasProperty(BumpMap) && orig.GetTexture(BumpMap) != null)
                     {
                         m.SetTexture(BumpMap, orig.GetTexture(BumpMap));
@@ -386,7 +386,7 @@ namespace LegendaryLoot.Enemies
             return m;
         }
 
-        // Plain flat recolor (Unique_Look Style: "tint")
+        // Plain flat recolor (uniques look style: tint)
         static void Tint(Renderer rend, Color gold, Data.UniqueLook look, HashSet<Material> done)
         {
             // Reading materials gives this renderer its own instances, so other creatures sharing
@@ -421,7 +421,7 @@ namespace LegendaryLoot.Enemies
         }
     }
 
-    // Everything a unique monster does, driven by Enemies.json:
+    // Everything a unique monster does, driven by enemies.yml:
     //   Mending and Black Hole - timed regen and periodic pull
     //   Gold Coat              - gold look on its renderers
     //   Gold Light             - pulsing light source
