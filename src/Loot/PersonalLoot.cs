@@ -36,7 +36,7 @@ namespace LegendaryLoot.Loot
             item.m_customData.Remove(UntilKey);
             // The drop-time key goes too, so an item taken into an inventory carries none of these
             // keys.
-            item.m_customData.Remove("LLA.dropTime");
+            item.m_customData.Remove(DropSound.DropTimeKey);
         }
 
         public static bool IsReservedForOther(ItemDrop.ItemData item, long playerId, out string? ownerName)
