@@ -53,15 +53,15 @@ namespace LegendaryLoot.Loot
             bool unique = UnityEngine.Random.value * 100f < UniqueChancePercent(in ctx);
 
             var entry = pool[UnityEngine.Random.Range(0, pool.Count)];
-            UniqueDef? unique_def = null;
+            UniqueDef? uniqueDef = null;
             if (unique)
             {
-                unique_def = AffixRoller.PickUnique(entry.Shared, step);
+                uniqueDef = AffixRoller.PickUnique(entry.Shared, step);
                 // The rolled item may have no unique: prefer an item from the pool that does.
-                if (unique_def == null)
+                if (uniqueDef == null)
                 {
                     // This scan runs only when the first pick had no unique. If nothing in the
-                    // pool fits, the entry stays and unique_def stays null, which leads to
+                    // pool fits, the entry stays and uniqueDef stays null, which leads to
                     // Legendary below.
                     var fits = new List<ItemPool.Entry>();
                     foreach (var candidate in pool)
@@ -69,14 +69,14 @@ namespace LegendaryLoot.Loot
                     if (fits.Count > 0)
                     {
                         entry = fits[UnityEngine.Random.Range(0, fits.Count)];
-                        unique_def = AffixRoller.PickUnique(entry.Shared, step);
+                        uniqueDef = AffixRoller.PickUnique(entry.Shared, step);
                     }
                 }
             }
 
             // A unique drop takes the Unique tier; a won unique gate without a unique stays Legendary.
             Tier tier;
-            if (unique_def != null) tier = Tier.Unique;
+            if (uniqueDef != null) tier = Tier.Unique;
             else
             {
                 // The tier roll and both bumps use the source's step and quality. A won gate skips
@@ -104,7 +104,7 @@ namespace LegendaryLoot.Loot
             // This item carries only the shared data and exists so the affix roller can test fits.
             // The result hands back the prefab instead.
             var item = new ItemDrop.ItemData { m_shared = entry.Shared };
-            var magic = AffixRoller.Roll(item, tier, unique_def);
+            var magic = AffixRoller.Roll(item, tier, uniqueDef);
             // No affix fits the item at this tier: try a lesser tier.
             while (magic == null && tier > Tier.White && tier != Tier.Unique)
             {
