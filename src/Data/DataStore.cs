@@ -399,22 +399,22 @@ namespace LegendaryLoot.Data
         public string Group;
         public bool Toggle;
         // Value ranges per tier, keyed by the tier's value tier as a string.
-        public System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<float>> Values = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<float>>();
+        public Dictionary<string, List<float>> Values = new Dictionary<string, List<float>>();
         // Rarity weight.
         public float Weight = 1f;
         // Valid inventory categories (Item, Helmet, Armor, Shield, Weapons)
-        public System.Collections.Generic.List<string> AllowedOn = new System.Collections.Generic.List<string>();
+        public List<string> AllowedOn = new List<string>();
         // Restricts the affix to a particular weapon tree.
-        public System.Collections.Generic.List<string> AllowedSkills = new System.Collections.Generic.List<string>();
-        public System.Collections.Generic.List<string> RequiredSkills = new System.Collections.Generic.List<string>();
+        public List<string> AllowedSkills = new List<string>();
+        public List<string> RequiredSkills = new List<string>();
         // Other affixes the item must already roll for this one to be eligible.
-        public System.Collections.Generic.List<string> Requires = new System.Collections.Generic.List<string>();
+        public List<string> Requires = new List<string>();
 
         // The range for the tier an item dropped at.
-        public System.Collections.Generic.List<float> RangeFor(Tier tier)
+        public List<float> RangeFor(Tier tier)
         {
             if (Values == null) return null;
-            System.Collections.Generic.List<float> r;
+            List<float> r;
             // The key is ValueTier's result as text, so the YAML keys must be written that way. A
             // missing, null or empty range gives null.
             return (Values.TryGetValue(Tiers.ValueTier(tier).ToString(), out r) && r != null && r.Count > 0) ? r : null;
@@ -433,16 +433,16 @@ namespace LegendaryLoot.Data
         public string MinBiome = "Meadows";
         public bool Enabled = true;
         // Valid equipment slots, as LootContext names them: Item, Helmet, Armor, Shield, Weapons.
-        public System.Collections.Generic.List<string> AllowedOn = new System.Collections.Generic.List<string>();
+        public List<string> AllowedOn = new List<string>();
         // A mastery branch the wearer must have, as on affixes. Empty means any.
-        public System.Collections.Generic.List<string> AllowedSkills = new System.Collections.Generic.List<string>();
+        public List<string> AllowedSkills = new List<string>();
         // A mastery assignment the wearer must already have, as on affixes.
-        public System.Collections.Generic.List<string> RequiredSkills = new System.Collections.Generic.List<string>();
+        public List<string> RequiredSkills = new List<string>();
         // Restricts the unique to particular item kinds, as prefab names with the "$item_" prefix
         // optional (e.g. HelmetDvergerHood, SwordLeech). Empty means any item in an allowed slot.
-        public System.Collections.Generic.List<string> Items = new System.Collections.Generic.List<string>();
+        public List<string> Items = new List<string>();
         // Named numbers for the unique's effects, read through Value.
-        public System.Collections.Generic.Dictionary<string, float> Values = new System.Collections.Generic.Dictionary<string, float>();
+        public Dictionary<string, float> Values = new Dictionary<string, float>();
 
         // Whether an item may carry this unique at all. Knives and arrows are bucketed into the Weapons
         // category by the game, so slot alone would let a dagger wear a melee sword's effect.

@@ -623,11 +623,11 @@ public static class FeastEitr
 
         // Restoring runs first, so a food taken off the list gets its recorded original value back
         // before the new overrides go on.
-        foreach (System.Collections.Generic.KeyValuePair<string, float> restored in Original)
+        foreach (KeyValuePair<string, float> restored in Original)
             if (!DataStore.Loot.FeastEitr.ContainsKey(restored.Key) && Shared(restored.Key) is { } shared)
                 shared.m_foodEitr = restored.Value;
 
-        foreach (System.Collections.Generic.KeyValuePair<string, float> feast in DataStore.Loot.FeastEitr)
+        foreach (KeyValuePair<string, float> feast in DataStore.Loot.FeastEitr)
         {
             if (Shared(feast.Key) is not { } shared) { Plugin.Debug($"feastEitr: no item called {feast.Key}."); continue; }
             // Only the first override records the original, so a later Apply never saves an
