@@ -8,8 +8,6 @@ using LegendaryLoot.Powers;
 
 namespace LegendaryLoot.Effects
 {
-    #region Data
-
     public static class PlayerStats
     {
         class Entry
@@ -73,9 +71,6 @@ namespace LegendaryLoot.Effects
             return entry;
         }
 
-        #endregion
-        #region iterators
-
         /// <summary>
         /// Slot order is fixed. The iterator is lazy, so a null h throws on the first step, not on
         /// the call.
@@ -91,6 +86,5 @@ namespace LegendaryLoot.Effects
             if (h.m_utilityItem != null) yield return h.m_utilityItem;
             if (h.m_trinketItem != null) yield return h.m_trinketItem;
         }
-        #endregion
     }
 }
