@@ -196,9 +196,9 @@ namespace LegendaryLoot.Loot
             float total = 0f;
             // Only the first five entries count, as tiers 1 to 5, and negative odds count as 0.
             // Example: odds [60, 30, 10] at q = 2 weigh 60, 60, 40, for a total of 160.
-            for (int i = 0; i < odds.Count && i < 5; i++) total += Mathf.Max(0f, odds[i]) * Mathf.Pow(q, i);
+            for (int i = 0; i < odds.Count && i < (int)Tier.Legendary; i++) total += Mathf.Max(0f, odds[i]) * Mathf.Pow(q, i);
             float roll = UnityEngine.Random.value * total;
-            for (int i = 0; i < odds.Count && i < 5; i++)
+            for (int i = 0; i < odds.Count && i < (int)Tier.Legendary; i++)
             {
                 roll -= Mathf.Max(0f, odds[i]) * Mathf.Pow(q, i);
                 // Index 0 maps to tier value 1.
@@ -206,7 +206,7 @@ namespace LegendaryLoot.Loot
             }
             // Reached only when float rounding leaves roll slightly positive; the highest listed
             // tier is returned.
-            return (Tier)Mathf.Min(odds.Count, 5);
+            return (Tier)Mathf.Min(odds.Count, (int)Tier.Legendary);
         }
 
         public class Result
