@@ -639,12 +639,12 @@ namespace LegendaryLoot.Vendors
                     var c = Camp(o.Title);
                     if (c == null) return;
                     q.Needed = Mathf.Max(1, c.Count);
-                    Vector3 spot2;
+                    Vector3 campSpot;
                     // With named locations the spot may not be known yet. The quest is saved as
                     // Locating, and Tick drops it or falls back to a random spot if no answer
                     // comes.
                     if (c.Locations.Count > 0) Locate(q, c.Locations);
-                    else if (RandomSpot(p.transform.position, c.Biome, false, out spot2)) SetTarget(q, spot2);
+                    else if (RandomSpot(p.transform.position, c.Biome, false, out campSpot)) SetTarget(q, campSpot);
                     else { p.Message(MessageHud.MessageType.Center, "No place for that camp nearby. Try another."); return; }
                     break;
                 case Kind.Delve:
@@ -808,12 +808,12 @@ namespace LegendaryLoot.Vendors
             if (!Enum.TryParse(biome, true, out target)) return false;
 
             float sea = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-            var q = DataStore.Quests;
+            var quests = DataStore.Quests;
             // 400 tries. After 200 the distance is stretched by 1.6: a 300 to 800 m range becomes
             // 480 to 1280 m.
             for (int i = 0; i < 400; i++)
             {
-                float dist = UnityEngine.Random.Range(q.SearchMin, q.SearchMax) * (i > 200 ? 1.6f : 1f);
+                float dist = UnityEngine.Random.Range(quests.SearchMin, quests.SearchMax) * (i > 200 ? 1.6f : 1f);
                 float a = UnityEngine.Random.value * Mathf.PI * 2f;
                 float x = from.x + Mathf.Cos(a) * dist, z = from.z + Mathf.Sin(a) * dist;
                 if (gen.GetBiome(x, z, 0.02f, false) != target) continue;
@@ -838,10 +838,10 @@ namespace LegendaryLoot.Vendors
             if (p == null || Game.instance == null || names.Count == 0) { return; }
 
             /// Searched from a point some distance away, so it isn't always the nearest one.
-            var q1 = DataStore.Quests;
+            var quests = DataStore.Quests;
             // The search starts SearchMin to SearchMax metres away, in a random direction.
             float a = UnityEngine.Random.value * Mathf.PI * 2f;
-            float dist = UnityEngine.Random.Range(q1.SearchMin, q1.SearchMax);
+            float dist = UnityEngine.Random.Range(quests.SearchMin, quests.SearchMax);
             var from = p.transform.position + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * dist;
 
             /// A host or single player has the location list and picks one directly; a client asks
@@ -1001,10 +1001,10 @@ namespace LegendaryLoot.Vendors
             }
             else
             {
-                var q = LegendaryLoot.Data.DataStore.Quests;
-                foreach (var h in q.Hunts) names.Add(h.Title);
-                foreach (var c in q.Camps) names.Add(c.Title);
-                foreach (var d in q.Delves) names.Add(d.Title);
+                var quests = LegendaryLoot.Data.DataStore.Quests;
+                foreach (var h in quests.Hunts) names.Add(h.Title);
+                foreach (var c in quests.Camps) names.Add(c.Title);
+                foreach (var d in quests.Delves) names.Add(d.Title);
             }
             /// A copy: RemovePin changes the list.
             foreach (var pin in m.m_pins.ToArray())
@@ -1070,15 +1070,15 @@ namespace LegendaryLoot.Vendors
 
                         /// The creatures are kept spawned once the player is near enough that the
                         /// circle's near edge is in reach.
-                        var q1 = DataStore.Quests;
+                        var quests = DataStore.Quests;
                         // The circle is centred on the pin, up to PinOffset from the target, so
                         // its edge can be AreaRadius + PinOffset from the target; 20 m more is
                         // added. Example: approach 100, radius 60, offset 40 give 120 m.
-                        float approach = Mathf.Max(q1.ApproachDistance, q1.AreaRadius + q1.PinOffset + 20f);
+                        float approach = Mathf.Max(quests.ApproachDistance, quests.AreaRadius + quests.PinOffset + 20f);
                         if (Flat(at, q.Target) < approach) KeepSpawned(q);
 
                         /// Inside the circle, they come for the player.
-                        if (Flat(at, q.Pin) < q1.AreaRadius) Hunt(q, p);
+                        if (Flat(at, q.Pin) < quests.AreaRadius) Hunt(q, p);
                         break;
                     case Kind.Delve:
                         // The dungeon counts as this delve's only within 150 m across the ground
@@ -1162,7 +1162,7 @@ namespace LegendaryLoot.Vendors
                 var spot = q.Target + new Vector3(ring.x, 0f, ring.y);
                 var h = q.Kind == Kind.Hunt ? Hunt(q.Title) : null;
                 if (h != null && h.Water) spot.y = ZoneSystem.instance.m_waterLevel;
-                else { float h0; if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(spot, out h0)) spot.y = h0 + 0.5f; }
+                else { float ground; if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(spot, out ground)) spot.y = ground + 0.5f; }
                 var c = UnityEngine.Object.Instantiate(prefab, spot, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f)).GetComponent<Character>();
                 if (c == null) continue;
                 // Level is stars + 1: 2 stars is level 3. Clamped to 1 to 10.
@@ -1268,9 +1268,9 @@ namespace LegendaryLoot.Vendors
                     return;
                 }
 
-                var id2 = best.m_nview.GetZDO().m_uid;
-                q.ChestUser = id2.UserID;
-                q.ChestId = id2.ID;
+                var uid = best.m_nview.GetZDO().m_uid;
+                q.ChestUser = uid.UserID;
+                q.ChestId = uid.ID;
                 Save();
                 chest = best.gameObject;
                 p.Message(MessageHud.MessageType.Center, "Somewhere in here, a chest glows...");
@@ -1344,9 +1344,9 @@ namespace LegendaryLoot.Vendors
             }
 
             /// The deepest spot with a floor under it, within 400 m of the entrance.
-            string placeChest = null;
+            string placeMark = null;
             Vector3 placeAt = Vector3.zero;
-            float placeLevel = -1f;
+            float placeDepth = -1f;
             int noFloor = 0;
             foreach (var mark in marks)
             {
@@ -1355,18 +1355,18 @@ namespace LegendaryLoot.Vendors
                 float depth = Vector3.Distance(at, root);
                 // The candidate farthest in a straight line from the entrance wins, up to 400 m.
                 // Ties keep the earlier one.
-                if (depth > 400f || depth <= placeLevel) continue;
+                if (depth > 400f || depth <= placeDepth) continue;
                 Vector3 spot;
                 if (!Floor(at, out spot)) { noFloor++; continue; }
-                placeLevel = depth;
-                placeChest = mark.Key;
+                placeDepth = depth;
+                placeMark = mark.Key;
                 placeAt = spot;
             }
 
             report = "this dungeon (" + inside.Name + "): " + rooms + " rooms, " + spawners + " spawners, " + chests
                 + " chests, entrance " + (inside.Entrance != null ? "found" : "not found") + ", " + noFloor + " spots without floor; ";
             // A best spot under 8 m from the entrance fails, as does no spot at all.
-            if (placeChest == null || placeLevel < 8f) { report += "no spot deep enough"; return false; }
+            if (placeMark == null || placeDepth < 8f) { report += "no spot deep enough"; return false; }
 
             /// Made under an inactive holder, so nothing in it runs before it is in place.
             if (_holder == null)
@@ -1378,8 +1378,8 @@ namespace LegendaryLoot.Vendors
             // Under the inactive holder nothing on the chest runs yet. Its RandomSpawn parts are
             // removed before it first becomes active.
             chest = UnityEngine.Object.Instantiate(prefab, _holder.transform);
-            foreach (var rs2 in chest.GetComponentsInChildren<RandomSpawn>(true))
-                UnityEngine.Object.DestroyImmediate(rs2);
+            foreach (var randomSpawn in chest.GetComponentsInChildren<RandomSpawn>(true))
+                UnityEngine.Object.DestroyImmediate(randomSpawn);
             chest.transform.position = placeAt;
             chest.transform.rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
             // Unparented with its world position kept, then activated, so the chest starts at its
@@ -1396,7 +1396,7 @@ namespace LegendaryLoot.Vendors
                 report += "the chest didn't register";
                 return false;
             }
-            report += "placed " + prefab.name + " at the " + placeChest + ", " + placeLevel.ToString("0") + " m in";
+            report += "placed " + prefab.name + " at the " + placeMark + ", " + placeDepth.ToString("0") + " m in";
             Plugin.Log.LogInfo("Delve '" + why + "': " + report + ".");
             return true;
         }

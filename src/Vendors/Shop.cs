@@ -216,19 +216,19 @@ namespace LegendaryLoot.Vendors
             MysteryEntry = null;
             _entries = new List<Trader.TradeItem>();
 
-            ItemDrop.ItemData og;
+            ItemDrop.ItemData special;
             for (int i = 0; i < DataStore.Vendors.SpecialsPerVendor; i++)
             {
                 if (Bought(shopKey, i.ToString(CultureInfo.InvariantCulture))) continue;
                 LootRoller.Result r = RollSpecial(shop, shopKey, i, step);
                 if (r == null) continue;
-                og = Make(r);
+                special = Make(r);
                 var o = new Offer { Kind = Kind.Special };
                 o.SpecialIndex = i;
                 o.Special = r;
-                Add(o, TooltipPatches.GetDisplayName(og, Localization.instance.Localize(og.m_shared.m_name)),
-                    og.GetIcon(),
-                    og.GetTooltip() + "\n\n<color=#A8A8A8>Daily special: new stock tomorrow.</color>");
+                Add(o, TooltipPatches.GetDisplayName(special, Localization.instance.Localize(special.m_shared.m_name)),
+                    special.GetIcon(),
+                    special.GetTooltip() + "\n\n<color=#A8A8A8>Daily special: new stock tomorrow.</color>");
             }
 
             // Falls back to an item icon when the override image is absent.

@@ -474,10 +474,10 @@ public static class Stalls
         if (head == null) head = FindHead(body.transform);
         if (!string.IsNullOrEmpty(def.Hat) && head != null && ObjectDB.instance != null)
         {
-            GameObject debris = ObjectDB.instance.GetItemPrefab(def.Hat);
+            GameObject hatItem = ObjectDB.instance.GetItemPrefab(def.Hat);
             // The item prefab's "attach" child is the model that is worn. Items without one get no
             // hat.
-            Transform attach = debris != null ? debris.transform.Find("attach") : null;
+            Transform attach = hatItem != null ? hatItem.transform.Find("attach") : null;
             if (attach != null)
             {
                 GameObject hat = UnityEngine.Object.Instantiate(attach.gameObject, head, false);
