@@ -18,7 +18,7 @@ namespace LegendaryLoot.Vendors
         private static readonly Dictionary<Trader.TradeItem, Offer> Offers = new Dictionary<Trader.TradeItem, Offer>();
         public static readonly TimeSpan MysteryCooldown = TimeSpan.FromHours(24);
         private static List<Trader.TradeItem> _entries;
-        private static Trader _for; private static string _builtKey;
+        private static Trader _builtFor; private static string _builtKey;
         private static HashSet<string> _recipeItems; private static ObjectDB _recipesFor;
         private const string StateKey = "LLA.shop";
         private const string BoughtKey = "LLA.specials";
@@ -207,9 +207,9 @@ namespace LegendaryLoot.Vendors
             // mystery countdown ticking a minute.
             string key = string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}",
                 shopKey, step, Day, typeToday, BoughtText(), DataStore.Vendors.GetHashCode(), Player.m_localPlayer.m_knownRecipes.Count, cool);
-            if (trader == _for && key == _builtKey && _entries != null) return _entries;
+            if (trader == _builtFor && key == _builtKey && _entries != null) return _entries;
 
-            _for = trader; _builtKey = key;
+            _builtFor = trader; _builtKey = key;
             // Offers holds only the entries of the current build, so entries from an earlier build
             // no longer go through the shop's own buy.
             Offers.Clear();

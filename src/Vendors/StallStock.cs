@@ -23,7 +23,7 @@ public static class StallStock
         new Dictionary<string, List<Trader.TradeItem>>();
 
     private static Dictionary<string, List<GameObject>> _kinds;
-    private static ObjectDB _for;
+    private static ObjectDB _builtFor;
     private static string _cacheKey;
 
     public static List<Trader.TradeItem> For(StallDef def)
@@ -153,8 +153,8 @@ public static class StallStock
         ObjectDB db = ObjectDB.instance;
         // Goods are indexed once per ObjectDB instance; a new instance clears the cache, the key
         // and the mead map.
-        if (db == null || (db == _for && _kinds != null)) return;
-        _for = db;
+        if (db == null || (db == _builtFor && _kinds != null)) return;
+        _builtFor = db;
         Cache.Clear();
         _cacheKey = null;
         MeadBase.Clear();

@@ -13,7 +13,7 @@ namespace LegendaryLoot.Vendors;
 public static class StoreButtons
 {
     private static Button _sell;
-    private static Button _type;
+    private static Button _reroll;
     private static TMP_Text _price;
     private static bool _diceShown;
 
@@ -33,10 +33,10 @@ public static class StoreButtons
             Sprite overrideSprite = Weathering.LoadOverride("sellgear.png");
             if (icon != null && overrideSprite != null) SetSprite(icon, overrideSprite);
         }
-        if (_type == null)
+        if (_reroll == null)
         {
-            _type = Make(store, "LLA_RerollButton", "Reroll today's item type", new[] { "JoyRBumper", "JoyLBumper" }, OnType);
-            SetupReroll(store, _type);
+            _reroll = Make(store, "LLA_RerollButton", "Reroll today's item type", new[] { "JoyRBumper", "JoyLBumper" }, OnReroll);
+            SetupReroll(store, _reroll);
         }
     }
 
@@ -174,17 +174,17 @@ public static class StoreButtons
     private static void Layout(StoreGui store)
     {
         bool shop = Shop.ShopOf(store.m_trader, out _) != null;
-        if (_type != null) _type.gameObject.SetActive(shop);
+        if (_reroll != null) _reroll.gameObject.SetActive(shop);
         // Half the sell width plus 6: at width 180, Sell sits at -96 and Reroll at +96, leaving 12
         // units between their edges.
         float half = _sell != null ? ((RectTransform)_sell.transform).sizeDelta.x / 2f + 6f : 100f;
         // Outside a shop, Sell is centred and Reroll is hidden.
         if (_sell != null) ((RectTransform)_sell.transform).anchoredPosition = new Vector2(shop ? -half : 0f, -10f);
-        if (_type != null) ((RectTransform)_type.transform).anchoredPosition = new Vector2(half, -10f);
-        UpdateTypeLabel();
+        if (_reroll != null) ((RectTransform)_reroll.transform).anchoredPosition = new Vector2(half, -10f);
+        UpdateRerollLabel();
     }
 
-    private static void UpdateTypeLabel()
+    private static void UpdateRerollLabel()
     {
         if (_price == null || StoreGui.instance == null) return;
         // the dice icon already says reroll; the word only when the dice failed to load
@@ -197,7 +197,7 @@ public static class StoreButtons
     {
         StoreGui store = StoreGui.instance;
         bool shop = store != null && Shop.ShopOf(store.m_trader, out _) != null;
-        if (_type != null) _type.gameObject.SetActive(shop && tab == Tabs.Tab.Store);
+        if (_reroll != null) _reroll.gameObject.SetActive(shop && tab == Tabs.Tab.Store);
     }
 
     private static void OnSell()
@@ -206,11 +206,11 @@ public static class StoreButtons
         SellBox.Open(store != null ? store.m_trader : null);
     }
 
-    private static void OnType()
+    private static void OnReroll()
     {
         StoreGui store = StoreGui.instance;
         if (store == null || !Shop.Reroll(store)) return;
-        UpdateTypeLabel();
+        UpdateRerollLabel();
         // FillList rebuilds the rows, so the selected index is read first and restored afterwards.
         int index = store.GetSelectedItemIndex();
         store.FillList();

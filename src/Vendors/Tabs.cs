@@ -12,8 +12,8 @@ namespace LegendaryLoot.Vendors
 
         public static Tab Current = Tab.Store;
         private static TMP_Text _title;
-        private static TMP_Text _store;
-        private static TMP_Text _quests;
+        private static TMP_Text _storeLabel;
+        private static TMP_Text _questsLabel;
         private static TMP_Text _hintLeft;
         private static TMP_Text _hintRight;
         private static Button _storeBox;
@@ -64,7 +64,7 @@ namespace LegendaryLoot.Vendors
         {
             // The tabs are built once. If the title is not found, nothing is kept and the next
             // showing tries again; so does widening a panel that was not laid out yet.
-            if (_store != null) { if (!_widened) Widen(store); return; }
+            if (_storeLabel != null) { if (!_widened) Widen(store); return; }
 
             _title = StoreNote.FindTitle(store);
             if (_title == null) return;
@@ -74,8 +74,8 @@ namespace LegendaryLoot.Vendors
             _titleText = _title.text;
             _activeColor = _title.color;
 
-            _store = MakeTab(store, _title, "STORE", -1, () => Switch(Tab.Store), out _storeBox);
-            _quests = MakeTab(store, _title, "QUESTS", 1, () => Switch(Tab.Quests), out _questsBox);
+            _storeLabel = MakeTab(store, _title, "STORE", -1, () => Switch(Tab.Store), out _storeBox);
+            _questsLabel = MakeTab(store, _title, "QUESTS", 1, () => Switch(Tab.Quests), out _questsBox);
             _hintLeft = MakeHint(_title, -1);
             _hintRight = MakeHint(_title, 1);
         }
@@ -319,8 +319,8 @@ namespace LegendaryLoot.Vendors
             if (_storeBox != null) _storeBox.gameObject.SetActive(generated);
             if (_questsBox != null) _questsBox.gameObject.SetActive(generated);
 
-            if (_store != null) _store.color = Current == Tab.Store ? _activeColor : Dim(_activeColor);
-            if (_quests != null) _quests.color = Current == Tab.Quests ? _activeColor : Dim(_activeColor);
+            if (_storeLabel != null) _storeLabel.color = Current == Tab.Store ? _activeColor : Dim(_activeColor);
+            if (_questsLabel != null) _questsLabel.color = Current == Tab.Quests ? _activeColor : Dim(_activeColor);
             SetBox(_storeBox, Current == Tab.Store);
             SetBox(_questsBox, Current == Tab.Quests);
 
