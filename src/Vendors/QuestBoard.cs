@@ -292,7 +292,7 @@ namespace LegendaryLoot.Vendors
 
         private static DifficultyDef Diff(int i)
         {
-            var list = LegendaryLoot.Data.DataStore.Quests.Difficulties;
+            var list = DataStore.Quests.Difficulties;
             return i >= 0 && i < list.Count ? list[i] : null;
         }
 
@@ -309,9 +309,8 @@ namespace LegendaryLoot.Vendors
         private static string StarRange(DifficultyDef d)
         {
             if (d == null) return "";
-            string caps = d.MaxStars.ToString();
             if (d.MinStars == d.MaxStars) return d.MinStars == 0 ? "" : d.MinStars + "-star ";
-            return d.MaxStars >= 5 && d.MinStars >= 3 ? d.MinStars + "+ star " : d.MinStars + "-" + caps + " star ";
+            return d.MaxStars >= 5 && d.MinStars >= 3 ? d.MinStars + "+ star " : d.MinStars + "-" + d.MaxStars + " star ";
         }
 
         /// The campaign step quests are offered at: 0 until a boss key is held, then one past the
@@ -320,20 +319,19 @@ namespace LegendaryLoot.Vendors
         {
             var p = Player.m_localPlayer;
             bool boss = false;
-            foreach (var key in LegendaryLoot.Data.DataStore.Vendors.BossKeys.Keys)
+            foreach (var key in DataStore.Vendors.BossKeys.Keys)
                 if (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(key) ||
                     p != null && p.HaveUniqueKey(key)) { boss = true; break; }
             if (!boss) return 0;
             return Mathf.Min(Shop.BossStep() + 1,
-                Mathf.Max(0, LegendaryLoot.Data.DataStore.Loot.BiomeOrder.Count - 1));
+                Mathf.Max(0, DataStore.Loot.BiomeOrder.Count - 1));
         }
 
         /// <summary>The campaign step of a biome, never below 0.</summary>
         private static int StepOf(string biome)
         {
             // A negative step becomes 0, so such an offer shows from the start.
-            int step = Mathf.Max(0, LegendaryLoot.Data.DataStore.Loot.BiomeStep(biome));
-            return step;
+            return Mathf.Max(0, DataStore.Loot.BiomeStep(biome));
         }
 
         private static List<Offer> Offers(string vendor)
@@ -1001,7 +999,7 @@ namespace LegendaryLoot.Vendors
             }
             else
             {
-                var quests = LegendaryLoot.Data.DataStore.Quests;
+                var quests = DataStore.Quests;
                 foreach (var h in quests.Hunts) names.Add(h.Title);
                 foreach (var c in quests.Camps) names.Add(c.Title);
                 foreach (var d in quests.Delves) names.Add(d.Title);

@@ -62,17 +62,15 @@ namespace LegendaryLoot.Vendors
         /// <summary>The vendors' blood money, as a multiplier on their prices, by the step above.</summary>
         public static float BuyMultiplier()
         {
-            var vendors = DataStore.Vendors;
-            return VendorTables.AtStep(vendors.BiomeBuyMultiplier, BossStep());
+            return VendorTables.AtStep(DataStore.Vendors.BiomeBuyMultiplier, BossStep());
         }
 
         /// <summary>Whether the unique gamble has shown up yet: it opens in a biome deemed wealthy enough to know uniques.</summary>
         public static bool GambleUnlocked()
         {
-            var vendors = DataStore.Vendors;
             // Clamped at 0, so a negative step from BiomeStep opens the gamble from the first
             // biome.
-            return BossStep() >= Math.Max(0, DataStore.Loot.BiomeStep(vendors.UniqueGambleFrom));
+            return BossStep() >= Math.Max(0, DataStore.Loot.BiomeStep(DataStore.Vendors.UniqueGambleFrom));
         }
 
         /// <summary>
@@ -240,7 +238,7 @@ namespace LegendaryLoot.Vendors
             {
                 // Whole hours plus the minute part. 13.5 hours shows as "13h 30m".
                 int hours = (int)wait.TotalHours, minutes = wait.Minutes;
-                mysteryText += string.Format("<color=#E06060>Sold out. Back in {0}h {1:00}m.</color>", (object)hours, (object)minutes);
+                mysteryText += string.Format("<color=#E06060>Sold out. Back in {0}h {1:00}m.</color>", hours, minutes);
             }
             else
             {
@@ -585,8 +583,7 @@ namespace LegendaryLoot.Vendors
             ShopDef shop = ShopOf(trader, out string shopKey);
             if (shop == null) return 0;
             TodaysType(shop, shopKey, out int rerolls);
-            var vendors = DataStore.Vendors;
-            return vendors.RerollPrice(rerolls);
+            return DataStore.Vendors.RerollPrice(rerolls);
         }
 
         public static bool Reroll(StoreGui store)
@@ -598,8 +595,7 @@ namespace LegendaryLoot.Vendors
             string current = TodaysType(shop, shopKey, out int rerolls);
             // With fewer than two types there is nothing different to reroll to.
             if (shelf.Count < 2) { player.Message(MessageHud.MessageType.Center, "Nothing else to show yet."); return false; }
-            var vendors = DataStore.Vendors;
-            int price = vendors.RerollPrice(rerolls);
+            int price = DataStore.Vendors.RerollPrice(rerolls);
             Inventory inv = player.GetInventory();
             string coin = store.m_coinPrefab.m_itemData.m_shared.m_name;
             if (inv.CountItems(coin) < price) { player.Message(MessageHud.MessageType.Center, "Rerolling costs " + Coins.Exact(price) + " coins."); return false; }

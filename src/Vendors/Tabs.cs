@@ -158,8 +158,7 @@ namespace LegendaryLoot.Vendors
             // A 4-unit gap, scaled into world space so it holds at any canvas scale.
             float gap = 4f * bar.lossyScale.x;
             if (barLeft >= viewRight + gap) return;
-            var inset = new Vector3(viewRight + gap - barLeft, 0f, 0f);
-            bar.position += inset;
+            bar.position += new Vector3(viewRight + gap - barLeft, 0f, 0f);
         }
 
         // A point-anchored rect grows through its size, a stretched one
@@ -309,8 +308,7 @@ namespace LegendaryLoot.Vendors
 
         public static void Apply(StoreGui store)
         {
-            string unused;
-            bool generated = Shop.ShopOf(store.m_trader, out unused) != null;
+            bool generated = Shop.ShopOf(store.m_trader, out _) != null;
             // A shop that is not generated never shows the quests tab. Its own title is shown and
             // the tabs are hidden.
             if (!generated) Current = Tab.Store;
