@@ -423,7 +423,7 @@ namespace LegendaryLoot.Vendors
         {
             /// The label tells an offer from something you've taken, in its own colour.
             string mark = row.Quest == null ? Label(kind) : (row.Quest.Done ? "DONE" : "ACTIVE");
-            string col = row.Quest == null ? "#E8C547" : (row.Quest.Done ? "#7CFC7C" : "#8FD3FF");
+            string col = row.Quest == null ? Coins.GoldHex : (row.Quest.Done ? "#7CFC7C" : "#8FD3FF");
             var ti = new Trader.TradeItem
             {
                 m_prefab = null,
@@ -468,7 +468,7 @@ namespace LegendaryLoot.Vendors
             // TierBump wins over BossBump in the text.
             string bump = def == null ? "" : def.TierBump > 0 ? " (a tier higher)" : def.BossBump ? " (boss tier bump)" : "";
             string thing = IsBounty(k) ? "a weapon" + bump : k == Kind.Delve ? "a piece of armor" : "a staff or trinket";
-            return "<color=#A8A8A8>Reward:</color> <color=#E8C547>" + Coins.Exact(coins) + " coins</color> + " + thing;
+            return "<color=#A8A8A8>Reward:</color> <color=" + Coins.GoldHex + ">" + Coins.Exact(coins) + " coins</color> + " + thing;
         }
 
         private static int RewardCoins(Kind k, int step, int difficulty)
