@@ -191,8 +191,8 @@ namespace LegendaryLoot.Vendors
                         ChestId = f.Length > 15 ? long.Parse(f[15], CultureInfo.InvariantCulture) : 0,
                         Difficulty = f.Length > 16 ? Int(f[16]) : -1,
                     };
-                    /// A camp or delve whose spot was never found goes back through Locate, which
-                    /// asks again.
+                    // A camp or delve whose spot was never found goes back through Locate, which
+                    // asks again.
                     if (!q.HasTarget && (q.Kind == Kind.Camp || q.Kind == Kind.Delve))
                         q.LocatingSince = -1f;
                     Active.Add(q);
@@ -227,7 +227,7 @@ namespace LegendaryLoot.Vendors
                     .Append(q.Difficulty);
             }
             p.m_customData[SaveKey] = sb.ToString();
-            /// The store list is keyed on the day and the vendor; progress and claims change it too.
+            // The store list is keyed on the day and the vendor; progress and claims change it too.
             _version++;
         }
 
@@ -277,7 +277,7 @@ namespace LegendaryLoot.Vendors
             foreach (var q in Active.ToArray()) RemovePin(q);
             foreach (var beam in Beams.Values) if (beam != null) UnityEngine.Object.Destroy(beam);
             Active.Clear();
-            /// Pins the map still holds under any quest's name are swept too.
+            // Pins the map still holds under any quest's name are swept too.
             RemoveSavedPins(null, null);
             // With the taken list gone, today's offers come back.
             p.m_customData.Remove(TakenKey);
@@ -350,8 +350,8 @@ namespace LegendaryLoot.Vendors
 
             left.RemoveAll(o => string.IsNullOrEmpty(o.Title) || o.Step > step);
 
-            /// Shuffled per world, vendor and day, and the first per vendor are what this vendor
-            /// offers today.
+            // Shuffled per world, vendor and day, and the first per vendor are what this vendor
+            // offers today.
             var rng = new System.Random((WorldGenerator.instance != null
                 ? WorldGenerator.instance.GetSeed() : 0) * 13 + Day * 7907 + vendor.GetHashCode());
             // Fisher-Yates shuffle: each pass swaps element i with a random one at or below it.
@@ -377,7 +377,7 @@ namespace LegendaryLoot.Vendors
                 // Room counts titles, not rows: a bounty with three difficulties is three rows but
                 // uses one slot.
                 kept++;
-                /// One row per difficulty, kept next to each other in the list.
+                // One row per difficulty, kept next to each other in the list.
                 if (IsBounty(o.Kind) && quests.Difficulties.Count > 0)
                     for (int d = 0; d < quests.Difficulties.Count; d++)
                         list.Add(new Offer { Kind = o.Kind, Title = o.Title, Step = o.Step, Difficulty = d });
@@ -421,7 +421,7 @@ namespace LegendaryLoot.Vendors
 
         private static void AddRow(Row row, Kind kind, string title, string tooltip)
         {
-            /// The label tells an offer from something you've taken, in its own colour.
+            // The label tells an offer from something you've taken, in its own colour.
             string mark = row.Quest == null ? Label(kind) : (row.Quest.Done ? "DONE" : "ACTIVE");
             string col = row.Quest == null ? Coins.GoldHex : (row.Quest.Done ? "#7CFC7C" : "#8FD3FF");
             var ti = new Trader.TradeItem
@@ -434,7 +434,7 @@ namespace LegendaryLoot.Vendors
                 m_incrementKey = "LLA_quest",
                 m_buyPlayerEffects = new EffectList(),
             };
-            /// Looked up by the item when the button is pressed and the row is drawn.
+            // Looked up by the item when the button is pressed and the row is drawn.
             Rows[ti] = row;
             _list.Add(ti);
         }
@@ -686,7 +686,7 @@ namespace LegendaryLoot.Vendors
 
             if (q.Done) { Claim(q); return; }
 
-            /// A second press abandons; the first one just asks.
+            // A second press abandons; the first one just asks.
             if (_abandonArmed != q)
             {
                 _abandonArmed = q;
@@ -715,7 +715,7 @@ namespace LegendaryLoot.Vendors
             Active.Remove(q);
             Save();
 
-            /// The same sound and flash an ordinary sale makes, and the vendor's row colours refresh.
+            // The same sound and flash an ordinary sale makes, and the vendor's row colours refresh.
             var store = StoreGui.instance;
             if (store != null)
             {
@@ -741,11 +741,11 @@ namespace LegendaryLoot.Vendors
                 if (kv.Key.Equals(q.Vendor, StringComparison.OrdinalIgnoreCase)) shop = kv.Value;
             if (shop == null) return null;
 
-            /// Everything this vendor can sell at the quest's step.
+            // Everything this vendor can sell at the quest's step.
             var pool = Shop.PoolAll(shop, q.Step);
             if (pool.Count == 0) return null;
 
-            /// The tier curve at the quest's step, nudged up by a harder difficulty.
+            // The tier curve at the quest's step, nudged up by a harder difficulty.
             var tier = LootRoller.RollTier(q.Step, 0f);
             var def = Diff(q.Difficulty);
             if (def != null)
@@ -835,15 +835,15 @@ namespace LegendaryLoot.Vendors
             // later.
             if (p == null || Game.instance == null || names.Count == 0) { return; }
 
-            /// Searched from a point some distance away, so it isn't always the nearest one.
+            // Searched from a point some distance away, so it isn't always the nearest one.
             var quests = DataStore.Quests;
             // The search starts SearchMin to SearchMax metres away, in a random direction.
             float a = UnityEngine.Random.value * Mathf.PI * 2f;
             float dist = UnityEngine.Random.Range(quests.SearchMin, quests.SearchMax);
             var from = p.transform.position + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * dist;
 
-            /// A host or single player has the location list and picks one directly; a client asks
-            /// the server, whose answer comes back through Patch_Located.
+            // A host or single player has the location list and picks one directly; a client asks
+            // the server, whose answer comes back through Patch_Located.
             if (ZNet.instance != null && ZNet.instance.IsServer() && ZoneSystem.instance != null)
             {
                 Vector3 pos; string which;
@@ -855,7 +855,7 @@ namespace LegendaryLoot.Vendors
                 }
                 else
                 {
-                    /// Not there: the quest drops on the next tick.
+                    // Not there: the quest drops on the next tick.
                     q.LocatingSince = Time.time - 60f;
                     Plugin.Log.LogWarning("Quests: no " + string.Join(" / ", names.ToArray()) +
                         " in this world. Use lla-locations to list the world's location names.");
@@ -908,7 +908,7 @@ namespace LegendaryLoot.Vendors
                     float d = Flat(instance.m_position, from);
                     if (d < bestDist) { bestDist = d; pos = instance.m_position; which = lp; }
                 }
-                /// An exact match is never beaten by a longer name that merely contains it.
+                // An exact match is never beaten by a longer name that merely contains it.
                 if (which != null) return true;
             }
             return false;
@@ -1004,7 +1004,7 @@ namespace LegendaryLoot.Vendors
                 foreach (var c in quests.Camps) names.Add(c.Title);
                 foreach (var d in quests.Delves) names.Add(d.Title);
             }
-            /// A copy: RemovePin changes the list.
+            // A copy: RemovePin changes the list.
             foreach (var pin in m.m_pins.ToArray())
             {
                 // Only the two pin types this code places are considered.
@@ -1019,7 +1019,7 @@ namespace LegendaryLoot.Vendors
         private static void EnsureArea(Quest q)
         {
             if (Minimap.instance == null || !q.HasTarget || !IsBounty(q.Kind)) return;
-            /// A new map (another world) holds none of the old circles.
+            // A new map (another world) holds none of the old circles.
             if (_areasFor != Minimap.instance) { Areas.Clear(); _areasFor = Minimap.instance; }
 
             Minimap.PinData area;
@@ -1028,7 +1028,7 @@ namespace LegendaryLoot.Vendors
             // EnsureArea.
             var pin = Minimap.instance.AddPin(q.Pin, Minimap.PinType.EventArea, "", false, false, 0L, default);
             if (pin == null) return;
-            /// The circle's size is its diameter.
+            // The circle's size is its diameter.
             pin.m_worldSize = DataStore.Quests.AreaRadius * 2f;
             Areas[q.Id] = pin;
         }
@@ -1066,8 +1066,8 @@ namespace LegendaryLoot.Vendors
                         // interior.
                         if (p.InInterior()) break;
 
-                        /// The creatures are kept spawned once the player is near enough that the
-                        /// circle's near edge is in reach.
+                        // The creatures are kept spawned once the player is near enough that the
+                        // circle's near edge is in reach.
                         var quests = DataStore.Quests;
                         // The circle is centred on the pin, up to PinOffset from the target, so
                         // its edge can be AreaRadius + PinOffset from the target; 20 m more is
@@ -1075,7 +1075,7 @@ namespace LegendaryLoot.Vendors
                         float approach = Mathf.Max(quests.ApproachDistance, quests.AreaRadius + quests.PinOffset + 20f);
                         if (Flat(at, q.Target) < approach) KeepSpawned(q);
 
-                        /// Inside the circle, they come for the player.
+                        // Inside the circle, they come for the player.
                         if (Flat(at, q.Pin) < quests.AreaRadius) Hunt(q, p);
                         break;
                     case Kind.Delve:
@@ -1130,7 +1130,7 @@ namespace LegendaryLoot.Vendors
             // The 15 s wait starts only when something was owed.
             q.NextSpawn = Time.time + 15f;
 
-            /// The stars come from the quest's difficulty, or the first one if it has none.
+            // The stars come from the quest's difficulty, or the first one if it has none.
             var def = Diff(q.Difficulty) ?? Diff(0);
             // With no difficulties configured, 0 or 1 stars. hi is never below lo.
             int lo = def != null ? def.MinStars : 0, hi = def != null ? Mathf.Max(def.MinStars, def.MaxStars) : 1;
@@ -1149,7 +1149,7 @@ namespace LegendaryLoot.Vendors
             }
             for (int i = 0; i < need; i++)
             {
-                /// A camp's first creature is its last listed one, at the top of the star range.
+                // A camp's first creature is its last listed one, at the top of the star range.
                 string creature = names[q.Kind == Kind.Hunt ? 0 : (spawned + i == 0 ? names.Length - 1 : UnityEngine.Random.Range(0, names.Length))];
                 var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(creature) : null;
                 // A missing prefab is logged and skipped; the creature stays owed and is tried
@@ -1191,7 +1191,7 @@ namespace LegendaryLoot.Vendors
 
         private static void OnKill(string id)
         {
-            /// Every client hears of a kill; the one holding the quest counts it.
+            // Every client hears of a kill; the one holding the quest counts it.
             EnsureLoaded();
             var q = Active.Find(x => x.Id == id);
             if (q == null || q.Done) return;
@@ -1230,7 +1230,7 @@ namespace LegendaryLoot.Vendors
                 q.ChestUser = uid.UserID; q.ChestId = uid.ID;
                 Save();
                 chest = placed;
-                /// Bringing the dungeon's dead back is a config option.
+                // Bringing the dungeon's dead back is a config option.
                 int back = DataStore.Quests.RefillDelves ? Refill(p.transform.position) : 0;
                 // The stronger message needs at least three spawners set to refill.
                 p.Message(MessageHud.MessageType.Center, back >= 3 ? "Somewhere in here, a chest glows... and the dead stir."
@@ -1258,7 +1258,7 @@ namespace LegendaryLoot.Vendors
 
                 if (best == null)
                 {
-                    /// No chest to mark: the delve counts as found.
+                    // No chest to mark: the delve counts as found.
                     q.Done = true;
                     RemovePin(q);
                     Save();
@@ -1298,7 +1298,7 @@ namespace LegendaryLoot.Vendors
             report = "";
             if (ZNetScene.instance == null) { report = "no scene"; return false; }
 
-            /// The delve's own chest if it names one, else the crypt chest, else a wooden one.
+            // The delve's own chest if it names one, else the crypt chest, else a wooden one.
             GameObject prefab = null;
             // The delve's named chest if it exists, then the crypt chest, then a wooden one; the
             // first prefab found wins.
@@ -1314,8 +1314,8 @@ namespace LegendaryLoot.Vendors
             // Without an entrance, depth is measured from the player.
             var root = inside.Entrance != null ? inside.Entrance.transform.position : p.transform.position;
 
-            /// Candidate spots: every room but the end caps, every spawner, and just in front of
-            /// every chest that isn't the player's.
+            // Candidate spots: every room but the end caps, every spawner, and just in front of
+            // every chest that isn't the player's.
             var marks = new List<KeyValuePair<string, Vector3>>();
             int rooms = 0, spawners = 0, chests = 0;
             foreach (var r in inside.Rooms)
@@ -1341,7 +1341,7 @@ namespace LegendaryLoot.Vendors
                 marks.Add(new KeyValuePair<string, Vector3>("chest " + c.name, c.transform.position + c.transform.forward * 1.2f));
             }
 
-            /// The deepest spot with a floor under it, within 400 m of the entrance.
+            // The deepest spot with a floor under it, within 400 m of the entrance.
             string placeMark = null;
             Vector3 placeAt = Vector3.zero;
             float placeDepth = -1f;
@@ -1366,7 +1366,7 @@ namespace LegendaryLoot.Vendors
             // A best spot under 8 m from the entrance fails, as does no spot at all.
             if (placeMark == null || placeDepth < 8f) { report += "no spot deep enough"; return false; }
 
-            /// Made under an inactive holder, so nothing in it runs before it is in place.
+            // Made under an inactive holder, so nothing in it runs before it is in place.
             if (_holder == null)
             {
                 _holder = new GameObject("LLA_ChestHolder");
