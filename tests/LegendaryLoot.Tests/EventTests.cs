@@ -224,6 +224,7 @@ public class EventTests
         var twin = link != ZDOID.None ? ZNetScene.instance.FindInstance(link).GetComponent<Character>()
             : UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), boss.transform.position + Vector3.right * 3f, Quaternion.identity).GetComponent<Character>();
         boss.m_nview.GetZDO().Set("LLA_Twin", twin.GetZDOID());
+        twin.m_nview.GetZDO().Set("LLA_Twin", boss.GetZDOID());
         Ev.Tick(1.5f);
         TestGame.Kill(boss);
         Ev.Tick(1.5f);
